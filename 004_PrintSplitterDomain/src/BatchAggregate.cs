@@ -31,7 +31,7 @@ public sealed record SeparatorContent(
     public static void Validate(PrintSettings settings, int copies)
     {
         // Separator pages must never inherit job-specific finishing/media.
-        if (settings.Finishing != FinishingPreset.None || !string.IsNullOrWhiteSpace(settings.MediaType))
+        if (settings.Finishing != FinishingMode.None || !string.IsNullOrWhiteSpace(settings.MediaType))
             throw new DomainValidationException(Localization.SR.Get("Domain.Separator.IncompatibleOptions"));
         // A single-copy separator passes without collation, but two or more copies need Collate
         // set.

@@ -67,12 +67,12 @@ public sealed record PrinterOutputProfile(
 
     public void Validate()
     {
-        // The 64-hex-digit check matches what Fingerprint produces; Unknown order or face counts
+        // The 64-hex-digit check matches what Fingerprint produces; Unconfirmed order or face counts
         // as incomplete.
         if (Id == Guid.Empty || string.IsNullOrWhiteSpace(PrinterId) || PrinterId.Length > 1024
             || string.IsNullOrWhiteSpace(ConfigurationFingerprint) || ConfigurationFingerprint.Length != 64
             || !ConfigurationFingerprint.All(Uri.IsHexDigit) || !Enum.IsDefined(Order) || !Enum.IsDefined(Face)
-            || Order == OutputStackOrder.Unknown || Face == OutputFace.Unknown || CalibrationBatchId == Guid.Empty
+            || Order == OutputStackOrder.Unconfirmed || Face == OutputFace.Unconfirmed || CalibrationBatchId == Guid.Empty
             || CalibrationChildId == Guid.Empty || CalibrationAttemptId == Guid.Empty || string.IsNullOrWhiteSpace(OperatorReason)
             || OperatorReason.Length > 1000)
             throw new DomainValidationException(SR.Get("Domain.OutputProfile.RegistrationIncomplete"));

@@ -59,7 +59,7 @@ public sealed class DeterministicSplitPlanner : ISplitPlanner
                 throw new DomainValidationException(SR.Get("Domain.SplitPlanner.WholeSubmissionAndGroupingConflict"));
             if (grouping.Mode != PrintGroupingMode.WholeDocument)
             {
-                if (source.Settings.Finishing is FinishingMode.BookletFold or FinishingMode.BookletProfessional)
+                if (source.Settings.Finishing is FinishingMode.Booklet or FinishingMode.SaddleStitch)
                     throw new DomainValidationException(SR.Get("Domain.SplitPlanner.BookletNoGrouping"));
                 // Independent pages are merged only when nothing ties pages together: one copy,
                 // one-sided, no finishing.

@@ -1,0 +1,7 @@
+using PrintSplitter.Domain;
+
+namespace PrintSplitter.Tests;
+
+public class DomainPlaceholderTests
+{
+}
