@@ -1,7 +1,0 @@
-using PrintSplitter.Domain;
-
-namespace PrintSplitter.Tests;
-
-public class DomainPlaceholderTests
-{
-}
