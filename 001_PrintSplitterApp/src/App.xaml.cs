@@ -348,9 +348,9 @@ public partial class App : System.Windows.Application
         ct.ThrowIfCancellationRequested();
         // Counts Added, Modified and Removed separately; Unchanged entries and any other kind
         // appear in none of the three numbers.
-        var added = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.Added);
-        var modified = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.Modified);
-        var removed = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.Removed);
+        var added = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.Add);
+        var modified = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.ArchiveThenReplace);
+        var removed = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.ArchiveOnly);
         return Task.FromResult(AskYesNo(
             SR.Format("App.RecoveryCommit.Confirm", changes.OperationId, added, modified, removed),
             SR.Get("App.RecoveryCommit.ConfirmTitle")));

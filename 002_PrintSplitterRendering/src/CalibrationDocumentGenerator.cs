@@ -5,6 +5,7 @@
  * pages. Only then is it appended as a TIFF frame. The file is written under a pending name, moved
  * into place, then read back for its SHA-256.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Windows; using System.Windows.Media; using System.Windows.Media.Imaging;
 using PrintSplitter.Application; using PrintSplitter.Domain.Localization; using PrintSplitter.Domain;

@@ -10,6 +10,7 @@
  */
 using PrintSplitter.Application;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;

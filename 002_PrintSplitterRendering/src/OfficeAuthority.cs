@@ -6,6 +6,7 @@
  * on any malformed chain rather than returning partial results. OriginalGenerationEnded takes two
  * Parse results and uses One to match each process by id.
  */
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Buffers.Binary;
 using System.IO.Compression;

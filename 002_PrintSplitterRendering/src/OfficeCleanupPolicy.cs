@@ -52,4 +52,4 @@ public static class OfficeCleanupPolicy
 /// Result is null for intent entries and false for skipped ones; HResult and ExceptionType are set
 /// only when something threw.
 /// </summary>
-internal sealed record OfficeCleanupObservation(string Operation,int Index,string State,bool? Result,string? ExceptionType,int? HResult,double ElapsedMilliseconds);
+internal sealed record OfficeCleanupObservation(string Operation,int Index,string State,bool? Result,string? ExceptionType=null,int? HResult=null,double ElapsedMilliseconds=0);

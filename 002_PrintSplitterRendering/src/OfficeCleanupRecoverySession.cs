@@ -6,6 +6,7 @@
  * disposed and committing flags lets Dispose run during a commit without releasing the lease under
  * it; the commit's finally block releases it instead.
  */
+using System.IO;
 using PrintSplitter.Domain.Localization;
 namespace PrintSplitter.Rendering;
 

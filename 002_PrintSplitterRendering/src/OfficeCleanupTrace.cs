@@ -124,6 +124,18 @@ internal sealed partial class OfficeCleanupTrace
         catch { return false; }
     }
     /// <summary>
+    /// A step must carry this scope, a sequence within the 256-step cap, a parent hash exactly when
+    /// it is not the first, one of the cleanup operations, and an exit budget only on EXIT.
+    /// </summary>
+    private static void ValidateStep(OfficeCleanupStep step)
+    {
+        if (step.Schema != 1 || step.Scope != Scope || step.Sequence is < 1 or > 256 || (step.Sequence == 1) != (step.ParentSha256 is null)
+            || (step.ParentSha256 is not null && !OfficeWorkerRuntimeAdmission.Digest(step.ParentSha256))
+            || step.Operation is not ("OWNERSHIP" or "CHECK" or "CLOSE" or "QUIT" or "RELEASE" or "EXIT") || string.IsNullOrEmpty(step.Role) || string.IsNullOrEmpty(step.State)
+            || (step.Operation == "EXIT") != (step.ExitBudgetMilliseconds == 5000) || step.RecordedUtc.Offset != TimeSpan.Zero)
+            throw new InvalidDataException("OFFICE_CLEANUP_STEP_INVALID");
+    }
+    /// <summary>
     /// A missing file, or one over 64 KiB, is rejected before it is read.
     /// </summary>
     private static byte[] Read(string path) { OfficeDocumentNormalizer.EnsureInside(Path.GetDirectoryName(path), path); if (!File.Exists(path) || new FileInfo(path).Length > 64 * 1024) throw new InvalidDataException("OFFICE_CLEANUP_TRACE_MISSING"); return OfficeNativeActivityLease.ReadStable(path); }

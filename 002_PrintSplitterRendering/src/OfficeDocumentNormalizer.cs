@@ -4,7 +4,7 @@
  * placeholders and out-of-scope options. It then either returns a cached result that re-validates
  * or runs the out-of-process worker. NormalizeAsync holds a generation admission lease for the
  * whole call and a per-partition ownership token during conversion, so only one conversion can
- * target a cache partition at a time. Worker output is read from a JSON manifest, re-validated,
+ * target a cache partition at a time. Worker output is read from its result, re-validated,
  * staged and published into the render cache, and the source is rehashed to catch edits made
  * mid-conversion.
  */
@@ -30,42 +30,43 @@ public sealed class OfficeDocumentNormalizer(IOfficeEngineCatalog catalog, IOffi
     internal IOfficeInstallationVerifier InstallationVerifier { get; init; } = OfficeInstallationIdentity.Default;
     public async Task<NormalizedDocument> NormalizeAsync(NormalizeRequest request, CancellationToken ct = default)
     {
-        // Verification is offloaded to the thread pool and runs first, so an engine that fails the
-        // installation binding is rejected before any catalog lookup or file access.
-        await Task.Run(() => InstallationVerifier.Verify(expectedInstallation, request.Engine, ct), ct).ConfigureAwait(false);
+        // With a binding, verification is offloaded to the thread pool and runs first, so an engine
+        // that fails the installation binding is rejected before any catalog lookup or file access.
+        if (expectedInstallation is not null)
+            await Task.Run(() => InstallationVerifier.Verify(expectedInstallation, request.Engine, ct), ct).ConfigureAwait(false);
         var engines = await catalog.GetInstalledAsync(ct).ConfigureAwait(false);
         // The requested descriptor must equal an installed engine on every identity field, with
         // the path compared case-insensitively, and that engine must have no
         // ConversionBlockReason. A hand-built or stale descriptor, or an engine the catalog
         // flagged as blocked, fails here.
         if (!engines.Any(e => e.Family == request.Engine.Family && e.Kind == request.Engine.Kind && e.ProgId == request.Engine.ProgId && string.Equals(e.ExecutablePath, request.Engine.ExecutablePath, StringComparison.OrdinalIgnoreCase) && e.Version == request.Engine.Version && e.ConversionBlockReason is null)) throw new InvalidOperationException("OFFICE_ENGINE_IDENTITY_CONFLICT");
-        if (!File.Exists(request.SourcePath)) throw new FileNotFoundException(SR.Get("Render.Office.SourceNotFound"));
-        var info = new FileInfo(request.SourcePath);
+        if (!File.Exists(request.OriginalPath)) throw new FileNotFoundException(SR.Get("Render.Office.SourceNotFound"));
+        var info = new FileInfo(request.OriginalPath);
         // Offline and recall attributes mark files whose data must be recalled from remote storage
         // before reading, so such sources are refused before any read.
-        var cloudPlaceholder = (info.Attributes & (FileAttributes.Offline | FileAttributes.RecallOnOpen | FileAttributes.RecallOnDataAccess)) != 0;
+        var cloudPlaceholder = (info.Attributes & (FileAttributes.Offline | RecallOnOpen | RecallOnDataAccess)) != 0;
         if (cloudPlaceholder) throw new InvalidOperationException("OFFICE_CLOUD_SOURCE_UNSUPPORTED");
-        var inspection = OfficePackageInspector.Inspect(request.SourcePath);
-        // The freshly inspected kind must equal the kind the caller determined earlier; a mismatch
-        // means the file changed between the two checks.
-        if (inspection.Kind != request.DocumentKind) throw new InvalidOperationException("OFFICE_SOURCE_TOCTOU_CHANGED");
+        var inspection = OfficePackageInspector.Inspect(request.OriginalPath);
+        // The freshly inspected kind must equal the kind of the engine the caller chose for it; a
+        // mismatch means the file changed between the two checks.
+        if (inspection.Kind != request.Engine.Kind) throw new InvalidOperationException("OFFICE_SOURCE_TOCTOU_CHANGED");
         ValidateScope(inspection, request.Options);
-        var generation = await OfficeGenerationLedger.AcquireAsync(ct).ConfigureAwait(false);
+        var generation = await OfficeGenerationLedger.AcquireAsync(request.ManagedWorkDirectory, ct).ConfigureAwait(false);
         // Passing CancellationToken.None means the delegate always runs even if ct is already
         // cancelled. The lease is released in the outer finally on every exit, including cache
         // hits.
         OfficeAdmissionLease lease = await Task.Run(() => generation.AcquireAdmission(), CancellationToken.None).ConfigureAwait(false);
         try
         {
-            // Each call gets a unique scratch directory under the application base; the request
-            // JSON sits beside it rather than inside, while all outputs go inside root.
-            var root = Path.Combine(AppContext.BaseDirectory, "_scratch", "render", Guid.NewGuid().ToString("N"));
-            var requestPath = root + ".request.json";
-            var outputManifestPath = Path.Combine(root, "output-manifest.json");
-            var originalHash = await HashAsync(request.SourcePath, ct).ConfigureAwait(false);
+            // Each call gets its own run directory under the generation root, named by the request
+            // id, and the request, the source snapshot and all outputs go inside it.
+            var root = Path.Combine(generation.GenerationRoot, request.RequestId.ToString("N"));
+            var requestPath = Path.Combine(root, "request.json");
+            var snapshotPath = Path.Combine(root, "source" + Path.GetExtension(request.OriginalPath).ToLowerInvariant());
+            var originalHash = await HashAsync(request.OriginalPath, ct).ConfigureAwait(false);
             // The same bytes at a different path, or with different options, engine or binding,
             // produce a different key and so a different partition.
-            var key = ComputeCacheKey(request.SourcePath, originalHash, request.Engine, request.Options, expectedInstallation);
+            var key = ComputeCacheKey(request.OriginalPath, originalHash, request.Engine, request.Options, expectedInstallation);
             var finalCacheRoot = OfficeRenderCache.Default.PartitionDirectory(key);
             // New output is staged into a uniquely suffixed sibling of the final partition, so
             // partially written results never appear at finalCacheRoot.
@@ -78,26 +79,12 @@ public sealed class OfficeDocumentNormalizer(IOfficeEngineCatalog catalog, IOffi
             {
                 var manifestBytes = await File.ReadAllBytesAsync(cacheManifest, ct).ConfigureAwait(false);
                 var candidate = JsonSerializer.Deserialize(manifestBytes, OfficeJsonContext.Default.NormalizedDocument);
-                // The cached manifest is reused, but SourcePath becomes the caller's path and
-                // CacheHit is set.
-                if (candidate is not null && await ValidateAsync(candidate, finalCacheRoot, ct).ConfigureAwait(false)) return candidate with { SourcePath = request.SourcePath, CacheRoot = finalCacheRoot, CacheHit = true };
+                if (candidate is not null && await ValidateAsync(candidate, finalCacheRoot, ct).ConfigureAwait(false)) return candidate;
             }
 
-            var workerRequest = new OfficeWorkerRequest
+            var workerRequest = new OfficeWorkerRequest(request.RequestId, snapshotPath, originalHash, request.Engine, request.Options)
             {
-                SourcePath = request.SourcePath,
-                SourceSha256 = originalHash,
-                DocumentKind = request.DocumentKind,
-                Engine = request.Engine,
-                Options = request.Options,
-                ScratchRoot = root,
-                OutputRoot = Path.Combine(root, "render"),
-                ProvenancePath = Path.Combine(root, "provenance.json"),
-                RequestPath = requestPath,
-                OutputManifestPath = outputManifestPath,
-                ValidationEvidencePath = Path.Combine(root, "validation.json"),
-                ExpectedInstallation = expectedInstallation,
-                OperationNonce = Guid.NewGuid().ToString("N")
+                ExpectedInstallation = expectedInstallation
             };
             // Registration is keyed by the final partition, so a second concurrent conversion with
             // the same key fails at once instead of waiting; the inner finally releases the token.
@@ -106,23 +93,32 @@ public sealed class OfficeDocumentNormalizer(IOfficeEngineCatalog catalog, IOffi
             try
             {
                 Directory.CreateDirectory(root);
+                _storage.BeforePreparation(root, info.Length);
+                // The worker converts a snapshot inside its run directory, never the caller's file.
+                File.Copy(request.OriginalPath, snapshotPath);
+                if (await HashAsync(snapshotPath, ct).ConfigureAwait(false) != originalHash) throw new InvalidDataException(SR.Get("Render.Office.SourceChangedDuringConvert"));
                 var requestJson = JsonSerializer.Serialize(workerRequest, OfficeJsonContext.Default.OfficeWorkerRequest);
                 await File.WriteAllTextAsync(requestPath, requestJson, ct).ConfigureAwait(false);
+                // The admission journal records the run before the worker starts and closes it once
+                // the worker's evidence proves its cleanup.
+                lease.Begin(requestPath, workerRequest, request.OriginalPath);
                 var result = await RunWorkerAsync(requestPath, root, ct).ConfigureAwait(false);
-                if (!result.Success) throw new InvalidDataException(result.SafeError ?? SR.Get("Render.Office.ConvertFailed"));
+                lease.TryComplete(result.Succeeded);
+                if (!result.Succeeded) throw new InvalidDataException(result.ErrorCode ?? SR.Get("Render.Office.ConvertFailed"));
                 // A differing hash after the worker finishes means the source was edited during
                 // conversion, and the output is discarded.
-                if (await HashAsync(request.SourcePath, ct).ConfigureAwait(false) != originalHash) throw new InvalidDataException(SR.Get("Render.Office.SourceChangedDuringConvert"));
-                var document = JsonSerializer.Deserialize(await File.ReadAllBytesAsync(outputManifestPath, ct).ConfigureAwait(false), OfficeJsonContext.Default.NormalizedDocument);
-                // Validating against root requires every path in the worker's manifest to lie
-                // inside the scratch directory before anything is staged.
-                if (document is null || !await ValidateAsync(document, root, ct).ConfigureAwait(false))
+                if (await HashAsync(request.OriginalPath, ct).ConfigureAwait(false) != originalHash) throw new InvalidDataException(SR.Get("Render.Office.SourceChangedDuringConvert"));
+                var document = new NormalizedDocument(request.RequestId, new SourceProvenance(request.OriginalPath, snapshotPath, originalHash,
+                    request.Engine.ExecutablePath, request.Engine.Version, request.Engine.Family, request.Options, DateTimeOffset.UtcNow), result.Parts);
+                // Validating against root requires every path the worker reported to lie inside
+                // the run directory before anything is staged.
+                if (!await ValidateAsync(document, root, ct).ConfigureAwait(false))
                     throw new InvalidDataException(SR.Get("Render.Office.RenderOutputInvalidBeforeCache"));
                 var staging = OfficeCacheGeneration.Stage(OfficeRenderCache.Default.Current, generation.GenerationHash, key, root, document, cacheRoot, ct);
                 // Publication is refused if the generation no longer matches; the call then throws
                 // before the manifest is committed.
                 if (!OfficeCacheGeneration.TryPublishValidated(OfficeRenderCache.Default.Current, generation.GenerationHash, key, staging.Plan, ct)) throw new InvalidOperationException("OFFICE_RENDER_GENERATION_CHANGED");
-                var published = document with { SourcePath = request.SourcePath, CacheRoot = finalCacheRoot, CacheHit = false };
+                var published = staging.Plan.Document;
                 // The manifest is written last, and the cache-hit path requires it, so a partition
                 // that never reached this line is not served.
                 OfficeCacheGeneration.CommitManifest(new OfficeCacheTransaction(generation.GenerationHash, key, finalCacheRoot, cacheRoot), published);
@@ -132,9 +128,15 @@ public sealed class OfficeDocumentNormalizer(IOfficeEngineCatalog catalog, IOffi
         }
         finally
         {
-            await lease.DisposeAsync().ConfigureAwait(false);
+            lease.Dispose();
         }
     }
+
+    /// <summary>
+    /// Windows' FILE_ATTRIBUTE_RECALL_ON_OPEN and FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS, which .NET's
+    /// FileAttributes does not name.
+    /// </summary>
+    private const FileAttributes RecallOnOpen = (FileAttributes)0x00040000, RecallOnDataAccess = (FileAttributes)0x00400000;
 
     internal static string ComputeCacheKey(string source, string originalHash, OfficeEngineDescriptor Engine, NormalizeOptions Options, OfficeInstallationBinding? binding)
     {
@@ -217,8 +219,8 @@ public sealed class OfficeDocumentNormalizer(IOfficeEngineCatalog catalog, IOffi
         if (!options.PreservePageSetup) throw new InvalidDataException(SR.Get("Render.Office.PreservePageSetupOnly"));
         // Non-Excel sources may still pass a null or empty selection; only a non-empty one is
         // rejected.
-        if (inspection.Kind != OfficeDocumentKind.Excel && options.SelectedWorksheets is { Count: > 0 }) throw new InvalidDataException(SR.Get("Render.Office.WorksheetSelectionExcelOnly"));
-        if (inspection.Kind != OfficeDocumentKind.Excel) return;
+        if (inspection.Kind != OfficeDocumentKind.Xlsx && options.SelectedWorksheets is { Count: > 0 }) throw new InvalidDataException(SR.Get("Render.Office.WorksheetSelectionExcelOnly"));
+        if (inspection.Kind != OfficeDocumentKind.Xlsx) return;
         var selected = options.SelectedWorksheets;
         // Excel needs exactly one mode: all visible sheets, or an explicit non-empty list, never
         // both.

@@ -24,7 +24,7 @@ public sealed class OfficeEngineCatalog : IOfficeEngineCatalog
         foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 })
         {
             using var classes = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.ClassesRoot, view);
-            foreach (var (progId, kind) in new[] { ("KWPS.Application", OfficeDocumentKind.Word), ("KET.Application", OfficeDocumentKind.Excel), ("KWPP.Application", OfficeDocumentKind.PowerPoint), ("Word.Application", OfficeDocumentKind.Word), ("Excel.Application", OfficeDocumentKind.Excel), ("PowerPoint.Application", OfficeDocumentKind.PowerPoint) })
+            foreach (var (progId, kind) in new[] { ("KWPS.Application", OfficeDocumentKind.Docx), ("KET.Application", OfficeDocumentKind.Xlsx), ("KWPP.Application", OfficeDocumentKind.Pptx), ("Word.Application", OfficeDocumentKind.Docx), ("Excel.Application", OfficeDocumentKind.Xlsx), ("PowerPoint.Application", OfficeDocumentKind.Pptx) })
             {
                 ct.ThrowIfCancellationRequested();
                 using var clsid = classes.OpenSubKey(progId + "\\CLSID");
@@ -52,7 +52,7 @@ public sealed class OfficeEngineCatalog : IOfficeEngineCatalog
                 // Only the Wps PowerPoint engine whose version, after commas become dots and
                 // spaces are removed, equals 12.1.0.23542 gets a block reason; NormalizeAsync
                 // rejects engines carrying one.
-                var block = family == OfficeEngineFamily.Wps && kind == OfficeDocumentKind.PowerPoint && normalized == "12.1.0.23542"
+                var block = family == OfficeEngineFamily.Wps && kind == OfficeDocumentKind.Pptx && normalized == "12.1.0.23542"
                     ? "WPS_PPTX_12_1_0_23542_MACRO_CONTROL_NOT_ENFORCED" : null;
                 found.Add(new OfficeEngineDescriptor(family.Value, kind, progId, executable, version, machine, false, block));
             }
@@ -66,7 +66,7 @@ public sealed class OfficeEngineCatalog : IOfficeEngineCatalog
         // Both the company string and the lowercased file name must match, so a renamed executable
         // or an unexpected company yields null and the engine is skipped.
         var name = executableName.ToLowerInvariant();
-        if (company.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) && name is "winword.exe" or "excel.exe" or "powerpnt.exe") return OfficeEngineFamily.Microsoft;
+        if (company.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) && name is "winword.exe" or "excel.exe" or "powerpnt.exe") return OfficeEngineFamily.MicrosoftOffice;
         if (company.Contains("Kingsoft", StringComparison.OrdinalIgnoreCase) && name is "wps.exe" or "et.exe" or "wpp.exe") return OfficeEngineFamily.Wps;
         return null;
     }

@@ -17,9 +17,9 @@ internal sealed class OfficeInstallationIdentity:IOfficeInstallationVerifier{
  /// this array in this order.
  /// </summary>
  private static readonly Mapping[] Mappings={
-  new(OfficeDocumentKind.Word,"Word.Application","{000209FF-0000-0000-C000-000000000046}","WINWORD.EXE","/Automation"),
-  new(OfficeDocumentKind.Excel,"Excel.Application","{00024500-0000-0000-C000-000000000046}","EXCEL.EXE","/automation"),
-  new(OfficeDocumentKind.PowerPoint,"PowerPoint.Application","{91493441-5A91-11CF-8700-00AA0060263B}","POWERPNT.EXE","/AUTOMATION")};
+  new(OfficeDocumentKind.Docx,"Word.Application","{000209FF-0000-0000-C000-000000000046}","WINWORD.EXE","/Automation"),
+  new(OfficeDocumentKind.Xlsx,"Excel.Application","{00024500-0000-0000-C000-000000000046}","EXCEL.EXE","/automation"),
+  new(OfficeDocumentKind.Pptx,"PowerPoint.Application","{91493441-5A91-11CF-8700-00AA0060263B}","POWERPNT.EXE","/AUTOMATION")};
  /// <summary>
  /// Only these fields are hashed into the footprint, so ObservedUtc, Schema, Scope and the flags
  /// can differ between snapshots without changing the fingerprint.
@@ -163,7 +163,7 @@ internal sealed class OfficeInstallationIdentity:IOfficeInstallationVerifier{
   // string. Its ProgId, version and executable path must match the Mappings entry and manifest
   // engine found by Kind.
   ValidateObservation(expected);var match=System.Array.FindIndex(Mappings,m=>m.Kind==engine.Kind);Require(match>=0
-   &&engine.Family==OfficeEngineFamily.Microsoft && engine.ConversionBlockReason==null
+   &&engine.Family==OfficeEngineFamily.MicrosoftOffice && engine.ConversionBlockReason==null
    && engine.ProgId==Mappings[match].ProgId && engine.Version==Text(expected["VersionToReport"])
    && engine.Architecture=="Amd64"
    && string.Equals(engine.ExecutablePath,Text(((IDictionary)Array(expected["Engines"],3)[match])["Path"]),System.StringComparison.OrdinalIgnoreCase),"OFFICE_INSTALLATION_ENGINE_MISMATCH");
@@ -253,4 +253,10 @@ return new Dictionary<string,object?>{["Hive"]=hive.ToString(),["View"]=view.ToS
    Require(Equals(expected[field],observed[field]),"OFFICE_INSTALLATION_NATIVE_IMAGE_MISMATCH");
   Require(string.Equals(Text(observed["Path"]),actualPath,System.StringComparison.OrdinalIgnoreCase),"OFFICE_INSTALLATION_NATIVE_IMAGE_MISMATCH");
  }
+}
+
+/// <summary>Checks that an engine still belongs to the installation a binding recorded.</summary>
+internal interface IOfficeInstallationVerifier
+{
+ void Verify(OfficeInstallationBinding binding,OfficeEngineDescriptor engine,System.Threading.CancellationToken ct);
 }

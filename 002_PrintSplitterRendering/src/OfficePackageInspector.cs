@@ -22,7 +22,7 @@ public static class OfficePackageInspector
     {
         // The extension is matched case-insensitively and decides the kind before the file is
         // opened, so an unsupported extension fails without any I/O.
-        var kind = Path.GetExtension(path).ToLowerInvariant() switch { ".docx" => OfficeDocumentKind.Word, ".xlsx" => OfficeDocumentKind.Excel, ".pptx" => OfficeDocumentKind.PowerPoint, _ => throw new InvalidDataException(SR.Get("Render.Office.SupportedFormats")) };
+        var kind = Path.GetExtension(path).ToLowerInvariant() switch { ".docx" => OfficeDocumentKind.Docx, ".xlsx" => OfficeDocumentKind.Xlsx, ".pptx" => OfficeDocumentKind.Pptx, _ => throw new InvalidDataException(SR.Get("Render.Office.SupportedFormats")) };
         var fileInfo = new FileInfo(path); if (fileInfo.Length > 1_073_741_824) throw new InvalidDataException(SR.Get("Render.Office.SourceOver1GB"));
         // The 1 GiB cap applies to the sum of uncompressed entry lengths, independent of the
         // file-size check above.
@@ -64,12 +64,12 @@ public static class OfficePackageInspector
                 if (lower.StartsWith("xl/worksheets/") && xml.Descendants().Any(e => e.Name.LocalName == "c" && e.Elements().Any(c => c.Name.LocalName == "f") && !e.Elements().Any(c => c.Name.LocalName == "v"))) throw new InvalidDataException(SR.Get("Render.Office.FormulaCacheMissing"));
             }
         }
-        var required = kind switch { OfficeDocumentKind.Word => "word/document.xml", OfficeDocumentKind.Excel => "xl/workbook.xml", _ => "ppt/presentation.xml" };
+        var required = kind switch { OfficeDocumentKind.Docx => "word/document.xml", OfficeDocumentKind.Xlsx => "xl/workbook.xml", _ => "ppt/presentation.xml" };
         // Checked only after every entry has passed the scan; any kind that is not Word or Excel
         // requires ppt/presentation.xml.
         if (zip.GetEntry("[Content_Types].xml") is null || zip.GetEntry(required) is null) throw new InvalidDataException(SR.Get("Render.Office.PackageFormatMismatch"));
         var sheets = new List<OfficeWorksheet>();
-        if (kind == OfficeDocumentKind.Excel)
+        if (kind == OfficeDocumentKind.Xlsx)
         {
             var workbook = ReadXml(zip.GetEntry("xl/workbook.xml")!); int ordinal = 0;
             // Ordinals are one-based in document order, and a sheet with state hidden or

@@ -695,3 +695,22 @@ internal sealed class OfficeDesktopSession
     public string User = "";
     public string Domain = "";
 }
+
+/// <summary>
+/// What Confirm reads: elapsed time since the observation began, the platform check, the reference
+/// context and one kernel process snapshot.
+/// </summary>
+internal interface IOfficeGenerationSource
+{
+    TimeSpan Elapsed { get; }
+    void CheckPlatform();
+    OfficeGenerationContext CaptureContext();
+    OfficeKernelQuery ReadSnapshot(Action<OfficeKernelAttempt> recordAttempt, Action checkBudget);
+}
+
+/// <summary>Write-once evidence files of one Confirm run.</summary>
+internal interface IOfficeGenerationJournal
+{
+    void Record(string name, object value);
+    void Binary(string name, byte[] bytes);
+}

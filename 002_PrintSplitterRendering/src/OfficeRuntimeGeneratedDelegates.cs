@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Frozen;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -33,10 +34,10 @@ internal static class OfficeRuntimeGeneratedDelegates
         && type.OracleReferenceEquals && DelegateName.Match(type.Name ?? "") is { Success: true } m
         && int.TryParse(m.Groups[1].Value, out int arity) && arity == type.Signature.Length && type.Descriptor == ExpectedDescriptor(type.Name!, type.Signature);
     internal static OfficeRuntimeDelegateScope RequestScope(OfficeEngineDescriptor engine, bool probeOnly)
-        => probeOnly || engine.Family != OfficeEngineFamily.Open ? OfficeRuntimeDelegateScope.None
-        : engine.Kind switch { OfficeDocumentKind.Word => OfficeRuntimeDelegateScope.WordDocx,
-            OfficeDocumentKind.Excel => OfficeRuntimeDelegateScope.ExcelXlsx,
-            OfficeDocumentKind.PowerPoint => OfficeRuntimeDelegateScope.PowerPointPptx, _ => OfficeRuntimeDelegateScope.None };
+        => probeOnly || engine.Family != OfficeEngineFamily.MicrosoftOffice ? OfficeRuntimeDelegateScope.None
+        : engine.Kind switch { OfficeDocumentKind.Docx => OfficeRuntimeDelegateScope.WordDocx,
+            OfficeDocumentKind.Xlsx => OfficeRuntimeDelegateScope.ExcelXlsx,
+            OfficeDocumentKind.Pptx => OfficeRuntimeDelegateScope.PowerPointPptx, _ => OfficeRuntimeDelegateScope.None };
     internal static bool ValidForScope(OfficeRuntimeDelegateType[] types, OfficeRuntimeDelegateScope scope)
         => scope == OfficeRuntimeDelegateScope.WordDocx || (scope is OfficeRuntimeDelegateScope.ExcelXlsx or OfficeRuntimeDelegateScope.PowerPointPptx && types is not null && types.Length == 1 && types[0].Name == "Delegate3$1" && types[0].Signature.SequenceEqual([typeof(void).MakePointerType().AssemblyQualifiedName!, typeof(IntPtr).MakePointerType().AssemblyQualifiedName!, typeof(int).AssemblyQualifiedName!]));
     internal static OfficeRuntimeGeneratedDelegateProof? Observe(Assembly candidate, OfficeRuntimeTicket ticket, int sequence, string phase, OfficeRuntimeDelegateScope scope)
@@ -104,3 +105,6 @@ internal static class OfficeRuntimeGeneratedDelegates
     private static void Need(bool condition, string reason) => OfficeWorkerRuntimeAdmission.Need(condition, reason);
     internal static string Truncate(string? text) => text is null ? "" : text[..Math.Min(text.Length, 4096)];
 }
+
+/// <summary>The delegate shapes a request may load: none, or those of one open-format document kind.</summary>
+internal enum OfficeRuntimeDelegateScope { None, WordDocx, ExcelXlsx, PowerPointPptx }

@@ -8,6 +8,7 @@
  * first stage that fails is the one the caller sees. The proof binds the ticket, sequence, phase
  * and both module version ids into a challenge hash.
  */
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;

@@ -5,6 +5,7 @@
  * length bound the output. Exceeding any limit, or any other exception, yields a short failure
  * object instead. Every result reports admission, release approval and oracle use as false.
  */
+using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Security.Cryptography;

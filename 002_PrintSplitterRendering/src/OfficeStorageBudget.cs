@@ -3,6 +3,7 @@
  * 256 MiB free-space floor. BeforePreparation validates the size and checks for size plus the
  * floor, while DuringPreparation checks only the floor.
  */
+using System.IO;
 using PrintSplitter.Domain.Localization;
 
 namespace PrintSplitter.Rendering;
@@ -33,4 +34,11 @@ public sealed class OfficeStorageBudget : IOfficeStorageBudget
     /// </summary>
     private static long Available(string path) =>
         new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path))!).AvailableFreeSpace;
+}
+
+/// <summary>Disk-space checks that OfficeDocumentNormalizer runs before and while a worker prepares a source.</summary>
+public interface IOfficeStorageBudget
+{
+    void BeforePreparation(string workDirectory, long sourceBytes);
+    void DuringPreparation(string workDirectory);
 }

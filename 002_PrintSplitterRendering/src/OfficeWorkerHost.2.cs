@@ -22,7 +22,7 @@ public static partial class OfficeWorkerHost
             if(value==ownershipProbe){CloseProbe(value,request.Engine.Kind);return;}
             // PowerPoint's Close takes no arguments, while Word and Excel take a SaveChanges flag,
             // so false discards edits.
-            if(request?.Engine.Kind==OfficeDocumentKind.PowerPoint)((dynamic)value).Close();
+            if(request?.Engine.Kind==OfficeDocumentKind.Pptx)((dynamic)value).Close();
             else ((dynamic)value).Close(false);
         }
 
@@ -64,9 +64,9 @@ public static partial class OfficeWorkerHost
             if(collection==null)return false;
             // Visibility stands in for user control in PowerPoint, and Excel has its own reader.
             // Any other engine reads UserControl directly.
-            userControlled=release.session.request?.Engine.Kind==OfficeDocumentKind.PowerPoint
+            userControlled=release.session.request?.Engine.Kind==OfficeDocumentKind.Pptx
                 ?Convert.ToInt32(release.session.appObject.Visible)!=0
-                :release.session.request?.Engine.Kind==OfficeDocumentKind.Excel
+                :release.session.request?.Engine.Kind==OfficeDocumentKind.Xlsx
                 ?OfficeCleanupPolicy.ReadExcelUserControl(release.session.ValidateRequiredRoleLocked,null)
                 :Convert.ToBoolean(release.session.appObject.UserControl);
             // A null userControlled also fails this test. The ??= caches one observer delegate so

@@ -9,6 +9,7 @@
  * activationAttempted) steer the finally block's cleanup, release, exit confirmation and retention
  * flags.
  */
+using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -19,12 +20,23 @@ namespace PrintSplitter.Rendering;
 
 public static partial class OfficeWorkerHost
 {
+    /// <summary>
+    /// Maps Excel's window handle to the process that owns it; a zero return or a zero id is
+    /// treated below as an unconfirmed customer process.
+    /// </summary>
+    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
+    /// <summary>
+    /// Command 0 is the Win32 hide command, used once Excel is idle so that no window stays
+    /// visible.
+    /// </summary>
+    [DllImport("user32.dll")] private static extern bool ShowWindow(nint hwnd, int command);
+
     /// <summary>Runs one isolated worker request and writes its result next to the request file.</summary>
     public static async Task<int> RunAsync(string requestPath)
     {
         // stage names the step in progress; the catch block folds it into the diagnostic when the
         // exception message is not a known one, so it is set before each step that can fail.
-        string? directory = null; OfficeWorkerEvidence? evidence = null; string stage = "REQUEST"; OfficeWorkerRuntimeSession? runtime = null;
+        string? directory = null; OfficeWorkerEvidence? evidence = null; string stage = "REQUEST"; OfficeWorkerRuntimeAdmission? runtime = null;
         // COM handles live at method scope rather than in inner blocks so the finally block can
         // close and release whichever of them were obtained, whatever step failed.
         object? appObject = null, documentObject = null, collectionObject = null, calculationGuard = null, ownershipProbe = null;
@@ -92,7 +104,7 @@ public static partial class OfficeWorkerHost
             if (snapshotInspection.Kind != request.Engine.Kind) throw new InvalidDataException("ENGINE_DOCUMENT_MISMATCH");
             // The engine must still be listed as Available with identical kind, architecture,
             // ProgId and executable path; any difference stops the run with ENGINE_CHANGED.
-            var current = (await new OfficeEngineCatalog().GetInstalledAsync()).Any(e => e.Engine == request.Engine.Engine && e.Availability == OfficeEngineAvailability.Available && e.Kind == request.Engine.Kind && e.Architecture == request.Engine.Architecture && e.ProgId == request.Engine.ProgId && e.ExecutablePath == request.Engine.ExecutablePath);
+            var current = (await new OfficeEngineCatalog().GetInstalledAsync()).Any(e => e.Family == request.Engine.Family && e.ConversionBlockReason is null && e.Kind == request.Engine.Kind && e.Architecture == request.Engine.Architecture && e.ProgId == request.Engine.ProgId && e.ExecutablePath == request.Engine.ExecutablePath);
             if (!current) throw new InvalidDataException("ENGINE_CHANGED");
             if (request.ExpectedInstallation is not null)
             {
@@ -121,9 +133,9 @@ public static partial class OfficeWorkerHost
             IntPtr hwnd;
             // Each kind needs a window handle to find its hosting process: Word reads it from a
             // hidden probe document's window, Excel from the application, and PowerPoint from the
-            // application for the Microsoft365 family or from a probe presentation's window
+            // application for the MicrosoftOffice family or from a probe presentation's window
             // otherwise.
-            if (request.Engine.Kind == OfficeDocumentKind.Word)
+            if (request.Engine.Kind == OfficeDocumentKind.Docx)
             {
                 // A Word instance that is user controlled or already holds documents is refused
                 // before any setting is changed.
@@ -161,15 +173,15 @@ public static partial class OfficeWorkerHost
                 try
                 {
                     stage = "WORD_PROBE_WINDOW_ITEM";
-                    // The Microsoft365 family reads the first window through an indexed property,
+                    // The MicrosoftOffice family reads the first window through an indexed property,
                     // other families through a method call; both ask for index 1.
-                    probeWindow = request.Engine.Family == OfficeEngineFamily.Microsoft365 ? ((dynamic)probeWindows).Item[1] : ((dynamic)probeWindows).Item(1);
+                    probeWindow = request.Engine.Family == OfficeEngineFamily.MicrosoftOffice ? ((dynamic)probeWindows).Item[1] : ((dynamic)probeWindows).Item(1);
                     stage = "WORD_PROBE_HWND";
                     hwnd = new IntPtr(Convert.ToInt64(((dynamic)probeWindow).Hwnd));
                 }
                 finally { Release(probeWindow); Release(probeWindows); }
             }
-            else if (request.Engine.Kind == OfficeDocumentKind.PowerPoint)
+            else if (request.Engine.Kind == OfficeDocumentKind.Pptx)
             {
                 stage = "PPT_INITIAL_OWNERSHIP";
                 // PowerPoint must start with no presentations and not visible; Visible is compared
@@ -179,10 +191,10 @@ public static partial class OfficeWorkerHost
                 previousAutomationSecurity = Convert.ToInt32(app.AutomationSecurity);
                 app.AutomationSecurity = 3;
                 if (Convert.ToInt32(app.AutomationSecurity) != 3) throw new InvalidOperationException("OFFICE_MACRO_CONTROL_UNAVAILABLE");
-                if (request.Engine.Family == OfficeEngineFamily.Microsoft365)
+                if (request.Engine.Family == OfficeEngineFamily.MicrosoftOffice)
                 {
                     stage = "PPT_APPLICATION_HWND";
-                    // The Microsoft365 family takes the handle from the application through
+                    // The MicrosoftOffice family takes the handle from the application through
                     // PowerPointNativeBinding without a probe; a zero handle is treated as not
                     // exclusively owned.
                     hwnd = new IntPtr(PowerPointNativeBinding.GetWindowHandle(appObject));
@@ -237,9 +249,9 @@ public static partial class OfficeWorkerHost
             // snapshot.
             collectionObject = request.Engine.Kind switch
             {
-                OfficeDocumentKind.Word => (object)app.Documents,
-                OfficeDocumentKind.Excel => (object)app.Workbooks,
-                OfficeDocumentKind.PowerPoint => (object)app.Presentations,
+                OfficeDocumentKind.Docx => (object)app.Documents,
+                OfficeDocumentKind.Xlsx => (object)app.Workbooks,
+                OfficeDocumentKind.Pptx => (object)app.Presentations,
                 _ => throw new InvalidDataException("UNSUPPORTED_OFFICE_KIND")
             };
             // A remaining probe must be the collection's sole member, and Word must not be user
@@ -247,7 +259,7 @@ public static partial class OfficeWorkerHost
             // from closing or releasing it again.
             if (ownershipProbe is not null)
             {
-                if (request.Engine.Kind == OfficeDocumentKind.Word && Convert.ToBoolean(app.UserControl)) throw new InvalidOperationException("OFFICE_INSTANCE_CONTAINS_OTHER_DOCUMENTS");
+                if (request.Engine.Kind == OfficeDocumentKind.Docx && Convert.ToBoolean(app.UserControl)) throw new InvalidOperationException("OFFICE_INSTANCE_CONTAINS_OTHER_DOCUMENTS");
                 if (!ExclusivelyContains(collectionObject, [ownershipProbe])) throw new InvalidOperationException("OFFICE_INSTANCE_CONTAINS_OTHER_DOCUMENTS");
                 CloseProbe(ownershipProbe, request.Engine.Kind);
                 Release(ownershipProbe);
@@ -265,7 +277,7 @@ public static partial class OfficeWorkerHost
             var selectedExports = new List<(string SourceName, string PdfPath, string? PrintArea)>(); string? workbookPdf = null; bool singleWorkbook = false;
             switch (request.Engine.Kind)
             {
-                case OfficeDocumentKind.Word:
+                case OfficeDocumentKind.Docx:
                 {
                     // Field and link updates at print are switched off and read back; if either
                     // still reads true the run stops.
@@ -296,7 +308,7 @@ public static partial class OfficeWorkerHost
                     selectedExports.Add((Path.GetFileName(request.SnapshotPath), output, null));
                     break;
                 }
-                case OfficeDocumentKind.Excel:
+                case OfficeDocumentKind.Xlsx:
                 {
                     stage = "EXCEL_OPTIONS";
                     // Events and link prompts are switched off and read back; Visible and
@@ -331,7 +343,7 @@ public static partial class OfficeWorkerHost
                         dynamic sheets = worksheets;
                         // Sheets come from the package inspection, not from Office; hidden ones
                         // are kept only when IncludeHiddenSheets is set.
-                        OfficeWorksheet[] selected = snapshotInspection.Worksheets.Where(w => request.Options.IncludeHiddenSheets || !w.Hidden).ToArray();
+                        OfficeWorksheet[] selected = snapshotInspection.Worksheets.Where(w => request.Options.IncludeHiddenWorksheets || !w.Hidden).ToArray();
                         foreach (var selectedSheet in selected)
                         {
                             stage = "EXCEL_SHEET_SELECT";
@@ -386,7 +398,7 @@ public static partial class OfficeWorkerHost
                     finally { Release(worksheets); }
                     break;
                 }
-                case OfficeDocumentKind.PowerPoint:
+                case OfficeDocumentKind.Pptx:
                 {
                     // PowerPoint sets only DisplayAlerts here; its macro control was already set
                     // and verified in SECURITY_CONTROLS.
@@ -403,10 +415,10 @@ public static partial class OfficeWorkerHost
                     dynamic pres = documentObject; string output = OutputPath(directory, 1);
                     stage = "PPT_EXPORT";
                     evidence.Record("EXPORT_CALL", "CALL_INTENT");
-                    // The Microsoft365 family exports through PowerPointNativeBinding and other
+                    // The MicrosoftOffice family exports through PowerPointNativeBinding and other
                     // families call ExportAsFixedFormat with positional arguments; both pass
                     // whether hidden slides are included.
-                    if (request.Engine.Family == OfficeEngineFamily.Microsoft365)
+                    if (request.Engine.Family == OfficeEngineFamily.MicrosoftOffice)
                     {
                         PowerPointNativeBinding.ExportPdf(documentObject, output, request.Options.IncludeHiddenSlides);
                     }
@@ -441,7 +453,7 @@ public static partial class OfficeWorkerHost
                 normalized = [new(Path.GetFileName(request.SnapshotPath), part.FixedDocumentPath, part.Sha256, part.Length, part.Pages)];
             }
             // The workbook PDF must have exactly as many pages as all sheet parts together; each
-            // page takes the matching sheet page's metadata and only its own RenderPageNumber.
+            // page takes the matching sheet page's metadata and only its own OutputPage.
             // Sheets of 2 and 3 pages map workbook pages 1–2 to the first and 3–5 to the second,
             // while a 6-page workbook throws.
             if (workbookPdf is not null)
@@ -449,7 +461,7 @@ public static partial class OfficeWorkerHost
                 var workbookPages = await PdfPageManifest.ReadAsync(workbookPdf, null);
                 var mapping = normalized.SelectMany(p => p.Pages).ToArray();
                 if (workbookPages.Count != mapping.Length) throw new InvalidDataException("WORKBOOK_PAGE_MAP_UNCERTAIN");
-                var pages = workbookPages.Select((p, i) => mapping[i] with { RenderPageNumber = p.RenderPageNumber }).ToArray();
+                var pages = workbookPages.Select((p, i) => mapping[i] with { OutputPage = p.OutputPage }).ToArray();
                 var part = new NormalizedPart(Path.GetFileName(request.SnapshotPath), workbookPdf, await OfficeDocumentNormalizer.HashAsync(workbookPdf), new FileInfo(workbookPdf).Length, pages);
                 // Evidence keeps both the sheet parts and the workbook part, but only the workbook
                 // part is returned.
@@ -526,7 +538,7 @@ public static partial class OfficeWorkerHost
                         collectionAvailable = collectionObject is not null;
                         if (collectionObject is null) return false;
                         observedCount = Convert.ToInt32(((dynamic)collectionObject).Count);
-                        userControlled = request!.Engine.Kind == OfficeDocumentKind.Word && Convert.ToBoolean(((dynamic)appObject!).UserControl);
+                        userControlled = request!.Engine.Kind == OfficeDocumentKind.Docx && Convert.ToBoolean(((dynamic)appObject!).UserControl);
                         return userControlled == false && observedCount == expectedCount && remaining.All(h => handles.Contains(h));
                     }, handle => CloseProbe(handle, request!.Engine.Kind), () => ((dynamic)appObject!).Quit(), o => trace?.Record(o, "instance", collectionAvailable, userControlled, expectedCount, observedCount));
                 }
@@ -572,5 +584,131 @@ public static partial class OfficeWorkerHost
                 }
                 finally { runtime.RetainUntilProcessExit(); }
         }
+    }
+
+    private static void WriteRejectedSignatureDiagnostic(string? root, OfficeWorkerRuntimeAdmission? runtime,
+        string phase, Exception error)
+    {
+        // Does nothing without a root, without admission or when the error is not a recognised
+        // signature failure.
+        if (root is null || runtime is null || OfficeRuntimeGeneratedDelegates.SignatureFailure(error) is not { } failure) return;
+        // Any failure while writing is swallowed, so the diagnostic never replaces the exception
+        // that triggered it.
+        try
+        {
+            using var current = System.Diagnostics.Process.GetCurrentProcess();
+            var ticket = runtime.Ticket;
+            // Records the ticket scope, the worker's identity and the error, always with
+            // ReleaseApproved set to false.
+            byte[] data = JsonSerializer.SerializeToUtf8Bytes(new
+            {
+                Scope = "DevelopmentRejectedDelegateSignatureOnly",
+                RequestId = ticket.RequestId, RequestSha256 = ticket.RequestSha256, Nonce = ticket.Nonce, PlanSha256 = ticket.PlanSha256,
+                Phase = phase, Worker = OfficeWorkerRuntimeAdmission.ReadIdentity(current), ErrorCode = error.Message, Diagnostic = failure,
+                RecordedUtc = DateTimeOffset.UtcNow, ReleaseApproved = false,
+            });
+            // The phase is part of the file name; "worker-run" gives
+            // delegate-signature-failure-worker-run.json.
+            OfficeWorkerRuntimeAdmission.AtomicWrite(root, $"delegate-signature-failure-{phase}.json", data, runtime.Reverify);
+        } catch { }
+    }
+
+    private static void RecordOpened(OfficeWorkerEvidence evidence, object? document, OfficeWorkerRequest request)
+    {
+        if (document is null) throw new InvalidOperationException("OFFICE_CUSTOMER_OPEN_RETURNED_NULL");
+        if ((System.Runtime.InteropServices.Marshal.IsComObject(document) != true)) throw new InvalidOperationException("OFFICE_CUSTOMER_OPEN_NOT_COM_OBJECT");
+        // The opened workbook's full path must equal the snapshot path case-insensitively, and
+        // Excel must report it as read-only.
+        if (!string.Equals(Path.GetFullPath((string)((dynamic)document).FullName), Path.GetFullPath(request.SnapshotPath), StringComparison.OrdinalIgnoreCase)
+            || !Convert.ToBoolean(((dynamic)document).ReadOnly))
+            throw new InvalidOperationException("OFFICE_CUSTOMER_DOCUMENT_MISMATCH");
+        var native = evidence.Native
+            ?? throw new InvalidOperationException("OFFICE_CUSTOMER_PROCESS_UNCONFIRMED");
+        // Re-reads the live process so that a process replaced after start-up is caught at the
+        // moment of opening.
+        using var customer = System.Diagnostics.Process.GetProcessById(native.ProcessId);
+        if (customer.HasExited
+            || customer.StartTime.ToUniversalTime().Ticks != native.StartTimeUtcTicks
+            || !string.Equals(customer.MainModule?.FileName, native.ExecutablePath,
+                StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("OFFICE_CUSTOMER_PROCESS_UNCONFIRMED");
+        evidence.Record("CUSTOMER_OPEN_RETURNED", "VERIFIED_CUSTOMER_DOCUMENT");
+    }
+
+    private static bool ExclusivelyContains(object collection, IReadOnlyList<object> expected, Action<int>? observedCount = null)
+    {
+        dynamic documents = collection;
+        // Items are fetched by index, compared by COM identity and each released afterwards
+        // through the release callback.
+        return OfficeCleanupPolicy.ExclusivelyContains(expected, () => Convert.ToInt32(documents.Count), index => documents.Item(index), SameComIdentity,
+            current => { if (Marshal.IsComObject(current)) Marshal.ReleaseComObject(current); }, observedCount);
+    }
+
+    /// <summary>
+    /// Two COM wrappers refer to the same object when their IUnknown pointers are equal, the COM
+    /// identity rule.
+    /// </summary>
+    private static bool SameComIdentity(object left, object right)
+    {
+        if (ReferenceEquals(left, right)) return true;
+        if (!Marshal.IsComObject(left) || !Marshal.IsComObject(right)) return false;
+        var leftIdentity = Marshal.GetIUnknownForObject(left);
+        try
+        {
+            var rightIdentity = Marshal.GetIUnknownForObject(right);
+            // Each GetIUnknownForObject call adds a reference, so both pointers are released
+            // whatever the comparison returns.
+            try { return leftIdentity == rightIdentity; } finally { Marshal.Release(rightIdentity); }
+        } finally { Marshal.Release(leftIdentity); }
+    }
+
+    private static string OutputPath(string root, int index)
+    {
+        // Index 1 becomes part-0001.pdf; the name must resolve inside root.
+        var path = Path.Combine(root, $"part-{index:D4}.pdf");
+        OfficeDocumentNormalizer.EnsureInside(root, path);
+        // An existing part is refused rather than overwritten.
+        if (File.Exists(path)) throw new IOException("OUTPUT_ALREADY_EXISTS");
+        return path;
+    }
+
+    private static void WriteOwnershipProbe(string path)
+    {
+        // Writes a minimal three-entry OPC package: content types, package relationships and one
+        // document part.
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        void Add(string name, string text)
+        {
+            using var stream = zip.CreateEntry(name).Open();
+            stream.Write(System.Text.Encoding.UTF8.GetBytes(text));
+        }
+        Add("[Content_Types].xml", "<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='rels' ContentType='application/vnd.openxmlformats-package.relationships+xml'/><Default Extension='xml' ContentType='application/xml'/><Override PartName='/word/document.xml' ContentType='application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml'/></Types>");
+        Add("_rels/.rels", "<Relationships xmlns='http://schemas.openxmlformats.org/package/2006/relationships'><Relationship Id='r1' Type='http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument' Target='word/document.xml'/></Relationships>");
+        Add("word/document.xml", "<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body><w:p><w:r><w:t>PrintSplitter isolated ownership probe</w:t></w:r></w:p></w:body></w:document>");
+    }
+
+    private static async Task WriteResult(string root, OfficeWorkerResult result)
+    {
+        // Writing to a temporary file and then moving it means readers never see a partial result;
+        // the move does not overwrite, so a second result in the same root throws.
+        var temporary = Path.Combine(root, "result.tmp.json");
+        await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(result));
+        File.Move(temporary, Path.Combine(root, "result.json"));
+    }
+
+    private static void Release(object? value)
+    {
+        // Drops every runtime reference to a COM object; values that are not COM objects are
+        // ignored.
+        if (value is not null && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
+    }
+
+    private static void CloseProbe(object? probe, OfficeDocumentKind kind)
+    {
+        dynamic target = probe!;
+        // For WordDocument the object is marked as saved (-1) and then closed; other kinds are
+        // closed with SaveChanges false.
+        if (kind == OfficeDocumentKind.Docx) { target.Saved = -1; target.Close(); }
+        else target.Close(false);
     }
 }

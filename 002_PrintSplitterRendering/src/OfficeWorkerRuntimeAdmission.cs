@@ -9,6 +9,7 @@
  * check the same bindings from the reader's side.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
@@ -147,8 +148,8 @@ sealed class OfficeWorkerRuntimeAdmission:IDisposable
   // Only non-probe command-line presentation or spreadsheet conversions at CONVERTED or CLEANUP
   // write diagnostics, covering at most two dynamic assemblies with that exact full name and no
   // delegate proof.
-  if(!Ticket.ProbeOnly&&request.Engine.Family==OfficeEngineFamily.CommandLine
-   &&request.Engine.Kind is OfficeDocumentKind.PresentationConversion or OfficeDocumentKind.SpreadsheetConversion
+  if(!Ticket.ProbeOnly&&request.Engine.Family==OfficeEngineFamily.MicrosoftOffice
+   &&request.Engine.Kind is OfficeDocumentKind.Pptx or OfficeDocumentKind.Xlsx
    &&phase is "CONVERTED" or "CLEANUP")
   {var unqualified=AppDomain.CurrentDomain.GetAssemblies().Where(a=>a.IsDynamic&&a.FullName=="Snippets, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null"&&!delegateProofs.ContainsKey(a)).Take(2).ToArray();
    for(int index=0;index<unqualified.Length;index++)

@@ -8,6 +8,7 @@
  * OperationCanceledException. The timing constants bound how long cleanup, forced exit and
  * draining may take.
  */
+using System.IO;
 using PrintSplitter.Application;
 using System.Diagnostics;
 using System.Text.Json;
@@ -58,6 +59,23 @@ internal sealed class OfficeWorkerStopRequest
 
         await exited.ConfigureAwait(false);
         return true;
+    }
+    /// <summary>
+    /// Runs the stop and waits for it within DrainBudget on the given delay; a stop that outlasts
+    /// the budget throws TimeoutException, and one that fails rethrows its own failure.
+    /// </summary>
+    internal static async Task StopAsync(
+        Func<Task> stop,
+        Func<TimeSpan, Task> delay,
+        CancellationToken cancellationToken)
+    {
+        var stopping = stop();
+        if (!stopping.IsCompleted &&
+            !ReferenceEquals(
+                await Task.WhenAny(stopping, delay(DrainBudget)).WaitAsync(cancellationToken).ConfigureAwait(false),
+                stopping))
+            throw new TimeoutException("OFFICE_STOP_DRAIN_TIMEOUT");
+        await stopping.ConfigureAwait(false);
     }
     internal static readonly TimeSpan CleanupGrace = TimeSpan.FromSeconds(120);
     internal static readonly TimeSpan ForcedExitBudget = TimeSpan.FromSeconds(10);

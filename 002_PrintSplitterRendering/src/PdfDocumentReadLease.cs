@@ -6,6 +6,7 @@
  * one-slot semaphore, so renders run one at a time over the shared FileStream, and disposal waits
  * for any in-flight render before closing the file.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using PDFtoImage;

@@ -2,6 +2,7 @@
  * Turns a PDF into a list of page descriptors, one per page in order, by opening a read lease with
  * page geometry and copying each page's size.
  */
+using System.IO;
 using System.Windows;
 using Windows.Data.Pdf;
 using Windows.Storage;
@@ -36,14 +37,14 @@ public static class PdfPageManifest
                 wPt <= 0 || hPt <= 0)
                 throw new InvalidDataException(
                     SR.Get("Render.Pdf.GenericInvalidPageSize"));
-            // SourceContentIndex is null when there is no worksheet; otherwise it is the same
+            // WorksheetPage is null when there is no worksheet; otherwise it is the same
             // 1-based page number.
             descriptors.Add(new PageDescriptor(
-                PageNumber: i + 1,
-                Worksheet : worksheet,
-                SourceContentIndex : worksheet == null ? (int?)null : i + 1,
-                WidthPoints: wPt,
-                HeightPoints: hPt));
+                OutputPage: i + 1,
+                Worksheet : worksheet!,
+                WorksheetPage : worksheet == null ? (int?)null : i + 1,
+                WidthDip: wPt,
+                HeightDip: hPt));
         }
         return descriptors;
     }

@@ -6,6 +6,7 @@
  * requested. The fixed document that lists all pages comes last. Parts are always added to the
  * archive in this fixed order, and nothing written earlier is reopened.
  */
+using System.IO;
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
@@ -79,8 +80,9 @@ public static class StreamingXpsWriter
                     throw new InvalidDataException(SR.Get("Render.Xps.InvalidBitmap"));
                 // The PNG bytes are stored without further zip compression and are copied
                 // unchanged.
-                await using var target = zip.CreateEntry(imagePath.TrimStart('/'), CompressionLevel.NoCompression).Open();
-                await target.WriteAsync(page.Png, cancellationToken).ConfigureAwait(false);
+                // The entry is closed before the next one is created, as ZipArchive requires.
+                await using (var target = zip.CreateEntry(imagePath.TrimStart('/'), CompressionLevel.NoCompression).Open())
+                    await target.WriteAsync(page.Png, cancellationToken).ConfigureAwait(false);
                 // Each page with an image gets its own relationship part that marks the PNG as a
                 // required resource of that page.
                 WriteRelationship(zip, $"Documents/1/Pages/_rels/{id}.fpage.rels", imagePath, "http://schemas.microsoft.com/xps/2005/06/required-resource");

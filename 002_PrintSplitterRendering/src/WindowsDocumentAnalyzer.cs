@@ -6,14 +6,12 @@
  * failure becomes InvalidDataException. Image formats are opened with the WPF bitmap decoder on
  * the thread pool, and their frame count is used as the page count.
  */
-using CoreSize = PrintSplitter.Domain.Models.Size;
 using System.Windows;
 using PdfiumSize = System.Windows.Size;
 using PdfiumRect = System.Windows.Rect;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
-using PrintSplitter.Domain.Models;
 using System.IO;
 using System.Windows.Media.Imaging;
 namespace PrintSplitter.Rendering;

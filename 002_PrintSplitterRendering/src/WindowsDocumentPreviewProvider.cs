@@ -5,14 +5,12 @@
  * PngPixelLimiter with the same limits. In both paths the reported page size comes from the
  * source, not from the preview bitmap. Cancellation is checked between each costly step.
  */
-using CoreSize = PrintSplitter.Domain.Models.Size;
 using System.Windows;
 using PdfiumSize = System.Windows.Size;
 using PdfiumRect = System.Windows.Rect;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
-using PrintSplitter.Domain.Models;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;

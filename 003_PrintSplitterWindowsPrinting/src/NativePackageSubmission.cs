@@ -43,7 +43,7 @@ internal static class NativePackageSubmission
                 // Acceptance requires a job ID reported by native status without a
                 // protocol fault; otherwise the outcome is uncertain.
                 receipt.TrySetResult(observed.JobId is { } acceptedId && !observed.ProtocolFault
-                    ? new PrintSubmissionResult(true, acceptedId)
+                    ? new PrintSubmissionResult(true, acceptedId, SubmissionFailureKind.None, null, null)
                     : Unknown(observed.JobId, "NATIVE_PACKAGE_NO_ACCEPTANCE_RECEIPT"));
                 // The receipt is already set, so a fault or negative error here only triggers
                 // best-effort cancellation, and compensated records the attempt.
@@ -67,7 +67,7 @@ internal static class NativePackageSubmission
                 // rather than retryable.
                 receipt.TrySetResult(session is not null && session.MayHaveSubmitted
                     ? Unknown(session.Status.Snapshot.JobId, "NATIVE_PACKAGE_SUBMISSION_UNCERTAIN")
-                    : new PrintSubmissionResult(false, null, SubmissionFailureKind.PreSubmissionRetryable,
+                    : new PrintSubmissionResult(false, null, SubmissionFailureKind.RetryableNotAccepted,
                         "NATIVE_PACKAGE_PREPARE_FAILED", PrintSplitter.Domain.Localization.SR.Get("WinPrint.Native.PrepareFailed")));
                 if (session is not null && session.MayHaveSubmitted)
                 {
@@ -119,5 +119,5 @@ internal static class NativePackageSubmission
     /// An uncertain result that keeps any job ID that was observed, or null.
     /// </summary>
     private static PrintSubmissionResult Unknown(int? id, string code)
-        => new(false, id, SubmissionFailureKind.UncertainAfterSubmission, code, PrintSplitter.Domain.Localization.SR.Get("WinPrint.Native.UncertainResult"));
+        => new(false, id, SubmissionFailureKind.Uncertain, code, PrintSplitter.Domain.Localization.SR.Get("WinPrint.Native.UncertainResult"));
 }

@@ -24,7 +24,7 @@ internal static class PhysicalPrintSession
     /// </summary>
     internal static PrintSubmissionResult? Check(bool userInteractive, int sessionId)
         => !userInteractive || sessionId <= 0
-            ? new PrintSubmissionResult(false, null, SubmissionFailureKind.PreSubmissionRetryable,
+            ? new PrintSubmissionResult(false, null, SubmissionFailureKind.RetryableNotAccepted,
                 "INTERACTIVE_PRINT_SESSION_REQUIRED",
                 PrintSplitter.Domain.Localization.SR.Get("WinPrint.Session.InteractiveRequired"))
             : null;

@@ -6,6 +6,7 @@
  * before the PrintTicket constructor reads it. ToXml lets a driver-returned ticket go through the
  * same audit. Any unmappable setting or any mismatch throws.
  */
+using System.IO;
 using System.Printing;
 using PrintSplitter.Domain;
 
@@ -36,7 +37,7 @@ public static class PrintTicketFactory
             Collation = settings.Collate ? Collation.Collated : Collation.Uncollated,
             Duplexing = settings.Duplex switch { DuplexMode.TwoSidedLongEdge => Duplexing.TwoSidedLongEdge, DuplexMode.TwoSidedShortEdge => Duplexing.TwoSidedShortEdge, _ => Duplexing.OneSided },
             OutputColor = settings.Color == Domain.PrintColorMode.Color ? OutputColor.Color : OutputColor.Monochrome,
-            PageOrientation = settings.Orientation == Domain.PageOrientation.Landscape ? PageOrientation.Landscape : PageOrientation.Portrait,
+            PageOrientation = settings.Orientation == Domain.PageOrientation.Landscape ? System.Printing.PageOrientation.Landscape : System.Printing.PageOrientation.Portrait,
             PageMediaSize = new PageMediaSize(ParsePaper(settings.PaperSize)),
         };
         if (!string.IsNullOrWhiteSpace(settings.PaperSource))
@@ -63,7 +64,7 @@ public static class PrintTicketFactory
         }
         // The typed Stapling is the finishing evidence; no driver XML is
         // synthesized or patched, and there is no silent Punch mapping.
-        if (settings.Finishing == FinishingMode.Stapling)
+        if (settings.Finishing == FinishingMode.Staple)
             ticket.Stapling = Stapling.StapleTopLeft;
         else if (settings.Finishing == FinishingMode.None)
             ticket.Stapling = Stapling.None;

@@ -197,7 +197,7 @@ internal sealed class QueueNotificationCompletion
             // The text is "Printed" when the last terminal status had the printed bit, otherwise
             // "Completed".
             return new GatewayJobObservation(printer, id, name,
-                GatewayJobStatus.Completed, _printed, _pages, _observed,
+                GatewayJobStatus.CompletedReported, _printed, _pages, _observed,
                 (_status & JobStatusPrinted) != 0
                     ? "Printed" : "Completed");
         }

@@ -44,7 +44,7 @@ public sealed class SimulatedPrintGateway : IPrintGateway
         if (!File.Exists(request.Document.Path))
         {
             return Task.FromResult(new PrintSubmissionResult(
-                false, null, SubmissionFailureKind.SpoolerFailure,
+                false, null, SubmissionFailureKind.RetryableNotAccepted,
                 "SIM_DOCUMENT_MISSING", PrintSplitter.Domain.Localization.SR.Get("WinPrint.Sim.RenderMissing")));
         }
 
@@ -75,12 +75,12 @@ public sealed class SimulatedPrintGateway : IPrintGateway
         {
             var now = _timeProvider.GetUtcNow();
             if (_autoCompleteAfter is { } limit
-                && observation.Status is GatewayJobStatus.Queued or GatewayJobStatus.Printing
+                && observation.Status is GatewayJobStatus.Queued or GatewayJobStatus.Processing
                 && now - observation.ObservedAtUtc >= limit)
             {
                 observation = observation with
                 {
-                    Status = GatewayJobStatus.Completed,
+                    Status = GatewayJobStatus.CompletedReported,
                     PagesPrinted = observation.TotalPages,
                     ObservedAtUtc = now,
                     RawStatus = "SIM_COMPLETEDREPORTED"
@@ -115,7 +115,7 @@ public sealed class SimulatedPrintGateway : IPrintGateway
     {
         return Task.FromResult((long)_jobs.Values
             .Where(item => item.PrinterId == printerId
-                && item.Status is GatewayJobStatus.Queued or GatewayJobStatus.Printing)
+                && item.Status is GatewayJobStatus.Queued or GatewayJobStatus.Processing)
             .Sum(item => Math.Max(0, (item.TotalPages ?? 0) - (item.PagesPrinted ?? 0))));
     }
 
@@ -129,7 +129,7 @@ public sealed class SimulatedPrintGateway : IPrintGateway
             return Task.FromResult(false);
         _jobs[(printerId, windowsJobId)] = observation with
         {
-            Status = GatewayJobStatus.Canceled,
+            Status = GatewayJobStatus.CancelledConfirmed,
             ObservedAtUtc = _timeProvider.GetUtcNow(),
             RawStatus = "SIM_CANCELLED"
         };

@@ -86,7 +86,7 @@ internal sealed class SubmissionObservationBoundary
                     return Unknown("PRINT_SUBMISSION_IN_FLIGHT");
                 }
                 var result = existing.Completion.Task.Result;
-                if (result.FailureKind == SubmissionFailureKind.Unknown)
+                if (result.FailureKind == SubmissionFailureKind.Uncertain)
                     existing.UncertainReturned = true;
                 return result;
             }
@@ -117,7 +117,7 @@ internal sealed class SubmissionObservationBoundary
                 .ConfigureAwait(false);
             lock (_sync)
             {
-                if (result.FailureKind == SubmissionFailureKind.Unknown)
+                if (result.FailureKind == SubmissionFailureKind.Uncertain)
                     entry.UncertainReturned = true;
                 entry.CallerObserved = true;
                 // Removes the receipt only if the lifetime has also ended. Otherwise EndOwnership
@@ -315,10 +315,10 @@ internal sealed class SubmissionObservationBoundary
     }
 
     private static PrintSubmissionResult Unknown(string code) =>
-        new(false, null, SubmissionFailureKind.Unknown, code,
+        new(false, null, SubmissionFailureKind.Uncertain, code,
             Domain.Localization.SR.Get("WinPrint.Boundary.Uncertain"));
 
     private static PrintSubmissionResult Rejected(string code, string message) =>
-        new(false, null, SubmissionFailureKind.Permanent, code, message);
+        new(false, null, SubmissionFailureKind.PermanentNotAccepted, code, message);
 
 }

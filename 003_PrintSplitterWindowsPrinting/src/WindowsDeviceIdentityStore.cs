@@ -6,6 +6,7 @@
  * lacks it. Every path is checked for reparse points, and each write goes to a pending file that
  * is then moved into place.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using PrintSplitter.Application;

@@ -8,6 +8,7 @@
  * EvidencePersistence queue. Query, find and cancel calls each open a fresh LocalPrintServer on
  * the same STA helper, and DrainAsync waits for submissions before flushing evidence.
  */
+using System.IO;
 using System.Printing;
 using System.Xml;
 using PrintSplitter.Application;
@@ -113,15 +114,15 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
         // Each guard here fails with FailedBeforeAcceptance, so nothing has reached a queue yet.
         // Both the constructor flag and the per-request authorisation must be true.
         if (!_physicalModeEnabled || !request.PhysicalSubmissionAuthorized)
-            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "PHYSICAL_SUBMISSION_NOT_AUTHORIZED", SR.Get("WinPrint.Gateway.AuthorizationRequired")));
+            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PHYSICAL_SUBMISSION_NOT_AUTHORIZED", SR.Get("WinPrint.Gateway.AuthorizationRequired")));
         // The extension comparison ignores case, so report.XPS passes. A missing file is reported
         // the same way as a wrong extension.
         if (!File.Exists(request.Document.Path) || !string.Equals(Path.GetExtension(request.Document.Path), ".xps", StringComparison.OrdinalIgnoreCase))
-            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "INVALID_XPS", SR.Get("WinPrint.Gateway.InvalidXps")));
+            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "INVALID_XPS", SR.Get("WinPrint.Gateway.InvalidXps")));
         if (string.IsNullOrWhiteSpace(request.ValidatedPrintTicketXml))
-            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "PRINT_TICKET_MISSING", SR.Get("WinPrint.Gateway.TicketMissing")));
+            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PRINT_TICKET_MISSING", SR.Get("WinPrint.Gateway.TicketMissing")));
         if (string.IsNullOrWhiteSpace(request.ExpectedCapabilityHash))
-            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "PRINTER_SNAPSHOT_MISSING", SR.Get("WinPrint.Gateway.SnapshotMissing")));
+            return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PRINTER_SNAPSHOT_MISSING", SR.Get("WinPrint.Gateway.SnapshotMissing")));
         // A non-null result from PhysicalPrintSession.Check is returned as the submission result
         // as it stands.
         var session = _sessionContext();
@@ -215,7 +216,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
                 // the no-retry message. The lifetime still faults, so the boundary sees the
                 // failure.
                 receipt.TrySetResult(new PrintSubmissionResult(false, null,
-                    SubmissionFailureKind.UncertainAfterSubmission,
+                    SubmissionFailureKind.Uncertain,
                     "NATIVE_PACKAGE_WORKER_FAILED",
                     SR.Get("WinPrint.Gateway.UncertainNoRetry")));
                 throw new InvalidOperationException("NATIVE_PACKAGE_WORKER_FAILED");
@@ -235,7 +236,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
                 request.Document.Length).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or FormatException or UnauthorizedAccessException)
-        { return new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "RENDER_HASH_MISMATCH", SR.Get("WinPrint.Gateway.RenderHashMismatch")); }
+        { return new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "RENDER_HASH_MISMATCH", SR.Get("WinPrint.Gateway.RenderHashMismatch")); }
         await using var renderedLease = verifiedRendered;
         // CancellationToken.None is passed so that preflight, once the file is verified, is not
         // abandoned partway through.
@@ -246,7 +247,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
         // An exception from the callback means the native call may already have begun, so it is
         // reported as uncertain and carries only the exception type name.
         try { return submit(request); }
-        catch (Exception exception) { return new PrintSubmissionResult(false, null, SubmissionFailureKind.UncertainAfterSubmission, exception.GetType().Name, SR.Get("WinPrint.Gateway.CallFailedUncertain")); }
+        catch (Exception exception) { return new PrintSubmissionResult(false, null, SubmissionFailureKind.Uncertain, exception.GetType().Name, SR.Get("WinPrint.Gateway.CallFailedUncertain")); }
     }
 
     /// <summary>
@@ -264,7 +265,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
         }
         catch (Exception exception) when (exception is ArgumentException or XmlException or DomainValidationException or InvalidDataException)
         {
-            return new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "PRINT_TICKET_INVALID", SR.Get("WinPrint.Gateway.TicketInvalid"));
+            return new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PRINT_TICKET_INVALID", SR.Get("WinPrint.Gateway.TicketInvalid"));
         }
         try
         {
@@ -278,7 +279,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
             // request's ExpectedCapabilityHash is rejected, just as an offline or virtual printer
             // is.
             if (!capability.IsOnline || capability.IsVirtual || capability.CapabilityHash != request.ExpectedCapabilityHash)
-                return new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "PRINTER_SNAPSHOT_CHANGED", SR.Get("WinPrint.Gateway.SnapshotChanged"));
+                return new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PRINTER_SNAPSHOT_CHANGED", SR.Get("WinPrint.Gateway.SnapshotChanged"));
             // omitStapling depends on the driver's stapling capability for its own default ticket
             // and on that ticket's stapling value.
             var omitStapling = PrintTicketFactory.CanOmitNoStapling(
@@ -288,21 +289,21 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
             try { PrintTicketFactory.ReadAudited(request.ValidatedPrintTicketXml!, request.Settings, request.Copies, omitStapling); }
             catch (Exception exception) when (exception is ArgumentException or XmlException or DomainValidationException or InvalidDataException)
             {
-                return new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "PRINT_TICKET_INVALID", SR.Get("WinPrint.Gateway.TicketDeviceMismatch"));
+                return new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PRINT_TICKET_INVALID", SR.Get("WinPrint.Gateway.TicketDeviceMismatch"));
             }
             // Merging onto the queue's default ticket lets the driver resolve unset features. The
             // merged ticket and its conflict status are then checked against the requested
             // settings.
             var validation = queue.MergeAndValidatePrintTicket(queue.DefaultPrintTicket, requested);
             try { PrintTicketFactory.ValidateDriverResult(validation.ValidatedPrintTicket, validation.ConflictStatus, request.Settings, request.Copies, omitStapling); }
-            catch (Exception exception) when (exception is ArgumentException or XmlException or DomainValidationException or InvalidDataException) { return new PrintSubmissionResult(false, null, SubmissionFailureKind.FailedBeforeAcceptance, "PRINT_TICKET_CONFLICT", SR.Get("WinPrint.Gateway.DriverRejected")); }
+            catch (Exception exception) when (exception is ArgumentException or XmlException or DomainValidationException or InvalidDataException) { return new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PRINT_TICKET_CONFLICT", SR.Get("WinPrint.Gateway.DriverRejected")); }
             return null;
         }
         catch (Exception exception) when (exception is PrintQueueException or PrintServerException or UnauthorizedAccessException)
         {
             // Spooler errors use the separate PreflightFailed kind and pass on the raw exception
             // message.
-            return new PrintSubmissionResult(false, null, SubmissionFailureKind.PreflightFailed, exception.GetType().Name, exception.Message);
+            return new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, exception.GetType().Name, exception.Message);
         }
     }
 
@@ -357,20 +358,20 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
             // PrintJobException derives from PrintSystemException, so its catch must come first to
             // keep the Missing result.
             return new GatewayJobObservation(printerId, windowsJobId, documentName,
-                GatewayJobStatus.Uncertain, null, null, _timeProvider.GetUtcNow(),
+                GatewayJobStatus.Unknown, null, null, _timeProvider.GetUtcNow(),
                 exception.GetType().Name);
         }
         catch (ArgumentNullException exception)
             when (exception.ParamName == "printingHandler")
         {
             return new GatewayJobObservation(printerId, windowsJobId, documentName,
-                GatewayJobStatus.Uncertain, null, null, _timeProvider.GetUtcNow(),
+                GatewayJobStatus.Unknown, null, null, _timeProvider.GetUtcNow(),
                 "PRINT_STATUS_HANDLER_UNAVAILABLE");
         }
         catch (UnauthorizedAccessException)
         {
             return new GatewayJobObservation(printerId, windowsJobId, documentName,
-                GatewayJobStatus.Uncertain, null, null, _timeProvider.GetUtcNow(),
+                GatewayJobStatus.Unknown, null, null, _timeProvider.GetUtcNow(),
                 "PRINT_STATUS_ACCESS_DENIED");
         }
     }
@@ -447,7 +448,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
         if (expectedId <= 0 || snapshot.JobId != expectedId
             || !string.Equals(snapshot.DocumentName, expectedName, StringComparison.Ordinal))
             return new GatewayJobObservation(printerId, expectedId, expectedName,
-                GatewayJobStatus.Uncertain, null, null, _timeProvider.GetUtcNow(),
+                GatewayJobStatus.Unknown, null, null, _timeProvider.GetUtcNow(),
                 "JOB_IDENTITY_MISMATCH");
         return new GatewayJobObservation(printerId, expectedId, expectedName,
             snapshot.Status, snapshot.PagesPrinted, snapshot.TotalPages,
@@ -491,10 +492,10 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
         var name = job.Name;
         // The order of the tests decides ties. A job flagged both IsPrinted and IsDeleting counts
         // as Completed, and error flags outrank IsPrinting.
-        var status = job.IsCompleted || job.IsPrinted ? GatewayJobStatus.Completed
-            : job.IsDeleted || job.IsDeleting ? GatewayJobStatus.Canceled
-            : job.IsInError || job.IsPaperOut || job.IsOffline || job.IsBlocked ? GatewayJobStatus.Uncertain
-            : job.IsPrinting ? GatewayJobStatus.Spooling : GatewayJobStatus.Queued;
+        var status = job.IsCompleted || job.IsPrinted ? GatewayJobStatus.CompletedReported
+            : job.IsDeleted || job.IsDeleting ? GatewayJobStatus.CancelledConfirmed
+            : job.IsInError || job.IsPaperOut || job.IsOffline || job.IsBlocked ? GatewayJobStatus.Unknown
+            : job.IsPrinting ? GatewayJobStatus.Processing : GatewayJobStatus.Queued;
         return new PrintQueueJobSnapshot(id, name, status,
             job.NumberOfPagesPrinted, job.NumberOfPages, job.JobStatus.ToString());
     }
@@ -509,5 +510,5 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
     /// A missing job carries no page counts, only the reason code and the time it was observed.
     /// </summary>
     private GatewayJobObservation Missing(string printerId, int jobId, string documentName, string raw) =>
-        new(printerId, jobId, documentName, GatewayJobStatus.Missing, null, null, _timeProvider.GetUtcNow(), raw);
+        new(printerId, jobId, documentName, GatewayJobStatus.NotFound, null, null, _timeProvider.GetUtcNow(), raw);
 }

@@ -378,10 +378,10 @@ public sealed class WindowsPrinterCapabilityProvider : IPrinterCapabilityProvide
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Unsorted is always offered; Stapled is added only when some stapling option other than
         // Unknown or None is reported.
-        var finishing = new HashSet<FinishingMode> { FinishingMode.Unsorted };
+        var finishing = new HashSet<FinishingMode> { FinishingMode.None };
         if (capabilities.StaplingCapability.Any(item => item != Stapling.Unknown && item != Stapling.None))
         {
-            finishing.Add(FinishingMode.Stapled);
+            finishing.Add(FinishingMode.Staple);
         }
 
         // The fifth argument, the capability hash, starts empty because the hash is computed over
@@ -452,13 +452,13 @@ public sealed class WindowsPrinterCapabilityProvider : IPrinterCapabilityProvide
             PrinterClassification.IsVirtual(printerId, driverName, portName),
             IsOnline: false,
             new HashSet<string>(),
-            new HashSet<PageOrientation>(),
+            new HashSet<Domain.PageOrientation>(),
             new HashSet<DuplexMode>(),
             SupportsColor: false,
             SupportsCollation: false,
             new HashSet<string>(),
             new HashSet<string>(),
-            new HashSet<FinishingMode> { FinishingMode.Unsorted },
+            new HashSet<FinishingMode> { FinishingMode.None },
             null,
             null);
     }
@@ -555,19 +555,19 @@ public sealed class WindowsPrinterCapabilityProvider : IPrinterCapabilityProvide
     /// ReverseLandscape counts as Landscape; every other value, including unknown ones, maps to
     /// Portrait.
     /// </summary>
-    private static PageOrientation MapOrientation(System.Printing.PageOrientation value)
+    private static Domain.PageOrientation MapOrientation(System.Printing.PageOrientation value)
         => value is System.Printing.PageOrientation.Landscape or System.Printing.PageOrientation.ReverseLandscape
-            ? PageOrientation.Landscape
-            : PageOrientation.Portrait;
+            ? Domain.PageOrientation.Landscape
+            : Domain.PageOrientation.Portrait;
 
     /// <summary>
     /// One-sided and any unrecognised duplexing value map to Simplex.
     /// </summary>
     private static DuplexMode MapDuplex(Duplexing value) => value switch
     {
-        Duplexing.TwoSidedShortEdge => DuplexMode.ShortEdge,
-        Duplexing.TwoSidedLongEdge => DuplexMode.LongEdge,
-        _ => DuplexMode.Simplex
+        Duplexing.TwoSidedShortEdge => DuplexMode.TwoSidedShortEdge,
+        Duplexing.TwoSidedLongEdge => DuplexMode.TwoSidedLongEdge,
+        _ => DuplexMode.OneSided
     };
 
     /// <summary>

@@ -4,6 +4,7 @@
  * then reads the directory's owner and access rules and passes them, with the user's SID, to
  * ValidateDescriptor for the rule-by-rule check. Every failure surfaces as the same IOException.
  */
+using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
 

@@ -6,6 +6,7 @@
  * and runs both states through ProtectedLicenseRecoveryPolicy.EnsureNoRollback. It then rereads
  * the current content token and identity, so a change during the inspection fails the call.
  */
+using System.IO;
 using System.Security.Cryptography;
 using PrintSplitter.Application;
 

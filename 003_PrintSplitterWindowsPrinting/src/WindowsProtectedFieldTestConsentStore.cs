@@ -5,6 +5,7 @@
  * see either the old or the new whole file. Every path used is first walked by CheckPath, which
  * rejects reparse points. ReadAsync returns null when no record exists yet.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

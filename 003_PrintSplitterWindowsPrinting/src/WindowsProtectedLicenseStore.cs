@@ -8,6 +8,7 @@
  * content token captured earlier with a fresh one. Every touched path is rejected if any component
  * is a reparse point.
  */
+using System.IO;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;

@@ -12,5 +12,10 @@ public enum BatchStatus
     NeedsAttention = 4,
     CompletedReported = 5,
     Cancelled = 6,
-    Archived = 7
+    Archived = 7,
+    PartiallyFailed = 8,
+    CancellationRequested = 9,
+    CancellationInProgress = 10,
+    CancellationUnknown = 11,
+    CompletedWithErrors = 12
 }

@@ -15,5 +15,7 @@ public enum ChildJobStatus
     FailedConfirmed = 7,
     CancelledConfirmed = 8,
     Unknown = 9,
-    SkippedByUser = 10
+    SkippedByUser = 10,
+    CancellationRequested = 11,
+    Retired = 12
 }

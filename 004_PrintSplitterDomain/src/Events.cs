@@ -8,7 +8,7 @@ using PrintSplitter.Domain.Localization;
 
 namespace PrintSplitter.Domain;
 
-public sealed record PrintEvent(Guid Id, Guid BatchId, Guid? ChildJobId, Guid? AttemptId, DateTimeOffset OccurredAtUtc, string EventType, string Message, string? OperatorReason);
+public sealed record PrintEvent(Guid Id, Guid BatchId, Guid? ChildJobId, Guid? AttemptId, DateTimeOffset OccurredAtUtc, string EventType, string Message, string? OperatorReason = null);
 
 public sealed record PrinterMetric(string PrinterId, int CompletedSamples, double EffectiveImpressionsPerMinute, DateTimeOffset? LastUpdatedAtUtc)
 {

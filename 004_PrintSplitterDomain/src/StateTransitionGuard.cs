@@ -33,23 +33,29 @@ public static class StateTransitionGuard
     /// A batch must be frozen before it runs. Running, Paused and NeedsAttention may move among
     /// each other, with these exceptions: Paused cannot go straight to CompletedReported, and
     /// NeedsAttention cannot go straight to Paused. CompletedReported and Cancelled lead only to
-    /// Archived, which is final.
+    /// Archived, which is final. RecoveryService marks a running, paused or attention batch with a
+    /// failed, cancelled or unknown attempt PartiallyFailed, and settles PartiallyFailed and the
+    /// cancellation states among themselves (CancellationRequested reaches Cancelled through
+    /// CancellationInProgress).
     /// </summary>
     private static readonly IReadOnlyDictionary<BatchStatus, IReadOnlySet<BatchStatus>> BatchTransitions = new Dictionary<BatchStatus, IReadOnlySet<BatchStatus>>
     {
         [BatchStatus.Draft] = Set(BatchStatus.Frozen, BatchStatus.Cancelled),
         [BatchStatus.Frozen] = Set(BatchStatus.Running, BatchStatus.Cancelled),
-        [BatchStatus.Running] = Set(BatchStatus.Paused, BatchStatus.NeedsAttention, BatchStatus.CompletedReported, BatchStatus.Cancelled),
-        [BatchStatus.Paused] = Set(BatchStatus.Running, BatchStatus.NeedsAttention, BatchStatus.Cancelled),
-        [BatchStatus.NeedsAttention] = Set(BatchStatus.Running, BatchStatus.Paused, BatchStatus.CompletedReported, BatchStatus.Cancelled),
+        [BatchStatus.Running] = Set(BatchStatus.Paused, BatchStatus.NeedsAttention, BatchStatus.CompletedReported, BatchStatus.Cancelled, BatchStatus.PartiallyFailed),
+        [BatchStatus.Paused] = Set(BatchStatus.Running, BatchStatus.NeedsAttention, BatchStatus.Cancelled, BatchStatus.PartiallyFailed),
+        [BatchStatus.NeedsAttention] = Set(BatchStatus.Running, BatchStatus.Paused, BatchStatus.CompletedReported, BatchStatus.Cancelled, BatchStatus.PartiallyFailed),
+        [BatchStatus.PartiallyFailed] = Set(BatchStatus.CancellationRequested, BatchStatus.Cancelled, BatchStatus.CancellationUnknown),
+        [BatchStatus.CancellationRequested] = Set(BatchStatus.PartiallyFailed, BatchStatus.CancellationInProgress, BatchStatus.CancellationUnknown),
+        [BatchStatus.CancellationInProgress] = Set(BatchStatus.PartiallyFailed, BatchStatus.CancellationRequested, BatchStatus.Cancelled, BatchStatus.CancellationUnknown),
         [BatchStatus.CompletedReported] = Set(BatchStatus.Archived),
         [BatchStatus.Cancelled] = Set(BatchStatus.Archived),
         [BatchStatus.Archived] = Set<BatchStatus>()
     };
     /// <summary>
     /// A child job may step back before submission is confirmed (Preparing to Pending, Ready to
-    /// Preparing, Submitting to Ready). An Unknown job can only be settled as CompletedReported or
-    /// SkippedByUser. Skipping is allowed only from Pending or Unknown.
+    /// Preparing, Submitting to Ready). An Unknown job can only be settled as CompletedReported,
+    /// SkippedByUser or FailedConfirmed. Skipping is allowed only from Pending or Unknown.
     /// </summary>
     private static readonly IReadOnlyDictionary<ChildJobStatus, IReadOnlySet<ChildJobStatus>> ChildTransitions = new Dictionary<ChildJobStatus, IReadOnlySet<ChildJobStatus>>
     {
@@ -59,7 +65,7 @@ public static class StateTransitionGuard
         [ChildJobStatus.Submitting] = Set(ChildJobStatus.Ready, ChildJobStatus.Submitted, ChildJobStatus.Processing, ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
         [ChildJobStatus.Submitted] = Set(ChildJobStatus.Processing, ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
         [ChildJobStatus.Processing] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
-        [ChildJobStatus.Unknown] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.SkippedByUser),
+        [ChildJobStatus.Unknown] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.SkippedByUser, ChildJobStatus.FailedConfirmed),
         [ChildJobStatus.CompletedReported] = Set<ChildJobStatus>(),
         [ChildJobStatus.FailedConfirmed] = Set<ChildJobStatus>(),
         [ChildJobStatus.CancelledConfirmed] = Set<ChildJobStatus>(),

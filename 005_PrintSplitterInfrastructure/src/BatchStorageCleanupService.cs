@@ -18,7 +18,7 @@ public sealed class BatchStorageCleanupService(AppPaths paths, IPrintStore store
     /// Only these two finished states allow deletion; every other status keeps its folder.
     /// </summary>
     public static bool IsSafelyCleanableStatus(BatchStatus status) =>
-        status is BatchStatus.Completed or BatchStatus.CompletedWithErrors;
+        status is BatchStatus.CompletedReported or BatchStatus.CompletedWithErrors;
 
     public async Task<BatchStorageUsage> InspectAsync(Guid? activeBatchId = null, CancellationToken cancellationToken = default)
     {

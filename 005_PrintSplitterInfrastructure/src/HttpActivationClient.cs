@@ -84,7 +84,7 @@ public sealed partial class HttpActivationClient :
             new ActivationProofRequest(Guid.Empty, "", ""), grantId, consentVersion, events));
         // The challenge binds the hash of the snapshot, so the bytes serialized below must come
         // from that same snapshot.
-        var challenge = await Challenge(identity, ActivationPurpose.DiagnosticUpload,
+        var challenge = await Challenge(identity, ActivationPurpose.Diagnostics,
             DiagnosticBatchBinding.Hash(prepared), ct);
         // Cancellation is checked again after the challenge round trip, so a cancel during that
         // call stops the work before anything is signed.

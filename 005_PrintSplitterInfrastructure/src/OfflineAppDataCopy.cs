@@ -936,7 +936,7 @@ public static partial class OfflineAppDataCopy
             currentRoot, directoryPath, rollbackDirectory, stageDirectory,
             workingDirectory, cancellationToken, inspectProtectedData);
         workingDirectory = ExistingDirectory(workingDirectory);
-        // Indented JSON with enum values written as names, for example "Kind": "Replace" instead
+        // Indented JSON with enum values written as names, for example "Kind": "ArchiveThenReplace" instead
         // of a number.
         var json = new JsonSerializerOptions { WriteIndented = true };
         json.Converters.Add(new JsonStringEnumConverter());

@@ -79,9 +79,9 @@ public static partial class OfflineAppDataCopy
             // equal digests is Unchanged, and otherwise Replace. For example, a Data directory
             // with one changed file yields Replace.
             var kind = before is null ? RecoveryChangeKind.Add
-                : after is null ? RecoveryChangeKind.Remove
+                : after is null ? RecoveryChangeKind.ArchiveOnly
                 : before == after ? RecoveryChangeKind.Unchanged
-                : RecoveryChangeKind.Replace;
+                : RecoveryChangeKind.ArchiveThenReplace;
             return new RecoveryChange(name, kind, before, after);
         }).ToArray();
         // The prepared operation read from the current data must be the same one the stage belongs

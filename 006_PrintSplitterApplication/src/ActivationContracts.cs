@@ -3,7 +3,6 @@
  * redeem or renew exchanges, and a store that creates or loads the device identity those exchanges
  * take. Redeem starts from an invitation code, while renew starts from an existing grant id.
  */
-using PrintSplitter.Domain.Authorization;
 
 namespace PrintSplitter.Application;
 

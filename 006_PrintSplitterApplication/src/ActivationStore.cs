@@ -7,7 +7,6 @@
  */
 using System.Security.Cryptography;
 using System.Text.Json;
-using PrintSplitter.Domain.Authorization;
 
 namespace PrintSplitter.Application;
 

@@ -39,9 +39,9 @@ public static class AssemblyCoverageValidator
         // With reprints present, defaulting to all planned jobs would be ambiguous, so a selection
         // is required.
         if(parents.Count>0&&latest is null&&requested is null)return Invalid(SR.Get("AppSvc.Assembly.ReprintRequiresExplicitSelection"));
-        if(selected.Any(id=>jobs[id].Status!=ChildJobStatus.Completed))return Invalid(SR.Get("AppSvc.Assembly.SelectedNotCompleted"));
+        if(selected.Any(id=>jobs[id].Status!=ChildJobStatus.CompletedReported))return Invalid(SR.Get("AppSvc.Assembly.SelectedNotCompleted"));
         // Any job ranked below Completed blocks the check, even if it was not selected.
-        if(jobs.Values.Any(j=>j.Status<ChildJobStatus.Completed))return Invalid(SR.Get("AppSvc.Assembly.PendingOrRunningBlocksReview"));
+        if(jobs.Values.Any(j=>j.Status<ChildJobStatus.CompletedReported))return Invalid(SR.Get("AppSvc.Assembly.PendingOrRunningBlocksReview"));
         foreach(var root in planned)
         {
             PrintChildJob[] rootJobs=selected.Select(id=>jobs[id]).Where(j=>FindRoot(j.Id,parents)==root.Id).ToArray();

@@ -52,11 +52,11 @@ public static class AssemblyManifestBuilder
                 var physicalPrinter = attempt?.PrinterId ?? j.AssignedPrinterId;
                 var state = j.Status switch
                 {
-                    ChildJobStatus.Completed => SR.Get("AppSvc.Assembly.StatusCompletedReported"),
-                    ChildJobStatus.PossibleCompleted => SR.Get("AppSvc.Assembly.StatusUnknown"),
-                    ChildJobStatus.Skipped => SR.Get("AppSvc.Assembly.StatusSkipped"),
-                    ChildJobStatus.Cancelled => SR.Get("AppSvc.Assembly.StatusCancelled"),
-                    ChildJobStatus.Failed => SR.Get("AppSvc.Assembly.StatusFailed"),
+                    ChildJobStatus.CompletedReported => SR.Get("AppSvc.Assembly.StatusCompletedReported"),
+                    ChildJobStatus.Unknown => SR.Get("AppSvc.Assembly.StatusUnknown"),
+                    ChildJobStatus.SkippedByUser => SR.Get("AppSvc.Assembly.StatusSkipped"),
+                    ChildJobStatus.CancelledConfirmed => SR.Get("AppSvc.Assembly.StatusCancelled"),
+                    ChildJobStatus.FailedConfirmed => SR.Get("AppSvc.Assembly.StatusFailed"),
                     _ => SR.Get("AppSvc.Assembly.StatusIncomplete")
                 };
                 // Overlap needs the same source, intersecting inclusive page ranges, and copy
@@ -72,7 +72,7 @@ public static class AssemblyManifestBuilder
                     ? selected ? SR.Get("AppSvc.Assembly.HandlingSelected") : SR.Get("AppSvc.Assembly.HandlingExcluded")
                     : overlaps
                         ? SR.Get("AppSvc.Assembly.HandlingOverlapping")
-                        : j.Status == ChildJobStatus.Completed ? SR.Get("AppSvc.Assembly.HandlingCompleted") : SR.Get("AppSvc.Assembly.HandlingVerifyAbnormal");
+                        : j.Status == ChildJobStatus.CompletedReported ? SR.Get("AppSvc.Assembly.HandlingCompleted") : SR.Get("AppSvc.Assembly.HandlingVerifyAbnormal");
                 int logicalSequence = LogicalSequence(j);
                 // The N format has no hyphens, so this takes the first 8 hex digits; sequence 7
                 // becomes 00007.
@@ -82,7 +82,7 @@ public static class AssemblyManifestBuilder
                 string file = sources[j.SourceId].FileName;
                 string set = j.Unit is null || j.Unit.Mode == PrintGroupingMode.WholeDocument
                     ? SR.Get("AppSvc.Assembly.UnitWholeDocument")
-                    : j.Unit.Mode == PrintGroupingMode.PagesAsSets
+                    : j.Unit.Mode == PrintGroupingMode.IndependentPages
                         ? SR.Get("AppSvc.Assembly.UnitIndependentPages")
                         : SR.Format("AppSvc.Assembly.UnitPagesPerSet", j.Unit.Start, j.Unit.End);
                 string pages = $"{j.PageStart}-{j.PageEnd}";
@@ -97,7 +97,7 @@ public static class AssemblyManifestBuilder
                 // or is not Completed.
                 return new AssemblyManifestRow(
                     logicalSequence, sequence, id, file, set, pages, copies, blank,
-                    printer, state, note, !coverage.IsExact && (j.Status != ChildJobStatus.Completed || overlaps), selected,
+                    printer, state, note, !coverage.IsExact && (j.Status != ChildJobStatus.CompletedReported || overlaps), selected,
                     j.SeparatorPageCount);
             }).ToArray();
         bool review = !coverage.IsExact;

@@ -57,7 +57,7 @@ public sealed class BatchFreezeService
         // OverflowException instead of wrapping if it exceeds int. Capability hashes are kept only
         // for selected printers, and two available printers with the same id ignoring case make
         // ToDictionary throw.
-        PrintBatch batch=new(batchId,command.Name.Trim(),BatchStatus.Draft,now,now,command.SelectedPrinterIds.Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToArray(),
+        PrintBatch batch=new(batchId,command.Name.Trim(),BatchStatus.Frozen,now,now,command.SelectedPrinterIds.Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToArray(),
             checked((int)jobs.Sum(j=>j.EstimatedImpressions)),planInputs.Sum(item=>item.Copies),availablePrinters.Where(item=>command.SelectedPrinterIds.Contains(item.PrinterId,StringComparer.OrdinalIgnoreCase))
                 .ToDictionary(item=>item.PrinterId,item=>item.CapabilityHash,StringComparer.OrdinalIgnoreCase));
         FrozenBatchAggregate aggregate=new(batch,sources,jobs){ArrayReview=command.ArrayReview};

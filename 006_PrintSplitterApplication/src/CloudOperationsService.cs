@@ -41,6 +41,17 @@ public static class UserFeedbackStatusContract
         if (bytes.Length > MaximumResponseBytes) throw Invalid();
         return bytes;
     }
+    public static UserFeedbackStatusResponse Parse(byte[] utf8, UserFeedbackLookupRequest expected)
+    {
+        if (utf8.Length > MaximumResponseBytes) throw Invalid();
+        try
+        {
+            using var document = JsonDocument.Parse(utf8);
+            Exact(document.RootElement, "SchemaVersion", "SubmissionId", "LookupHash", "Receipt", "Processing");
+            return Validate(JsonSerializer.Deserialize<UserFeedbackStatusResponse>(utf8)!, expected);
+        }
+        catch (JsonException) { throw Invalid(); }
+    }
     static void Exact(JsonElement element, params string[] names)
     {
         if (element.ValueKind != JsonValueKind.Object) throw Invalid();

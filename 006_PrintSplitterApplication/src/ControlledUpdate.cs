@@ -3,7 +3,6 @@
  * version: one queries the update catalogue, and the other downloads a chosen
  * ControlledUpdateOffer as a Stream.
  */
-using PrintSplitter.Domain.Authorization;
 
 namespace PrintSplitter.Application;
 

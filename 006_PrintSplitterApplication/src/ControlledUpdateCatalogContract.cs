@@ -205,6 +205,18 @@ public static class ControlledUpdateCatalogContract
     /// Requires a JSON object whose property names match the given names exactly, each appearing
     /// once, with ordinal comparison.
     /// </summary>
+    public static UpdateCatalogResponse Parse(byte[] utf8, UpdateCatalogQuery query, DateTimeOffset now)
+    {
+        if (utf8.Length > MaximumResponseBytes) throw Invalid();
+        try
+        {
+            using var document = JsonDocument.Parse(utf8);
+            Exact(document.RootElement, "SchemaVersion", "QueryHash", "IssuedAtUtc", "ExpiresAtUtc", "Offer");
+            return Validate(JsonSerializer.Deserialize<UpdateCatalogResponse>(utf8)!, query, now);
+        }
+        catch (JsonException) { throw Invalid(); }
+    }
+
     private static void Exact(JsonElement node, params string[] names)
     {
         if (node.ValueKind != JsonValueKind.Object)

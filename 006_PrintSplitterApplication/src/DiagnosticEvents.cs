@@ -3,7 +3,6 @@
  * a DiagnosticEvent, one uploads a batch of events under a grant and consent version, and one
  * applies the returned receipt to the list of event ids that was expected.
  */
-using PrintSplitter.Domain.Authorization;
 
 namespace PrintSplitter.Application;
 

@@ -32,29 +32,26 @@ public sealed class DiagnosticUploader : IDiagnosticUploader
         // semaphore wait uses that same token.
         CancellationTokenSource active; lock (_sync) { if (_withdrawn) return 0; active = _active = CancellationTokenSource.CreateLinkedTokenSource(ct); } await _pump.WaitAsync(active.Token);
         try {
-            var identity = await identities.GetOrCreateAsync(active.Token);
-            var store = stores(identity.DeviceId);
-            var state = await store.LoadAsync(active.Token);
-            // With no cached license state the decision denies diagnostics, so the flush returns
-            // 0.
-            var decision = state is null
-                ? new BetaLeaseDecision(false, false, "license_cache_missing")
-                : LicenseCacheService.EvaluateBetaLeaseAsync(state, transport.PublicKeys, identity.TenantId);
-            // An upload needs both a diagnostics grant and a connection token.
-            if (!decision.Diagnostics || state?.ConnectionToken is null) return 0;
-            var pending = await outbox.PendingAsync(state.SubscriptionId, decision.Diagnostics, active.Token);
+            using var identity = await identities.LoadAsync(active.Token);
+            var state = await stores(identity.DeviceKeyHash).ReadAsync(active.Token);
+            // Without consent and a consent version, after a server denial, or with a state bound to
+            // another device or a key id with no approved key, the flush returns 0.
+            if (!state.DiagnosticConsent || string.IsNullOrWhiteSpace(state.ConsentVersion) || state.ServerDenied ||
+                state.DeviceKeyHash != identity.DeviceKeyHash || !_keys.TryGetValue(state.KeyId, out var key)) return 0;
+            // The upload needs a lease that verifies with the approved key for this device.
+            var decision = BetaLeaseVerifier.Authenticate(state.Lease, key, identity.DeviceKeyHash);
+            if (!decision.Allowed) return 0;
+            var pending = await outbox.PeekAsync(5, active.Token);
             if (pending.Count == 0) return 0;
-            // Each request gets two new GUIDs and a third value that joins the subscription id to
-            // a dashless new GUID.
-            var accepted = await transport.UploadAsync(new DiagnosticUploadRequest(Guid.NewGuid(), Guid.NewGuid(), $"{state.SubscriptionId}:{Guid.NewGuid():N}", state.SubscriptionId, state.ConnectionToken, identity.DeviceId, pending.Select(b => b.Event).ToList()), active.Token);
+            var events = pending.Select(b => b.Event).ToList();
+            var accepted = await transport.UploadAsync(identity, decision.Claims!.GrantId, state.ConsentVersion, events, active.Token);
             // A null result leaves the events queued for a later flush.
             if (accepted is null) return 0;
             // The ids come from the pending snapshot, so events queued during the upload are
-            // neither marked nor deleted.
-            var ids = new HashSet<Guid>(pending.Select(b => b.Event.EventId));
-            // Deletion only follows a confirmed mark against the returned batch id.
-            if (!await outbox.MarkDeliveredAsync(accepted.BatchId, ids, active.Token)) return 0;
-            await outbox.DeleteConfirmedAsync(ids, active.Token);
+            // neither acknowledged nor deleted; the receipt is applied against exactly those ids.
+            var ids = events.Select(e => e.EventId).ToList();
+            if (outbox is IDiagnosticReceiptOutbox receipts) await receipts.AcknowledgeBatchAsync(ids, accepted, active.Token);
+            else foreach (var id in accepted.AcceptedEventIds.Where(ids.Contains)) await outbox.AcknowledgeAsync(id, active.Token);
             return pending.Count;
         } finally {
             // The release is reached only after the wait succeeded, because a cancelled wait
@@ -73,4 +70,4 @@ public sealed class DiagnosticUploader : IDiagnosticUploader
     }
 }
 /// <summary>One allowlisted diagnostic record.</summary>
-public sealed record DiagnosticEvent(int SchemaVersion, Guid EventId, string SoftwareVersion, string OsVersion, DiagnosticErrorCode ErrorCode, IReadOnlyList<string> Methods, string? DriverProduct, string? DriverVersion, DiagnosticConnectionKind Connection, ChildJobStatus? PreviousState, ChildJobStatus? CurrentState);
+public sealed record DiagnosticEvent(int SchemaVersion, Guid EventId, string SoftwareVersion, string OsVersion, DiagnosticErrorCode ErrorCode, IReadOnlyList<string> Methods, string? DriverProduct = null, string? DriverVersion = null, DiagnosticConnectionKind Connection = DiagnosticConnectionKind.Unknown, ChildJobStatus? PreviousState = null, ChildJobStatus? CurrentState = null);

@@ -5,7 +5,6 @@
  * peeked, sent by the transport, and then either acknowledged with the receipt or marked failed by
  * result id.
  */
-using PrintSplitter.Domain.Authorization;
 
 namespace PrintSplitter.Application;
 

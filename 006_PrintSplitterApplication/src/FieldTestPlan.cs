@@ -2,7 +2,6 @@
  * Two field-test ports: one produces the authorized binding for a device, and the other reads the
  * stage assigned to that device under such a binding.
  */
-using PrintSplitter.Domain.Authorization;
 
 namespace PrintSplitter.Application;
 

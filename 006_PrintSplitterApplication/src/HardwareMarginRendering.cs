@@ -1,6 +1,6 @@
 /*
  * Generates a calibration document in a work directory for the given print settings and returns
- * the paths of the document and of its metadata file.
+ * its path and SHA-256 (CalibrationDocument in Contracts.cs).
  */
 using PrintSplitter.Domain;
 
@@ -10,5 +10,3 @@ public interface ICalibrationDocumentGenerator
 {
     Task<CalibrationDocument> CreateAsync(string workDirectory, PrintSettings settings, CancellationToken cancellationToken = default);
 }
-
-public sealed record CalibrationDocument(string DocumentPath, string MetadataPath);

@@ -75,6 +75,35 @@ public static class InstalledReleaseDescriptorContract
         // purpose as well as the bytes.
         return Encoding.UTF8.GetBytes(Purpose + "\0").Concat(payload).ToArray();
     }
+    /// <summary>
+    /// Returns the descriptor only when its exact JSON passes Snapshot, names the running version
+    /// and the expected publisher, and carries a P-256 signature over SigningMessage by the trusted
+    /// PEM key its KeyId names.
+    /// </summary>
+    public static InstalledReleaseDescriptor Authenticate(byte[] payload, byte[] signature,
+        IReadOnlyDictionary<string, string> trustedKeys, string runningVersion, string publisherThumbprint)
+    {
+        var message = SigningMessage(payload);
+        InstalledReleaseDescriptor descriptor;
+        try
+        {
+            using var document = JsonDocument.Parse(payload);
+            Exact(document.RootElement, ["Schema", "Purpose", "KeyId", "Artifact", "PublisherThumbprint", "Files"]);
+            descriptor = Snapshot(JsonSerializer.Deserialize<InstalledReleaseDescriptor>(payload));
+        }
+        catch (JsonException) { throw Invalid(); }
+        if (signature is not { Length: 64 } || !trustedKeys.TryGetValue(descriptor.KeyId, out var pem) ||
+            descriptor.Artifact.Version != runningVersion || descriptor.PublisherThumbprint != publisherThumbprint) throw Invalid();
+        try
+        {
+            using var key = System.Security.Cryptography.ECDsa.Create();
+            key.ImportFromPem(pem);
+            if (key.KeySize != 256 || !key.VerifyData(message, signature, System.Security.Cryptography.HashAlgorithmName.SHA256,
+                System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw Invalid();
+        }
+        catch (Exception error) when (error is System.Security.Cryptography.CryptographicException or ArgumentException) { throw Invalid(); }
+        return descriptor;
+    }
     private static void Exact(JsonElement element, string[] expected)
     {
         if (element.ValueKind != JsonValueKind.Object) throw Invalid();

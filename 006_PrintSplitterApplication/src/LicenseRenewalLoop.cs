@@ -62,7 +62,7 @@ public sealed partial class LicenseRenewalLoop
         else if (!await _gate.WaitAsync(0).ConfigureAwait(false))
             return LastOutcome = new RenewalOutcome(false, LicenseRenewalResult.Skipped, DateTimeOffset.UtcNow);
         lock (_sync) _current = linked;
-        // Cancellation gives BusyOrCancelled only when the linked token fired. Any other
+        // Cancellation gives Cancelled only when the linked token fired. Any other
         // exception, including a stray OperationCanceledException, is mapped by Classify.
         try
         {
@@ -73,7 +73,7 @@ public sealed partial class LicenseRenewalLoop
             await _renew(linked.Token).ConfigureAwait(false);
             return LastOutcome = new RenewalOutcome(true, LicenseRenewalResult.Renewed, DateTimeOffset.UtcNow);
         }
-        catch (OperationCanceledException) when (linked.IsCancellationRequested) { return LastOutcome = new RenewalOutcome(false, LicenseRenewalResult.BusyOrCancelled, DateTimeOffset.UtcNow); }
+        catch (OperationCanceledException) when (linked.IsCancellationRequested) { return LastOutcome = new RenewalOutcome(false, LicenseRenewalResult.Cancelled, DateTimeOffset.UtcNow); }
         catch (Exception ex) { return LastOutcome = new RenewalOutcome(false, Classify(ex), DateTimeOffset.UtcNow); }
         finally { lock (_sync) { _current = null; } _gate.Release(); }
     }

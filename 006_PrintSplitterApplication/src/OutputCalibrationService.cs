@@ -39,7 +39,7 @@ public static class OutputCalibrationEvidence
         // spaces passes and is stored shorter.
         if (string.IsNullOrWhiteSpace(reason) || reason.Length > 1000)
             throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("AppSvc.Calibration.EvidenceReasonRequired"));
-        if (snapshot.Batch.Status != BatchStatus.Completed)
+        if (snapshot.Batch.Status != BatchStatus.CompletedReported)
             throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("AppSvc.Calibration.BatchNotFinished"));
         if (snapshot.ChildJobs.Count != 1 || snapshot.Sources.Count != 1 || snapshot.Batch.PrinterPool.Count != 1)
             throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("AppSvc.Calibration.DedicatedSinglePrinterRequired"));
@@ -50,8 +50,8 @@ public static class OutputCalibrationEvidence
         var attempt = snapshot.Attempts.Where(a => a.ChildJobId == job.Id).OrderByDescending(a => a.AttemptNumber).FirstOrDefault();
         // A Windows job id, print ticket and rendered hash must all be present as proof the job
         // reached the spooler.
-        if (job.Status != ChildJobStatus.Completed || attempt is null || attempt.Id != attemptId ||
-            attempt.Status != AttemptStatus.Completed || attempt.WindowsJobId is null ||
+        if (job.Status != ChildJobStatus.CompletedReported || attempt is null || attempt.Id != attemptId ||
+            attempt.Status != AttemptStatus.CompletedReported || attempt.WindowsJobId is null ||
             string.IsNullOrWhiteSpace(attempt.PrintTicketXml) || string.IsNullOrWhiteSpace(attempt.RenderedSha256))
             throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("AppSvc.Calibration.NotReliablyCompleted"));
         // Pages 1 to 4 of a four-page source, one copy, no extra sheets, all on the current

@@ -90,7 +90,7 @@ public sealed partial class PrintExecutionService
         _pauseRequested = new();
         _cancelRequested = new();
         _submissionGates = new();
-        _availability = new(imageFailureThreshold: 3);
+        _availability = new(minimumUnavailableObservations: 3);
     }
 
     /// <summary>
@@ -111,13 +111,13 @@ public sealed partial class PrintExecutionService
             _cancelRequested[command.BatchId] = false;
             var initial = await store.GetBatchAsync(command.BatchId, cancellationToken).ConfigureAwait(false)
                 ?? throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("Infra.Common.BatchNotFound"));
-            if (initial.Batch.Status is not (BatchStatus.Planned or BatchStatus.Paused or BatchStatus.Interrupted))
+            if (initial.Batch.Status is not (BatchStatus.Frozen or BatchStatus.Paused or BatchStatus.NeedsAttention))
                 throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.InvalidBatchStatusToStart", initial.Batch.Status));
-            if (initial.Batch.Status == BatchStatus.Planned)
+            if (initial.Batch.Status == BatchStatus.Frozen)
             {
                 // Quote is point-in-time (QA P0 AUDIT-2). Re-check the physical policy before the first
                 // start, not when resuming a paused or interrupted batch.
-                if (initial.ChildJobs.Any(j => j.Status is ChildJobStatus.Planned or ChildJobStatus.Queued))
+                if (initial.ChildJobs.Any(j => j.Status is ChildJobStatus.Pending or ChildJobStatus.Ready))
                     await EnsurePhysicalPolicyAsync(command, initial, cancellationToken).ConfigureAwait(false);
             }
             // Running must be stored before dispatch, because the loop stops as soon as it reads
@@ -136,7 +136,7 @@ public sealed partial class PrintExecutionService
             // is written.
             if (current?.Batch.Status == BatchStatus.Running)
             {
-                await store.UpdateBatchStatusAsync(command.BatchId, BatchStatus.Interrupted, CancellationToken.None).ConfigureAwait(false);
+                await store.UpdateBatchStatusAsync(command.BatchId, BatchStatus.NeedsAttention, CancellationToken.None).ConfigureAwait(false);
             }
             throw;
         }
@@ -165,7 +165,7 @@ public sealed partial class PrintExecutionService
             var copyGroup = CopyGroups(initial);
             // Recovery: start a monitor for each received/processing attempt. Do not reprint an
             // accepted Windows job after an application restart.
-            foreach (var recovered in initial.ChildJobs.Where(j => j.Status is ChildJobStatus.Submitted or ChildJobStatus.Printing).GroupBy(j => j.AssignedPrinterId, StringComparer.OrdinalIgnoreCase))
+            foreach (var recovered in initial.ChildJobs.Where(j => j.Status is ChildJobStatus.Submitted or ChildJobStatus.Processing).GroupBy(j => j.AssignedPrinterId, StringComparer.OrdinalIgnoreCase))
             {
                 // Ordered by Sequence, so each printer's accepted jobs are followed in the order
                 // they were sequenced. GroupBy permits a null printer key, and
@@ -200,7 +200,7 @@ public sealed partial class PrintExecutionService
                 }
                 // Planned and Queued are the only statuses the assignment step picks up.
                 var hasAssignable = snapshot.ChildJobs.Any(j =>
-                    j.Status is ChildJobStatus.Planned or ChildJobStatus.Queued);
+                    j.Status is ChildJobStatus.Pending or ChildJobStatus.Ready);
                 // The loop stops when nothing is assignable and no task runs. A job left in any
                 // other non-final status makes FinalizeBatchAsync choose Interrupted.
                 if (!hasAssignable && active.Count == 0)
@@ -326,10 +326,10 @@ public sealed partial class PrintExecutionService
             ?? throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("Infra.Common.BatchNotFound"));
         // The snapshot is read after the pause, and only Planned or Queued children are cancelled.
         // Children in Preparing, Submitting, Submitted or Printing keep their status.
-        foreach (var child in snapshot.ChildJobs.Where(item => item.Status is ChildJobStatus.Planned or ChildJobStatus.Queued))
+        foreach (var child in snapshot.ChildJobs.Where(item => item.Status is ChildJobStatus.Pending or ChildJobStatus.Ready))
         {
             // The record copy changes only Status, with one store write and one event per child.
-            var cancelled = child with { Status = ChildJobStatus.Cancelled };
+            var cancelled = child with { Status = ChildJobStatus.CancelledConfirmed };
             await store.UpdateChildJobAsync(cancelled, NewEvent(batchId, child.Id, null, "PendingCancelled", PrintSplitter.Domain.Localization.SR.Get("AppSvc.Exec.PendingCancelled")), cancellationToken).ConfigureAwait(false);
         }
 
@@ -338,15 +338,15 @@ public sealed partial class PrintExecutionService
         var afterUpdate = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false);
         // Any Failed or ObservationLost child wins over cancellation, and the batch turns
         // Interrupted only from Running or Paused.
-        if (afterUpdate?.ChildJobs.Any(item => item.Status is ChildJobStatus.Failed or ChildJobStatus.ObservationLost) == true)
+        if (afterUpdate?.ChildJobs.Any(item => item.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown) == true)
         {
             if (afterUpdate.Batch.Status is BatchStatus.Running or BatchStatus.Paused)
             {
-                await store.UpdateBatchStatusAsync(batchId, BatchStatus.Interrupted, cancellationToken).ConfigureAwait(false);
+                await store.UpdateBatchStatusAsync(batchId, BatchStatus.NeedsAttention, cancellationToken).ConfigureAwait(false);
             }
         }
-        else if (afterUpdate?.ChildJobs.All(item => item.Status is not (ChildJobStatus.Preparing or ChildJobStatus.Submitting or ChildJobStatus.Submitted or ChildJobStatus.Printing)) == true
-            && afterUpdate.Batch.Status is BatchStatus.Planned or BatchStatus.Running or BatchStatus.Paused or BatchStatus.Interrupted)
+        else if (afterUpdate?.ChildJobs.All(item => item.Status is not (ChildJobStatus.Preparing or ChildJobStatus.Submitting or ChildJobStatus.Submitted or ChildJobStatus.Processing)) == true
+            && afterUpdate.Batch.Status is BatchStatus.Frozen or BatchStatus.Running or BatchStatus.Paused or BatchStatus.NeedsAttention)
         {
             // Reached only when no child is still in flight. Example: children Succeeded,
             // Cancelled, Cancelled in a Paused batch end Cancelled, while one child still Printing
@@ -415,7 +415,7 @@ public sealed partial class PrintExecutionService
         // GroupBy keeps the order of first appearance, so groups are taken by their lowest
         // Sequence and group.First() is that lowest-sequence job.
         foreach (var group in snapshot.ChildJobs
-            .Where(j => j.Status is ChildJobStatus.Planned or ChildJobStatus.Queued && !(busyGroups?.Contains(copyGroup(j)) ?? false))
+            .Where(j => j.Status is ChildJobStatus.Pending or ChildJobStatus.Ready && !(busyGroups?.Contains(copyGroup(j)) ?? false))
             .OrderBy(job => job.Sequence).GroupBy(copyGroup))
         {
             var child = group.First();
@@ -424,7 +424,7 @@ public sealed partial class PrintExecutionService
             // back to that printer.
             var pins = snapshot.ChildJobs
                 .Where(j => copyGroup(j) == group.Key && snapshot.Attempts.Any(a => a.ChildJobId == j.Id &&
-                    (a.WindowsJobId != null || a.Status is not (AttemptStatus.Submitting or AttemptStatus.Rejected))))
+                    (a.WindowsJobId != null || a.Status is not (AttemptStatus.Submitting or AttemptStatus.FailedBeforeAcceptance))))
                 .Select(j => j.AssignedPrinterId).Where(p => p != null).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             // More than one pin means the group already reached two printers, so assignment
             // throws.
@@ -467,7 +467,7 @@ public sealed partial class PrintExecutionService
                 // Otherwise the pass ends. Groups assigned earlier in this pass keep their stored
                 // printer but get no lane, and the loop stops on the next pass because the batch
                 // is no longer Running.
-                await store.UpdateBatchStatusAsync(snapshot.Batch.Id, BatchStatus.Interrupted, cancellationToken).ConfigureAwait(false);
+                await store.UpdateBatchStatusAsync(snapshot.Batch.Id, BatchStatus.NeedsAttention, cancellationToken).ConfigureAwait(false);
                 Raise(snapshot.Batch.Id, child.Id, child.Status, 0, snapshot.CountScheduledImpressions(), PrintSplitter.Domain.Localization.SR.Get("AppSvc.Exec.NoCompatibleOnlinePaused"));
                 return [];
             }
@@ -516,7 +516,7 @@ public sealed partial class PrintExecutionService
                 await ProcessJobAsync(batchId, job, physicalSubmissionAuthorized, cancellationToken).ConfigureAwait(false);
                 var snapshot = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false);
                 // A null snapshot leaves only the pause flag able to stop the lane.
-                if (_pauseRequested.GetValueOrDefault(batchId) || snapshot?.Batch.Status == BatchStatus.Interrupted) return;
+                if (_pauseRequested.GetValueOrDefault(batchId) || snapshot?.Batch.Status == BatchStatus.NeedsAttention) return;
             }
         }
         finally
@@ -547,7 +547,7 @@ public sealed partial class PrintExecutionService
             {
                 // Queue access severing after acceptance remains ObservationLost; it is not proof of
                 // physical completion, loss or repetition.
-                observation = new GatewayJobObservation(attempt.PrinterId, attempt.WindowsJobId, attempt.DocumentName, GatewayJobStatus.ObservationLost, null, null, _timeProvider.GetUtcNow(), ex.GetType().Name);
+                observation = new GatewayJobObservation(attempt.PrinterId, attempt.WindowsJobId, attempt.DocumentName, GatewayJobStatus.Unknown, null, null, _timeProvider.GetUtcNow(), ex.GetType().Name);
             }
             var now = _timeProvider.GetUtcNow();
             // Queued after paper was already produced stays PhysicalPaperProduced/Printing, so a
@@ -555,12 +555,12 @@ public sealed partial class PrintExecutionService
             // maps to ObservationLost.
             var mapping = observation.Status switch
             {
-                GatewayJobStatus.Queued => attempt.Status == AttemptStatus.PhysicalPaperProduced ? (AttemptStatus.PhysicalPaperProduced, ChildJobStatus.Printing) : (AttemptStatus.Submitted, ChildJobStatus.Submitted),
-                GatewayJobStatus.Processing => (AttemptStatus.PhysicalPaperProduced, ChildJobStatus.Printing),
-                GatewayJobStatus.CompletedReported => (AttemptStatus.WindowsReportedCompleted, ChildJobStatus.Succeeded),
-                GatewayJobStatus.FailedAfterAcceptance => (AttemptStatus.FailedAfterAcceptance, ChildJobStatus.Failed),
-                GatewayJobStatus.CancelledConfirmed => (AttemptStatus.CancelledConfirmed, ChildJobStatus.Cancelled),
-                _ => (AttemptStatus.ObservationLost, ChildJobStatus.ObservationLost)
+                GatewayJobStatus.Queued => attempt.Status == AttemptStatus.Processing ? (AttemptStatus.Processing, ChildJobStatus.Processing) : (AttemptStatus.Submitted, ChildJobStatus.Submitted),
+                GatewayJobStatus.Processing => (AttemptStatus.Processing, ChildJobStatus.Processing),
+                GatewayJobStatus.CompletedReported => (AttemptStatus.CompletedReported, ChildJobStatus.CompletedReported),
+                GatewayJobStatus.FailedAfterAcceptance => (AttemptStatus.FailedAfterAcceptance, ChildJobStatus.FailedConfirmed),
+                GatewayJobStatus.CancelledConfirmed => (AttemptStatus.CancelledConfirmed, ChildJobStatus.CancelledConfirmed),
+                _ => (AttemptStatus.Unknown, ChildJobStatus.Unknown)
             };
             // Writing only on change keeps repeated identical polls from adding events.
             if (attempt.Status != mapping.Item1 || job.Status != mapping.Item2)
@@ -568,7 +568,7 @@ public sealed partial class PrintExecutionService
                 // A reason is computed only for ObservationLost, where an exception's type name or
                 // the raw status is filtered by QueueObservationReason. Otherwise the earlier
                 // ErrorCode is kept.
-                var queueReason = mapping.Item1 == AttemptStatus.ObservationLost ? QueueObservationReason(observation.RawStatus) : null;
+                var queueReason = mapping.Item1 == AttemptStatus.Unknown ? QueueObservationReason(observation.RawStatus) : null;
                 attempt = attempt with { Status = mapping.Item1, UpdatedAtUtc = now, ErrorCode = queueReason ?? attempt.ErrorCode };
                 job = job with { Status = mapping.Item2 };
                 await store.UpdateAttemptAndChildAsync(attempt, job, NewEvent(batchId, job.Id, attempt.Id, "SpoolerObserved", queueReason == null ? PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.WindowsReported", observation.Status) : PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.WindowsReportedWithReason", observation.Status, queueReason)), cancellationToken).ConfigureAwait(false);
@@ -576,7 +576,7 @@ public sealed partial class PrintExecutionService
             // Raised on every poll, even with no change. Missing page counts fall back to 0 and to
             // the estimated impressions.
             Raise(batchId, job.Id, job.Status, observation.PagesPrinted ?? 0, observation.TotalPages ?? job.EstimatedImpressions, observation.Status == GatewayJobStatus.CompletedReported ? PrintSplitter.Domain.Localization.SR.Get("AppSvc.Exec.QueueCompletedReported") : PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.QueueStatus", observation.Status));
-            if (mapping.Item1 == AttemptStatus.WindowsReportedCompleted)
+            if (mapping.Item1 == AttemptStatus.CompletedReported)
             {
                 // The metric is updated only when a submission time exists. Example: completion
                 // 150 s after submission passes the estimated impressions and a 150 s duration to
@@ -595,9 +595,9 @@ public sealed partial class PrintExecutionService
             }
             // These three states end monitoring and interrupt the batch, and the child keeps its
             // mapped status.
-            if (mapping.Item1 is AttemptStatus.FailedAfterAcceptance or AttemptStatus.CancelledConfirmed or AttemptStatus.ObservationLost)
+            if (mapping.Item1 is AttemptStatus.FailedAfterAcceptance or AttemptStatus.CancelledConfirmed or AttemptStatus.Unknown)
             {
-                await store.UpdateBatchStatusAsync(batchId, BatchStatus.Interrupted, cancellationToken).ConfigureAwait(false);
+                await store.UpdateBatchStatusAsync(batchId, BatchStatus.NeedsAttention, cancellationToken).ConfigureAwait(false);
                 return;
             }
             // Submitted and Printing states poll again after 500 ms on the injected clock.
@@ -636,9 +636,9 @@ public sealed partial class PrintExecutionService
     /// </summary>
     private async Task FailBeforeSubmissionAsync(Guid batchId, PrintChildJob child, string errorCode, string message, CancellationToken cancellationToken)
     {
-        var failed = child with { Status = ChildJobStatus.Failed };
+        var failed = child with { Status = ChildJobStatus.FailedConfirmed };
         await store.UpdateChildJobAsync(failed, NewEvent(batchId, child.Id, null, errorCode, message), cancellationToken).ConfigureAwait(false);
-        await store.UpdateBatchStatusAsync(batchId, BatchStatus.Interrupted, cancellationToken).ConfigureAwait(false);
+        await store.UpdateBatchStatusAsync(batchId, BatchStatus.NeedsAttention, cancellationToken).ConfigureAwait(false);
         Raise(batchId, child.Id, failed.Status, 0, child.EstimatedImpressions, message);
     }
 
@@ -646,23 +646,23 @@ public sealed partial class PrintExecutionService
     {
         var snapshot = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false)
             ?? throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("Infra.Common.BatchNotFound"));
-        var attention = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.Failed or ChildJobStatus.ObservationLost);
-        var cancelled = snapshot.ChildJobs.Count(item => item.Status == ChildJobStatus.Cancelled);
-        var completed = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.Succeeded or ChildJobStatus.Retired);
+        var attention = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown);
+        var cancelled = snapshot.ChildJobs.Count(item => item.Status == ChildJobStatus.CancelledConfirmed);
+        var completed = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.CompletedReported or ChildJobStatus.Retired);
         // Checked in order: any Failed or ObservationLost child gives Interrupted. A stored
         // Cancelled, or a cancel request with every child Cancelled, gives Cancelled. A pause
         // request gives Paused. Any child outside Succeeded, Cancelled and Retired gives
         // Interrupted. All children Cancelled gives Cancelled, and anything else is Completed.
         // Example: 3 Succeeded and 2 Cancelled with no flags give Completed.
         var target = attention > 0
-            ? BatchStatus.Interrupted
+            ? BatchStatus.NeedsAttention
             : snapshot.Batch.Status == BatchStatus.Cancelled || (_cancelRequested.GetValueOrDefault(batchId) && cancelled == snapshot.ChildJobs.Count)
                 ? BatchStatus.Cancelled
                 : _pauseRequested.GetValueOrDefault(batchId)
                     ? BatchStatus.Paused
-                    : snapshot.ChildJobs.Any(item => item.Status is not ChildJobStatus.Succeeded and not ChildJobStatus.Cancelled and not ChildJobStatus.Retired)
-                        ? BatchStatus.Interrupted
-                        : cancelled == snapshot.ChildJobs.Count ? BatchStatus.Cancelled : BatchStatus.Completed;
+                    : snapshot.ChildJobs.Any(item => item.Status is not ChildJobStatus.CompletedReported and not ChildJobStatus.CancelledConfirmed and not ChildJobStatus.Retired)
+                        ? BatchStatus.NeedsAttention
+                        : cancelled == snapshot.ChildJobs.Count ? BatchStatus.Cancelled : BatchStatus.CompletedReported;
         // The status is written only when it differs from the stored one.
         if (snapshot.Batch.Status != target)
         {
@@ -670,7 +670,7 @@ public sealed partial class PrintExecutionService
         }
         // Progress counts impressions of Succeeded children only, while the completed count in the
         // result also includes Retired.
-        Raise(batchId, null, null, snapshot.ChildJobs.Where(item => item.Status == ChildJobStatus.Succeeded).Sum(item => item.EstimatedImpressions), snapshot.CountScheduledImpressions(), PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.BatchFinalStatus", target));
+        Raise(batchId, null, null, snapshot.ChildJobs.Where(item => item.Status == ChildJobStatus.CompletedReported).Sum(item => item.EstimatedImpressions), snapshot.CountScheduledImpressions(), PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.BatchFinalStatus", target));
         return new ExecutionResult(batchId, target, completed, attention, cancelled);
     }
 
@@ -746,7 +746,7 @@ public sealed partial class PrintExecutionService
                 var unitEnd = job.Unit?.End ?? source.PageCount;
                 if (unitStart >= 1 && unitEnd >= unitStart && unitEnd <= source.PageCount &&
                     job.PageStart == unitStart && job.PageEnd == unitEnd &&
-                    job.Unit is null or { Mode: not PrintGroupingMode.Custom } &&
+                    job.Unit is null or { Mode: not PrintGroupingMode.CustomPageSets } &&
                     (unitStart != 1 || unitEnd == source.PageCount))
                     root = job.Id;
             }

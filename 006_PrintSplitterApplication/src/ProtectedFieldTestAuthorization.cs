@@ -12,7 +12,7 @@ using PrintSplitter.Domain;
 
 namespace PrintSplitter.Application;
 
-public sealed record FieldTestConsentState(int SchemaVersion, Guid Revision, FieldTestOutboxBinding Binding);
+public sealed record FieldTestConsentState(int SchemaVersion, Guid Revision, FieldTestOutboxBinding? Binding = null);
 
 public sealed class ProtectedFieldTestAuthorization : IFieldTestUploadAuthorization
 {

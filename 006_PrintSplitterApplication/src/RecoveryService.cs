@@ -36,12 +36,12 @@ public sealed class RecoveryService : IRecoveryService
             // An attempt still preparing with no spooler job id was never handed to the printer.
             // It is closed as NotSubmitted without asking the gateway, its sub-job is saved
             // unchanged, and the batch status is not touched.
-            if (item.Attempt.Status == AttemptStatus.PreparingChild && item.Attempt.WindowsJobId is null)
+            if (item.Attempt.Status == AttemptStatus.Prepared && item.Attempt.WindowsJobId is null)
             {
                 await _store.UpdateAttemptAndChildAsync(
                     item.Attempt with
                     {
-                        Status = AttemptStatus.NotSubmitted,
+                        Status = AttemptStatus.FailedBeforeAcceptance,
                         UpdatedAtUtc = _timeProvider.GetUtcNow(),
                         ErrorCode = "RECOVERED_BEFORE_SUBMIT"
                     },
@@ -105,15 +105,15 @@ public sealed class RecoveryService : IRecoveryService
             }
             // The batch is reread because earlier items in this loop may have changed it. Batches
             // already Cancelled, CancellationUnknown or Closed keep their status.
-            if (next.Attempt.Status is AttemptStatus.Failed or AttemptStatus.Cancelled or AttemptStatus.Unknown)
+            if (next.Attempt.Status is AttemptStatus.FailedAfterAcceptance or AttemptStatus.CancelledConfirmed or AttemptStatus.Unknown)
             {
                 var updatedBatch = await _store.GetBatchAsync(item.BatchId, cancellationToken).ConfigureAwait(false);
-                if (updatedBatch!.Batch.Status is not (BatchStatus.Cancelled or BatchStatus.CancellationUnknown or BatchStatus.Closed))
+                if (updatedBatch!.Batch.Status is not (BatchStatus.Cancelled or BatchStatus.CancellationUnknown or BatchStatus.Archived))
                 {
                     await _store.UpdateBatchStatusAsync(item.BatchId, BatchStatus.PartiallyFailed, cancellationToken).ConfigureAwait(false);
                 }
             }
-            else if (next.Attempt.Status == AttemptStatus.ConfirmedCompleted)
+            else if (next.Attempt.Status == AttemptStatus.CompletedReported)
             {
                 completed++;
             }
@@ -124,11 +124,11 @@ public sealed class RecoveryService : IRecoveryService
             if (batch.Status is BatchStatus.CancellationRequested or BatchStatus.CancellationInProgress or BatchStatus.PartiallyFailed)
             {
                 var snapshot = await _store.GetBatchAsync(batch.Id, cancellationToken).ConfigureAwait(false);
-                foreach (var child in snapshot!.ChildJobs.Where(j => j.Status == ChildJobStatus.CancelRequested))
+                foreach (var child in snapshot!.ChildJobs.Where(j => j.Status == ChildJobStatus.CancellationRequested))
                 {
                     // A cancel-requested sub-job goes back to Ready only if none of its attempts
                     // has a spooler job id or a status past PreparingChild or NotSubmitted.
-                    if (!snapshot.Attempts.Any(a => a.ChildJobId == child.Id && (a.WindowsJobId is not null || a.Status is not (AttemptStatus.PreparingChild or AttemptStatus.NotSubmitted))))
+                    if (!snapshot.Attempts.Any(a => a.ChildJobId == child.Id && (a.WindowsJobId is not null || a.Status is not (AttemptStatus.Prepared or AttemptStatus.FailedBeforeAcceptance))))
                     {
                         await _store.UpdateChildJobAsync(child with { Status = ChildJobStatus.Ready }, new PrintEvent(Guid.NewGuid(), batch.Id, child.Id, null, _timeProvider.GetUtcNow(), "RecoveryPreparing", SR.Get("AppSvc.Recovery.PreparingReset"), null), cancellationToken).ConfigureAwait(false);
                     }
@@ -137,18 +137,18 @@ public sealed class RecoveryService : IRecoveryService
                 // cancellation-requested, failed or unknown sub-job gives PartiallyFailed,
                 // otherwise CancellationRequested, and the two checks below may override it in
                 // order.
-                var target = snapshot.ChildJobs.Any(j => j.Status is ChildJobStatus.CancellationRequested or ChildJobStatus.Failed or ChildJobStatus.Unknown)
+                var target = snapshot.ChildJobs.Any(j => j.Status is ChildJobStatus.CancellationRequested or ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown)
                     ? BatchStatus.PartiallyFailed
                     : BatchStatus.CancellationRequested;
                 // An empty sub-job list also passes All, so a batch with no sub-jobs gets
                 // Cancelled.
-                if (snapshot.ChildJobs.All(j => j.Status is ChildJobStatus.Completed or ChildJobStatus.Cancelled or ChildJobStatus.CancelledBeforeSubmit))
+                if (snapshot.ChildJobs.All(j => j.Status is ChildJobStatus.CompletedReported or ChildJobStatus.CancelledConfirmed))
                 {
                     target = BatchStatus.Cancelled;
                 }
                 // This check runs last, so it wins. Example: Cancelled and Completed sub-jobs give
                 // Cancelled, but two Cancelled sub-jobs give CancellationUnknown.
-                if (snapshot.ChildJobs.Count > 0 && snapshot.ChildJobs.All(j => j.Status == ChildJobStatus.Cancelled))
+                if (snapshot.ChildJobs.Count > 0 && snapshot.ChildJobs.All(j => j.Status == ChildJobStatus.CancelledConfirmed))
                 {
                     target = BatchStatus.CancellationUnknown;
                 }
@@ -198,24 +198,24 @@ public sealed class RecoveryService : IRecoveryService
         // null.
         return observation.Status switch
         {
-            GatewayJobStatus.Queued when item.Attempt.Status == AttemptStatus.InProgress => (
+            GatewayJobStatus.Queued when item.Attempt.Status == AttemptStatus.Processing => (
                 item.Attempt with { WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
-                item.ChildJob with { Status = ChildJobStatus.WaitingValidation }),
+                item.ChildJob with { Status = ChildJobStatus.Processing }),
             GatewayJobStatus.Queued => (
                 item.Attempt with { Status = AttemptStatus.Submitted, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
                 item.ChildJob with { Status = ChildJobStatus.Submitted }),
             GatewayJobStatus.Processing => (
-                item.Attempt with { Status = AttemptStatus.InProgress, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
-                item.ChildJob with { Status = ChildJobStatus.WaitingValidation }),
+                item.Attempt with { Status = AttemptStatus.Processing, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
+                item.ChildJob with { Status = ChildJobStatus.Processing }),
             GatewayJobStatus.CompletedReported => (
-                item.Attempt with { Status = AttemptStatus.ConfirmedCompleted, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
-                item.ChildJob with { Status = ChildJobStatus.Completed }),
+                item.Attempt with { Status = AttemptStatus.CompletedReported, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
+                item.ChildJob with { Status = ChildJobStatus.CompletedReported }),
             GatewayJobStatus.CancelledConfirmed => (
-                item.Attempt with { Status = AttemptStatus.Cancelled, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
-                item.ChildJob with { Status = ChildJobStatus.Cancelled }),
+                item.Attempt with { Status = AttemptStatus.CancelledConfirmed, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
+                item.ChildJob with { Status = ChildJobStatus.CancelledConfirmed }),
             GatewayJobStatus.FailedAfterAcceptance => (
-                item.Attempt with { Status = AttemptStatus.Failed, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
-                item.ChildJob with { Status = ChildJobStatus.Failed }),
+                item.Attempt with { Status = AttemptStatus.FailedAfterAcceptance, WindowsJobId = observation.WindowsJobId, UpdatedAtUtc = now },
+                item.ChildJob with { Status = ChildJobStatus.FailedConfirmed }),
             _ => (
                 item.Attempt with { Status = AttemptStatus.Unknown, WindowsJobId = observation.WindowsJobId ?? item.Attempt.WindowsJobId, UpdatedAtUtc = now },
                 item.ChildJob with { Status = ChildJobStatus.Unknown })

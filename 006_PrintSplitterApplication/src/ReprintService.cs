@@ -32,13 +32,13 @@ public sealed class ReprintService
             ?? throw new DomainValidationException(SR.Get("Infra.Common.ChildJobNotFound"));
         // Only batches in CancellationInProgress or Closed are refused; a Cancelled batch still
         // accepts reprints.
-        if (snapshot.Batch.Status is BatchStatus.CancellationInProgress or BatchStatus.Closed)
+        if (snapshot.Batch.Status is BatchStatus.CancellationInProgress or BatchStatus.Archived)
         {
             throw new DomainValidationException(SR.Get("AppSvc.Reprint.BatchStateNotAllowed"));
         }
         // Only terminal sub-job states may be reprinted. Ready, Submitted, WaitingValidation and
         // Unknown sub-jobs are rejected.
-        if (original.Status is not (ChildJobStatus.Completed or ChildJobStatus.Failed or ChildJobStatus.Cancelled or ChildJobStatus.CancelledBeforeSubmit))
+        if (original.Status is not (ChildJobStatus.CompletedReported or ChildJobStatus.FailedConfirmed or ChildJobStatus.CancelledConfirmed))
         {
             throw new DomainValidationException(SR.Get("AppSvc.Reprint.JobStateNotAllowed"));
         }

@@ -16,11 +16,6 @@ public sealed record TrustedTimeState(int Version, DateTimeOffset SignedServerUt
 /// <summary>Immutable trust state captured after every clock read.</summary>
 public sealed record TrustedClockReading(DateTimeOffset EffectiveUtc, TrustedTimeState StateToPersist);
 
-public interface ITrustedClock
-{
-    TrustedClockReading Read();
-}
-
 public sealed class TrustedClock : ITrustedClock
 {
     private readonly TimeProvider _time;

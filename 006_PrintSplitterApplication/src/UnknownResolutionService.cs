@@ -22,11 +22,11 @@ public sealed class UnknownResolutionService
         // The attempt must belong to this child. An attempt ID from another child in the batch is
         // reported as not found.
         var attempt = batch.Attempts.SingleOrDefault(item => item.Id == command.AttemptId && item.ChildJobId == child.Id) ?? throw new DomainValidationException(SR.Get("Infra.Common.AttemptNotFound"));
-        if (child.Status != ChildJobStatus.UnknownPrinterState || attempt.Status != AttemptStatus.IndeterminatePrint) throw new DomainValidationException(SR.Get("AppSvc.Unknown.OnlyUnknownAllowed"));
+        if (child.Status != ChildJobStatus.Unknown || attempt.Status != AttemptStatus.Unknown) throw new DomainValidationException(SR.Get("AppSvc.Unknown.OnlyUnknownAllowed"));
         var now = _timeProvider.GetUtcNow();
         var eventType = command.Resolution.ToString();
         // For a reprint, the original keeps its unknown status and only a new job is added.
-        if (command.Resolution == UnknownResolution.PrintReplacementCopy)
+        if (command.Resolution == UnknownResolution.Reprint)
         {
             var replacement = child with
             {
@@ -34,7 +34,7 @@ public sealed class UnknownResolutionService
                 // A new physical-copy identity must not inherit assignment
                 // or status from the UNKNOWN occurrence.
                 AssignedPrinterId = null,
-                Status = ChildJobStatus.Queued,
+                Status = ChildJobStatus.Ready,
                 Sequence = batch.ChildJobs.Max(item => item.Sequence) + 1
             };
             await _store.AddChildJobAsync(replacement, NewEvent(command, child, attempt, now, eventType, SR.Get("AppSvc.Unknown.CreatedReprintEvent")), cancellationToken).ConfigureAwait(false);
@@ -42,7 +42,7 @@ public sealed class UnknownResolutionService
         }
         // Any resolution other than confirmed printed or a reprint closes the job as
         // RejectedOrFailed.
-        var resolved = command.Resolution == UnknownResolution.ClosedAsConfirmedPrinted ? ChildJobStatus.Printed : ChildJobStatus.RejectedOrFailed;
+        var resolved = command.Resolution == UnknownResolution.MarkCompleted ? ChildJobStatus.CompletedReported : ChildJobStatus.FailedConfirmed;
         StateTransitionGuard.Ensure(child.Status, resolved);
         await _store.UpdateChildJobAsync(child with { Status = resolved }, NewEvent(command, child, attempt, now, eventType, SR.Format("AppSvc.Unknown.ResolvedEvent", resolved)), cancellationToken).ConfigureAwait(false);
     }

@@ -7,7 +7,6 @@
  * the device identity, and all of them except followup submission also carry the grant id and
  * consent version.
  */
-using PrintSplitter.Domain.Authorization;
 
 namespace PrintSplitter.Application;
 

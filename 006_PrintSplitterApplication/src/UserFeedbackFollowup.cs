@@ -92,6 +92,18 @@ public static class UserFeedbackFollowupHistoryContract
         return bytes;
     }
 
+    public static UserFeedbackFollowupHistory Parse(byte[] utf8, UserFeedbackLookupRequest expected)
+    {
+        if (utf8.Length > MaximumResponseBytes) throw Invalid();
+        try
+        {
+            using var document = JsonDocument.Parse(utf8);
+            Exact(document.RootElement, "SchemaVersion", "SubmissionId", "LookupHash", "Receipt", "Entries");
+            return Validate(JsonSerializer.Deserialize<UserFeedbackFollowupHistory>(utf8)!, expected);
+        }
+        catch (JsonException) { throw Invalid(); }
+    }
+
     private static void Exact(JsonElement element, params string[] fields)
     {
         if (element.ValueKind != JsonValueKind.Object) throw Invalid();

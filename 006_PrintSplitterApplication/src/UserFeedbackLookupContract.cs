@@ -43,6 +43,10 @@ public static class UserFeedbackLookupContract
     /// consentVersion must be 1 to 80 characters and contain at least one non-whitespace character.
     /// </summary>
     private static void ValidateBinding(Guid grantId,string consentVersion,Guid submissionId) { if(grantId==Guid.Empty || submissionId==Guid.Empty || string.IsNullOrWhiteSpace(consentVersion) || consentVersion.Length>80) throw Invalid(); }
+    public static UserFeedbackLookupResponse ParseResponse(byte[] utf8,UserFeedbackLookupRequest expected)
+    { if(utf8.Length>MaximumResponseBytes) throw Invalid();
+      try { using var document=JsonDocument.Parse(utf8); ExactFields(document.RootElement,"SchemaVersion","SubmissionId","LookupHash","Receipt"); return ValidateResponse(JsonSerializer.Deserialize<UserFeedbackLookupResponse>(utf8)!,expected); }
+      catch(JsonException) { throw Invalid(); } }
     private static void ExactFields(JsonElement node,params string[] fields) { if(node.ValueKind!=JsonValueKind.Object) throw Invalid(); var seen=new HashSet<string>(StringComparer.Ordinal); foreach(var property in node.EnumerateObject()) if(Array.IndexOf(fields,property.Name)<0 || !seen.Add(property.Name)) throw Invalid(); if(seen.Count!=fields.Length) throw Invalid(); }
     private static DomainValidationException Invalid()=>new("FEEDBACK_LOOKUP_INVALID");
 }

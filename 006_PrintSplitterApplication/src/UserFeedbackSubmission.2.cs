@@ -155,6 +155,17 @@ public static class UserFeedbackFollowupContract
             .SerializeToUtf8Bytes(ValidateReceipt(receipt,expected));
         if(bytes.Length>MaximumReceiptBytes) throw Invalid(); return bytes;
     }
+    public static UserFeedbackFollowupReceipt ParseReceipt(byte[]utf8,UserFeedbackFollowupRequest expected)
+    {
+        if(utf8.Length>MaximumReceiptBytes) throw Invalid();
+        try
+        {
+            using var document=System.Text.Json.JsonDocument.Parse(utf8);
+            Exact(document.RootElement,"SchemaVersion","FollowupId","RequestHash","ReceivedAtUtc");
+            return ValidateReceipt(System.Text.Json.JsonSerializer.Deserialize<UserFeedbackFollowupReceipt>(utf8)!,expected);
+        }
+        catch(System.Text.Json.JsonException) { throw Invalid(); }
+    }
     /// <summary>
     /// Requires an object in which each listed name appears exactly once and no other name appears.
     /// When the listed names are distinct, the final count check means all of them were present.

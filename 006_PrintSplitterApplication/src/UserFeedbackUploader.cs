@@ -85,6 +85,24 @@ public static class UserFeedbackTransportContract
             consentVersion.Length > 80) throw Invalid();
     }
 
+    /// <summary>Reads a receipt that must answer exactly this request.</summary>
+    public static UserFeedbackReceipt ParseReceipt(byte[] utf8, UserFeedbackRequest request)
+    {
+        if (utf8.Length > MaximumReceiptBytes) throw Invalid();
+        try
+        {
+            using var document = JsonDocument.Parse(utf8);
+            ExactFields(document.RootElement, "SchemaVersion", "SubmissionId", "ReceiptId", "RequestHash", "ReceivedAtUtc");
+            var receipt = JsonSerializer.Deserialize<UserFeedbackReceipt>(utf8);
+            if (receipt is null || receipt.SchemaVersion != 1 || receipt.SubmissionId != request.Submission.SubmissionId ||
+                receipt.ReceiptId == Guid.Empty ||
+                receipt.RequestHash != RequestHash(request.GrantId, request.ConsentVersion, request.Submission))
+                throw Invalid();
+            return receipt;
+        }
+        catch (JsonException) { throw Invalid(); }
+    }
+
     private static void ExactFields(JsonElement node, params string[] names)
     {
         if (node.ValueKind != JsonValueKind.Object) throw Invalid();

@@ -128,7 +128,7 @@ public static class WebSessionContract
         {
             // Recorded must have revision 0, only AwaitingYourConfirmation carries a candidate fix
             // version, and that version must pass ValidVersion.
-            if (!Enum.IsDefined(status.State) || status.IssueRevision < 0 || (status.State == UserFeedbackProcessing.Recorded && status.IssueRevision != 0) || (status.State == UserFeedbackProcessing.AwaitingYourConfirmation && !ValidVersion(status.CandidateFixVersion)) || (status.State != UserFeedbackProcessing.AwaitingYourConfirmation && status.CandidateFixVersion is not null)) throw Invalid();
+            if (!Enum.IsDefined(status.State) || status.IssueRevision < 0 || (status.State == UserFeedbackProcessing.Received && status.IssueRevision != 0) || (status.State == UserFeedbackProcessing.AwaitingYourConfirmation && !ValidVersion(status.CandidateFixVersion)) || (status.State != UserFeedbackProcessing.AwaitingYourConfirmation && status.CandidateFixVersion is not null)) throw Invalid();
         }
         return view;
     }

@@ -6,6 +6,7 @@
  * internal beta builds get their own fixed folders under local app data. Only a plain release
  * build uses the default paths with simulation turned off.
  */
+using System.IO;
 using PrintSplitter.Infrastructure;
 
 namespace PrintSplitter.App.Services;
@@ -13,6 +14,18 @@ namespace PrintSplitter.App.Services;
 public sealed record ClientLaunchProfile(AppPaths Paths, bool SimulationOnly, bool SmokeTest,
     bool InternalBetaBuild = false, bool VisibleAcceptance = false)
 {
+    /// <summary>
+    /// The build flavour comes from the build: a Debug build is a development build, a Release
+    /// build the plain release.
+    /// </summary>
+    public static ClientLaunchProfile Parse(string[] args) => Parse(args, DevelopmentBuild);
+
+#if DEBUG
+    private const bool DevelopmentBuild = true;
+#else
+    private const bool DevelopmentBuild = false;
+#endif
+
     /// <summary>Production uses the already-resolved AppPaths; non-production modes remain isolated and simulation-only.</summary>
     public static ClientLaunchProfile Parse(string[] args, bool developmentBuild, bool internalBetaBuild = false)
     {

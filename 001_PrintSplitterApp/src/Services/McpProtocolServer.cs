@@ -9,6 +9,7 @@
  * listings are built once as static JSON trees and deep-cloned for each reply.
  */
 using System.Collections.Concurrent;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;

@@ -9,6 +9,13 @@ using PrintSplitter.Application;
 
 namespace PrintSplitter.App.Services;
 
+/// <summary>
+/// Stopped: pending work paused and drained, exit allowed. Waiting: the observation timed out with
+/// submissions still suspended. Returned: the close was given up. Busy: another observation runs.
+/// Blocked: the drain failed or refused exit.
+/// </summary>
+public enum PrintShutdownState { Stopped, Waiting, Returned, Busy, Blocked }
+
 /// <summary>Time-limited observer for application close; it never assumes physical printer acceptance.</summary>
 public sealed class PrintShutdownCoordinator
 {
@@ -136,7 +143,7 @@ public sealed class PrintShutdownCoordinator
             }
             PrintShutdownDrainResult drain = await observedDrain;
             // Only a drain result that allows exit may permit process exit.
-            return drain.CanExit ? PrintShutdownState.Ready : PrintShutdownState.Blocked;
+            return drain.CanExit ? PrintShutdownState.Stopped : PrintShutdownState.Blocked;
         }
         catch
         {

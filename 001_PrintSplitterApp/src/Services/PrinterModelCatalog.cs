@@ -14,7 +14,12 @@ using System.Text.Json.Serialization;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PrintSplitter.Tests")]
+
 namespace PrintSplitter.App.Services;
+
+/// <summary>Print technology of a catalog model; Unknown is the unset value and never a valid row.</summary>
+public enum PrinterTechnology { Unknown, Laser, Inkjet, DotMatrix, Thermal }
 
 /// <summary>Printer model matched by driver name or hardware ID.</summary>
 internal sealed record PrinterModel(
@@ -23,7 +28,7 @@ internal sealed record PrinterModel(
     PrinterTechnology Technology,
     string[] DriverAliases,
     string[] HardwareIds,
-    PrinterOutputFace OutputFace = PrinterOutputFace.Unknown)
+    OutputFace OutputFace = PrintSplitter.Domain.OutputFace.Unconfirmed)
 {
     /// <summary>
     /// Parse also uses this as the uniqueness key, so two rows whose brand and model differ only in
@@ -46,6 +51,8 @@ internal sealed record PrinterModelCatalog(int Schema, int Version, PrinterModel
     /// type initialization failure.
     /// </summary>
     internal static PrinterModelCatalog BuiltIn { get; } = LoadBuiltIn();
+    /// <summary>The key that signs published catalog files: the installed release key.</summary>
+    internal static string PublicKeyPem => ApprovedBetaKeys.InstalledReleasePublicKeys["ps-installed-release-20261018-01"];
     /// <summary>
     /// Web defaults match property names case-insensitively in camelCase, and the converter lets
     /// enum values be read by name.

@@ -27,6 +27,16 @@ public interface IAppDialogService
     string? PickPrintBackupFile() => null;
 }
 
+public interface IPagePreviewPresenter
+{
+    void ShowPagePreview(ReadOnlyPagePreviewViewModel preview);
+}
+
+public interface IOfficeCleanupRecoveryPresenter
+{
+    void OpenOfficeCleanupRecovery();
+}
+
 public sealed class WpfDialogService : IAppDialogService, IPagePreviewPresenter, IOfficeCleanupRecoveryPresenter
 {
     public void OpenOfficeCleanupRecovery()

@@ -639,60 +639,13 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The catalog, generation and pin are captured before any await, so the download is checked
-    /// against the catalog the operator consented to, even if a newer check runs meanwhile.
+    /// The download and its checks run in DownloadUpdateAsync inside a feedback operation, so
+    /// withdrawing the download consent cancels them through that operation's token.
     /// </summary>
     private async Task PrepareUpdateAsync()
     {
         if (!CanPrepareUpdate) { return; }
-        var catalog = _currentUpdateCatalog!;
-        var generation = _updateCatalogGeneration;
-        var pin = _activation!.UpdateSignerThumbprint!;
-        await FeedbackOperation(async cancellationToken =>
-        {
-            if (_activation?.Client is not IControlledUpdateDownloadTransport transport)
-            {
-                throw new DomainValidationException("LICENSE_UPDATE_UNAVAILABLE");
-            }
-            var binding = await FeedbackBinding(cancellationToken);
-            using var identity = await new WindowsDeviceIdentityStore(_paths.RootDirectory).LoadAsync(cancellationToken);
-            var package = await transport.DownloadUpdatePackageAsync(
-                identity, binding.GrantId, catalog, _paths.StagedUpdatesDirectory, cancellationToken);
-            try
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                // The binding and generation are compared again after the download, as in the
-                // check command.
-                if (await FeedbackBinding(cancellationToken) != binding || generation != _updateCatalogGeneration)
-                {
-                    return;
-                }
-                package.EnsureDoesNotExpire(catalog.ExpiresAtUtc);
-                var verifier = LicensingRuntime.CreateUpdateSignatureVerifier(pin);
-                if (!await verifier.VerifyDetachedAsync(
-                        package.ManifestBytes, package.ManifestSignature, cancellationToken) ||
-                    !await verifier.VerifyDetachedAsync(
-                        package.PayloadBytes, package.PayloadSignature, cancellationToken))
-                {
-                    throw new DomainValidationException("LICENSE_UPDATE_SIGNATURE_INVALID");
-                }
-                package.ValidateInstallerAuthenticode();
-                package.Verify(catalog, pin);
-                _preparedUpdate = package;
-                NotifyUpdatePreparation();
-                UpdateCatalogStatus = Domain.Localization.SR.Format("Vm.Updates.Prepared", package.ManifestVersion);
-                _dialogs.ShowInformation(Domain.Localization.SR.Get("Vm.Updates.PreparedTitle"),
-                    Domain.Localization.SR.Format("Vm.Updates.PreparedMsg", package.ManifestVersion));
-            }
-            catch
-            {
-                // Delete the package immediately when any post-download check fails. It was
-                // never accepted as prepared and must not remain in the staging folder.
-                package.Dispose();
-                // Rethrows the original exception so FeedbackOperation receives it unchanged.
-                throw;
-            }
-        });
+        await FeedbackOperation(DownloadUpdateAsync);
     }
     #endregion
 

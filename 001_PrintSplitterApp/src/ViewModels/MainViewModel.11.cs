@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public bool ShowQueueStartBanner => _currentBatchId is not null
         && _activeExecution is null
-        && _currentBatchStatus is BatchStatus.Queued or BatchStatus.Paused;
+        && _currentBatchStatus is BatchStatus.Frozen or BatchStatus.Paused;
 
     /// <summary>
     /// Any status other than Paused gets the saved wording. That includes statuses for which the
@@ -44,7 +44,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Counts only jobs that are still waiting or in progress (Queued, Held, Paused, Printing);
     /// jobs in any other status are left out of the badge.
     /// </summary>
-    public int QueueBadgeCount => QueueJobs.Count(job => job.Job.Status is ChildJobStatus.Queued or ChildJobStatus.Held or ChildJobStatus.Paused or ChildJobStatus.Printing);
+    public int QueueBadgeCount => QueueJobs.Count(job => job.Job.Status is ChildJobStatus.Ready or ChildJobStatus.Submitted or ChildJobStatus.Pending or ChildJobStatus.Processing);
 
     public bool HasQueueBadge => QueueBadgeCount > 0;
 
@@ -561,7 +561,7 @@ public sealed partial class MainViewModel : ObservableObject
         Sources.Count == 1
         && Path.GetExtension(Sources[0].Path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)
         && Sources[0].Copies > 0
-        && Sources[0].GroupingMode.Value == PrintSplitter.Domain.PrintGroupingMode.Together
+        && Sources[0].GroupingMode.Value == PrintSplitter.Domain.PrintGroupingMode.WholeDocument
         && SelectedFinishing.Value == FinishingMode.None
         && !IncludeSeparator
         && string.IsNullOrWhiteSpace(PaperSource)

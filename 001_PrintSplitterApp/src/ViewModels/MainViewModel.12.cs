@@ -163,7 +163,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private sealed class ViewModelLicenseStatusProvider(MainViewModel owner) : IMcpLicenseStatusProvider
     {
-        public Task<(string Source, string Status, DateTimeOffset? Expires)> GetStatusAsync(
+        public Task<(string State, string DisplayText, DateTimeOffset? LeaseExpiresAt)> GetStatusAsync(
             CancellationToken cancellationToken = default) =>
             owner.GetMcpLicenseStatusAsync(cancellationToken);
     }

@@ -17,8 +17,6 @@ namespace PrintSplitter.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    private sealed record ArrayReview(int Version, ArrayDevice[] Devices);
-
     private sealed record PrintDefaults(string Paper, DuplexMode Duplex, PrintColorMode Color, string PrinterId);
 
     private async Task ShowSeparatorPreviewAsync(CancellationToken cancellationToken)

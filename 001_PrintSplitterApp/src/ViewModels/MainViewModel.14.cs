@@ -1,10 +1,9 @@
 /*
  * Stages and verifies signed update packages, builds the paper-loading summary shown before a run,
- * folds printer progress callbacks into batch totals, and wires up diagnostic capture and upload.
- * The update download uses a catalog generation counter, and it re-checks confirmation, expiry and
- * the feedback binding after each await, so a stale catalog is never published. Progress state
- * lives under `_progressSync`, and property-change events are raised only after the lock is
- * released. Diagnostic upload starts only once policy, capture and consent all allow it.
+ * and folds printer progress callbacks into batch totals. The update download uses a catalog
+ * generation counter, and it re-checks confirmation, expiry and the feedback binding after each
+ * await, so a stale catalog is never published. Progress state lives under `_progressSync`, and
+ * property-change events are raised only after the lock is released.
  */
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
@@ -27,7 +26,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The generation is captured once, so that if the catalog is replaced during any await
         // below, the comparisons fail and the method abandons the download.
         var generation = _updateCatalogGeneration;
-        var catalog = _availableUpdate
+        var catalog = _currentUpdateCatalog
             ?? throw new DomainValidationException("UPDATE_CATALOG_MISSING");
         // This flag is set before the try, so the finally clears it, resets the confirmation and
         // notifies on every exit, including the early returns.
@@ -95,7 +94,7 @@ public sealed partial class MainViewModel : ObservableObject
             // which disposes the staged package.
             await Task.Run(() => WindowsUpdatePublisherVerifier.VerifyAsync(
                 staged,
-                _pin,
+                _activation!.UpdateSignerThumbprint!,
                 cancellationToken), cancellationToken);
             await Task.Run(() => WindowsUpdatePackageIdentityVerifier.VerifyAsync(
                 staged,
@@ -145,7 +144,7 @@ public sealed partial class MainViewModel : ObservableObject
         IEnumerable<PrintChildJob> jobs, int selectedPrinterCount)
         => string.Join(
             Environment.NewLine + Environment.NewLine,
-            jobs.GroupBy(job => (job.RequiredPaperSize, job.RequiredTray))
+            jobs.GroupBy(job => (RequiredPaperSize: job.Settings.PaperSize, RequiredTray: job.Settings.PaperSource))
                 .Select(group =>
                 {
                     var candidateCounts = group
@@ -187,7 +186,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // Remove lets each job settle only once, so repeated Completed callbacks or
                 // unknown job ids leave the totals unchanged.
-                if (progress.ChildStatus == ChildJobStatus.Completed &&
+                if (progress.ChildStatus == ChildJobStatus.CompletedReported &&
                     _remainingJobImpressions.Remove(jobId, out var remaining))
                 {
                     _completedImpressions += remaining;
@@ -212,55 +211,5 @@ public sealed partial class MainViewModel : ObservableObject
         // is held.
         if (overallChanged) OnPropertyChanged(nameof(OverallPercent));
         if (textChanged) OnPropertyChanged(nameof(ProgressText));
-    }
-
-    private void AuditDiagnostics()
-    {
-        // With an unwritable root no runtime is created, so TryStartDiagnosticUploadAsync exits
-        // early because `_diagnosticRuntime` is null.
-        if (!_paths.IsUserWritable)
-        {
-            PrivacyStatus = SR.Get("Vm.Main.DiagnosticsDisabledUnusable");
-            return;
-        }
-        AppLifecycleDiagnostics.Initialize(_paths.RootDirectory);
-        var runtime = new DiagnosticRuntime(_paths.RootDirectory);
-        _diagnosticRuntime = runtime;
-        // Startup diagnostics may be written before the user has viewed the
-        // notice. Queuing is allowed; dispatch is not enabled until consent.
-        runtime.PreserveStartupFailures();
-        // Without an activation policy, a fresh policy built from the current time supplies the
-        // capture setting.
-        var capture = _activationPolicy == null
-            ? new ActivationClientPolicy(DateTimeOffset.UtcNow).DiagnosticCapture
-            : _activationPolicy.DiagnosticCapture;
-        runtime.ApplyPolicy(capture, DiagnosticVerificationConsentAccepted,
-            _activationPolicy?.DiagnosticVerificationAvailable == true);
-        var outbox = new SqliteDiagnosticOutbox(_paths.DatabasePath);
-        var transport = _activation.Client as IDiagnosticTransport;
-        // An uploader is created only when the activation client also implements
-        // IDiagnosticTransport.
-        if (transport != null)
-        {
-            _diagnosticUploader = new DiagnosticUploader(
-                outbox, new WindowsDeviceIdentityStore(_paths.RootDirectory),
-                hash => new WindowsProtectedLicenseStore(_paths.RootDirectory, hash),
-                transport, _activation.PublicKeys);
-        }
-        PrivacyStatus = SR.Get("Privacy.Diagnostics.Status");
-        OnPropertyChanged(nameof(CanCreateDiagnosticBundle));
-        OnPropertyChanged(nameof(CanStartDiagnosticUpload));
-        // The start is fire-and-forget; its conditions decide whether anything runs.
-        _ = TryStartDiagnosticUploadAsync();
-    }
-
-    private async Task TryStartDiagnosticUploadAsync()
-    {
-        // All four conditions must hold, otherwise the method returns without starting anything.
-        if (!CanReadActivationPolicy || _diagnosticRuntime?.CaptureEnabled != true ||
-            DiagnosticVerificationConsentAccepted == false ||
-            _activationPolicy?.DiagnosticVerificationAvailable != true) return;
-        await _diagnosticRuntime.StartAsync(CancellationToken.None);
-        OnPropertyChanged(nameof(CanStartDiagnosticUpload));
     }
 }

@@ -93,8 +93,8 @@ public sealed partial class MainViewModel : ObservableObject
                 && _activationPolicy?.DiagnosticVerificationAvailable == true
                 && _dialogs.Confirm(SR.Get("Vm.Diag.ConfirmTitle"), SR.Get("Vm.Diag.ConfirmBody")))
             {
-                var evidenceId = await _runtime.RecordConnectivityVerificationAsync(
-                        DiagnosticContext(), browserOpenAttempted: true, CancellationToken.None);
+                var evidenceId = await _diagnostics!.RecordConnectivityVerificationAsync(
+                        DiagnosticContext(), confirmed: true, CancellationToken.None);
                 // The checkbox resets after a save and after a failure, so each save needs a fresh
                 // tick.
                 DiagnosticVerificationConsentAccepted = false;

@@ -8,6 +8,7 @@
  * settings, and guidance reads the latest record back. The capability properties recompute the
  * assessment from the selected printers on every read.
  */
+using System.IO;
 using PrintSplitter.App.Services;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
@@ -212,7 +213,7 @@ public sealed partial class MainViewModel : ObservableObject {
         {
             ViewModels.PoolCapabilitySeverity.Ok => "Ok",
             ViewModels.PoolCapabilitySeverity.Warning => "Warning",
-            ViewModels.PoolCapabilitySeverity.Error => "Error",
+            ViewModels.PoolCapabilitySeverity.Critical => "Error",
             _ => "None"
         };
 

@@ -295,14 +295,14 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public string QueueBatchStatus => _currentBatchStatus switch
     {
-        BatchStatus.Ready when _activeExecution is not null => SR.Get("Vm.Main.QueueStarting"),
-        BatchStatus.Ready => _currentQueueIsSimulation
+        BatchStatus.Frozen when _activeExecution is not null => SR.Get("Vm.Main.QueueStarting"),
+        BatchStatus.Frozen => _currentQueueIsSimulation
             ? SR.Get("Vm.Main.QueueSavedSim") : SR.Get("Vm.Main.QueueSavedPhysical"),
         BatchStatus.Running => _currentQueueIsSimulation
             ? SR.Get("Vm.Main.QueueRunningSim") : SR.Get("Vm.Main.QueueRunningPhysical"),
         BatchStatus.Paused => SR.Get("Vm.Main.QueuePaused"),
-        BatchStatus.NeedsInput => SR.Get("Vm.Main.QueueNeedsAttention"),
-        BatchStatus.Completed => _currentQueueIsSimulation
+        BatchStatus.NeedsAttention => SR.Get("Vm.Main.QueueNeedsAttention"),
+        BatchStatus.CompletedReported => _currentQueueIsSimulation
             ? SR.Get("Vm.Main.QueueCompletedSim") : SR.Get("Vm.Main.QueueCompletedPhysical"),
         BatchStatus.Cancelled => SR.Get("Vm.Main.QueueCancelled"),
         BatchStatus.Archived => SR.Get("Vm.Main.QueueArchived"),
@@ -326,7 +326,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// or-pattern applies to _currentBatchStatus alone.
     /// </summary>
     public bool CanStart => !UiAdmissionSealed && !IsBusy && _currentBatchId.HasValue
-                         && _currentBatchStatus is BatchStatus.Ready or BatchStatus.Paused or BatchStatus.NeedsInput;
+                         && _currentBatchStatus is BatchStatus.Frozen or BatchStatus.Paused or BatchStatus.NeedsAttention;
     public bool CanOpenHistory => !UiAdmissionSealed && !IsBusy && SelectedHistory is not null;
     /// <summary>
     /// Pause and cancel depend only on an active execution, so they stay available while IsBusy is

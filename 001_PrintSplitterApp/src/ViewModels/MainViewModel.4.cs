@@ -94,9 +94,9 @@ public sealed partial class MainViewModel : ObservableObject
                     child.EstimatedImpressions,
                     string.Join("、", child.CandidatePrinterIds),
                     child.Settings.CapabilitySignature,
-                    child.Unit is null || child.Unit.Mode == PrintGroupingMode.Whole
+                    child.Unit is null || child.Unit.Mode == PrintGroupingMode.WholeDocument
                         ? SR.Get("Vm.Rows.WholeDocument")
-                        : child.Unit.Mode == PrintGroupingMode.Independent
+                        : child.Unit.Mode == PrintGroupingMode.IndependentPages
                             ? SR.Get("Vm.Main.UnitIndependentShort")
                             : SR.Format("AppSvc.Assembly.UnitPagesPerSet", child.Unit.Start, child.Unit.End),
                     child.Unit?.BlankPagesAfter ?? 0,
@@ -205,9 +205,9 @@ public sealed partial class MainViewModel : ObservableObject
         NotifyUiState();
         try
         {
-            // `PhysicalPrintConfirmed` is true only for a confirmed physical batch; simulated
+            // `PhysicalSubmissionAuthorized` is true only for a confirmed physical batch; simulated
             // batches always pass false.
-            var command = new StartBatchCommand(batchId, PhysicalPrintConfirmed: physicalConfirmed);
+            var command = new StartBatchCommand(batchId, PhysicalSubmissionAuthorized: physicalConfirmed);
             _activeExecutionTask = _activeExecution.StartAsync(command);
             var result = await _activeExecutionTask.ConfigureAwait(true);
             await RefreshQueueAsync(batchId).ConfigureAwait(true);
@@ -445,7 +445,7 @@ public sealed partial class MainViewModel : ObservableObject
             _remainingJobImpressions.Clear();
             foreach (var job in snapshot.ChildJobs)
             {
-                if (job.Status == ChildJobStatus.Succeeded)
+                if (job.Status == ChildJobStatus.CompletedReported)
                 {
                     _completedImpressions += job.EstimatedImpressions;
                 }

@@ -126,7 +126,7 @@ public sealed partial class MainViewModel : ObservableObject
                 UserFeedbackProcessing.Received => SR.Get("Vm.Feedback.ProcReceived"),
                 UserFeedbackProcessing.UnderReview => SR.Get("Vm.Feedback.ProcUnderReview"),
                 UserFeedbackProcessing.Reproduced => SR.Get("Vm.Feedback.ProcReproduced"),
-                UserFeedbackProcessing.AwaitingConfirmation => SR.Get("Vm.Feedback.ProcAwaitingConfirm"),
+                UserFeedbackProcessing.AwaitingYourConfirmation => SR.Get("Vm.Feedback.ProcAwaitingConfirm"),
                 null => SR.Get("Vm.Feedback.ProcNotFound"),
                 _ => throw new DomainValidationException("FEEDBACK_STATUS_INVALID")
             };
@@ -173,9 +173,9 @@ public sealed partial class MainViewModel : ObservableObject
                 var version = entry.TestedVersion;
                 var outcome = entry.Outcome switch
                 {
-                    UserFeedbackFollowupOutcome.Resolved => SR.Get("Vm.Feedback.OutcomeResolved"),
+                    UserFeedbackFollowupOutcome.ConfirmedResolved => SR.Get("Vm.Feedback.OutcomeResolved"),
                     UserFeedbackFollowupOutcome.StillFailing => SR.Get("Vm.Feedback.OutcomeStillFailing"),
-                    UserFeedbackFollowupOutcome.Unable => SR.Get("Vm.Feedback.OutcomeUnable"),
+                    UserFeedbackFollowupOutcome.UnableToVerify => SR.Get("Vm.Feedback.OutcomeUnable"),
                     _ => throw new DomainValidationException("FEEDBACK_FOLLOWUP_HISTORY_INVALID")
                 };
                 // "u" formats the time as universal sortable text, like the received column of the
@@ -294,7 +294,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private string FieldConsentVersion => _fieldConfiguration?.ServiceDisclosure?.ConsentVersion ?? "ps-field-results-20261017-v1";
     public IReadOnlyList<string> FieldCaseOptions { get; private set; } = [];
-    public IReadOnlyList<FieldTestOutcome> FieldOutcomeOptions { get; } = [FieldTestOutcome.PrintedNormally, FieldTestOutcome.RecoverableFailure, FieldTestOutcome.TerminalFailure, FieldTestOutcome.DriverStallAborted];
+    public IReadOnlyList<FieldTestOutcome> FieldOutcomeOptions { get; } = [FieldTestOutcome.Passed, FieldTestOutcome.Failed, FieldTestOutcome.Blocked, FieldTestOutcome.DriverStallAborted];
     /// <summary>
     /// Changing the case, outcome or duration clears the confirmation, so a result must be
     /// confirmed again after any edit.

@@ -202,13 +202,13 @@ public sealed partial class MainViewModel : ObservableObject
                 _fieldOutbox,
                 new WindowsDeviceIdentityStore(_paths.RootDirectory),
                 _fieldAuthorization!,
-                contentSource: _fieldConfiguration.ContentLease);
+                installedSource: _fieldConfiguration.ContentLease);
             // The first case is preselected, the outcome reset to NotObserved and confirmation
             // cleared, so a result always needs a fresh confirmation for the new plan.
             FieldCaseOptions = _fieldStage.Assignment.CaseIds;
             OnPropertyChanged(nameof(FieldCaseOptions));
             FieldSelectedCase = FieldCaseOptions[0];
-            FieldSelectedOutcome = FieldTestOutcome.NotObserved;
+            FieldSelectedOutcome = FieldTestOutcome.NotRun;
             FieldResultConfirmed = false;
             // The plan id is formatted with D (hyphenated groups) and the expiry with O
             // (round-trip ISO 8601).
@@ -248,7 +248,7 @@ public sealed partial class MainViewModel : ObservableObject
             FieldSelectedCase,
             FieldSelectedOutcome,
             FieldDurationMilliseconds,
-            cancellationToken: _fieldLifetime.Token).ConfigureAwait(true);
+            ct: _fieldLifetime.Token).ConfigureAwait(true);
         // Confirmation is cleared after each save, so recording another result requires confirming
         // again.
         FieldResultConfirmed = false;
@@ -648,7 +648,7 @@ public sealed partial class MainViewModel : ObservableObject
         UserFeedbackStatusResponse result)
     {
         UserFeedbackProcessingStatus? processing = result.Processing;
-        if (processing?.State == UserFeedbackProcessing.Resolved)
+        if (processing?.State == UserFeedbackProcessing.AwaitingYourConfirmation)
         {
             string? candidateFixVersion = processing.CandidateFixVersion;
             if (candidateFixVersion is null
@@ -663,7 +663,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
         }
         MainViewModel.FeedbackCandidate? candidate = result.Receipt is { } receipt
-            && result.Processing is { State: UserFeedbackProcessing.Resolved } processingStatus
+            && result.Processing is { State: UserFeedbackProcessing.AwaitingYourConfirmation } processingStatus
             && processingStatus.CandidateFixVersion is { } resolvedCandidateFixVersion
             ? new MainViewModel.FeedbackCandidate(
                 binding,
@@ -756,7 +756,7 @@ public sealed partial class MainViewModel : ObservableObject
                 row.Business.FollowupId,
                 row.Business.IssueRevision,
                 row.Business.TestedVersion,
-                OutcomeName(row.Business.Outcome),
+                FeedbackOutcomeLabel(row.Business.Outcome),
                 row.Paused
                     ? SR.Get("Vm.Feedback.StatePaused")
                     : SR.Get("Vm.Feedback.StatePending")));
@@ -767,7 +767,7 @@ public sealed partial class MainViewModel : ObservableObject
                 row.Business.FollowupId,
                 row.Business.IssueRevision,
                 row.Business.TestedVersion,
-                OutcomeName(row.Business.Outcome),
+                FeedbackOutcomeLabel(row.Business.Outcome),
                 SR.Get("Vm.Feedback.StateReceived")));
         }
     }

@@ -87,7 +87,7 @@ public sealed partial class MainViewModel : ObservableObject
         // One choice is added per distinct family, not per engine, and any family other than WPS
         // gets the Microsoft Office label.
         foreach (var family in _engines.Select(engine => engine.Family).Distinct())
-            OfficeEngineChoices.Add(new(family == OfficeEngineFamily.WpsOffice ? SR.Get("Vm.Office.EngineWps") : SR.Get("Vm.Office.EngineMsOffice"), family));
+            OfficeEngineChoices.Add(new(family == OfficeEngineFamily.Wps ? SR.Get("Vm.Office.EngineWps") : SR.Get("Vm.Office.EngineMsOffice"), family));
         OfficeStatus = _engines.Count == 0 ? SR.Get("Vm.Office.NoEngineFound") : SR.Get("Vm.Office.EnginesDetected");
     }
 
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (_normalizer is null || SelectedOfficeEngine is null) throw new DomainValidationException(SR.Get("Vm.Office.SelectEngineFirst"));
             // Only .docx and .xlsx are checked explicitly, so every other Office extension is
             // treated as PowerPoint.
-            var kind = Path.GetExtension(source.Path).ToLowerInvariant() switch { ".docx" => OfficeDocumentKind.Word, ".xlsx" => OfficeDocumentKind.Excel, _ => OfficeDocumentKind.PowerPoint };
+            var kind = Path.GetExtension(source.Path).ToLowerInvariant() switch { ".docx" => OfficeDocumentKind.Docx, ".xlsx" => OfficeDocumentKind.Xlsx, _ => OfficeDocumentKind.Pptx };
             // The engine must match both the selected family and the document kind; a family with
             // no component for this kind fails the whole preparation.
             var engine = _engines.FirstOrDefault(e => e.Family == SelectedOfficeEngine.Value && e.Kind == kind) ?? throw new DomainValidationException(SR.Get("Vm.Office.EngineMissingComponent"));
@@ -378,46 +378,6 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    private async Task LoadPreviewPageAsync(CancellationToken cancellationToken)
-    {
-        // Pages can be rendered only while the preview matches the current settings.
-        if (_normalizer is null || SelectedPreviewDocument is null || !PreviewCurrent)
-            throw new DomainValidationException(SR.Get("Vm.Office.NoPreviewForPages"));
-        OfficeStatus = SR.Get("Vm.Office.RenderingPreview");
-        // Cancels any earlier render so only the newest request updates the image.
-        _previewLoading?.Cancel();
-        // The linked source lets either the caller or a newer render request stop this one.
-        using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        _previewLoading = linkedTokenSource;
-        try
-        {
-            // The page is requested at 1200; the displayed page size is then estimated from the
-            // returned bitmap's pixel width.
-            PreviewPageImage = await _normalizer.RenderPageAsync(SelectedPreviewDocument.Path,
-                SelectedPreviewDocument.PageNumber, 1200, linkedTokenSource.Token);
-            PreviewCurrentPageIsCut = PreviewDocumentCutAt(SelectedPreviewDocument.PageNumber, CurrentPreviewPageSize, SelectedPreviewDocument.Analysis);
-            CurrentPreviewPageSize = InferPreviewPageSizeDip(PreviewPageImage.PixelWidth, PreviewApproximateDpi, CurrentPreviewSettings.PaperSize);
-            NotifyPagePreviewState();
-            PreviewPageCaption = PreviewCurrentPageIsCut
-                ? SR.Format("Vm.Preview.PageCutCaption", SelectedPreviewDocument.FileName, SelectedPreviewDocument.PageNumber, FormatSpecialPreviewPageSize(CurrentPreviewPageSize))
-                : SR.Format("Vm.Preview.PageCaption", SelectedPreviewDocument.FileName, SelectedPreviewDocument.PageNumber);
-            OfficeStatus = SR.Get("Vm.Office.PreviewRenderedHint");
-        }
-        catch (OperationCanceledException) when (linkedTokenSource.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
-        {
-            throw new OperationCanceledException(SR.Get("Render.Office.PageCanceled"), linkedTokenSource.Token);
-        }
-        finally
-        {
-            // A newer call may already own the field, so it is cleared only if it still holds this
-            // source, which the using then disposes.
-            if (ReferenceEquals(_previewLoading, linkedTokenSource))
-            {
-                _previewLoading = null;
-            }
-        }
-    }
-
     private void NotifyOfficeState()
     {
         OnPropertyChanged(nameof(HasOfficeSources));
@@ -505,68 +465,8 @@ public sealed partial class MainViewModel : ObservableObject
         LastUiOperation = operation;
         // The consumer isn't awaited here; callers wait on Completion, which gets a result and
         // never faults, while failures are kept on the operation.
-        _ = ConsumeUiOperationAsync(operation, action, ownsBusy);
+        _ = RunUiOperationAsync(operation, action, ownsBusy);
         return operation.Completion.Task;
-    }
-
-    private async Task ConsumeUiOperationAsync(UiOperation operation,
-        Func<CancellationToken, Task> action, bool ownsBusy)
-    {
-        Exception? failure = null;
-        Exception? consumptionFailure = null;
-        try
-        {
-            if (ownsBusy) IsBusy = true;
-            // The token from the operation's cancellation source ties this action to shutdown
-            // cancellation.
-            await action(operation.Cancellation!.Token);
-            failure = null;
-        }
-        catch (OperationCanceledException exception) when (operation.Cancellation!.IsCancellationRequested)
-        {
-            failure = exception;
-        }
-        catch (Exception exception)
-        {
-            // A reported failure counts as handled; if reporting throws, both the original and the
-            // reporting error are kept.
-            try { await ReportFailureAsync(exception); failure = null; }
-            catch (Exception reportException) { failure = exception; consumptionFailure = reportException; }
-        }
-        finally
-        {
-            // The busy flag is reset even after a failure; an error from that reset is recorded
-            // without replacing an earlier one.
-            try { if (ownsBusy) IsBusy = false; } catch (Exception exception)
-            { failure ??= exception; consumptionFailure ??= exception; }
-        }
-
-        operation.Failure = failure;
-        // The source is disposed and nulled, so CaptureShutdownOperations sees a finished
-        // operation and doesn't cancel it.
-        operation.Cancellation.Dispose();
-        operation.Cancellation = null;
-        try
-        {
-            // Operations whose cancel or failure handling broke stay on the unsafe list for
-            // shutdown; clean ones are removed from it.
-            if (operation.CancellationFailure is not null || consumptionFailure is not null)
-            {
-                if (!_unsafeUiOperations.Contains(operation)) _unsafeUiOperations.Add(operation);
-            }
-            else _unsafeUiOperations.Remove(operation);
-            _pendingUiOperations.Remove(operation);
-            // Completion is set only after bookkeeping, so awaiters see final Failure and list
-            // state.
-            operation.Completion.TrySetResult();
-        }
-        catch (Exception exception)
-        {
-            operation.Failure ??= exception;
-            operation.ConsumptionFailure ??= consumptionFailure ?? exception;
-            operation.Completion.TrySetResult();
-            if (!_unsafeUiOperations.Contains(operation)) _unsafeUiOperations.Add(operation);
-        }
     }
 
     private UiOperation[] CaptureShutdownOperations()

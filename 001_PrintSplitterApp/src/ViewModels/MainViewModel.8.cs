@@ -9,6 +9,7 @@
  * the automatic flag and the last status persist in a small JSON preferences file.
  */
 using System.IO;
+using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;

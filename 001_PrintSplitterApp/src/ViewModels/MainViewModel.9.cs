@@ -76,10 +76,10 @@ public sealed partial class MainViewModel : ObservableObject
         _                           => PrintSplitter.Domain.Localization.SR.Get("Vm.Models.TechUnknown")
     };
 
-    private static string OutputFaceSuffix(PrinterOutputFace face) => face switch
+    private static string OutputFaceSuffix(OutputFace face) => face switch
     {
-        PrinterOutputFace.FaceUp   => PrintSplitter.Domain.Localization.SR.Get("Vm.Models.FaceUpSuffix"),
-        PrinterOutputFace.FaceDown => PrintSplitter.Domain.Localization.SR.Get("Vm.Models.FaceDownSuffix"),
+        OutputFace.FaceUp   => PrintSplitter.Domain.Localization.SR.Get("Vm.Models.FaceUpSuffix"),
+        OutputFace.FaceDown => PrintSplitter.Domain.Localization.SR.Get("Vm.Models.FaceDownSuffix"),
         _                          => string.Empty
     };
 
@@ -175,7 +175,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private async Task ValidateSavedArrayAsync(BatchSnapshot snapshot)
     {
-        if (!snapshot.ChildJobs.Any(job => job.Status is ChildJobStatus.Ready or ChildJobStatus.Warned)
+        if (!snapshot.ChildJobs.Any(job => job.Status is ChildJobStatus.Ready or ChildJobStatus.Pending)
             || snapshot.Batch.PrinterPool.Count < 2) return;
         var profiles = await _windowsCapabilities.GetPrintersAsync();
         // Only the first PrinterArrayReviewed event is consulted.
@@ -244,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject
     private IReadOnlyDictionary<Guid, string> PlanPreviewDevices(BatchPreview preview)
     {
         var printers = preview.SelectedPrinters.ToDictionary(printer => printer.PrinterId, printer => new
-        PrinterSchedulingSnapshot(printer.PrinterId, printer.IsOnline, 0, 0, new PrinterMetric(printer.PrinterId, 0, 1), 0),
+        PrinterSchedulingSnapshot(printer.PrinterId, printer.IsOnline, 0, 0, new PrinterMetric(printer.PrinterId, 0, 1, null), 0),
             StringComparer.OrdinalIgnoreCase);
         var assignments = new Dictionary<Guid, string>();
         // Jobs sharing source, copy range and unit key form one group and are all placed on one

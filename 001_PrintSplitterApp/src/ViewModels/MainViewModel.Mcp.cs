@@ -71,7 +71,7 @@ public sealed partial class MainViewModel
                 _windowsCapabilities, _simulatedCapabilities, _windowsGateway, _simulatedGateway,
                 _planner, _scheduler, new PrintSplitter.Infrastructure.HistoryExporter(_store), _submissionPolicy,
                 new ViewModelLicenseStatusProvider(this),
-                new WpfMcpApprovalPrompt(GetUiDispatcher, () => _mcpHost?.CurrentSettings.ApprovalTimeoutSeconds ?? 60, () => UiAdmissionSealed),
+                new WpfMcpApprovalPrompt(UiDispatcher, () => _mcpHost?.CurrentSettings.ApprovalTimeoutSeconds ?? 60, () => UiAdmissionSealed),
                 new ViewModelTemplateReader(_paths.RootDirectory),
                 new ViewModelPrinterAdvisor(this),
                 activityRelay,

@@ -168,7 +168,7 @@ public sealed partial class MainViewModel : ObservableObject
             // withdrawal. They are awaited in the finally block, so both are waited for even if
             // loading the identity or the store fails.
             Task? diagnosticStop = _diagnostics?.WithdrawAsync(CancellationToken.None);
-            Task feedbackStop = WithdrawFeedbackAsync();
+            Task feedbackStop = ClearFeedbackAndLocalFollowupsAsync();
             try
             {
                 WindowsDeviceIdentityStore identityStore = new(_paths.RootDirectory);
@@ -244,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject
         }), () => CanActivateLicense);
         RenewLicenseCommand = new AsyncRelayCommand(() => RunAsync(async () =>
         {
-            if (_renewal is not null) await _renewal.RunOnceAsync(CancellationToken.None, force: true);
+            if (_renewal is not null) await _renewal.RunOnceAsync(CancellationToken.None, waitForTurn: true);
             await ReadLocalLicenseStatusAsync();
         }), () => CanReadActivationPolicy);
         RecoverLicenseCommand = new AsyncRelayCommand(() => RunAsync(async () =>

@@ -8,6 +8,7 @@
  * AssemblyReviewService before reloading the queue. Templates are read and written through
  * TaskTemplateStore under the app's root directory.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using PrintSplitter.App.Services;
@@ -97,7 +98,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void InitializeWizardCommands()
     {
-        PreviewSeparatorCommand = new AsyncRelayCommand(() => RunDocumentAsync(PreviewSeparatorCoreAsync));
+        PreviewSeparatorCommand = new AsyncRelayCommand(() => RunDocumentAsync(ShowSeparatorPreviewAsync));
         // Sends the ids of ticked child jobs, the reason and the current manifest's fingerprint,
         // then clears local edits and reloads that batch.
         SaveAssemblySelectionCommand = new AsyncRelayCommand(() => RunAsync(async () =>
@@ -210,9 +211,9 @@ public sealed partial class MainViewModel : ObservableObject
                     var grouping = source.BuildGrouping();
                     // EveryNPages needs at least one page per set, CustomRanges needs range text,
                     // and ForceWholeDocument is allowed only with AllPages.
-                    if (grouping.Mode == PrintGroupingMode.EveryNPages && grouping.PagesPerSet < 1) throw new DomainValidationException(SR.Get("Vm.Wizard.PagesPerSetPositive"));
-                    if (grouping.Mode == PrintGroupingMode.CustomRanges && string.IsNullOrWhiteSpace(grouping.CustomRanges)) throw new DomainValidationException(SR.Get("Vm.Wizard.EnterCustomRanges"));
-                    if (source.ForceWholeDocument && grouping.Mode != PrintGroupingMode.AllPages) throw new DomainValidationException(SR.Get("Vm.Wizard.WholeJobGroupingConflict"));
+                    if (grouping.Mode == PrintGroupingMode.FixedPageSets && grouping.PagesPerSet < 1) throw new DomainValidationException(SR.Get("Vm.Wizard.PagesPerSetPositive"));
+                    if (grouping.Mode == PrintGroupingMode.CustomPageSets && string.IsNullOrWhiteSpace(grouping.CustomRanges)) throw new DomainValidationException(SR.Get("Vm.Wizard.EnterCustomRanges"));
+                    if (source.ForceWholeDocument && grouping.Mode != PrintGroupingMode.WholeDocument) throw new DomainValidationException(SR.Get("Vm.Wizard.WholeJobGroupingConflict"));
                 }
 
                 _wizardStep = 2;

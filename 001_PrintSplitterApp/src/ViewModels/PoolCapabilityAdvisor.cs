@@ -20,6 +20,12 @@ public sealed record PoolCapabilityAssessment(
     bool AllSupportColor,
     PrintSettings? SuggestedSafeSettings);
 
+/// <summary>How much of the selected pool can print the current settings: none selected, all, some, or none of them.</summary>
+public enum PoolCapabilitySeverity { None, Ok, Warning, Critical }
+
+/// <summary>A selected printer that fails the current settings, with the reasons its capability check gave.</summary>
+public sealed record IncompatiblePrinterDetail(string PrinterName, IReadOnlyList<string> Reasons);
+
 /// <summary>
 /// Evaluates capability profiles for currently selected printers and optionally proposes
 /// a conservative <see cref="PrintSettings"/> drawn from the intersection of capabilities.
@@ -70,7 +76,7 @@ public static class PrinterPoolCapabilityAdvisor
         // Each printer needs only one of the two edges, so a long-edge-only printer and a
         // short-edge-only printer together still report true.
         var duplexOk = selectedPrinters.All(p =>
-            p.DuplexModes.Contains(DuplexMode.DuplexLongEdge) || p.DuplexModes.Contains(DuplexMode.DuplexShortEdge));
+            p.DuplexModes.Contains(DuplexMode.TwoSidedLongEdge) || p.DuplexModes.Contains(DuplexMode.TwoSidedShortEdge));
 
         var colourOk = selectedPrinters.All(p => p.SupportsColor);
 
@@ -130,8 +136,8 @@ public static class PrinterPoolCapabilityAdvisor
 
         var duplex = selectedPrinters.All(p => p.DuplexModes.Contains(current.Duplex))
             ? current.Duplex
-            : selectedPrinters.All(p => p.DuplexModes.Contains(DuplexMode.Simplex))
-                ? DuplexMode.Simplex
+            : selectedPrinters.All(p => p.DuplexModes.Contains(DuplexMode.OneSided))
+                ? DuplexMode.OneSided
                 : (DuplexMode?)null;
 
         if (duplex is null)

@@ -34,10 +34,10 @@ public sealed class QueueJobViewModel
     /// Shows a dash when there is no attempt or no Windows job ID.
     /// </summary>
     public string WindowsJobId => LatestAttempt?.WindowsJobId?.ToString() ?? "—";
-    public bool NeedsAttention => Job.Status is ChildJobStatus.NeedsAttention or ChildJobStatus.Unknown;
+    public bool NeedsAttention => Job.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown;
     public bool IsUnknown => Job.Status == ChildJobStatus.Unknown;
     /// <summary>
     /// Unknown status flags attention but is not offered for manual reprint.
     /// </summary>
-    public bool CanManualReprint => Job.Status is ChildJobStatus.Failed or ChildJobStatus.NeedsAttention or ChildJobStatus.CancelledExternally or ChildJobStatus.CancelUnsupported;
+    public bool CanManualReprint => Job.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.CancelledConfirmed;
 }

@@ -75,8 +75,8 @@ public sealed class SourceItemViewModel : ObservableObject
         set { if (SetDraftProperty(ref _groupingMode, value)) { _changed(); OnPropertyChanged(nameof(ShowFixedGrouping)); OnPropertyChanged(nameof(ShowCustomGrouping)); OnPropertyChanged(nameof(GroupingHelp)); } }
     }
 
-    public bool ShowFixedGrouping => GroupingMode.Value == PrintGroupingMode.FixedPageCount;
-    public bool ShowCustomGrouping => GroupingMode.Value == PrintGroupingMode.Custom;
+    public bool ShowFixedGrouping => GroupingMode.Value == PrintGroupingMode.FixedPageSets;
+    public bool ShowCustomGrouping => GroupingMode.Value == PrintGroupingMode.CustomPageSets;
 
     /// <summary>
     /// The default arm covers Custom and any mode not listed above.
@@ -84,8 +84,8 @@ public sealed class SourceItemViewModel : ObservableObject
     public string GroupingHelp => GroupingMode.Value switch
     {
         PrintGroupingMode.WholeDocument => SR.Get("Vm.Rows.GroupingHelpWhole"),
-        PrintGroupingMode.PageIndependent => SR.Get("Vm.Rows.GroupingHelpIndependent"),
-        PrintGroupingMode.FixedPageCount => SR.Get("Vm.Rows.GroupingHelpFixed"),
+        PrintGroupingMode.IndependentPages => SR.Get("Vm.Rows.GroupingHelpIndependent"),
+        PrintGroupingMode.FixedPageSets => SR.Get("Vm.Rows.GroupingHelpFixed"),
         _ => SR.Get("Vm.Rows.GroupingHelpCustom")
     };
 
@@ -132,13 +132,13 @@ public sealed class SourceItemViewModel : ObservableObject
 
     /// <summary>
     /// With AllVisibleWorksheets set, the name list is null. Otherwise it holds the selected rows'
-    /// names, and is an empty array if none are ticked. Presenter notes are always requested.
+    /// names, and is an empty array if none are ticked. Page setup is always preserved.
     /// </summary>
     public NormalizeOptions BuildNormalizeOptions() => new(
         AllVisibleWorksheets ? null : Worksheets.Where(s => s.IsSelected).Select(s => s.Name).ToArray(),
         AllVisibleWorksheets,
         IncludeHiddenSlides,
-        IncludePresenterNotes: true,
+        PreservePageSetup: true,
         IncludeHiddenWorksheets,
         SeparateWorksheets);
 
@@ -149,9 +149,9 @@ public sealed class SourceItemViewModel : ObservableObject
     public static IReadOnlyList<Choice<PrintGroupingMode>> GroupingOptions { get; } = new[]
     {
         new Choice<PrintGroupingMode>(SR.Get("Vm.Rows.GroupingWhole"), PrintGroupingMode.WholeDocument),
-        new Choice<PrintGroupingMode>(SR.Get("Vm.Rows.GroupingIndependent"), PrintGroupingMode.PageIndependent),
-        new Choice<PrintGroupingMode>(SR.Get("Vm.Rows.GroupingFixed"), PrintGroupingMode.FixedPageCount),
-        new Choice<PrintGroupingMode>(SR.Get("Vm.Rows.GroupingCustom"), PrintGroupingMode.Custom)
+        new Choice<PrintGroupingMode>(SR.Get("Vm.Rows.GroupingIndependent"), PrintGroupingMode.IndependentPages),
+        new Choice<PrintGroupingMode>(SR.Get("Vm.Rows.GroupingFixed"), PrintGroupingMode.FixedPageSets),
+        new Choice<PrintGroupingMode>(SR.Get("Vm.Rows.GroupingCustom"), PrintGroupingMode.CustomPageSets)
     };
 }
 

@@ -88,36 +88,36 @@ public sealed class UserFeedbackDraftViewModel : ObservableObject
             new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaImport"), FeedbackArea.Import),
             new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaPreview"), FeedbackArea.Preview),
             new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaGrouping"), FeedbackArea.Grouping),
-            new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaPrinting"), FeedbackArea.PrintOutput),
+            new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaPrinting"), FeedbackArea.Printing),
             new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaAssembly"), FeedbackArea.Assembly),
             new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaAuth"), FeedbackArea.Authorization),
             new Choice<FeedbackArea>(SR.Get("Vm.Draft.AreaApp"), FeedbackArea.Application)]);
         Actions = Array.AsReadOnly([
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActImport"), FeedbackAction.ImportFile),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActEngine"), FeedbackAction.SelectEngine),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActSheets"), FeedbackAction.ChangeTotalSheets),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActPreview"), FeedbackAction.ReviewPreview),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActUnits"), FeedbackAction.AdjustUnit),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActDevices"), FeedbackAction.RefreshDevices),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActImport"), FeedbackAction.ImportDocument),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActEngine"), FeedbackAction.ChooseEngine),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActSheets"), FeedbackAction.SelectWorksheets),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActPreview"), FeedbackAction.InspectPreview),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActUnits"), FeedbackAction.ConfigureUnits),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActDevices"), FeedbackAction.ChooseDevices),
             new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActFreeze"), FeedbackAction.FreezeBatch),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActStart"), FeedbackAction.StartQueue),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActStatus"), FeedbackAction.QueryJobStatus),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActAssemble"), FeedbackAction.Assemble),
-            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActActivate"), FeedbackAction.Activate),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActStart"), FeedbackAction.StartBatch),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActStatus"), FeedbackAction.InspectStatus),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActAssemble"), FeedbackAction.AssembleOutput),
+            new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActActivate"), FeedbackAction.ActivateLicense),
             new Choice<FeedbackAction>(SR.Get("Vm.Draft.ActRestart"), FeedbackAction.RestartApplication)]);
         Expectations = Array.AsReadOnly([
-            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpMatches"), FeedbackExpected.Matches),
-            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpComplete"), FeedbackExpected.Complete),
-            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpLicense"), FeedbackExpected.ClearLicense),
-            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpResponsive"), FeedbackExpected.ResponsiveFeedback)]);
+            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpMatches"), FeedbackExpected.OutputMatchesPreview),
+            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpComplete"), FeedbackExpected.AllUnitsComplete),
+            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpLicense"), FeedbackExpected.LicenseUsable),
+            new Choice<FeedbackExpected>(SR.Get("Vm.Draft.ExpResponsive"), FeedbackExpected.ApplicationResponsive)]);
         Observations = Array.AsReadOnly([
             new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsNoOutput"), FeedbackObserved.NoOutput),
-            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsMissingPages"), FeedbackObserved.MissingExpectedPages),
+            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsMissingPages"), FeedbackObserved.MissingPages),
             new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsLayout"), FeedbackObserved.UnexpectedLayout),
             new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsOrder"), FeedbackObserved.UnexpectedOrder),
-            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsDuplicate"), FeedbackObserved.DuplicateOrBlank),
-            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsError"), FeedbackObserved.ErrorOrUnresponsive),
-            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsDenied"), FeedbackObserved.AccessDenied),
+            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsDuplicate"), FeedbackObserved.DuplicateOutput),
+            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsError"), FeedbackObserved.ApplicationError),
+            new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsDenied"), FeedbackObserved.AuthorizationDenied),
             new Choice<FeedbackObserved>(SR.Get("Vm.Draft.ObsOther"), FeedbackObserved.Other)]);
         // Gives the draft an id before any selection is made. Changed replaces it later.
         _id = Guid.NewGuid();
@@ -208,3 +208,15 @@ public sealed class UserFeedbackDraftViewModel : ObservableObject
         _prepare?.RaiseCanExecuteChanged();
     }
 }
+
+/// <summary>One offered follow-up outcome with its label.</summary>
+public sealed record FeedbackOutcomeOption(string Label, UserFeedbackFollowupOutcome Value);
+
+/// <summary>A problem report in the local outbox: its id, pending or received state, and the receipt time.</summary>
+public sealed record FeedbackDisplayRow(Guid SubmissionId, string State, string ReceivedAt);
+
+/// <summary>One follow-up the service holds for a report, as shown in the history list.</summary>
+public sealed record FeedbackFollowupDisplayRow(Guid FollowupId, long IssueRevision, string TestedVersion, string Outcome, string ReceivedAt);
+
+/// <summary>A follow-up in the local outbox, paused, pending or received.</summary>
+public sealed record FeedbackLocalFollowupRow(Guid FollowupId, long IssueRevision, string TestedVersion, string Outcome, string State);

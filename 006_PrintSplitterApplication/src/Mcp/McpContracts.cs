@@ -14,14 +14,3 @@ public sealed class McpOperationException : Exception
     public McpOperationException(string code, string message, Exception? inner = null) : base(message, inner) => Code = code;
     public string Code { get; }
 }
-
-/// <summary>Secret-free status summary.</summary>
-public sealed record McpStatusSummary(
-    string Version,
-    bool SimulationOnly,
-    bool McpEnabled,
-    string LicenseState,
-    string LicenseChannel,
-    DateTimeOffset? AuthorizationUntilUtc,
-    int ActiveBatchCount,
-    int AttentionBatchCount);

@@ -23,37 +23,6 @@ public sealed record McpStatusSummary(
     int PausedBatchCount);
 
 /// <summary>
-/// ColorModes is derived from a color-support flag: Monochrome alone, or Monochrome followed by
-/// Color. PaperSizes is sorted case-insensitively. AdvisoryTags stays null when no printer advisor
-/// is configured.
-/// </summary>
-public sealed record McpPrinterInfo(
-    string PrinterId,
-    string DisplayName,
-    bool IsOnline,
-    bool IsVirtual,
-    string? DriverName,
-    string? PortName,
-    string CapabilityHash,
-    IReadOnlyList<string> PaperSizes,
-    IReadOnlyList<DuplexMode> DuplexModes,
-    IReadOnlyList<PrintColorMode> ColorModes,
-    IReadOnlyList<FinishingMode> FinishingModes,
-    IReadOnlyList<string>? AdvisoryTags = null);
-
-/// <summary>
-/// SourcePath is the validated full path, not the text the client sent. FileSizeBytes is read from
-/// the file system after the document is analyzed.
-/// </summary>
-public sealed record McpDocumentAnalysisResult(
-    string SourcePath,
-    string FileName,
-    PrintDocumentFormat Format,
-    int PageCount,
-    bool IsProtected,
-    long FileSizeBytes);
-
-/// <summary>
 /// SourceFileName is empty when the job's source id matches no source in the preview.
 /// </summary>
 public sealed record McpPlannedJobSummary(
@@ -142,7 +111,7 @@ public sealed record McpAttemptSummary(
     Guid AttemptId,
     Guid ChildJobId,
     int AttemptNumber,
-    PrintAttemptStatus Status,
+    AttemptStatus Status,
     string DocumentName,
     string PrinterId,
     int? WindowsJobId,

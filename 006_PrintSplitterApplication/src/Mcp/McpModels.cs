@@ -66,7 +66,7 @@ public sealed record McpSourceSpec(
     string Path,
     int Copies = 1,
     string PaperSize = "A4",
-    PageOrientation Orientation = PageOrientation.Auto,
+    PageOrientation Orientation = PageOrientation.Portrait,
     DuplexMode Duplex = DuplexMode.OneSided,
     PrintColorMode ColorMode = PrintColorMode.Color,
     FinishingMode Finishing = FinishingMode.None,

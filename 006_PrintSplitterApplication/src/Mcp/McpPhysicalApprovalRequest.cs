@@ -13,5 +13,5 @@ public sealed record McpPhysicalApprovalRequest(
     int TotalImpressions,
     IReadOnlyList<string> TargetPrinters,
     IReadOnlyList<string> FileNames,
-    bool IsReprint,
-    string Reason);
+    bool IsReprint = false,
+    string Reason = "");

@@ -21,27 +21,3 @@ public sealed record McpTemplateInfo(
     bool Collate,
     string? PaperSource = null,
     string? MediaType = null);
-
-public sealed record McpExportResult(Guid BatchId, string DestinationPath, ExportFormat Format, long FileSizeBytes);
-
-public sealed record McpExecutionSummary(
-    Guid BatchId,
-    BatchStatus Status,
-    bool IsSimulation,
-    int CompletedJobs,
-    int AttentionJobs,
-    int CancelledJobs,
-    long TotalImpressions);
-
-/// <summary>
-/// Holds the same counts as McpExecutionSummary, but carries ApprovalOutcome instead of
-/// IsSimulation.
-/// </summary>
-public sealed record McpPhysicalPrintResult(
-    Guid BatchId,
-    BatchStatus Status,
-    McpApprovalOutcome ApprovalOutcome,
-    int CompletedJobs,
-    int AttentionJobs,
-    int CancelledJobs,
-    long TotalImpressions);

@@ -127,8 +127,8 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         var batches = await _store.ListBatchesAsync(ct).ConfigureAwait(false);
         // The returned Paused figure counts NeedsOperator batches, while Paused batches are
         // counted here as active.
-        var active = batches.Count(b => b.Status is BatchStatus.Ready or BatchStatus.Running or BatchStatus.Paused);
-        var paused = batches.Count(b => b.Status == BatchStatus.NeedsOperator);
+        var active = batches.Count(b => b.Status is BatchStatus.Frozen or BatchStatus.Running or BatchStatus.Paused);
+        var paused = batches.Count(b => b.Status == BatchStatus.NeedsAttention);
         return new McpStatusSummary(
             policy.ProductVersion,
             policy.SimulationOnly,
@@ -586,7 +586,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         _activeExecutions[batchId] = execution;
         try
         {
-            var result = await execution.StartAsync(new StartBatchCommand(batchId, Unlock: false), ct)
+            var result = await execution.StartAsync(new StartBatchCommand(batchId, PhysicalSubmissionAuthorized: false), ct)
                 .ConfigureAwait(false);
             var updated = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false);
             // Recounted from the stored batch after the run, since execution may change what is
@@ -657,7 +657,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         // Only Ready, Paused and NeedsOperator batches may start, so a batch whose stored status
         // is Running or Archived is refused here. These refusals, and the pool check below, are
         // not recorded as activity.
-        if (snapshot.Batch.Status is not (BatchStatus.Ready or BatchStatus.Paused or BatchStatus.NeedsOperator))
+        if (snapshot.Batch.Status is not (BatchStatus.Frozen or BatchStatus.Paused or BatchStatus.NeedsAttention))
         {
             throw new McpOperationException(
                 "VALIDATION_ERROR",
@@ -754,8 +754,8 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         _activeExecutions[batchId] = execution;
         try
         {
-            // Starts with Unlock set to true, where simulation passes false.
-            var result = await execution.StartAsync(new StartBatchCommand(batchId, Unlock: true), ct)
+            // Starts with PhysicalSubmissionAuthorized set to true, where simulation passes false.
+            var result = await execution.StartAsync(new StartBatchCommand(batchId, PhysicalSubmissionAuthorized: true), ct)
                 .ConfigureAwait(false);
             var updated = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false);
             // Falls back to the count taken before approval if the batch cannot be reloaded.
@@ -922,7 +922,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         else
         {
             var batches = await _store.ListBatchesAsync(ct).ConfigureAwait(false);
-            foreach (var b in batches.Where(b => b.Status == BatchStatus.NeedsOperator).OrderByDescending(b => b.CreatedAtUtc))
+            foreach (var b in batches.Where(b => b.Status == BatchStatus.NeedsAttention).OrderByDescending(b => b.CreatedAtUtc))
             {
                 var snapshot = await _store.GetBatchAsync(b.Id, ct).ConfigureAwait(false);
                 if (snapshot is not null)
@@ -939,7 +939,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
             // Only jobs waiting on an operator are included: NeedsOperator, or
             // UnknownPendingOperator whose outcome is unknown.
             var attentionChildren = snapshot.ChildJobs
-                .Where(j => (j.Status is ChildJobStatus.NeedsOperator or ChildJobStatus.UnknownPendingOperator))
+                .Where(j => (j.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown))
                 .OrderBy(j => j.Sequence)
                 .ToArray();
             foreach (var child in attentionChildren)
@@ -964,7 +964,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
                     lastAttempt?.DocumentName,
                     lastAttempt?.ErrorCode,
                     lastAttempt?.ErrorMessage,
-                    CanReprint: child.Status != ChildJobStatus.UnknownPendingOperator));
+                    CanReprint: child.Status != ChildJobStatus.Unknown));
             }
         }
 
@@ -997,7 +997,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
 
         // Checked first and recorded as activity. A job with an unknown outcome can never be
         // reprinted through this call, whatever the batch state.
-        if (child.Status == ChildJobStatus.UnknownPendingOperator)
+        if (child.Status == ChildJobStatus.Unknown)
         {
             RecordActivity(client, "request_reprint", false, "UNKNOWN_AUTO_REPRINT_FORBIDDEN");
             throw new McpOperationException("UNKNOWN_AUTO_REPRINT_FORBIDDEN", SR.Get("Mcp.Error.UnknownAutoReprintForbidden"));
@@ -1011,7 +1011,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
 
         // Only jobs in a final or operator-wait state can be reprinted; pending or in-progress
         // jobs are refused.
-        if (child.Status is not (ChildJobStatus.Completed or ChildJobStatus.Failed or ChildJobStatus.NeedsOperator or ChildJobStatus.Cancelled))
+        if (child.Status is not (ChildJobStatus.CompletedReported or ChildJobStatus.FailedConfirmed or ChildJobStatus.CancelledConfirmed))
         {
             throw new McpOperationException("VALIDATION_ERROR", SR.Get("AppSvc.Reprint.JobStateNotAllowed"));
         }

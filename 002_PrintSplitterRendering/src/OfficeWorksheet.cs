@@ -1,0 +1,10 @@
+/*
+ * One worksheet of a workbook package: its name, its one-based position in xl/workbook.xml (the
+ * index Office's Worksheets collection takes) and whether it is hidden.
+ */
+namespace PrintSplitter.Rendering;
+
+public sealed record OfficeWorksheet(string Name, int SheetId, bool Hidden)
+{
+    internal int Index => SheetId;
+}

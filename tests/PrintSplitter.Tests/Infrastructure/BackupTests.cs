@@ -1,0 +1,102 @@
+using System.Text.Json;
+using PrintSplitter.Domain;
+using PrintSplitter.Infrastructure;
+
+namespace PrintSplitter.Tests.Infrastructure;
+
+public class PrintDatabaseBackupTests
+{
+    [Fact]
+    public async Task Backup_verifies_gives_an_inspection_copy_and_is_refused_once_tampered()
+    {
+        using var data = new DataRoot();
+        var saved = await data.SaveBatchAsync();
+        var job = saved.ChildJobs[0];
+        var attempt = DataRoot.Attempt(job, AttemptStatus.Submitted);
+        await data.Store.AddAttemptAsync(attempt, DataRoot.Event(job, "Submitted", attempt.Id));
+        var backups = data.NewDirectory("backups");
+
+        var backup = await data.Store.CreateBackupAsync(backups);
+        Assert.Matches("^print-[0-9a-f]{32}\\.db$", Path.GetFileName(backup.FilePath));
+        Assert.Equal(backup, await PrintDatabaseBackup.VerifyAsync(backup.FilePath));
+        var inspection = await PrintDatabaseBackup.CreateInspectionCopyAsync(backup.FilePath, data.NewDirectory("inspect"));
+        Assert.Equal((1L, 1L, 2L, 1L, 2L), (inspection.Batches, inspection.Sources, inspection.ChildJobs, inspection.Attempts, inspection.Events));
+        Assert.Equal("Q3", Assert.Single(await new SqlitePrintStore(inspection.FilePath, createSchema: false).ListBatchesAsync()).Name);
+
+        await using (var file = new FileStream(backup.FilePath, FileMode.Open, FileAccess.Write)) file.WriteByte(0x42);
+        await Assert.ThrowsAsync<DomainValidationException>(() => PrintDatabaseBackup.VerifyAsync(backup.FilePath));
+        await Assert.ThrowsAsync<DomainValidationException>(() => PrintDatabaseBackup.CreateInspectionCopyAsync(backup.FilePath, backups));
+    }
+}
+
+public class OfflineCommandTests
+{
+    [Fact]
+    public async Task Offline_backup_is_verified_and_inspected_and_a_changed_copy_is_refused()
+    {
+        using var data = new DataRoot();
+        await data.SaveBatchAsync();
+        var destination = data.NewDirectory("offline");
+        var work = data.NewDirectory("work");
+
+        var backup = await OfflineBackupCommand.RunAsync(["--offline-backup", "--source-root", data.Root,
+            "--private-destination", destination, "--confirm-native-work-stopped"]);
+        Assert.Equal((0, "OFFLINE_BACKUP_CREATED_NO_RESTORE_AUTHORITY"), (backup.ExitCode, backup.Status));
+        Assert.Equal(2, (await OfflineAppDataCopy.VerifyAsync(backup.BackupDirectory!)).Files);
+
+        string[] inspect = ["--offline-inspect", "--backup", backup.BackupDirectory!, "--original-root", data.Root,
+            "--current-root", data.Root, "--work", work];
+        var inspected = await OfflineInspectionCommand.RunAsync(inspect);
+        Assert.Equal(0, inspected.ExitCode);
+        using var result = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(inspected.ResultDirectory!, "inspection-result.json")));
+        Assert.Equal((1, 1), (result.RootElement.GetProperty("PrintBatches").GetInt32(), result.RootElement.GetProperty("PrintSources").GetInt32()));
+
+        var archived = Directory.GetFiles(Path.Combine(backup.BackupDirectory!, "data", "Batches"), "*.pdf", SearchOption.AllDirectories).Single();
+        File.AppendAllText(archived, "changed");
+        var refused = await OfflineInspectionCommand.RunAsync(inspect);
+        Assert.Equal((1, "OFFLINE_INSPECTION_REFUSED"), (refused.ExitCode, refused.Status));
+        Assert.Equal(2, (await OfflineBackupCommand.RunAsync(["--offline-backup", "--source-root", "relative"])).ExitCode);
+    }
+}
+
+public class OfflineRecoveryTests
+{
+    [Fact]
+    public async Task Recovery_is_staged_inspected_committed_and_rolled_back()
+    {
+        using var data = new DataRoot();
+        await data.SaveBatchAsync();
+        var log = Path.Combine(data.Paths.LogsDirectory, "a.log");
+        File.WriteAllText(log, "one");
+        var target = (await OfflineAppDataCopy.CreateAsync(data.Root, data.NewDirectory("target"))).DirectoryPath;
+        File.WriteAllText(log, "two");
+        var rollback = (await OfflineAppDataCopy.CreateAsync(data.Root, data.NewDirectory("rollback"))).DirectoryPath;
+        var (work, review) = (data.NewDirectory("work"), data.NewDirectory("review"));
+        Action<string> validate = _ => { };
+        Func<string, string, CancellationToken, Task> inspectProtected = (_, _, _) => Task.CompletedTask;
+
+        var staged = await OfflineRecoveryStageCommand.RunAsync(["--offline-recovery-stage", "--current-root", data.Root, "--backup", target,
+            "--rollback", rollback, "--work", work, "--confirm-native-work-stopped"], validate, inspectProtected, _ => Task.FromResult(true));
+        Assert.Equal(0, staged.ExitCode);
+        Assert.Throws<IOException>(() => OfflineRecoveryGuard.EnsureNormalStartupAllowed(data.Root));
+
+        string[] stage = ["--current-root", data.Root, "--backup", target, "--rollback", rollback, "--stage", staged.StageDirectory!, "--work", review];
+        var inspected = await OfflineRecoveryInspectionCommand.RunAsync(["--offline-recovery-inspect", .. stage]);
+        Assert.Equal((0, staged.OperationId), (inspected.ExitCode, inspected.OperationId));
+        Assert.Contains("\"ArchiveThenReplace\"", File.ReadAllText(inspected.ReportPath!));
+
+        OfflineRecoveryChanges? shown = null;
+        var committed = await OfflineRecoveryCommitCommand.RunAsync(["--offline-recovery-commit", .. stage, "--confirm-native-work-stopped"],
+            validate, inspectProtected, (changes, _) => { shown = changes; return Task.FromResult(true); });
+        Assert.Equal(0, committed.ExitCode);
+        Assert.Equal(RecoveryChangeKind.ArchiveThenReplace, shown!.Entries.Single(e => e.Name == "Logs").Kind);
+        Assert.Equal("one", File.ReadAllText(log));
+        OfflineRecoveryGuard.EnsureNormalStartupAllowed(data.Root);
+
+        var rolledBack = await OfflineRecoveryRollbackCommand.RunAsync(["--offline-recovery-rollback", "--current-root", data.Root,
+            "--backup", target, "--rollback", rollback, "--archive", committed.ArchiveDirectory!, "--confirm-native-work-stopped"],
+            validate, (_, _) => Task.FromResult(true));
+        Assert.Equal(0, rolledBack.ExitCode);
+        Assert.Equal("two", File.ReadAllText(log));
+    }
+}
