@@ -6,5 +6,5 @@ namespace PrintSplitter.Rendering;
 
 public sealed record OfficeWorksheet(string Name, int SheetId, bool Hidden)
 {
-    internal int Index => SheetId;
+    public int Index => SheetId;
 }

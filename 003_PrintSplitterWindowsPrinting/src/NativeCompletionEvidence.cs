@@ -8,6 +8,8 @@
  */
 using PrintSplitter.Application;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PrintSplitter.Tests")]
+
 namespace PrintSplitter.WindowsPrinting;
 
 public sealed record NativeCompletionEvidence(

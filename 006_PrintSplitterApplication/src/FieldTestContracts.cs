@@ -8,7 +8,7 @@
 
 namespace PrintSplitter.Application;
 
-public enum FieldTestOutcome { Passed, Failed, Blocked, Skipped, NotRun }
+public enum FieldTestOutcome { Passed, Failed, Blocked, Skipped, NotRun, DriverStallAborted }
 /// <summary>
 /// Completed is member zero, so an unset FieldTestUploadStatus reads as Completed.
 /// </summary>
