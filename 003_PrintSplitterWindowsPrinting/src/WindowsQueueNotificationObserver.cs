@@ -90,7 +90,7 @@ internal sealed class WindowsQueueNotificationObserver
     {
         try
         {
-            using var change = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(_change, false) };
+            using var change = new ChangeHandle(_change);
             long? deadline = null;
             while (true)
             {
@@ -160,6 +160,12 @@ internal sealed class WindowsQueueNotificationObserver
         Marshal.FreeHGlobal(_type);
         Marshal.FreeHGlobal(_fields);
         return released;
+    }
+
+    /// <summary>Lets the spooler's change handle be waited on beside the wake event; it does not own the handle.</summary>
+    private sealed class ChangeHandle : WaitHandle
+    {
+        public ChangeHandle(IntPtr handle) => SafeWaitHandle = new SafeWaitHandle(handle, ownsHandle: false);
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -47,18 +47,18 @@ internal sealed record PrinterModelCatalog(int Schema, int Version, PrinterModel
     private const int MaximumBytes = 1024 * 1024;
 
     /// <summary>
+    /// Web defaults match property names case-insensitively in camelCase, and the converter lets
+    /// enum values be read by name. Declared before BuiltIn, whose initializer already parses with it.
+    /// </summary>
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+        { Converters = { new JsonStringEnumConverter() } };
+    /// <summary>
     /// Loaded once, when the type is first used, so any exception from LoadBuiltIn comes out as a
     /// type initialization failure.
     /// </summary>
     internal static PrinterModelCatalog BuiltIn { get; } = LoadBuiltIn();
     /// <summary>The key that signs published catalog files: the installed release key.</summary>
     internal static string PublicKeyPem => ApprovedBetaKeys.InstalledReleasePublicKeys["ps-installed-release-20261018-01"];
-    /// <summary>
-    /// Web defaults match property names case-insensitively in camelCase, and the converter lets
-    /// enum values be read by name.
-    /// </summary>
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-        { Converters = { new JsonStringEnumConverter() } };
 
     private static PrinterModelCatalog LoadBuiltIn()
     {

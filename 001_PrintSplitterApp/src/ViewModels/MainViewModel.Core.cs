@@ -315,7 +315,6 @@ public sealed partial class MainViewModel : ObservableObject
         _selectedLanguageCode = AppLocalization.CurrentPreference;
         _calibrationOrder = CalibrationOrderOptions[0];
         _calibrationFace = CalibrationFaceOptions[0];
-        _feedbackOutcome = FeedbackOutcomeOptions[0];
         _feedbackFollowupStatus = SR.Get("Vm.Feedback.InitialFollowupStatus");
 
         OpenCalibrationPageCommand = new RelayCommand(() => SelectedTabIndex = 5);
