@@ -44,6 +44,8 @@ public sealed class ActivationCoordinator(
         var token = await store.CaptureContentTokenAsync(ct).ConfigureAwait(false);
         ProtectedLicenseState? current;
         try { current = await store.ReadAsync(ct).ConfigureAwait(false); }
+        // A first activation finds no state yet.
+        catch (FileNotFoundException) { current = null; }
         // Recovery is for a state that can no longer be read; an ordinary activation stops here.
         catch (Exception ex) when (recovery && ex is System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException) { current = null; }
         var exchange = client is ITrialActivationClient trial
@@ -54,8 +56,10 @@ public sealed class ActivationCoordinator(
         var claims = Verify(exchange.Lease, exchange.Claims.KeyId, identity.DeviceKeyHash);
         if (recovery)
         {
-            var repaired = NewState(null, identity.DeviceKeyHash, exchange.Lease, claims, diagnosticConsent, consentVersion, token)
-                with { RecoveryEpoch = Guid.NewGuid() };
+            // A repaired state restarts the revision chain under a new epoch but keeps the clock
+            // marks of a state that could still be read.
+            var repaired = NewState(current, identity.DeviceKeyHash, exchange.Lease, claims, diagnosticConsent, consentVersion, token)
+                with { Revision = 1, RecoveryEpoch = Guid.NewGuid() };
             await store.RepairAsync(new OnlineRecoveryReceipt(repaired, current?.Clock.SignedServerUtc), token, ct).ConfigureAwait(false);
             return;
         }

@@ -1,10 +1,10 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using PrintSplitter.App.Services;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Infrastructure;
+using PrintSplitter.Stubs;
 
 namespace PrintSplitter.Tests.App;
 
@@ -17,7 +17,7 @@ public sealed class ActivationCoordinatorTests
     public async Task A_refusing_activation_server_leaves_the_device_without_a_licence()
     {
         var store = new LicenseStore();
-        using var client = new HttpActivationClient(new Uri("https://activation.invalid/"), ApprovedBetaKeys.PublicKeys, new Refusing());
+        using var client = new HttpActivationClient(new Uri("https://activation.invalid/"), ApprovedBetaKeys.PublicKeys, new RefusingActivationServer());
         var coordinator = new ActivationCoordinator(new Identities(), _ => store, client, ApprovedBetaKeys.PublicKeys);
 
         var error = await Assert.ThrowsAsync<DomainValidationException>(() =>
@@ -41,12 +41,6 @@ public sealed class ActivationCoordinatorTests
         await Assert.ThrowsAsync<DomainValidationException>(() =>
             coordinator.ActivateAsync(Code, true, ActivationUiConfiguration.ApprovedDisclosureVersion, "1.2.0", true));
         Assert.Null(store.Written);
-    }
-
-    private sealed class Refusing : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.Forbidden));
     }
 
     private sealed class Accepting(ActivationExchange exchange) : IActivationClient
