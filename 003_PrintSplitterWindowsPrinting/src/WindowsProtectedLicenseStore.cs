@@ -44,12 +44,13 @@ public sealed class WindowsProtectedLicenseStore : IProtectedLicenseStore
     }
     /// <summary>
     /// The gate keeps a read from overlapping the File.Move in PersistAsync, so a read sees either
-    /// the old file or the new one.
+    /// the old file or the new one. A missing state is a FileNotFoundException, which the callers
+    /// read as not activated.
     /// </summary>
     public async Task<ProtectedLicenseState?> ReadAsync(CancellationToken cancellationToken = default)
     {
         await _snapshotGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try { return await ReadSnapshotAsync(cancellationToken).ConfigureAwait(false); }
+        try { return await ReadSnapshotAsync(cancellationToken).ConfigureAwait(false) ?? throw new FileNotFoundException("LICENSE_STATE_MISSING"); }
         finally { _snapshotGate.Release(); }
     }
     private async Task<ProtectedLicenseState?> ReadSnapshotAsync(CancellationToken cancellationToken)

@@ -66,6 +66,13 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
         AttemptStatus.Processing, AttemptStatus.Unknown
     ];
 
+    /// <summary>
+    /// Open attempts, less an Unknown one whose child job the operator has since settled
+    /// (UnknownResolutionService moves the child and leaves the attempt Unknown).
+    /// </summary>
+    private const string OpenAttemptsSql =
+        "FROM print_attempts a JOIN print_child_jobs c ON c.id=a.child_job_id WHERE a.status IN ({0}) AND NOT (a.status=$unknownAttempt AND c.status<>$unknownChild)";
+
     /// <summary>Batch states with no print work under way or waiting for the operator.</summary>
     private static readonly BatchStatus[] SettledBatchStates =
     [
@@ -190,6 +197,13 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
         await using var transaction = connection.BeginTransaction();
         await InsertChildJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
         await InsertEventAsync(connection, transaction, auditEvent, cancellationToken).ConfigureAwait(false);
+        // An added job replaces the job its audit event names. Unless that event is the link itself
+        // (ReprintService), the ReplacementLinked event that assembly coverage, execution and the
+        // licence read is written here (an unknown outcome's Reprint resolution).
+        if (auditEvent.EventType != "ReplacementLinked" && auditEvent.ChildJobId is Guid original && original != job.Id)
+            await InsertEventAsync(connection, transaction, new PrintEvent(Guid.NewGuid(), job.BatchId, job.Id, null,
+                auditEvent.OccurredAtUtc, "ReplacementLinked", JsonSerializer.Serialize(new ReplacementLink(original, job.Id)),
+                auditEvent.OperatorReason), cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -229,8 +243,8 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
     {
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         var (open, values) = In("open", OpenAttemptStates.Cast<int>());
-        var attempts = await QueryAsync(connection, null, $"SELECT * FROM print_attempts WHERE status IN ({open}) ORDER BY rowid",
-            ReadAttempt, cancellationToken, values).ConfigureAwait(false);
+        var attempts = await QueryAsync(connection, null, "SELECT a.* " + string.Format(OpenAttemptsSql, open) + " ORDER BY a.rowid",
+            ReadAttempt, cancellationToken, [.. values, .. UnknownValues]).ConfigureAwait(false);
         var items = new List<RecoveryItem>();
         foreach (var attempt in attempts)
         {
@@ -332,8 +346,8 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
         var (open, openValues) = In("open", OpenAttemptStates.Cast<int>());
         return await ScalarAsync(connection, null,
             $"SELECT EXISTS(SELECT 1 FROM print_batches WHERE status NOT IN ({settled})) " +
-            $"OR EXISTS(SELECT 1 FROM print_attempts WHERE status IN ({open}))",
-            cancellationToken, [.. settledValues, .. openValues]).ConfigureAwait(false) is 1L;
+            "OR EXISTS(SELECT 1 " + string.Format(OpenAttemptsSql, open) + ")",
+            cancellationToken, [.. settledValues, .. openValues, .. UnknownValues]).ConfigureAwait(false) is 1L;
     }
 
     /// <summary>
@@ -397,7 +411,9 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
 
     private static PrintBatch ReadBatch(SqliteDataReader reader) => new(Guid.Parse(reader.GetString(0)), reader.GetString(1),
         (BatchStatus)reader.GetInt32(2), ReadTime(reader, 3)!.Value, ReadTime(reader, 4),
-        FromJson<string[]>(reader, 5)!, reader.GetInt32(6), reader.GetInt32(7), FromJson<Dictionary<string, string>>(reader, 8));
+        FromJson<string[]>(reader, 5)!, reader.GetInt32(6), reader.GetInt32(7),
+        // Keyed without regard to case, as BatchFreezeService built it: the pool may name a printer in other case.
+        FromJson<Dictionary<string, string>>(reader, 8) is { } hashes ? new Dictionary<string, string>(hashes, StringComparer.OrdinalIgnoreCase) : null);
 
     private static PrintChildJob ReadChildJob(SqliteDataReader reader) => new(Guid.Parse(reader.GetString(0)),
         Guid.Parse(reader.GetString(1)), Guid.Parse(reader.GetString(2)), reader.GetInt32(3), reader.GetInt32(4), reader.GetInt32(5),
@@ -481,6 +497,9 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
         while (await reader.ReadAsync(ct).ConfigureAwait(false)) rows.Add(read(reader));
         return rows;
     }
+
+    private static readonly (string, object?)[] UnknownValues =
+        [("$unknownAttempt", (int)AttemptStatus.Unknown), ("$unknownChild", (int)ChildJobStatus.Unknown)];
 
     /// <summary>Parameter names for an IN list, such as "$open0,$open1", with their values.</summary>
     private static (string Names, (string, object?)[] Values) In(string name, IEnumerable<int> values)

@@ -58,6 +58,9 @@ public sealed class TaskTemplateStore(string dataRoot)
         if (template.Id == Guid.Empty || string.IsNullOrWhiteSpace(template.Name) || template.Settings is null ||
             template.Grouping is null || template.Copies < 1)
             throw new InvalidDataException("TASK_TEMPLATE_INVALID");
-        template.Settings.Validate();
+        // Settings that fail their own check count as invalid template data, the failure the
+        // wizard and the MCP template reader catch.
+        try { template.Settings.Validate(); }
+        catch (DomainValidationException) { throw new InvalidDataException("TASK_TEMPLATE_INVALID"); }
     }
 }

@@ -55,8 +55,10 @@ public sealed class ReprintService
             original.Id,
             null,
             _timeProvider.GetUtcNow(),
-            "ManualReprint",
-            SR.Format("AppSvc.Reprint.CreatedEvent", original.Id.ToString("D"), replacement.Id.ToString("D")),
+            // Read back as the reprint link by PrintExecutionService, AssemblyCoverageValidator,
+            // AssemblyManifestBuilder and the beta batch check.
+            "ReplacementLinked",
+            System.Text.Json.JsonSerializer.Serialize(new ReplacementLink(original.Id, replacement.Id)),
             reason.Trim());
         await _store.AddChildJobAsync(replacement, @event, cancellationToken).ConfigureAwait(false);
         return replacement;

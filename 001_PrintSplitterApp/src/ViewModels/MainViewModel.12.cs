@@ -115,6 +115,8 @@ public sealed partial class MainViewModel : ObservableObject
         // The selected item is captured and reassigned so SelectedSource still points at the moved
         // item after the collection change.
         var selected = SelectedSource; Sources.Move(index, target); SelectedSource = selected;
+        // The order is part of the plan, so a reviewed preview no longer matches the draft.
+        MarkPreviewDirty();
     }
 
     /// <summary>

@@ -551,8 +551,10 @@ public sealed partial class MainViewModel : ObservableObject
             StatusMessage = SR.Get("Vm.Main.ImportAlreadyInList");
             return;
         }
-        // The first source is selected only when nothing was selected before.
+        // The first source is selected only when nothing was selected before. The set of sources
+        // changed, so the preview is marked dirty, as RemoveSource does.
         SelectedSource ??= Sources.First();
+        MarkPreviewDirty();
         StatusMessage = SR.Format("Vm.Main.ImportDone", Sources.Count);
     }
 

@@ -386,7 +386,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ? new DiagnosticUploader(outbox, new WindowsDeviceIdentityStore(_paths.RootDirectory),
                     hash => new WindowsProtectedLicenseStore(_paths.RootDirectory, hash), transport, activation.PublicKeys)
                 : null,
-            ReadDiagnosticConsentAsync);
+            ReadDiagnosticConsentAsync, activation.DiagnosticUploadInterval);
         await _diagnostics.StartAsync().ConfigureAwait(true);
     }
 

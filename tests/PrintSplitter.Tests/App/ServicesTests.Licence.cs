@@ -1,10 +1,8 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 using PrintSplitter.App.Services;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Infrastructure;
-using PrintSplitter.Stubs;
 
 namespace PrintSplitter.Tests.App;
 
@@ -14,29 +12,15 @@ public sealed class ActivationCoordinatorTests
     private const string Code = "PS-AB12-CD34-EF56-GH78";
 
     [Fact]
-    public async Task A_refusing_activation_server_leaves_the_device_without_a_licence()
-    {
-        var store = new LicenseStore();
-        using var client = new HttpActivationClient(new Uri("https://activation.invalid/"), ApprovedBetaKeys.PublicKeys, new RefusingActivationServer());
-        var coordinator = new ActivationCoordinator(new Identities(), _ => store, client, ApprovedBetaKeys.PublicKeys);
-
-        var error = await Assert.ThrowsAsync<DomainValidationException>(() =>
-            coordinator.ActivateAsync(Code, true, ActivationUiConfiguration.ApprovedDisclosureVersion, "1.2.0", true));
-
-        Assert.Equal("ACTIVATION_HTTP_403", error.Message);
-        Assert.Null(store.Written);
-    }
-
-    [Fact]
     public async Task A_lease_not_signed_by_an_approved_key_is_refused_whatever_the_client_says()
     {
-        var identities = new Identities();
+        var device = new TestDevice();
         var store = new LicenseStore();
         var now = DateTimeOffset.UtcNow;
-        var claims = new BetaLeaseClaims(4, "issuer", ExternalTrialPolicy.Commercial, Guid.NewGuid(), identities.Identity.DeviceKeyHash,
+        var claims = new BetaLeaseClaims(4, "issuer", ExternalTrialPolicy.Commercial, Guid.NewGuid(), device.DeviceKeyHash,
             now, now.AddDays(30), now.AddDays(30), true, 0, 0, ApprovedBetaKeys.PublicKeys.Keys.Single());
         var forged = new SignedBetaLease(Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(claims)), Convert.ToBase64String(new byte[64]));
-        var coordinator = new ActivationCoordinator(identities, _ => store, new Accepting(new(forged, claims)), ApprovedBetaKeys.PublicKeys);
+        var coordinator = new ActivationCoordinator(device, _ => store, new Accepting(new(forged, claims)), ApprovedBetaKeys.PublicKeys);
 
         await Assert.ThrowsAsync<DomainValidationException>(() =>
             coordinator.ActivateAsync(Code, true, ActivationUiConfiguration.ApprovedDisclosureVersion, "1.2.0", true));
@@ -48,22 +32,6 @@ public sealed class ActivationCoordinatorTests
         public Task<ActivationClientPolicy> GetPolicyAsync(CancellationToken ct = default) => throw new NotSupportedException();
         public Task<ActivationExchange> RedeemAsync(IDeviceIdentity identity, string invitationCode, string consentVersion, string clientVersion, CancellationToken ct = default) => Task.FromResult(exchange);
         public Task<ActivationExchange> RenewAsync(IDeviceIdentity identity, Guid grantId, string consentVersion, string clientVersion, CancellationToken ct = default) => Task.FromResult(exchange);
-    }
-
-    private sealed class Identities : IDeviceIdentityStore
-    {
-        public Identity Identity { get; } = new();
-        public Task<IDeviceIdentity> CreateAsync(CancellationToken ct = default) => Task.FromResult<IDeviceIdentity>(Identity);
-        public Task<IDeviceIdentity> LoadAsync(CancellationToken ct = default) => Task.FromResult<IDeviceIdentity>(Identity);
-    }
-
-    private sealed class Identity : IDeviceIdentity
-    {
-        private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        public string DeviceKeyHash => Convert.ToHexString(SHA256.HashData(ExportPublicKey()));
-        public byte[] ExportPublicKey() => _key.ExportSubjectPublicKeyInfo();
-        public byte[] SignProof(byte[] canonicalChallenge) => _key.SignData(canonicalChallenge, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        public void Dispose() { }
     }
 
     private sealed class LicenseStore : IProtectedLicenseStore

@@ -1,0 +1,37 @@
+using PrintSplitter.App.Services;
+using PrintSplitter.Application;
+using PrintSplitter.Domain;
+using PrintSplitter.Infrastructure;
+using PrintSplitter.Stubs;
+using PrintSplitter.Tests.Infrastructure;
+using PrintSplitter.WindowsPrinting;
+
+namespace PrintSplitter.Tests.App;
+
+/// <summary>Diagnostics, feedback, follow-ups and updates as MainViewModel hands them the activation client, on a device never activated.</summary>
+public sealed class JobWebServicesTests
+{
+    [Fact]
+    public async Task Without_activation_the_uploaders_stop_at_the_missing_licence_and_the_services_refuse()
+    {
+        using var data = new DataRoot();
+        var device = new TestDevice();
+        Func<string, IProtectedLicenseStore> stores = hash => new WindowsProtectedLicenseStore(data.Root, hash);
+        using var client = new HttpActivationClient(ApprovedBetaKeys.ServiceEndpoint, ApprovedBetaKeys.PublicKeys, new RefusingActivationServer());
+        var diagnostics = new SqliteDiagnosticOutbox(data.Root);
+        await diagnostics.InitializeAsync();
+        await diagnostics.EnableAsync();
+        await diagnostics.EnqueueAsync(new DiagnosticEvent(1, Guid.NewGuid(), "1.2.0", "10.0.19045", DiagnosticErrorCode.SpoolerUnavailable, []));
+
+        await Assert.ThrowsAsync<FileNotFoundException>(() =>
+            new DiagnosticUploader(diagnostics, device, stores, client, ApprovedBetaKeys.PublicKeys).FlushOnceAsync());
+        Assert.Equal(0, await new UserFeedbackUploader(new SqliteUserFeedbackOutbox(data.Root), device, stores,
+            client, ApprovedBetaKeys.PublicKeys).FlushOnceAsync());
+        Assert.Equal(0, await new UserFeedbackFollowupUploader(new SqliteUserFeedbackFollowupOutbox(data.Root),
+            device, stores, client, ApprovedBetaKeys.PublicKeys).FlushOnceAsync());
+        Assert.Equal(1, (await diagnostics.StatsAsync()).Pending);
+        // Asked directly, the service side refuses at its challenge.
+        Assert.Equal("ACTIVATION_HTTP_403", (await Assert.ThrowsAsync<DomainValidationException>(() =>
+            client.QueryUpdateCatalogAsync(device, Guid.NewGuid(), "1.2.0"))).Message);
+    }
+}

@@ -1,0 +1,67 @@
+using PrintSplitter.Application;
+using PrintSplitter.Domain;
+using PrintSplitter.Domain.Localization;
+using PrintSplitter.Infrastructure;
+using PrintSplitter.Tests.WindowsPrinting;
+
+namespace PrintSplitter.Tests.Application;
+
+public class JobAssemblyReviewTests
+{
+    [Fact]
+    public async Task A_finished_run_is_confirmed_as_assembled_and_its_manifest_exported_with_output_guidance()
+    {
+        using var run = new SimulatedPrinting(released: true);
+        var batchId = await run.FreezeAsync([3, 2], "SIM-A", "SIM-B");
+        await run.Execution.StartAsync(new StartBatchCommand(batchId));
+
+        var manifest = AssemblyManifestBuilder.Build(await run.Data.Store.GetBatchAsync(batchId));
+        Assert.False(manifest.HasUnresolvedSegments);
+        Assert.All(manifest.Rows, row => Assert.Equal(SR.Get("AppSvc.Assembly.StatusCompletedReported"), row.Status));
+        await new AssemblyReviewService(run.Data.Store).ConfirmAsync(batchId, AssemblyReviewService.Fingerprint(manifest), "stacked by hand");
+        Assert.Single((await run.Data.Store.GetBatchAsync(batchId)).Events, e => e.EventType == "PhysicalAssemblyConfirmed");
+
+        var csv = Path.Combine(run.Data.Root, "manifest.csv");
+        var json = Path.Combine(run.Data.Root, "manifest.json");
+        var exporter = new AssemblyManifestExporter(run.Data.Store, run.Printers);
+        await exporter.ExportAsync(batchId, csv);
+        await exporter.ExportAsync(batchId, json);
+        var lines = File.ReadAllLines(csv);
+        Assert.Equal(SR.Get("Infra.Manifest.CsvHeader"), lines[0]);
+        Assert.Equal(2 + manifest.Rows.Count, lines.Length);
+        Assert.All(lines[2..], line => Assert.Contains($"\"{SR.Get("AppSvc.Guidance.Unconfirmed")}\"", line));
+        Assert.Contains("\"OutputGuidance\"", File.ReadAllText(json));
+    }
+
+    [Fact]
+    public async Task A_part_reprinted_after_an_unknown_outcome_is_linked_so_the_good_print_can_be_chosen_and_confirmed()
+    {
+        using var run = new SimulatedPrinting(released: false);
+        var batchId = await run.FreezeAsync([3], "SIM-A");
+        var running = run.Execution.StartAsync(new StartBatchCommand(batchId));
+        var attempt = Assert.Single((await run.WaitForAsync(batchId, SimulatedPrinting.AnySubmitted)).Attempts);
+        run.Gateway.Advance("SIM-A", attempt.WindowsJobId!.Value, GatewayJobStatus.Unknown);
+        await running;
+        await new UnknownResolutionService(run.Data.Store).ResolveAsync(
+            new ResolveUnknownCommand(batchId, attempt.ChildJobId, attempt.Id, UnknownResolution.Reprint, "tray jammed"));
+        run.Clock.Released = true;
+        await run.Execution.StartAsync(new StartBatchCommand(batchId));
+        var review = new AssemblyReviewService(run.Data.Store);
+
+        var snapshot = await run.Data.Store.GetBatchAsync(batchId);
+        var replacement = snapshot.ChildJobs.Single(j => j.Id != attempt.ChildJobId);
+        Assert.Equal("tray jammed", Assert.Single(snapshot.Events, e => e.EventType == "ReplacementLinked").OperatorReason);
+        var manifest = AssemblyManifestBuilder.Build(snapshot);
+        Assert.True(manifest.HasUnresolvedSegments);
+        Assert.EndsWith(SR.Format("AppSvc.Assembly.ManifestBlockerSuffix", SR.Get("AppSvc.Assembly.ReprintRequiresExplicitSelection")), manifest.Instructions);
+        var fingerprint = AssemblyReviewService.Fingerprint(manifest);
+        var both = await Assert.ThrowsAsync<DomainValidationException>(() => review.SelectAsync(batchId, fingerprint, [attempt.ChildJobId, replacement.Id], "both"));
+        Assert.Equal(SR.Get("AppSvc.Assembly.SelectedNotCompleted"), both.Message);
+
+        await review.SelectAsync(batchId, fingerprint, [replacement.Id], "keep the reprint");
+        var selected = AssemblyManifestBuilder.Build(await run.Data.Store.GetBatchAsync(batchId));
+        Assert.False(selected.HasUnresolvedSegments);
+        Assert.Equal([false, true], selected.Rows.Select(r => r.IsSelected));
+        await review.ConfirmAsync(batchId, AssemblyReviewService.Fingerprint(selected), "stacked");
+    }
+}

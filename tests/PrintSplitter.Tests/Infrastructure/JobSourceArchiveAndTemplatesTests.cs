@@ -1,0 +1,50 @@
+using System.Security.Cryptography;
+using PrintSplitter.Domain;
+using PrintSplitter.Infrastructure;
+
+namespace PrintSplitter.Tests.Infrastructure;
+
+/// <summary>Jobs 2 and 4: the archive keeps a source only while it matches what was previewed; templates keep only valid settings.</summary>
+public sealed class JobSourceArchiveAndTemplatesTests
+{
+    [Fact]
+    public async Task An_office_original_is_archived_under_its_hash_only_while_it_still_matches_the_preview()
+    {
+        using var data = new DataRoot();
+        var input = data.NewDirectory("in");
+        var original = Path.Combine(input, "Report.docx");
+        File.WriteAllText(original, "package bytes");
+        var snapshot = Path.Combine(input, "snapshot.docx");
+        File.Copy(original, snapshot);
+        var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(original)));
+        var origin = new SourceOriginEvidence(original, snapshot, hash.ToLowerInvariant(), "Wps", "wps.exe", "12", "{}", DateTimeOffset.UtcNow, []);
+        var archive = new SourceArchive(data.Paths);
+        var batchId = Guid.NewGuid();
+
+        var archived = await archive.ArchiveOriginAsync(batchId, origin);
+        Assert.Equal(Path.Combine(data.Paths.BatchesDirectory, batchId.ToString("D"), "originals", hash + ".docx"), archived.OriginalSnapshotPath);
+        Assert.True(await archive.VerifyAsync(archived.OriginalSnapshotPath, hash));
+
+        File.AppendAllText(original, " edited");
+        await Assert.ThrowsAsync<InvalidDataException>(() => archive.ArchiveOriginAsync(Guid.NewGuid(), origin));
+        // The Office file itself is no print source: only its converted PDF is archived.
+        await Assert.ThrowsAsync<DomainValidationException>(() => archive.ArchiveAsync(batchId, Guid.NewGuid(), original));
+        Assert.False(Directory.Exists(Path.Combine(data.Paths.BatchesDirectory, batchId.ToString("D"), "sources")));
+    }
+
+    [Fact]
+    public async Task A_template_that_breaks_a_rule_is_not_saved_and_an_edited_one_fails_the_load_as_invalid_data()
+    {
+        using var data = new DataRoot();
+        var store = new TaskTemplateStore(data.Root);
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.SaveAsync(new(Guid.NewGuid(), "none", PrintSettings.DefaultA4, new PrintGrouping(), 0)));
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.SaveAsync(new(Guid.NewGuid(), "blank", PrintSettings.DefaultA4 with { PaperSize = " " }, new PrintGrouping(), 1)));
+        Assert.Empty(await store.LoadAsync());
+
+        var template = new PrintTaskTemplate(Guid.NewGuid(), "A4 twice", PrintSettings.DefaultA4, new PrintGrouping(), 2);
+        await store.SaveAsync(template);
+        var file = Path.Combine(data.Root, "TaskTemplates", template.Id.ToString("N") + ".json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"A4\"", "\"\""));
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync());
+    }
+}
