@@ -57,4 +57,84 @@ public sealed class JobLicenceTests
         Assert.Empty(saved.Attempts);
         Assert.Equal(BatchStatus.Frozen, saved.Batch.Status);
     }
+
+    [Fact]
+    public async Task A_renewal_the_server_refuses_marks_the_stored_lease_denied_and_printing_stops_until_revalidated()
+    {
+        using var data = new DataRoot();
+        var frozen = await Fixtures.FreezeAsync(data);
+        var batch = await data.Store.GetBatchAsync(frozen.Batch.Id);
+        var device = new TestDevice();
+        var keys = new Dictionary<string, string> { ["k1"] = Fixtures.Pem };
+        var store = new MemoryLicenceStore(new ProtectedLicenseState(1, 1, device.DeviceKeyHash, "k1",
+            Fixtures.Sign(Fixtures.Legacy() with { DeviceKeyHash = device.DeviceKeyHash }),
+            new TrustedTimeState(2, Fixtures.Issued, Fixtures.Issued, false, Fixtures.Issued), true, "consent-1"));
+        var policy = new ProtectedBetaSubmissionPolicy(device, _ => store, keys, new Fixtures.Clock());
+        using var client = new HttpActivationClient(ApprovedBetaKeys.ServiceEndpoint, keys, new RefusingActivationServer());
+        await policy.EnsureAllowedAsync(batch);
+
+        var refusal = await Assert.ThrowsAsync<DomainValidationException>(() =>
+            new ActivationCoordinator(device, _ => store, client, keys, new Fixtures.Clock()).RenewAsync("1.2.0"));
+
+        Assert.Equal("ACTIVATION_HTTP_403", refusal.Message);
+        Assert.True(store.State.ServerDenied);
+        Assert.Equal("BETA_SERVER_REVALIDATION_REQUIRED", (await Assert.ThrowsAsync<DomainValidationException>(() => policy.EnsureAllowedAsync(batch))).Message);
+    }
+
+    [Fact]
+    public async Task A_withdrawn_consent_session_refuses_before_the_licence_check_until_the_same_generation_is_verified_again()
+    {
+        var independent = false;
+        var inner = new CountingPolicy();
+        var gate = new ConsentSessionGate(inner, _ => Task.FromResult(independent));
+        Task Ensure() => gate.EnsureAllowedAsync(null!);
+        async Task Refused() => Assert.Equal("BETA_DIAGNOSTIC_CONSENT_REQUIRED", (await Assert.ThrowsAsync<DomainValidationException>(Ensure)).Message);
+
+        var verified = gate.Generation;
+        gate.Withdraw();
+        await Refused();
+        Assert.Equal(0, inner.Calls);
+        // A commercial or trial profile stands on its own.
+        independent = true;
+        await Ensure();
+        independent = false;
+        // Verification that began before the withdrawal does not lift it.
+        gate.AcknowledgeVerifiedOnline(verified);
+        await Refused();
+        gate.AcknowledgeVerifiedOnline(gate.Generation);
+        await Ensure();
+        // A withdrawal while the licence is being checked still refuses that batch.
+        inner.During = gate.Withdraw;
+        await Refused();
+    }
+
+    private sealed class CountingPolicy : IPrintSubmissionPolicy
+    {
+        public int Calls { get; private set; }
+        public Action? During { get; set; }
+        public Task EnsureAllowedAsync(BatchSnapshot batch, CancellationToken cancellationToken = default)
+        {
+            Calls++;
+            During?.Invoke();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class MemoryLicenceStore(ProtectedLicenseState state) : IProtectedLicenseStore
+    {
+        public ProtectedLicenseState State { get; private set; } = state;
+        public Task<ProtectedLicenseState> ReadAsync(CancellationToken cancellationToken = default) => Task.FromResult(State);
+        public Task WriteAsync(ProtectedLicenseState next, long? expectedRevision, CancellationToken cancellationToken = default)
+        {
+            State = next;
+            return Task.CompletedTask;
+        }
+        public Task<LicenseContentToken> CaptureContentTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult(new LicenseContentToken(""));
+        public Task<bool> MarkServerDeniedAsync(SignedBetaLease observedLease, CancellationToken cancellationToken = default)
+        {
+            var current = State.Lease == observedLease;
+            if (current) State = State with { ServerDenied = true };
+            return Task.FromResult(current);
+        }
+    }
 }

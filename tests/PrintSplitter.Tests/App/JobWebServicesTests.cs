@@ -34,4 +34,28 @@ public sealed class JobWebServicesTests
         Assert.Equal("ACTIVATION_HTTP_403", (await Assert.ThrowsAsync<DomainValidationException>(() =>
             client.QueryUpdateCatalogAsync(device, Guid.NewGuid(), "1.2.0"))).Message);
     }
+
+    [Fact]
+    public async Task Diagnostics_queue_only_under_consent_and_a_withdrawal_clears_them_and_outlives_an_older_refresh()
+    {
+        using var data = new DataRoot();
+        var outbox = new SqliteDiagnosticOutbox(data.Root);
+        var runtime = new DiagnosticRuntime(outbox, () => null, _ => Task.FromResult(true));
+        var context = new DiagnosticContext(new Version(1, 2, 0), new Version(10, 0, 19045));
+        await runtime.StartAsync();
+
+        await runtime.RecordConnectivityVerificationAsync(context, confirmed: true);
+        Assert.Equal("DIAGNOSTIC_VERIFICATION_PENDING_QUEUE", (await Assert.ThrowsAsync<DomainValidationException>(() =>
+            runtime.RecordConnectivityVerificationAsync(context, confirmed: true))).Message);
+        Assert.Equal(1, (await outbox.StatsAsync()).Pending);
+        var before = runtime.ConsentGeneration;
+        await runtime.WithdrawAsync();
+        await runtime.RefreshConsentAsync(expectedGeneration: before);
+
+        Assert.False(runtime.CaptureEnabled);
+        Assert.False(runtime.TryRecord(new InvalidOperationException(), DiagnosticErrorCode.SpoolerUnavailable, context));
+        var stats = await outbox.StatsAsync();
+        Assert.Equal((0, false), (stats.Pending, stats.Enabled));
+        await runtime.StopAsync();
+    }
 }
