@@ -17,7 +17,7 @@ internal static class OfficeIdentityData
 {
     internal static void CheckPlain(string path) => OfficeWorkerRuntimeAdmission.Plain(path);
 
-    internal static string Hash(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
+    internal static string Hash(byte[] data) => OfficeWorkerRuntimeAdmission.Hash(data);
 
     /// <summary>Objects become ordinal dictionaries, arrays object[], and numbers must be integers.</summary>
     internal static object? Parse(byte[] data)

@@ -145,7 +145,7 @@ sealed class OfficeWorkerRuntimeAdmission:IDisposable
    var abi=PowerPointNativeBinding.ObserveExistingAbi(anonymous,Ticket,sequence,phase);if(abi is not null)abiProofs[anonymous]=abi;
    var delegateProof=OfficeRuntimeGeneratedDelegates.Observe(anonymous,Ticket,sequence,phase,delegateScope);
    if(delegateProof is not null)delegateProofs[anonymous]=delegateProof;}
-  // Only non-probe command-line presentation or spreadsheet conversions at CONVERTED or CLEANUP
+  // Only non-probe Microsoft Office presentation or spreadsheet conversions at CONVERTED or CLEANUP
   // write diagnostics, covering at most two dynamic assemblies with that exact full name and no
   // delegate proof.
   if(!Ticket.ProbeOnly&&request.Engine.Family==OfficeEngineFamily.MicrosoftOffice

@@ -111,7 +111,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
 
     public Task<PrintSubmissionResult> SubmitAsync(PrintSubmissionRequest request, CancellationToken cancellationToken = default)
     {
-        // Each guard here fails with FailedBeforeAcceptance, so nothing has reached a queue yet.
+        // Each guard here fails with PermanentNotAccepted, so nothing has reached a queue yet.
         // Both the constructor flag and the per-request authorisation must be true.
         if (!_physicalModeEnabled || !request.PhysicalSubmissionAuthorized)
             return Task.FromResult(new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, "PHYSICAL_SUBMISSION_NOT_AUTHORIZED", SR.Get("WinPrint.Gateway.AuthorizationRequired")));
@@ -212,7 +212,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
             }
             catch (Exception)
             {
-                // A faulted worker without a receipt is reported as UncertainAfterSubmission with
+                // A faulted worker without a receipt is reported as Uncertain with
                 // the no-retry message. The lifetime still faults, so the boundary sees the
                 // failure.
                 receipt.TrySetResult(new PrintSubmissionResult(false, null,
@@ -301,7 +301,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
         }
         catch (Exception exception) when (exception is PrintQueueException or PrintServerException or UnauthorizedAccessException)
         {
-            // Spooler errors use the separate PreflightFailed kind and pass on the raw exception
+            // Spooler errors are PermanentNotAccepted as well and pass on the raw exception
             // message.
             return new PrintSubmissionResult(false, null, SubmissionFailureKind.PermanentNotAccepted, exception.GetType().Name, exception.Message);
         }

@@ -376,7 +376,7 @@ public sealed class WindowsPrinterCapabilityProvider : IPrinterCapabilityProvide
         var media = capabilities.PageMediaTypeCapability
             .Select(item => item.ToString())
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Unsorted is always offered; Stapled is added only when some stapling option other than
+        // None is always offered; Staple is added only when some stapling option other than
         // Unknown or None is reported.
         var finishing = new HashSet<FinishingMode> { FinishingMode.None };
         if (capabilities.StaplingCapability.Any(item => item != Stapling.Unknown && item != Stapling.None))
@@ -561,7 +561,7 @@ public sealed class WindowsPrinterCapabilityProvider : IPrinterCapabilityProvide
             : Domain.PageOrientation.Portrait;
 
     /// <summary>
-    /// One-sided and any unrecognised duplexing value map to Simplex.
+    /// One-sided and any unrecognised duplexing value map to OneSided.
     /// </summary>
     private static DuplexMode MapDuplex(Duplexing value) => value switch
     {

@@ -201,10 +201,6 @@ public static class ControlledUpdateCatalogContract
         }
     }
 
-    /// <summary>
-    /// Requires a JSON object whose property names match the given names exactly, each appearing
-    /// once, with ordinal comparison.
-    /// </summary>
     public static UpdateCatalogResponse Parse(byte[] utf8, UpdateCatalogQuery query, DateTimeOffset now)
     {
         if (utf8.Length > MaximumResponseBytes) throw Invalid();
@@ -217,6 +213,10 @@ public static class ControlledUpdateCatalogContract
         catch (JsonException) { throw Invalid(); }
     }
 
+    /// <summary>
+    /// Requires a JSON object whose property names match the given names exactly, each appearing
+    /// once, with ordinal comparison.
+    /// </summary>
     private static void Exact(JsonElement node, params string[] names)
     {
         if (node.ValueKind != JsonValueKind.Object)

@@ -24,7 +24,7 @@ namespace PrintSplitter.App.ViewModels;
 public sealed partial class MainViewModel : ObservableObject
 {
     /// <summary>
-    /// The banner shows only when a batch id exists, nothing is executing, and the batch is Queued
+    /// The banner shows only when a batch id exists, nothing is executing, and the batch is Frozen
     /// or Paused; any other status hides it.
     /// </summary>
     public bool ShowQueueStartBanner => _currentBatchId is not null
@@ -41,7 +41,7 @@ public sealed partial class MainViewModel : ObservableObject
             : SR.Format("Vm.Ux.QueueSavedBanner", QueueStartLabel);
 
     /// <summary>
-    /// Counts only jobs that are still waiting or in progress (Queued, Held, Paused, Printing);
+    /// Counts only jobs that are still waiting or in progress (Ready, Submitted, Pending, Processing);
     /// jobs in any other status are left out of the badge.
     /// </summary>
     public int QueueBadgeCount => QueueJobs.Count(job => job.Job.Status is ChildJobStatus.Ready or ChildJobStatus.Submitted or ChildJobStatus.Pending or ChildJobStatus.Processing);

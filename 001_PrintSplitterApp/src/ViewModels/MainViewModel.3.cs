@@ -289,8 +289,8 @@ public sealed partial class MainViewModel : ObservableObject
         ? SR.Get("Vm.Main.QueueNoticeSim")
         : SR.Get("Vm.Main.QueueNoticePhysical");
     /// <summary>
-    /// Switch arms are tried in order, so the guarded Ready arm must stay above the plain Ready
-    /// arm. With that order, a Ready batch that has an active execution reads as starting, and
+    /// Switch arms are tried in order, so the guarded Frozen arm must stay above the plain Frozen
+    /// arm. With that order, a Frozen batch that has an active execution reads as starting, and
     /// otherwise it reads as saved.
     /// </summary>
     public string QueueBatchStatus => _currentBatchStatus switch
@@ -322,7 +322,7 @@ public sealed partial class MainViewModel : ObservableObject
     public bool CanPreview => !UiAdmissionSealed && !IsBusy && HasSources && HasSelectedPrinters;
     public bool CanFreeze => !UiAdmissionSealed && !IsBusy && CanFreezeReviewedDraft;
     /// <summary>
-    /// A batch can be started only if it has an id and is Ready, Paused or NeedsInput. The
+    /// A batch can be started only if it has an id and is Frozen, Paused or NeedsAttention. The
     /// or-pattern applies to _currentBatchStatus alone.
     /// </summary>
     public bool CanStart => !UiAdmissionSealed && !IsBusy && _currentBatchId.HasValue

@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ObservableObject
                 new WindowsDeviceIdentityStore(_paths.RootDirectory),
                 _fieldAuthorization!,
                 installedSource: _fieldConfiguration.ContentLease);
-            // The first case is preselected, the outcome reset to NotObserved and confirmation
+            // The first case is preselected, the outcome reset to NotRun and confirmation
             // cleared, so a result always needs a fresh confirmation for the new plan.
             FieldCaseOptions = _fieldStage.Assignment.CaseIds;
             OnPropertyChanged(nameof(FieldCaseOptions));

@@ -170,7 +170,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Nothing to check when no child job is Ready or Warned, or when the pool has fewer than two
+    /// Nothing to check when no child job is Ready or Pending, or when the pool has fewer than two
     /// printers.
     /// </summary>
     private async Task ValidateSavedArrayAsync(BatchSnapshot snapshot)

@@ -209,8 +209,8 @@ public sealed partial class MainViewModel : ObservableObject
                 foreach (var source in Sources)
                 {
                     var grouping = source.BuildGrouping();
-                    // EveryNPages needs at least one page per set, CustomRanges needs range text,
-                    // and ForceWholeDocument is allowed only with AllPages.
+                    // FixedPageSets needs at least one page per set, CustomPageSets needs range text,
+                    // and ForceWholeDocument is allowed only with WholeDocument.
                     if (grouping.Mode == PrintGroupingMode.FixedPageSets && grouping.PagesPerSet < 1) throw new DomainValidationException(SR.Get("Vm.Wizard.PagesPerSetPositive"));
                     if (grouping.Mode == PrintGroupingMode.CustomPageSets && string.IsNullOrWhiteSpace(grouping.CustomRanges)) throw new DomainValidationException(SR.Get("Vm.Wizard.EnterCustomRanges"));
                     if (source.ForceWholeDocument && grouping.Mode != PrintGroupingMode.WholeDocument) throw new DomainValidationException(SR.Get("Vm.Wizard.WholeJobGroupingConflict"));

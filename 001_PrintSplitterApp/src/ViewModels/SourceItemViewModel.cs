@@ -79,7 +79,7 @@ public sealed class SourceItemViewModel : ObservableObject
     public bool ShowCustomGrouping => GroupingMode.Value == PrintGroupingMode.CustomPageSets;
 
     /// <summary>
-    /// The default arm covers Custom and any mode not listed above.
+    /// The default arm covers CustomPageSets and any mode not listed above.
     /// </summary>
     public string GroupingHelp => GroupingMode.Value switch
     {

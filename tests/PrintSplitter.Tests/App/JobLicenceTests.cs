@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 using PrintSplitter.App.Services;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
@@ -108,6 +109,29 @@ public sealed class JobLicenceTests
         await Refused();
     }
 
+    [Fact]
+    public async Task A_lease_not_signed_by_an_approved_key_is_refused_whatever_the_client_says()
+    {
+        var device = new TestDevice();
+        var store = new MemoryLicenceStore(null!);
+        var now = DateTimeOffset.UtcNow;
+        var claims = new BetaLeaseClaims(4, "issuer", ExternalTrialPolicy.Commercial, Guid.NewGuid(), device.DeviceKeyHash,
+            now, now.AddDays(30), now.AddDays(30), true, 0, 0, ApprovedBetaKeys.PublicKeys.Keys.Single());
+        var forged = new SignedBetaLease(Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(claims)), Convert.ToBase64String(new byte[64]));
+        var coordinator = new ActivationCoordinator(device, _ => store, new Accepting(new(forged, claims)), ApprovedBetaKeys.PublicKeys);
+
+        await Assert.ThrowsAsync<DomainValidationException>(() =>
+            coordinator.ActivateAsync("PS-AB12-CD34-EF56-GH78", true, ActivationUiConfiguration.ApprovedDisclosureVersion, "1.2.0", true));
+        Assert.Null(store.State);
+    }
+
+    private sealed class Accepting(ActivationExchange exchange) : IActivationClient
+    {
+        public Task<ActivationClientPolicy> GetPolicyAsync(CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<ActivationExchange> RedeemAsync(IDeviceIdentity identity, string invitationCode, string consentVersion, string clientVersion, CancellationToken ct = default) => Task.FromResult(exchange);
+        public Task<ActivationExchange> RenewAsync(IDeviceIdentity identity, Guid grantId, string consentVersion, string clientVersion, CancellationToken ct = default) => Task.FromResult(exchange);
+    }
+
     private sealed class CountingPolicy : IPrintSubmissionPolicy
     {
         public int Calls { get; private set; }
@@ -129,6 +153,8 @@ public sealed class JobLicenceTests
             State = next;
             return Task.CompletedTask;
         }
+        public Task WriteVerifiedOnlineAsync(OnlineLicenseWriteReceipt receipt, LicenseContentToken expected, CancellationToken cancellationToken = default) => WriteAsync(receipt.State, receipt.ExpectedRevision, cancellationToken);
+        public Task RepairAsync(OnlineRecoveryReceipt receipt, LicenseContentToken expected, CancellationToken cancellationToken = default) => WriteAsync(receipt.State, null, cancellationToken);
         public Task<LicenseContentToken> CaptureContentTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult(new LicenseContentToken(""));
         public Task<bool> MarkServerDeniedAsync(SignedBetaLease observedLease, CancellationToken cancellationToken = default)
         {

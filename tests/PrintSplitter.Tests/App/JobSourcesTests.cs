@@ -1,8 +1,8 @@
-using System.IO.Compression;
 using PrintSplitter.App.Services;
 using PrintSplitter.App.ViewModels;
 using PrintSplitter.Application;
 using PrintSplitter.Rendering;
+using PrintSplitter.Tests.Rendering;
 
 namespace PrintSplitter.Tests.App;
 
@@ -16,14 +16,8 @@ public sealed class JobSourcesTests : IDisposable
     [Fact]
     public void Inspected_worksheets_fill_the_source_row_and_only_ticked_visible_sheets_pass_the_conversion_scope()
     {
-        var path = Path.Combine(_root, "Book.xlsx");
-        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-            foreach (var (name, text) in new[] { ("[Content_Types].xml", "<Types/>"),
-                ("xl/workbook.xml", "<workbook><sheets><sheet name='Q1'/><sheet name='Q2'/><sheet name='Old' state='hidden'/></sheets></workbook>") })
-            {
-                using var writer = new StreamWriter(zip.CreateEntry(name).Open());
-                writer.Write(text);
-            }
+        var path = OfficePackages.Write(Path.Combine(_root, "Book.xlsx"),
+            "xl/workbook.xml|<workbook><sheets><sheet name='Q1'/><sheet name='Q2'/><sheet name='Old' state='hidden'/></sheets></workbook>");
         Assert.True(SourceFileTypes.Supports(path) && SourceFileTypes.Supports("scan.TIF"));
         Assert.False(SourceFileTypes.Supports("notes.txt"));
 

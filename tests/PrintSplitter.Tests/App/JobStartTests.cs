@@ -25,6 +25,8 @@ public sealed class JobStartTests : IDisposable
     public async Task A_smoke_start_holds_the_data_root_opens_an_empty_store_and_shuts_out_a_second_start()
     {
         var launch = ClientLaunchProfile.Parse(["--smoke-data-root", _root]);
+        Assert.Equal((true, true, false), (launch.SmokeTest, launch.SimulationOnly, launch.VisibleAcceptance));
+        Assert.Equal((_root, Path.Combine(_root, "Data", "printsplitter.db")), (launch.Paths.RootDirectory, launch.Paths.DatabasePath));
         using (new SingleInstanceLease(launch.Paths.RootDirectory))
         {
             Assert.ThrowsAny<IOException>(() => new SingleInstanceLease(launch.Paths.RootDirectory));

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using PrintSplitter.App.Services;
 using PrintSplitter.Domain;
+using PrintSplitter.Tests.Application;
 
 namespace PrintSplitter.Tests.App;
 
@@ -10,22 +11,7 @@ public sealed class ClientLaunchProfileTests
 {
     private static string SmokeRoot => Path.Combine(Path.GetTempPath(), "PrintSplitter.Smoke");
 
-    [Fact]
-    public void A_smoke_root_under_the_dedicated_folder_starts_an_isolated_simulation()
-    {
-        var root = Path.Combine(SmokeRoot, Guid.NewGuid().ToString("N"));
-
-        var profile = ClientLaunchProfile.Parse(["--smoke-data-root", root]);
-
-        Assert.True(profile.SmokeTest);
-        Assert.True(profile.SimulationOnly);
-        Assert.False(profile.VisibleAcceptance);
-        Assert.Equal(root, profile.Paths.RootDirectory);
-        Assert.Equal(Path.Combine(root, "Data", "printsplitter.db"), profile.Paths.DatabasePath);
-    }
-
     [Theory]
-    [InlineData("--smoke-data-root", "outside")]
     [InlineData("--smoke-data-root", "not-a-guid")]
     [InlineData("--smoke-data-root", "sibling")]
     [InlineData("--unknown", null)]
@@ -33,7 +19,6 @@ public sealed class ClientLaunchProfileTests
     {
         string[] args = kind switch
         {
-            "outside" => [flag, Path.Combine(Path.GetTempPath(), "Elsewhere", Guid.NewGuid().ToString("N"))],
             "not-a-guid" => [flag, Path.Combine(SmokeRoot, "session")],
             "sibling" => [flag, Path.Combine(Path.GetTempPath(), "PrintSplitter.SmokeX", Guid.NewGuid().ToString("N"))],
             _ => [flag]
@@ -79,10 +64,8 @@ public sealed class ClientLaunchProfileTests
 
 public sealed class PrinterModelCatalogTests
 {
-    private static PrinterCapabilityProfile Printer(string driver, string? hardwareId = null) => new(
-        "id", "Queue", driver, "port", "hash", false, true, new HashSet<string>(), new HashSet<PageOrientation>(),
-        new HashSet<DuplexMode>(), false, false, new HashSet<string>(), new HashSet<string>(), new HashSet<FinishingMode>())
-    { DriverHardwareId = hardwareId };
+    private static PrinterCapabilityProfile Printer(string driver, string? hardwareId = null) =>
+        Printers.Profile("id") with { DriverName = driver, DriverHardwareId = hardwareId };
 
     private static byte[] Table(params object[] models) => JsonSerializer.SerializeToUtf8Bytes(new { schema = 1, version = 7, models });
 

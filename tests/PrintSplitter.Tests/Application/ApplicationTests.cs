@@ -12,10 +12,12 @@ namespace PrintSplitter.Tests.Application;
 /// <summary>Printers as a capability provider lists them; the planner, archive and store are the program's own.</summary>
 internal sealed class Printers(params PrinterCapabilityProfile[] profiles) : IPrinterCapabilityProvider
 {
-    public static PrinterCapabilityProfile Profile(string id, string hash = "H") => new(
-        id, id, "driver", "port", hash + id, false, true, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "A4" },
-        new HashSet<PageOrientation> { PageOrientation.Portrait }, new HashSet<DuplexMode> { DuplexMode.OneSided },
-        false, true, new HashSet<string>(), new HashSet<string>(), new HashSet<FinishingMode> { FinishingMode.None });
+    /// <summary>The one printer profile the tests build: online, A4 (or the given papers), portrait, monochrome unless asked.</summary>
+    public static PrinterCapabilityProfile Profile(string id, string hash = "H", bool twoSided = false, bool color = false, IEnumerable<string>? papers = null) => new(
+        id, id, "driver", "port", hash + id, false, true, new HashSet<string>(papers ?? new[] { "A4" }, StringComparer.OrdinalIgnoreCase),
+        new HashSet<PageOrientation> { PageOrientation.Portrait },
+        twoSided ? new HashSet<DuplexMode> { DuplexMode.OneSided, DuplexMode.TwoSidedLongEdge } : new HashSet<DuplexMode> { DuplexMode.OneSided },
+        color, true, new HashSet<string>(), new HashSet<string>(), new HashSet<FinishingMode> { FinishingMode.None });
 
     public Task<IReadOnlyList<PrinterCapabilityProfile>> GetPrintersAsync(CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<PrinterCapabilityProfile>>(profiles);
     public Task<CapabilityCheck> ValidateAsync(string printerId, PrintSettings settings, CancellationToken cancellationToken = default) => throw new NotSupportedException();
@@ -280,6 +282,31 @@ public class McpPathGuardTests
     }
 }
 
+/// <summary>The approval the view model asks of the user, answering the given outcome and counting the questions.</summary>
+internal sealed class ApprovalPrompt(McpApprovalOutcome outcome) : IMcpApprovalPrompt
+{
+    public int Asked { get; private set; }
+    public Task<McpApprovalOutcome> RequestPhysicalPrintApprovalAsync(McpPhysicalApprovalRequest request, CancellationToken cancellationToken = default)
+    {
+        Asked++;
+        return Task.FromResult(outcome);
+    }
+}
+
+/// <summary>The licence status the view model reports before any activation.</summary>
+internal sealed class NotActivated : IMcpLicenseStatusProvider
+{
+    public Task<(string State, string DisplayText, DateTimeOffset? LeaseExpiresAt)> GetStatusAsync(CancellationToken cancellationToken = default)
+        => Task.FromResult<(string, string, DateTimeOffset?)>(("NotActivated", "", null));
+}
+
+/// <summary>The template list the view model reads, empty.</summary>
+internal sealed class NoTemplates : IMcpTemplateReader
+{
+    public Task<IReadOnlyList<McpTemplateInfo>> ListTemplatesAsync(CancellationToken cancellationToken = default)
+        => Task.FromResult<IReadOnlyList<McpTemplateInfo>>([]);
+}
+
 public class McpToolPolicyTests
 {
     private sealed class PhysicalGateway : IPrintGateway
@@ -292,16 +319,6 @@ public class McpToolPolicyTests
         public Task<bool> CancelAsync(string printerId, int windowsJobId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 
-    private sealed class Prompt(McpApprovalOutcome outcome) : IMcpApprovalPrompt
-    {
-        public int Asked { get; private set; }
-        public Task<McpApprovalOutcome> RequestPhysicalPrintApprovalAsync(McpPhysicalApprovalRequest request, CancellationToken cancellationToken = default)
-        {
-            Asked++;
-            return Task.FromResult(outcome);
-        }
-    }
-
     [Fact]
     public async Task Physical_print_requests_stop_at_policy_licence_or_user_before_anything_prints()
     {
@@ -309,7 +326,7 @@ public class McpToolPolicyTests
         var frozen = await Fixtures.FreezeAsync(data);
         var policy = new McpPolicySnapshot(true, true, 30, [], data.Root, data.Root, false, "1.0.0");
         var lease = (SignedBetaLease?)null;
-        var prompt = new Prompt(McpApprovalOutcome.DeclinedByUser);
+        var prompt = new ApprovalPrompt(McpApprovalOutcome.DeclinedByUser);
         var facade = new McpWorkspaceFacade(() => policy, data.Store, new SourceArchive(data.Paths), new PdfPages(), null!,
             Fixtures.Fleet, Fixtures.Fleet, new PhysicalGateway(), new PhysicalGateway(), new DeterministicSplitPlanner(), null!, null!,
             new SignedBetaSubmissionPolicy(() => (lease, Fixtures.Pem, "device", Fixtures.Issued), new Fixtures.Clock()), null!, prompt, null!);

@@ -2,6 +2,7 @@ using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
 using PrintSplitter.Infrastructure;
+using PrintSplitter.Tests.Infrastructure;
 using PrintSplitter.Tests.WindowsPrinting;
 
 namespace PrintSplitter.Tests.Application;
@@ -37,11 +38,7 @@ public class JobAssemblyReviewTests
     public async Task A_part_reprinted_after_an_unknown_outcome_is_linked_so_the_good_print_can_be_chosen_and_confirmed()
     {
         using var run = new SimulatedPrinting(released: false);
-        var batchId = await run.FreezeAsync([3], "SIM-A");
-        var running = run.Execution.StartAsync(new StartBatchCommand(batchId));
-        var attempt = Assert.Single((await run.WaitForAsync(batchId, SimulatedPrinting.AnySubmitted)).Attempts);
-        run.Gateway.Advance("SIM-A", attempt.WindowsJobId!.Value, GatewayJobStatus.Unknown);
-        await running;
+        var (batchId, attempt, _) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
         await new UnknownResolutionService(run.Data.Store).ResolveAsync(
             new ResolveUnknownCommand(batchId, attempt.ChildJobId, attempt.Id, UnknownResolution.Reprint, "tray jammed"));
         run.Clock.Released = true;
@@ -63,5 +60,24 @@ public class JobAssemblyReviewTests
         Assert.False(selected.HasUnresolvedSegments);
         Assert.Equal([false, true], selected.Rows.Select(r => r.IsSelected));
         await review.ConfirmAsync(batchId, AssemblyReviewService.Fingerprint(selected), "stacked");
+    }
+
+    [Fact]
+    public async Task Assembly_review_is_recorded_only_for_the_manifest_the_operator_saw()
+    {
+        using var data = new DataRoot();
+        var saved = await data.SaveBatchAsync(arrayReview: null);
+        foreach (var job in saved.ChildJobs)
+            await data.Store.UpdateChildJobAsync(job with { Status = ChildJobStatus.CompletedReported });
+        var manifest = AssemblyManifestBuilder.Build(await data.Store.GetBatchAsync(saved.Batch.Id));
+        var review = new AssemblyReviewService(data.Store);
+
+        await Assert.ThrowsAsync<DomainValidationException>(() => review.ConfirmAsync(saved.Batch.Id, "STALE", "stacked"));
+        await review.SelectAsync(saved.Batch.Id, AssemblyReviewService.Fingerprint(manifest), [.. saved.ChildJobs.Select(j => j.Id)], "both");
+        var selected = AssemblyManifestBuilder.Build(await data.Store.GetBatchAsync(saved.Batch.Id));
+        Assert.Equal(1, selected.SelectionVersion);
+        await review.ConfirmAsync(saved.Batch.Id, AssemblyReviewService.Fingerprint(selected), "stacked");
+        var confirmed = (await data.Store.GetBatchAsync(saved.Batch.Id)).Events.Single(e => e.EventType == "PhysicalAssemblyConfirmed");
+        Assert.Equal(("AssemblySnapshot:" + AssemblyReviewService.Fingerprint(selected), "stacked"), (confirmed.Message, confirmed.OperatorReason));
     }
 }

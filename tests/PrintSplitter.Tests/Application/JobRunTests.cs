@@ -8,32 +8,16 @@ namespace PrintSplitter.Tests.Application;
 
 public class JobRunTests
 {
-    /// <summary>Runs one part until the simulator holds it and then reports its outcome as unknown.</summary>
-    private static async Task<(SimulatedPrinting Run, Guid BatchId, PrintChildJob Job, PrintAttempt Attempt)> UnknownOutcomeAsync()
-    {
-        var run = new SimulatedPrinting(released: false);
-        var batchId = await run.FreezeAsync([3], "SIM-A");
-        var running = run.Execution.StartAsync(new StartBatchCommand(batchId));
-        var submitted = await run.WaitForAsync(batchId, SimulatedPrinting.AnySubmitted);
-        var attempt = Assert.Single(submitted.Attempts);
-        run.Gateway.Advance("SIM-A", attempt.WindowsJobId!.Value, GatewayJobStatus.Unknown);
-        await running;
-        return (run, batchId, Assert.Single(submitted.ChildJobs), attempt);
-    }
-
-    private static RecoveryService Recovery(SimulatedPrinting run) =>
-        new(run.Data.Store, new RoutingPrintGateway(run.Gateway, new WindowsPrintGateway(physicalModeEnabled: false)));
-
     [Fact]
     public async Task An_unknown_outcome_the_operator_marked_printed_stays_completed_across_a_restart()
     {
-        var (run, batchId, job, attempt) = await UnknownOutcomeAsync();
-        using var _ = run;
+        using var run = new SimulatedPrinting(released: false);
+        var (batchId, attempt, _) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
         await new UnknownResolutionService(run.Data.Store).ResolveAsync(
-            new ResolveUnknownCommand(batchId, job.Id, attempt.Id, UnknownResolution.MarkCompleted, "seen in the tray"));
+            new ResolveUnknownCommand(batchId, attempt.ChildJobId, attempt.Id, UnknownResolution.MarkCompleted, "seen in the tray"));
         Assert.Equal(BatchStatus.CompletedReported, (await run.Execution.StartAsync(new StartBatchCommand(batchId))).Status);
 
-        var report = await Recovery(run).RecoverAsync();
+        var report = await run.Recovery().RecoverAsync();
 
         Assert.Equal(0, report.Examined);
         Assert.Equal(BatchStatus.CompletedReported, (await run.Data.Store.GetBatchAsync(batchId)).Batch.Status);
@@ -60,11 +44,8 @@ public class JobRunTests
     public async Task A_manual_reprint_is_linked_to_the_part_it_replaces_so_the_assembly_review_accepts_it()
     {
         using var run = new SimulatedPrinting(released: false);
-        var batchId = await run.FreezeAsync([3], "SIM-A");
-        var running = run.Execution.StartAsync(new StartBatchCommand(batchId));
-        var attempt = Assert.Single((await run.WaitForAsync(batchId, SimulatedPrinting.AnySubmitted)).Attempts);
-        run.Gateway.Advance("SIM-A", attempt.WindowsJobId!.Value, GatewayJobStatus.FailedAfterAcceptance);
-        Assert.Equal(BatchStatus.NeedsAttention, (await running).Status);
+        var (batchId, attempt, stopped) = await run.RunUntilOutcomeAsync(GatewayJobStatus.FailedAfterAcceptance);
+        Assert.Equal(BatchStatus.NeedsAttention, stopped.Status);
 
         var replacement = await new ReprintService(run.Data.Store).CreateAsync(batchId, attempt.ChildJobId, "paper jam");
         run.Clock.Released = true;
@@ -74,16 +55,5 @@ public class JobRunTests
         Assert.Equal(ChildJobStatus.CompletedReported, saved.ChildJobs.Single(j => j.Id == replacement.Id).Status);
         var coverage = AssemblyCoverageValidator.Check(saved, [replacement.Id]);
         Assert.True(coverage.IsExact, coverage.Error);
-    }
-
-    [Fact]
-    public async Task A_pool_named_in_other_letter_case_than_the_printers_report_still_prints()
-    {
-        using var run = new SimulatedPrinting(released: true);
-        var batchId = await run.FreezeAsync([3, 2], "sim-a", "Sim-B");
-
-        var result = await run.Execution.StartAsync(new StartBatchCommand(batchId));
-
-        Assert.Equal((BatchStatus.CompletedReported, 2), (result.Status, result.CompletedJobs));
     }
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
+using PrintSplitter.Tests.Application;
 
 namespace PrintSplitter.Tests.Domain;
 
@@ -8,13 +9,7 @@ public class SplitPlannerTests
 {
     private static readonly Guid BatchId = Guid.Parse("11111111-2222-3333-4444-555555555555");
 
-    private static PrinterCapabilityProfile Printer(string id, bool online = true, bool isVirtual = false) => new(
-        id, id, "driver", "port", "hash", isVirtual, online,
-        new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "A4" },
-        new HashSet<PageOrientation> { PageOrientation.Portrait, PageOrientation.Landscape },
-        new HashSet<DuplexMode> { DuplexMode.OneSided, DuplexMode.TwoSidedLongEdge },
-        SupportsColor: false, SupportsCollation: true,
-        new HashSet<string>(), new HashSet<string>(), new HashSet<FinishingMode> { FinishingMode.None });
+    private static PrinterCapabilityProfile Printer(string id, bool online = true) => Printers.Profile(id, twoSided: true) with { IsOnline = online };
 
     private static IReadOnlyList<PrintChildJob> Plan(SplitPolicy policy, params SourcePlanInput[] sources) =>
         new DeterministicSplitPlanner().Plan(new SplitPlanRequest(BatchId, sources, ["B", "a", "A"], [Printer("A"), Printer("B")], policy));

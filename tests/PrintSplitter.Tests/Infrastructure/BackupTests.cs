@@ -61,22 +61,31 @@ public class OfflineCommandTests
 
 public class OfflineRecoveryTests
 {
-    [Fact]
-    public async Task Recovery_is_staged_inspected_committed_and_rolled_back()
+    private static readonly Action<string> Validate = _ => { };
+    private static readonly Func<string, string, CancellationToken, Task> InspectProtected = (_, _, _) => Task.CompletedTask;
+
+    /// <summary>
+    /// Stages the recovery of a copy whose log reads "one" while the data root's log reads "two",
+    /// beside a rollback copy of the data root; gives a fresh folder for the later steps' work.
+    /// </summary>
+    private static async Task<(string Log, string Target, string Rollback, string Review, OfflineRecoveryStageResult Staged)> StageAsync(DataRoot data)
     {
-        using var data = new DataRoot();
         await data.SaveBatchAsync();
         var log = Path.Combine(data.Paths.LogsDirectory, "a.log");
         File.WriteAllText(log, "one");
         var target = (await OfflineAppDataCopy.CreateAsync(data.Root, data.NewDirectory("target"))).DirectoryPath;
         File.WriteAllText(log, "two");
         var rollback = (await OfflineAppDataCopy.CreateAsync(data.Root, data.NewDirectory("rollback"))).DirectoryPath;
-        var (work, review) = (data.NewDirectory("work"), data.NewDirectory("review"));
-        Action<string> validate = _ => { };
-        Func<string, string, CancellationToken, Task> inspectProtected = (_, _, _) => Task.CompletedTask;
-
         var staged = await OfflineRecoveryStageCommand.RunAsync(["--offline-recovery-stage", "--current-root", data.Root, "--backup", target,
-            "--rollback", rollback, "--work", work, "--confirm-native-work-stopped"], validate, inspectProtected, _ => Task.FromResult(true));
+            "--rollback", rollback, "--work", data.NewDirectory("work"), "--confirm-native-work-stopped"], Validate, InspectProtected, _ => Task.FromResult(true));
+        return (log, target, rollback, data.NewDirectory("review"), staged);
+    }
+
+    [Fact]
+    public async Task Recovery_is_staged_inspected_committed_and_rolled_back()
+    {
+        using var data = new DataRoot();
+        var (log, target, rollback, review, staged) = await StageAsync(data);
         Assert.Equal(0, staged.ExitCode);
         Assert.Throws<IOException>(() => OfflineRecoveryGuard.EnsureNormalStartupAllowed(data.Root));
 
@@ -87,7 +96,7 @@ public class OfflineRecoveryTests
 
         OfflineRecoveryChanges? shown = null;
         var committed = await OfflineRecoveryCommitCommand.RunAsync(["--offline-recovery-commit", .. stage, "--confirm-native-work-stopped"],
-            validate, inspectProtected, (changes, _) => { shown = changes; return Task.FromResult(true); });
+            Validate, InspectProtected, (changes, _) => { shown = changes; return Task.FromResult(true); });
         Assert.Equal(0, committed.ExitCode);
         Assert.Equal(RecoveryChangeKind.ArchiveThenReplace, shown!.Entries.Single(e => e.Name == "Logs").Kind);
         Assert.Equal("one", File.ReadAllText(log));
@@ -95,8 +104,32 @@ public class OfflineRecoveryTests
 
         var rolledBack = await OfflineRecoveryRollbackCommand.RunAsync(["--offline-recovery-rollback", "--current-root", data.Root,
             "--backup", target, "--rollback", rollback, "--archive", committed.ArchiveDirectory!, "--confirm-native-work-stopped"],
-            validate, (_, _) => Task.FromResult(true));
+            Validate, (_, _) => Task.FromResult(true));
         Assert.Equal(0, rolledBack.ExitCode);
         Assert.Equal("two", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public async Task A_staged_recovery_that_is_declined_changes_nothing_and_once_cancelled_no_longer_commits()
+    {
+        using var data = new DataRoot();
+        var (log, target, rollback, review, staged) = await StageAsync(data);
+        string[] commit = ["--offline-recovery-commit", "--current-root", data.Root, "--backup", target, "--rollback", rollback,
+            "--stage", staged.StageDirectory!, "--work", review, "--confirm-native-work-stopped"];
+
+        var declined = await OfflineRecoveryCommitCommand.RunAsync(commit, Validate, InspectProtected, (_, _) => Task.FromResult(false));
+        Assert.Equal((3, "two"), (declined.ExitCode, File.ReadAllText(log)));
+        Assert.Throws<IOException>(() => OfflineRecoveryGuard.EnsureNormalStartupAllowed(data.Root));
+
+        string[] cancel = ["--offline-recovery-cancel", "--current-root", data.Root, "--backup", target, "--rollback", rollback,
+            "--confirm-native-work-stopped", "--confirm-cancel-preparation"];
+        Assert.Equal(2, (await OfflineRecoveryCancellationCommand.RunAsync(cancel[..^1])).ExitCode);
+        var cancelled = await OfflineRecoveryCancellationCommand.RunAsync(cancel);
+        Assert.Equal(0, cancelled.ExitCode);
+        Assert.Equal(".restore-cancelled-" + staged.OperationId!.Value.ToString("N") + ".json", Path.GetFileName(cancelled.ArchivePath));
+        OfflineRecoveryGuard.EnsureNormalStartupAllowed(data.Root);
+
+        var refused = await OfflineRecoveryCommitCommand.RunAsync(commit, Validate, InspectProtected, (_, _) => Task.FromResult(true));
+        Assert.Equal((1, "two"), (refused.ExitCode, File.ReadAllText(log)));
     }
 }

@@ -47,4 +47,20 @@ public sealed class JobSourceArchiveAndTemplatesTests
         File.WriteAllText(file, File.ReadAllText(file).Replace("\"A4\"", "\"\""));
         await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync());
     }
+
+    [Fact]
+    public async Task Task_templates_are_saved_and_loaded_by_name()
+    {
+        using var data = new DataRoot();
+        var store = new TaskTemplateStore(data.Root);
+        var grouping = new PrintGrouping(PrintGroupingMode.FixedPageSets, 2);
+        await store.SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "b", PrintSettings.DefaultA4, grouping, 3));
+        await store.SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "a", PrintSettings.DefaultA4 with { Collate = false }, new PrintGrouping(), 1));
+
+        var loaded = await store.LoadAsync();
+        Assert.Equal(["a", "b"], loaded.Select(t => t.Name));
+        Assert.Equal((grouping, 3, PrintSettings.DefaultA4), (loaded[1].Grouping, loaded[1].Copies, loaded[1].Settings));
+        File.Move(Directory.GetFiles(Path.Combine(data.Root, "TaskTemplates"))[0], Path.Combine(data.Root, "TaskTemplates", Guid.NewGuid().ToString("N") + ".json"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync());
+    }
 }

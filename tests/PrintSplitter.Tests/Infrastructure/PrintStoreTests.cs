@@ -3,6 +3,7 @@ using System.Text.Json;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Infrastructure;
+using PrintSplitter.Tests.Application;
 
 namespace PrintSplitter.Tests.Infrastructure;
 
@@ -134,9 +135,7 @@ public class SqlitePrintStoreTests
         using var data = new DataRoot();
         var saved = await data.SaveBatchAsync(pages: 4, arrayReview: null);
         var job = saved.ChildJobs.Single();
-        var printer = new PrinterCapabilityProfile("SIM-A", "Sim A", "driver", "port", "CAP", false, true,
-            new HashSet<string> { "A4" }, new HashSet<PageOrientation> { PageOrientation.Portrait }, new HashSet<DuplexMode> { DuplexMode.OneSided },
-            false, true, new HashSet<string>(), new HashSet<string>(), new HashSet<FinishingMode> { FinishingMode.None }, "1.0", "TICKET");
+        var printer = Printers.Profile("SIM-A") with { DriverVersion = "1.0", DefaultTicketHash = "TICKET" };
         var fingerprint = PrinterOutputProfile.Fingerprint(printer, job.Settings);
         await Assert.ThrowsAsync<DomainValidationException>(() => data.Store.PrepareOutputCalibrationAsync(saved.Batch.Id, printer, new string('0', 64)));
         await data.Store.PrepareOutputCalibrationAsync(saved.Batch.Id, printer, fingerprint);
@@ -155,40 +154,5 @@ public class SqlitePrintStoreTests
         Assert.Equal(profile, await data.Store.GetLatestOutputProfileAsync("SIM-A"));
         Assert.Single(await new PrinterOutputProfileStore(data.Root).LoadAsync());
         Assert.Null(await data.Store.GetLatestOutputProfileAsync("SIM-B"));
-    }
-
-    [Fact]
-    public async Task Assembly_review_is_recorded_only_for_the_manifest_the_operator_saw()
-    {
-        using var data = new DataRoot();
-        var saved = await data.SaveBatchAsync(arrayReview: null);
-        foreach (var job in saved.ChildJobs)
-            await data.Store.UpdateChildJobAsync(job with { Status = ChildJobStatus.CompletedReported });
-        var manifest = AssemblyManifestBuilder.Build(await data.Store.GetBatchAsync(saved.Batch.Id));
-        var review = new AssemblyReviewService(data.Store);
-
-        await Assert.ThrowsAsync<DomainValidationException>(() => review.ConfirmAsync(saved.Batch.Id, "STALE", "stacked"));
-        await review.SelectAsync(saved.Batch.Id, AssemblyReviewService.Fingerprint(manifest), [.. saved.ChildJobs.Select(j => j.Id)], "both");
-        var selected = AssemblyManifestBuilder.Build(await data.Store.GetBatchAsync(saved.Batch.Id));
-        Assert.Equal(1, selected.SelectionVersion);
-        await review.ConfirmAsync(saved.Batch.Id, AssemblyReviewService.Fingerprint(selected), "stacked");
-        var confirmed = (await data.Store.GetBatchAsync(saved.Batch.Id)).Events.Single(e => e.EventType == "PhysicalAssemblyConfirmed");
-        Assert.Equal(("AssemblySnapshot:" + AssemblyReviewService.Fingerprint(selected), "stacked"), (confirmed.Message, confirmed.OperatorReason));
-    }
-
-    [Fact]
-    public async Task Task_templates_are_saved_and_loaded_by_name()
-    {
-        using var data = new DataRoot();
-        var store = new TaskTemplateStore(data.Root);
-        var grouping = new PrintGrouping(PrintGroupingMode.FixedPageSets, 2);
-        await store.SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "b", PrintSettings.DefaultA4, grouping, 3));
-        await store.SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "a", PrintSettings.DefaultA4 with { Collate = false }, new PrintGrouping(), 1));
-
-        var loaded = await store.LoadAsync();
-        Assert.Equal(["a", "b"], loaded.Select(t => t.Name));
-        Assert.Equal((grouping, 3, PrintSettings.DefaultA4), (loaded[1].Grouping, loaded[1].Copies, loaded[1].Settings));
-        File.Move(Directory.GetFiles(Path.Combine(data.Root, "TaskTemplates"))[0], Path.Combine(data.Root, "TaskTemplates", Guid.NewGuid().ToString("N") + ".json"));
-        await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync());
     }
 }

@@ -24,33 +24,11 @@ public sealed class JobMcpToolsTests : IDisposable
     private readonly DataRoot _data = new();
     private readonly string _input;
     private readonly string _exports;
-    private readonly Approval _approval = new();
+    private readonly ApprovalPrompt _approval = new(McpApprovalOutcome.Approved);
     private McpPolicySnapshot _policy;
     private readonly McpProtocolServer _server;
     private readonly McpSessionContext _session = new();
     private readonly List<string> _notifications = [];
-
-    private sealed class Approval : IMcpApprovalPrompt
-    {
-        public int Asked { get; private set; }
-        public Task<McpApprovalOutcome> RequestPhysicalPrintApprovalAsync(McpPhysicalApprovalRequest request, CancellationToken cancellationToken = default)
-        {
-            Asked++;
-            return Task.FromResult(McpApprovalOutcome.Approved);
-        }
-    }
-
-    private sealed class NotActivated : IMcpLicenseStatusProvider
-    {
-        public Task<(string State, string DisplayText, DateTimeOffset? LeaseExpiresAt)> GetStatusAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult<(string, string, DateTimeOffset?)>(("NotActivated", "", null));
-    }
-
-    private sealed class NoTemplates : IMcpTemplateReader
-    {
-        public Task<IReadOnlyList<McpTemplateInfo>> ListTemplatesAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult<IReadOnlyList<McpTemplateInfo>>([]);
-    }
 
     public JobMcpToolsTests()
     {
@@ -98,6 +76,30 @@ public sealed class JobMcpToolsTests : IDisposable
             new JsonObject { ["path"] = Fixtures.Pdf(_input, "b.pdf", 2) }),
         ["selectedPrinterIds"] = new JsonArray("SIM-A", "SIM-B")
     };
+
+    [Fact]
+    public async Task A_client_initializes_lists_the_tools_and_lists_the_simulated_printers()
+    {
+        await _data.Store.InitializeAsync();
+
+        var init = await RpcAsync("initialize", new JsonObject
+        {
+            ["protocolVersion"] = "2025-03-26",
+            ["clientInfo"] = new JsonObject { ["name"] = "test-client" }
+        });
+        var tools = await RpcAsync("tools/list", new JsonObject());
+        var call = await RpcAsync("tools/call", new JsonObject { ["name"] = "list_printers" });
+
+        Assert.Equal("2025-03-26", (string?)init["result"]!["protocolVersion"]);
+        Assert.Equal("printsplitter", (string?)init["result"]!["serverInfo"]!["name"]);
+        var names = tools["result"]!["tools"]!.AsArray().Select(tool => (string?)tool!["name"]).ToArray();
+        Assert.Contains("list_printers", names);
+        Assert.Contains("simulate_batch", names);
+        Assert.Contains("request_physical_print", names);
+        Assert.False((bool)call["result"]!["isError"]!);
+        var printers = JsonNode.Parse((string)call["result"]!["content"]![0]!["text"]!)!.AsArray();
+        Assert.Equal(new[] { "SIM-A", "SIM-B" }, printers.Select(printer => (string)printer!["printerId"]!).Order().ToArray());
+    }
 
     [Fact]
     public async Task A_client_analyzes_plans_freezes_simulates_and_exports_a_batch_through_the_tools()
@@ -225,8 +227,7 @@ public class JobMcpSettingsTests
     public async Task Saved_settings_start_the_pipe_the_test_reaches_and_the_copied_config_points_the_bridge_at()
     {
         using var data = new DataRoot();
-        var protocol = new McpProtocolServer(new McpWorkspaceFacade(null!, null!, null!, null!, null!, null!, null!, null!,
-            null!, null!, null!, null!, null!, null!, null!, null!), "9.9.9");
+        var protocol = McpStdioBridgeTests.ProtocolWithoutServices();
         await using var host = new McpHostService(data.Root, protocol);
         Assert.False((await host.InitializeAsync()).Enabled);
         Assert.False((await host.TestLocalConnectionAsync()).Succeeded);

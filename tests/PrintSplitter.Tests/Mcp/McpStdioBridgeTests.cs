@@ -31,9 +31,7 @@ public class McpStdioBridgeTests
     public async Task Bridge_relays_initialize_and_tools_list_to_the_app_pipe_and_back()
     {
         var pipeName = McpPipeName.GetPipeName(Path.Combine(Path.GetTempPath(), "ps-mcp-" + Guid.NewGuid().ToString("N")));
-        // The app's side as MainViewModel joins it; initialize and tools/list reach none of the facade's services.
-        var protocol = new McpProtocolServer(new McpWorkspaceFacade(null!, null!, null!, null!, null!, null!, null!, null!,
-            null!, null!, null!, null!, null!, null!, null!, null!), "9.9.9");
+        var protocol = ProtocolWithoutServices();
         await using var server = new McpNamedPipeServer(pipeName, protocol.HandleSessionAsync);
         server.Start();
 
@@ -73,6 +71,10 @@ public class McpStdioBridgeTests
         Assert.Contains(McpStdioBridge.AppNotRunningCode, call["content"]![0]!["text"]!.GetValue<string>());
         Assert.Contains(pipeName, errors.ToString());
     }
+
+    /// <summary>The app's side as MainViewModel joins it; initialize and tools/list reach none of the facade's services.</summary>
+    internal static McpProtocolServer ProtocolWithoutServices() => new(new McpWorkspaceFacade(null!, null!, null!, null!, null!, null!, null!, null!,
+        null!, null!, null!, null!, null!, null!, null!, null!), "9.9.9");
 
     private static List<JsonObject> Lines(StringWriter output) =>
         output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

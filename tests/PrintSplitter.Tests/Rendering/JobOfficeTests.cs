@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using PrintSplitter.Application;
 using PrintSplitter.Rendering;
@@ -27,14 +26,7 @@ public sealed class JobOfficeTests : IDisposable
     [Fact]
     public async Task The_normalizer_snapshots_the_source_and_writes_a_request_the_office_worker_accepts()
     {
-        var source = Path.Combine(_root, "letter.docx");
-        using (var zip = ZipFile.Open(source, ZipArchiveMode.Create))
-            foreach (var (entry, text) in new[] { ("[Content_Types].xml", "<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'/>"),
-                         ("word/document.xml", "<document/>") })
-            {
-                using var writer = new StreamWriter(zip.CreateEntry(entry).Open());
-                writer.Write(text);
-            }
+        var source = OfficePackages.Write(Path.Combine(_root, "letter.docx"), "word/document.xml|<document/>");
         var id = Guid.NewGuid();
         var run = Path.Combine(_root, "Preparation", id.ToString("N"));
 

@@ -5,17 +5,13 @@ using PrintSplitter.Rendering;
 
 namespace PrintSplitter.Tests.Rendering;
 
-public sealed class OfficePackageInspectorTests : IDisposable
+internal static class OfficePackages
 {
     private const string ContentTypes = "<Types xmlns='http://schemas.openxmlformats.org/package/2006/content-types'><Default Extension='xml' ContentType='application/xml'/></Types>";
-    private readonly string _root = Directory.CreateTempSubdirectory("opc-").FullName;
 
-    public void Dispose() => Directory.Delete(_root, true);
-
-    /// <summary>Writes a package of the given parts, with [Content_Types].xml first.</summary>
-    private string Package(string name, params string[] parts)
+    /// <summary>Writes a package of the given "entry|text" parts, with [Content_Types].xml first.</summary>
+    public static string Write(string path, params string[] parts)
     {
-        var path = Path.Combine(_root, name);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (var (entry, text) in new[] { ("[Content_Types].xml", ContentTypes) }.Concat(parts.Select(p => (p[..p.IndexOf('|')], p[(p.IndexOf('|') + 1)..]))))
         {
@@ -24,6 +20,15 @@ public sealed class OfficePackageInspectorTests : IDisposable
         }
         return path;
     }
+}
+
+public sealed class OfficePackageInspectorTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("opc-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private string Package(string name, params string[] parts) => OfficePackages.Write(Path.Combine(_root, name), parts);
 
     [Fact]
     public void Reads_the_kind_from_the_extension_and_lists_workbook_sheets_in_order_with_hidden_flags()

@@ -83,6 +83,22 @@ internal sealed class SimulatedPrinting : IDisposable
 
     public static bool AnySubmitted(BatchSnapshot snapshot) => snapshot.ChildJobs.Any(j => j.Status == ChildJobStatus.Submitted);
 
+    /// <summary>
+    /// With the clock held: freezes one three-page part on SIM-A, runs it until the simulator
+    /// holds it, has the simulator report the given outcome, and gives the run's result.
+    /// </summary>
+    public async Task<(Guid BatchId, PrintAttempt Attempt, ExecutionResult Stopped)> RunUntilOutcomeAsync(GatewayJobStatus outcome)
+    {
+        var batchId = await FreezeAsync([3], "SIM-A");
+        var running = Execution.StartAsync(new StartBatchCommand(batchId));
+        var attempt = Assert.Single((await WaitForAsync(batchId, AnySubmitted)).Attempts);
+        Assert.True(Gateway.Advance("SIM-A", attempt.WindowsJobId!.Value, outcome));
+        return (batchId, attempt, await running);
+    }
+
+    /// <summary>The recovery the program runs at start, over the simulator and the Windows gateway.</summary>
+    public RecoveryService Recovery() => new(Data.Store, new RoutingPrintGateway(Gateway, new WindowsPrintGateway(physicalModeEnabled: false)));
+
     public void Dispose() => Data.Dispose();
 }
 
@@ -92,14 +108,15 @@ public class SimulatedBatchTests
     public async Task Two_sources_split_over_two_simulated_printers_run_to_completion_with_attempts_and_events_stored()
     {
         using var run = new SimulatedPrinting(released: true);
-        var batchId = await run.FreezeAsync([3, 2], "SIM-A", "SIM-B");
+        // The pool names the printers in other letter case than they report.
+        var batchId = await run.FreezeAsync([3, 2], "sim-a", "Sim-B");
 
         var result = await run.Execution.StartAsync(new StartBatchCommand(batchId));
 
         Assert.Equal((BatchStatus.CompletedReported, 2, 0, 0), (result.Status, result.CompletedJobs, result.AttentionJobs, result.CancelledJobs));
         var saved = await run.Data.Store.GetBatchAsync(batchId);
         Assert.Equal(BatchStatus.CompletedReported, saved.Batch.Status);
-        Assert.Equal(["SIM-A", "SIM-B"], saved.ChildJobs.Select(j => j.AssignedPrinterId!).Order());
+        Assert.Equal(["sim-a", "Sim-B"], saved.ChildJobs.Select(j => j.AssignedPrinterId!).Order());
         Assert.All(saved.ChildJobs, job =>
         {
             var attempt = Assert.Single(saved.Attempts, a => a.ChildJobId == job.Id);
@@ -163,13 +180,7 @@ public class SimulatedBatchTests
     public async Task An_unknown_outcome_waits_for_the_operator_and_is_never_resent_until_a_reprint_is_chosen()
     {
         using var run = new SimulatedPrinting(released: false);
-        var batchId = await run.FreezeAsync([3], "SIM-A");
-        var running = run.Execution.StartAsync(new StartBatchCommand(batchId));
-        var submitted = await run.WaitForAsync(batchId, SimulatedPrinting.AnySubmitted);
-        var attempt = Assert.Single(submitted.Attempts);
-
-        Assert.True(run.Gateway.Advance("SIM-A", attempt.WindowsJobId!.Value, GatewayJobStatus.Unknown));
-        var stopped = await running;
+        var (batchId, attempt, stopped) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
 
         Assert.Equal((BatchStatus.NeedsAttention, 1), (stopped.Status, stopped.AttentionJobs));
         var saved = await run.Data.Store.GetBatchAsync(batchId);
@@ -205,8 +216,7 @@ public class SimulatedBatchTests
         Assert.Equal((BatchStatus.NeedsAttention, AttemptStatus.Submitted), (left.Batch.Status, Assert.Single(left.Attempts).Status));
 
         run.Clock.Released = true;
-        var report = await new RecoveryService(run.Data.Store, new RoutingPrintGateway(run.Gateway, new WindowsPrintGateway(physicalModeEnabled: false)))
-            .RecoverAsync();
+        var report = await run.Recovery().RecoverAsync();
 
         Assert.Equal(new RecoveryReport(1, 1, 0, 1), report);
         var recovered = await run.Data.Store.GetBatchAsync(batchId);
