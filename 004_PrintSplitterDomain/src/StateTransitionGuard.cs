@@ -54,8 +54,8 @@ public static class StateTransitionGuard
     };
     /// <summary>
     /// A child job may step back before submission is confirmed (Preparing to Pending, Ready to
-    /// Preparing, Submitting to Ready). An Unknown job can only be settled as CompletedReported,
-    /// SkippedByUser or FailedConfirmed. Skipping is allowed only from Pending or Unknown.
+    /// Preparing, Submitting to Ready). An Unknown job can only be settled as CompletedReported or
+    /// SkippedByUser. Skipping is allowed only from Pending or Unknown.
     /// </summary>
     private static readonly IReadOnlyDictionary<ChildJobStatus, IReadOnlySet<ChildJobStatus>> ChildTransitions = new Dictionary<ChildJobStatus, IReadOnlySet<ChildJobStatus>>
     {
@@ -65,7 +65,7 @@ public static class StateTransitionGuard
         [ChildJobStatus.Submitting] = Set(ChildJobStatus.Ready, ChildJobStatus.Submitted, ChildJobStatus.Processing, ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
         [ChildJobStatus.Submitted] = Set(ChildJobStatus.Processing, ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
         [ChildJobStatus.Processing] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
-        [ChildJobStatus.Unknown] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.SkippedByUser, ChildJobStatus.FailedConfirmed),
+        [ChildJobStatus.Unknown] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.SkippedByUser),
         [ChildJobStatus.CompletedReported] = Set<ChildJobStatus>(),
         [ChildJobStatus.FailedConfirmed] = Set<ChildJobStatus>(),
         [ChildJobStatus.CancelledConfirmed] = Set<ChildJobStatus>(),

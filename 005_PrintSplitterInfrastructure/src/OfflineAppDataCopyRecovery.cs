@@ -75,9 +75,9 @@ public static partial class OfflineAppDataCopy
         {
             current.TryGetValue(name, out var before);
             candidate.TryGetValue(name, out var after);
-            // An entry only in the candidate is Add, only in the current data is Remove, with
-            // equal digests is Unchanged, and otherwise Replace. For example, a Data directory
-            // with one changed file yields Replace.
+            // An entry only in the candidate is Add, only in the current data is ArchiveOnly, with
+            // equal digests is Unchanged, and otherwise ArchiveThenReplace. For example, a Data
+            // directory with one changed file yields ArchiveThenReplace.
             var kind = before is null ? RecoveryChangeKind.Add
                 : after is null ? RecoveryChangeKind.ArchiveOnly
                 : before == after ? RecoveryChangeKind.Unchanged

@@ -197,10 +197,10 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
         await using var transaction = connection.BeginTransaction();
         await InsertChildJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
         await InsertEventAsync(connection, transaction, auditEvent, cancellationToken).ConfigureAwait(false);
-        // An added job replaces the job its audit event names. Unless that event is the link itself
-        // (ReprintService), the ReplacementLinked event that assembly coverage, execution and the
-        // licence read is written here (an unknown outcome's Reprint resolution).
-        if (auditEvent.EventType != "ReplacementLinked" && auditEvent.ChildJobId is Guid original && original != job.Id)
+        // An added job replaces the job its audit event names (a manual reprint, or an unknown
+        // outcome's Reprint resolution): the ReplacementLinked event that assembly coverage,
+        // execution and the licence read is written here.
+        if (auditEvent.ChildJobId is Guid original && original != job.Id)
             await InsertEventAsync(connection, transaction, new PrintEvent(Guid.NewGuid(), job.BatchId, job.Id, null,
                 auditEvent.OccurredAtUtc, "ReplacementLinked", JsonSerializer.Serialize(new ReplacementLink(original, job.Id)),
                 auditEvent.OperatorReason), cancellationToken).ConfigureAwait(false);

@@ -21,8 +21,7 @@ public static class UpdatePackageContentVerifier
         content.Position = 0;
         if (content.Length != expectedBytes) throw Invalid();
         var actual = await SHA256.HashDataAsync(content, ct).ConfigureAwait(false);
-        if (content.Length != expectedBytes ||
-            !CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(expectedSha256)))
+        if (!CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(expectedSha256)))
             throw Invalid();
     }
 

@@ -74,7 +74,7 @@ public sealed class ActivationCoordinator(
         var token = await store.CaptureContentTokenAsync(ct).ConfigureAwait(false);
         var current = await store.ReadAsync(ct).ConfigureAwait(false)
             ?? throw new FileNotFoundException("LICENSE_STATE_MISSING");
-        var grant = Verify(current.Lease, current.KeyId, identity.DeviceKeyHash, validateProfile: false).GrantId;
+        var grant = Verify(current.Lease, current.KeyId, identity.DeviceKeyHash).GrantId;
         var consent = diagnosticConsent ?? current.DiagnosticConsent;
         var version = consentVersion ?? current.ConsentVersion ?? "";
         ActivationExchange exchange;
@@ -108,17 +108,16 @@ public sealed class ActivationCoordinator(
     }
 
     /// <summary>
-    /// The lease must be signed by the approved key it names, for this device, and, when it is new,
-    /// follow its profile's rules. The client's own check is not relied on.
+    /// The lease must be signed by the approved key it names, for this device, and follow its
+    /// profile's rules (BetaLeaseVerifier.Authenticate). The client's own check is not relied on.
     /// </summary>
-    private BetaLeaseClaims Verify(SignedBetaLease lease, string? keyId, string deviceKeyHash, bool validateProfile = true)
+    private BetaLeaseClaims Verify(SignedBetaLease lease, string? keyId, string deviceKeyHash)
     {
         if (keyId is null || !approvedPublicKeys.TryGetValue(keyId, out var key))
             throw new DomainValidationException("ACTIVATION_UNAPPROVED_KEY");
         var decision = BetaLeaseVerifier.Authenticate(lease, key, deviceKeyHash);
         if (!decision.Allowed) throw new DomainValidationException(decision.Code);
         if (decision.Claims!.KeyId != keyId) throw new DomainValidationException("ACTIVATION_UNAPPROVED_KEY");
-        if (validateProfile) ExternalTrialPolicy.Validate(decision.Claims);
         return decision.Claims;
     }
 

@@ -40,7 +40,7 @@ public static class AssemblyCoverageValidator
         // is required.
         if(parents.Count>0&&latest is null&&requested is null)return Invalid(SR.Get("AppSvc.Assembly.ReprintRequiresExplicitSelection"));
         if(selected.Any(id=>jobs[id].Status!=ChildJobStatus.CompletedReported))return Invalid(SR.Get("AppSvc.Assembly.SelectedNotCompleted"));
-        // Any job ranked below Completed blocks the check, even if it was not selected.
+        // Any job ranked below CompletedReported blocks the check, even if it was not selected.
         if(jobs.Values.Any(j=>j.Status<ChildJobStatus.CompletedReported))return Invalid(SR.Get("AppSvc.Assembly.PendingOrRunningBlocksReview"));
         foreach(var root in planned)
         {

@@ -71,7 +71,7 @@ public sealed class DiagnosticSanitizer : IDiagnosticSanitizer
             if (frames.Count == 8) break;
         }
         // Uses schema version 1 and a fresh EventId on every call. An undefined code becomes
-        // Unknown. An unlisted product, or a driver version that is malformed or longer than 60
+        // Unexpected. An unlisted product, or a driver version that is malformed or longer than 60
         // characters, becomes null. A kept version is uppercased.
         var @event = new DiagnosticEvent(1, Guid.NewGuid(), context.SoftwareVersion.ToString(), context.OsVersion.ToString(), Enum.IsDefined(code) ? code : DiagnosticErrorCode.Unexpected, frames.AsReadOnly(),
             context.DriverProduct is not null && Products.TryGetValue(context.DriverProduct, out var product) ? product : null, context.DriverVersion is { Length: <= 60 } version && DriverVersionPattern.IsMatch(version) ? version.ToUpperInvariant() : null,

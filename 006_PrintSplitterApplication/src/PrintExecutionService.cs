@@ -94,7 +94,7 @@ public sealed partial class PrintExecutionService
     }
 
     /// <summary>
-    /// Only a Planned, Paused or Interrupted batch can start, and any other status throws. The
+    /// Only a Frozen, Paused or NeedsAttention batch can start, and any other status throws. The
     /// returned ExecutionResult comes from FinalizeBatchAsync after every lane has ended.
     /// </summary>
     public async Task<ExecutionResult> StartAsync(StartBatchCommand command, CancellationToken cancellationToken = default)
@@ -143,7 +143,7 @@ public sealed partial class PrintExecutionService
         finally
         {
             // Released after the catch has finished its store writes, so the next StartAsync for
-            // this batch reads the Interrupted status.
+            // this batch reads the NeedsAttention status.
             gate.Release();
         }
     }
@@ -185,7 +185,7 @@ public sealed partial class PrintExecutionService
                 {
                     active.Remove(done);
                     // Awaiting a finished task rethrows its exception here, so one failed lane
-                    // ends the loop and StartAsync marks the batch Interrupted.
+                    // ends the loop and StartAsync marks the batch NeedsAttention.
                     await done.ConfigureAwait(false);
                 }
 
@@ -198,11 +198,11 @@ public sealed partial class PrintExecutionService
                     // naturally, but never queue new ones. Resume recovers them later.
                     break;
                 }
-                // Planned and Queued are the only statuses the assignment step picks up.
+                // Pending and Ready are the only statuses the assignment step picks up.
                 var hasAssignable = snapshot.ChildJobs.Any(j =>
                     j.Status is ChildJobStatus.Pending or ChildJobStatus.Ready);
                 // The loop stops when nothing is assignable and no task runs. A job left in any
-                // other non-final status makes FinalizeBatchAsync choose Interrupted.
+                // other non-final status makes FinalizeBatchAsync choose NeedsAttention.
                 if (!hasAssignable && active.Count == 0)
                 {
                     break;
@@ -210,7 +210,7 @@ public sealed partial class PrintExecutionService
                 if (hasAssignable)
                 {
                     // The policy is checked on every pass that has work, so a refusal thrown in
-                    // the middle of a run also ends in Interrupted through StartAsync's catch.
+                    // the middle of a run also ends in NeedsAttention through StartAsync's catch.
                     await EnsurePhysicalPolicyAsync(command, snapshot, ct).ConfigureAwait(false);
                     // Assign what we can right now; busy lanes are taken into account (QA P4.2).
                     var busyPrinters = active.Values.Select(v => v.PrinterId).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -263,7 +263,7 @@ public sealed partial class PrintExecutionService
                     throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("AppSvc.Exec.SubmittedMissingJobId"));
                 // Sequential on purpose: each monitor call returns only at a final mapping, so the
                 // next job is watched only after the previous one ends, even if that ended in
-                // Interrupted.
+                // NeedsAttention.
                 await MonitorAcceptedJobAsync(snapshot.Batch.Id, job, attempt, ct).ConfigureAwait(false);
             }
         }
@@ -302,7 +302,7 @@ public sealed partial class PrintExecutionService
         submissionGate.Release();
         var snapshot = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false)
             ?? throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("Infra.Common.BatchNotFound"));
-        // A Planned, Interrupted or Cancelled batch keeps its status. The flag stays set until the
+        // A Frozen, NeedsAttention or Cancelled batch keeps its status. The flag stays set until the
         // next StartAsync clears it.
         if (snapshot.Batch.Status == BatchStatus.Running)
         {
@@ -324,8 +324,8 @@ public sealed partial class PrintExecutionService
         await PauseAsync(batchId, cancellationToken).ConfigureAwait(false);
         var snapshot = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false)
             ?? throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("Infra.Common.BatchNotFound"));
-        // The snapshot is read after the pause, and only Planned or Queued children are cancelled.
-        // Children in Preparing, Submitting, Submitted or Printing keep their status.
+        // The snapshot is read after the pause, and only Pending or Ready children are cancelled.
+        // Children in Preparing, Submitting, Submitted or Processing keep their status.
         foreach (var child in snapshot.ChildJobs.Where(item => item.Status is ChildJobStatus.Pending or ChildJobStatus.Ready))
         {
             // The record copy changes only Status, with one store write and one event per child.
@@ -336,8 +336,8 @@ public sealed partial class PrintExecutionService
         // Re-read so the decision below sees these cancellations plus anything lanes or monitors
         // wrote in the meantime.
         var afterUpdate = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false);
-        // Any Failed or ObservationLost child wins over cancellation, and the batch turns
-        // Interrupted only from Running or Paused.
+        // Any FailedConfirmed or Unknown child wins over cancellation, and the batch turns
+        // NeedsAttention only from Running or Paused.
         if (afterUpdate?.ChildJobs.Any(item => item.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown) == true)
         {
             if (afterUpdate.Batch.Status is BatchStatus.Running or BatchStatus.Paused)
@@ -348,8 +348,8 @@ public sealed partial class PrintExecutionService
         else if (afterUpdate?.ChildJobs.All(item => item.Status is not (ChildJobStatus.Preparing or ChildJobStatus.Submitting or ChildJobStatus.Submitted or ChildJobStatus.Processing)) == true
             && afterUpdate.Batch.Status is BatchStatus.Frozen or BatchStatus.Running or BatchStatus.Paused or BatchStatus.NeedsAttention)
         {
-            // Reached only when no child is still in flight. Example: children Succeeded,
-            // Cancelled, Cancelled in a Paused batch end Cancelled, while one child still Printing
+            // Reached only when no child is still in flight. Example: children CompletedReported,
+            // Cancelled, Cancelled in a Paused batch end Cancelled, while one child still Processing
             // leaves the status for the monitor and FinalizeBatchAsync to settle.
             await store.UpdateBatchStatusAsync(batchId, BatchStatus.Cancelled, cancellationToken).ConfigureAwait(false);
         }
@@ -420,7 +420,7 @@ public sealed partial class PrintExecutionService
         {
             var child = group.First();
             // Pins are the printers of jobs in this copy group that have an attempt with a spooler
-            // job id or a status other than Submitting or Rejected. A pinned group may only go
+            // job id or a status other than Submitting or FailedBeforeAcceptance. A pinned group may only go
             // back to that printer.
             var pins = snapshot.ChildJobs
                 .Where(j => copyGroup(j) == group.Key && snapshot.Attempts.Any(a => a.ChildJobId == j.Id &&
@@ -491,8 +491,8 @@ public sealed partial class PrintExecutionService
 
     /// <summary>
     /// Reserves the lane's total impressions, waits for the printer lock and hands the jobs in
-    /// order to ProcessJobAsync. It re-reads the batch after each job so that a pause or an
-    /// Interrupted status stops the lane.
+    /// order to ProcessJobAsync. It re-reads the batch after each job so that a pause or a
+    /// NeedsAttention status stops the lane.
     /// </summary>
     private async Task ProcessLaneAsync(Guid batchId, IReadOnlyList<PrintChildJob> jobs, bool physicalSubmissionAuthorized, CancellationToken cancellationToken)
     {
@@ -530,7 +530,7 @@ public sealed partial class PrintExecutionService
     /// <summary>
     /// Polls the gateway every 500 ms, maps each observation to an attempt and child status pair,
     /// stores only changes and raises progress on every poll. It returns on reported completion, or
-    /// after marking the batch Interrupted on a failure, cancellation or lost observation.
+    /// after marking the batch NeedsAttention on a failure, cancellation or lost observation.
     /// </summary>
     private async Task MonitorAcceptedJobAsync(Guid batchId, PrintChildJob job, PrintAttempt attempt, CancellationToken cancellationToken)
     {
@@ -545,14 +545,14 @@ public sealed partial class PrintExecutionService
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // Queue access severing after acceptance remains ObservationLost; it is not proof of
+                // Queue access severing after acceptance remains Unknown; it is not proof of
                 // physical completion, loss or repetition.
                 observation = new GatewayJobObservation(attempt.PrinterId, attempt.WindowsJobId, attempt.DocumentName, GatewayJobStatus.Unknown, null, null, _timeProvider.GetUtcNow(), ex.GetType().Name);
             }
             var now = _timeProvider.GetUtcNow();
-            // Queued after paper was already produced stays PhysicalPaperProduced/Printing, so a
-            // job never reverts to Submitted. Any status not listed, ObservationLost included,
-            // maps to ObservationLost.
+            // Queued after paper was already produced stays Processing, so a
+            // job never reverts to Submitted. Any status not listed, Unknown included,
+            // maps to Unknown.
             var mapping = observation.Status switch
             {
                 GatewayJobStatus.Queued => attempt.Status == AttemptStatus.Processing ? (AttemptStatus.Processing, ChildJobStatus.Processing) : (AttemptStatus.Submitted, ChildJobStatus.Submitted),
@@ -565,7 +565,7 @@ public sealed partial class PrintExecutionService
             // Writing only on change keeps repeated identical polls from adding events.
             if (attempt.Status != mapping.Item1 || job.Status != mapping.Item2)
             {
-                // A reason is computed only for ObservationLost, where an exception's type name or
+                // A reason is computed only for Unknown, where an exception's type name or
                 // the raw status is filtered by QueueObservationReason. Otherwise the earlier
                 // ErrorCode is kept.
                 var queueReason = mapping.Item1 == AttemptStatus.Unknown ? QueueObservationReason(observation.RawStatus) : null;
@@ -600,7 +600,7 @@ public sealed partial class PrintExecutionService
                 await store.UpdateBatchStatusAsync(batchId, BatchStatus.NeedsAttention, cancellationToken).ConfigureAwait(false);
                 return;
             }
-            // Submitted and Printing states poll again after 500 ms on the injected clock.
+            // Submitted and Processing states poll again after 500 ms on the injected clock.
             await Task.Delay(TimeSpan.FromMilliseconds(500), _timeProvider, cancellationToken).ConfigureAwait(false);
         }
     }
@@ -631,7 +631,7 @@ public sealed partial class PrintExecutionService
     }
 
     /// <summary>
-    /// Marks the child Failed, using errorCode as the event type, then interrupts the batch and
+    /// Marks the child FailedConfirmed, using errorCode as the event type, then interrupts the batch and
     /// raises progress of 0 out of the child's estimate.
     /// </summary>
     private async Task FailBeforeSubmissionAsync(Guid batchId, PrintChildJob child, string errorCode, string message, CancellationToken cancellationToken)
@@ -649,11 +649,11 @@ public sealed partial class PrintExecutionService
         var attention = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown);
         var cancelled = snapshot.ChildJobs.Count(item => item.Status == ChildJobStatus.CancelledConfirmed);
         var completed = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.CompletedReported or ChildJobStatus.Retired);
-        // Checked in order: any Failed or ObservationLost child gives Interrupted. A stored
+        // Checked in order: any FailedConfirmed or Unknown child gives NeedsAttention. A stored
         // Cancelled, or a cancel request with every child Cancelled, gives Cancelled. A pause
-        // request gives Paused. Any child outside Succeeded, Cancelled and Retired gives
-        // Interrupted. All children Cancelled gives Cancelled, and anything else is Completed.
-        // Example: 3 Succeeded and 2 Cancelled with no flags give Completed.
+        // request gives Paused. Any child outside CompletedReported, Cancelled and Retired gives
+        // NeedsAttention. All children Cancelled gives Cancelled, and anything else is CompletedReported.
+        // Example: 3 CompletedReported and 2 Cancelled with no flags give CompletedReported.
         var target = attention > 0
             ? BatchStatus.NeedsAttention
             : snapshot.Batch.Status == BatchStatus.Cancelled || (_cancelRequested.GetValueOrDefault(batchId) && cancelled == snapshot.ChildJobs.Count)
@@ -668,7 +668,7 @@ public sealed partial class PrintExecutionService
         {
             await store.UpdateBatchStatusAsync(batchId, target, cancellationToken).ConfigureAwait(false);
         }
-        // Progress counts impressions of Succeeded children only, while the completed count in the
+        // Progress counts impressions of CompletedReported children only, while the completed count in the
         // result also includes Retired.
         Raise(batchId, null, null, snapshot.ChildJobs.Where(item => item.Status == ChildJobStatus.CompletedReported).Sum(item => item.EstimatedImpressions), snapshot.CountScheduledImpressions(), PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.BatchFinalStatus", target));
         return new ExecutionResult(batchId, target, completed, attention, cancelled);

@@ -34,7 +34,7 @@ public sealed class RecoveryService : IRecoveryService
         foreach (var item in items)
         {
             // An attempt still preparing with no spooler job id was never handed to the printer.
-            // It is closed as NotSubmitted without asking the gateway, its sub-job is saved
+            // It is closed as FailedBeforeAcceptance without asking the gateway, its sub-job is saved
             // unchanged, and the batch status is not touched.
             if (item.Attempt.Status == AttemptStatus.Prepared && item.Attempt.WindowsJobId is null)
             {
@@ -104,7 +104,7 @@ public sealed class RecoveryService : IRecoveryService
                 unknown++;
             }
             // The batch is reread because earlier items in this loop may have changed it. Batches
-            // already Cancelled, CancellationUnknown or Closed keep their status.
+            // already Cancelled, CancellationUnknown or Archived keep their status.
             if (next.Attempt.Status is AttemptStatus.FailedAfterAcceptance or AttemptStatus.CancelledConfirmed or AttemptStatus.Unknown)
             {
                 var updatedBatch = await _store.GetBatchAsync(item.BatchId, cancellationToken).ConfigureAwait(false);
@@ -127,7 +127,7 @@ public sealed class RecoveryService : IRecoveryService
                 foreach (var child in snapshot!.ChildJobs.Where(j => j.Status == ChildJobStatus.CancellationRequested))
                 {
                     // A cancel-requested sub-job goes back to Ready only if none of its attempts
-                    // has a spooler job id or a status past PreparingChild or NotSubmitted.
+                    // has a spooler job id or a status past Prepared or FailedBeforeAcceptance.
                     if (!snapshot.Attempts.Any(a => a.ChildJobId == child.Id && (a.WindowsJobId is not null || a.Status is not (AttemptStatus.Prepared or AttemptStatus.FailedBeforeAcceptance))))
                     {
                         await _store.UpdateChildJobAsync(child with { Status = ChildJobStatus.Ready }, new PrintEvent(Guid.NewGuid(), batch.Id, child.Id, null, _timeProvider.GetUtcNow(), "RecoveryPreparing", SR.Get("AppSvc.Recovery.PreparingReset"), null), cancellationToken).ConfigureAwait(false);
@@ -193,7 +193,7 @@ public sealed class RecoveryService : IRecoveryService
         {
             return (item.Attempt with { WindowsJobId = observation.WindowsJobId ?? item.Attempt.WindowsJobId, UpdatedAtUtc = now }, item.ChildJob);
         }
-        // A queued job whose attempt was InProgress keeps InProgress rather than stepping back to
+        // A queued job whose attempt was Processing keeps Processing rather than stepping back to
         // Submitted. Outside the fallback, the observed job id replaces the stored one even when
         // null.
         return observation.Status switch

@@ -30,13 +30,13 @@ public sealed class ReprintService
             ?? throw new DomainValidationException(SR.Get("Infra.Common.BatchNotFound"));
         var original = snapshot.ChildJobs.SingleOrDefault(item => item.Id == childJobId)
             ?? throw new DomainValidationException(SR.Get("Infra.Common.ChildJobNotFound"));
-        // Only batches in CancellationInProgress or Closed are refused; a Cancelled batch still
+        // Only batches in CancellationInProgress or Archived are refused; a Cancelled batch still
         // accepts reprints.
         if (snapshot.Batch.Status is BatchStatus.CancellationInProgress or BatchStatus.Archived)
         {
             throw new DomainValidationException(SR.Get("AppSvc.Reprint.BatchStateNotAllowed"));
         }
-        // Only terminal sub-job states may be reprinted. Ready, Submitted, WaitingValidation and
+        // Only terminal sub-job states may be reprinted. Ready, Submitted, Processing and
         // Unknown sub-jobs are rejected.
         if (original.Status is not (ChildJobStatus.CompletedReported or ChildJobStatus.FailedConfirmed or ChildJobStatus.CancelledConfirmed))
         {
@@ -55,10 +55,8 @@ public sealed class ReprintService
             original.Id,
             null,
             _timeProvider.GetUtcNow(),
-            // Read back as the reprint link by PrintExecutionService, AssemblyCoverageValidator,
-            // AssemblyManifestBuilder and the beta batch check.
-            "ReplacementLinked",
-            System.Text.Json.JsonSerializer.Serialize(new ReplacementLink(original.Id, replacement.Id)),
+            "ManualReprint",
+            SR.Format("AppSvc.Reprint.CreatedEvent", original.Id.ToString("D"), replacement.Id.ToString("D")),
             reason.Trim());
         await _store.AddChildJobAsync(replacement, @event, cancellationToken).ConfigureAwait(false);
         return replacement;

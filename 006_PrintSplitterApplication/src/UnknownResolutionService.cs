@@ -1,6 +1,6 @@
 /*
  * Settles a child print job that was left in an unknown printer state by an indeterminate attempt.
- * It either queues a fresh copy or closes the original as printed or failed. ResolveAsync
+ * It either queues a fresh copy or closes the original as printed or skipped. ResolveAsync
  * validates the command and loads the batch, the child and the matching attempt. It then writes
  * exactly one store change together with an audit event that carries the trimmed reason.
  */
@@ -41,8 +41,8 @@ public sealed class UnknownResolutionService
             return;
         }
         // Any resolution other than confirmed printed or a reprint closes the job as
-        // RejectedOrFailed.
-        var resolved = command.Resolution == UnknownResolution.MarkCompleted ? ChildJobStatus.CompletedReported : ChildJobStatus.FailedConfirmed;
+        // SkippedByUser.
+        var resolved = command.Resolution == UnknownResolution.MarkCompleted ? ChildJobStatus.CompletedReported : ChildJobStatus.SkippedByUser;
         StateTransitionGuard.Ensure(child.Status, resolved);
         await _store.UpdateChildJobAsync(child with { Status = resolved }, NewEvent(command, child, attempt, now, eventType, SR.Format("AppSvc.Unknown.ResolvedEvent", resolved)), cancellationToken).ConfigureAwait(false);
     }

@@ -1,5 +1,5 @@
 /*
- * Defines the coded failure and the status summary used for local AI tool access.
+ * Defines the coded failure used for local AI tool access (the status summary is in McpModels.2.cs).
  */
 using PrintSplitter.Domain;
 

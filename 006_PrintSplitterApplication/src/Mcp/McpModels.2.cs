@@ -9,8 +9,8 @@ using PrintSplitter.Domain;
 namespace PrintSplitter.Application.Mcp;
 
 /// <summary>
-/// ActiveBatchCount counts batches in Ready, Running or Paused status. PausedBatchCount counts only
-/// NeedsOperator batches, not Paused ones. Both are computed from the store's full batch list.
+/// ActiveBatchCount counts batches in Frozen, Running or Paused status. PausedBatchCount counts only
+/// NeedsAttention batches, not Paused ones. Both are computed from the store's full batch list.
 /// </summary>
 public sealed record McpStatusSummary(
     string ProductVersion,
@@ -179,7 +179,7 @@ public sealed record McpBatchControlResult(
     bool ActiveExecutionFound);
 
 /// <summary>
-/// CanReprint is false only for UnknownPendingOperator jobs. The Last* fields come from the attempt
+/// CanReprint is false only for Unknown jobs. The Last* fields come from the attempt
 /// with the highest attempt number and are null when the job has no attempts.
 /// </summary>
 public sealed record McpAttentionItem(

@@ -1,6 +1,6 @@
 /*
- * Immutable result records report template settings, exported files and run outcomes, each
- * identified by a Guid and typed with domain enums.
+ * Immutable result records report template settings (exported files and run outcomes are in
+ * McpModels.2.cs).
  */
 using PrintSplitter.Domain;
 

@@ -125,7 +125,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         var policy = _getPolicy();
         var (licenseState, licenseChannel, authorizationUntilUtc) = await _licenseStatusProvider.GetStatusAsync(ct).ConfigureAwait(false);
         var batches = await _store.ListBatchesAsync(ct).ConfigureAwait(false);
-        // The returned Paused figure counts NeedsOperator batches, while Paused batches are
+        // The returned Paused figure counts NeedsAttention batches, while Paused batches are
         // counted here as active.
         var active = batches.Count(b => b.Status is BatchStatus.Frozen or BatchStatus.Running or BatchStatus.Paused);
         var paused = batches.Count(b => b.Status == BatchStatus.NeedsAttention);
@@ -654,7 +654,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
 
         var batch = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false);
         var snapshot = batch ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
-        // Only Ready, Paused and NeedsOperator batches may start, so a batch whose stored status
+        // Only Frozen, Paused and NeedsAttention batches may start, so a batch whose stored status
         // is Running or Archived is refused here. These refusals, and the pool check below, are
         // not recorded as activity.
         if (snapshot.Batch.Status is not (BatchStatus.Frozen or BatchStatus.Paused or BatchStatus.NeedsAttention))
@@ -911,7 +911,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         EnsureEnabled();
         var snapshots = new List<BatchSnapshot>();
         // With an explicit id, the batch is inspected whatever its status. Without one, only
-        // NeedsOperator batches are scanned, newest first, and batches deleted between listing and
+        // NeedsAttention batches are scanned, newest first, and batches deleted between listing and
         // loading are skipped.
         if (batchId is Guid id)
         {
@@ -936,8 +936,8 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         foreach (var snapshot in snapshots)
         {
             var sourceNames = snapshot.Sources.ToDictionary(s => s.Id, s => s.FileName);
-            // Only jobs waiting on an operator are included: NeedsOperator, or
-            // UnknownPendingOperator whose outcome is unknown.
+            // Only jobs waiting on an operator are included: FailedConfirmed, or
+            // Unknown whose outcome is unknown.
             var attentionChildren = snapshot.ChildJobs
                 .Where(j => (j.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown))
                 .OrderBy(j => j.Sequence)

@@ -300,13 +300,6 @@ internal sealed class NotActivated : IMcpLicenseStatusProvider
         => Task.FromResult<(string, string, DateTimeOffset?)>(("NotActivated", "", null));
 }
 
-/// <summary>The template list the view model reads, empty.</summary>
-internal sealed class NoTemplates : IMcpTemplateReader
-{
-    public Task<IReadOnlyList<McpTemplateInfo>> ListTemplatesAsync(CancellationToken cancellationToken = default)
-        => Task.FromResult<IReadOnlyList<McpTemplateInfo>>([]);
-}
-
 public class McpToolPolicyTests
 {
     private sealed class PhysicalGateway : IPrintGateway

@@ -15,13 +15,15 @@ namespace PrintSplitter.Tests.Mcp;
 
 /// <summary>
 /// The MCP tools as MainViewModel.Mcp joins them: the protocol server over the workspace facade
-/// with the program's store, archive, planner, scheduler, exporter and simulated printers. PdfPages
-/// and WpfXpsRendererDouble stand in for the WPF-based analyzer and renderer; the approval prompt,
-/// licence status and template list, which the view model answers from its window, are the test's.
+/// with the program's store, archive, planner, scheduler, exporter, simulated printers and the view
+/// model's template reader. PdfPages and WpfXpsRendererDouble stand in for the WPF-based analyzer and
+/// renderer; the approval prompt and licence status, which the view model answers from its window,
+/// are the test's.
 /// </summary>
 public sealed class JobMcpToolsTests : IDisposable
 {
-    private readonly DataRoot _data = new();
+    private readonly SimulatedPrinting _run = new(released: true);
+    private readonly DataRoot _data;
     private readonly string _input;
     private readonly string _exports;
     private readonly ApprovalPrompt _approval = new(McpApprovalOutcome.Approved);
@@ -32,16 +34,20 @@ public sealed class JobMcpToolsTests : IDisposable
 
     public JobMcpToolsTests()
     {
+        _data = _run.Data;
         _input = _data.NewDirectory("in");
         _exports = _data.NewDirectory("exports");
         _policy = new McpPolicySnapshot(true, true, 60, [_input], _data.Root, _exports, true, "1.0.0");
         var facade = new McpWorkspaceFacade(() => _policy, _data.Store, new SourceArchive(_data.Paths), new PdfPages(), new WpfXpsRendererDouble(),
-            new WindowsPrinterCapabilityProvider(), new SimulatedPrinterCapabilityProvider(),
-            new WindowsPrintGateway(physicalModeEnabled: false), new SimulatedPrintGateway(autoCompleteAfter: TimeSpan.Zero),
+            new WindowsPrinterCapabilityProvider(), _run.Printers, new WindowsPrintGateway(physicalModeEnabled: false), _run.Gateway,
             new DeterministicSplitPlanner(), new EstimatedFinishTimeScheduler(), new HistoryExporter(_data.Store), null!,
-            new NotActivated(), _approval, new NoTemplates());
+            new NotActivated(), _approval, TemplateReader(_data.Root));
         _server = new McpProtocolServer(facade, "1.0.0");
     }
+
+    /// <summary>The reader MainViewModel.Mcp hands the facade, a private class of the view model.</summary>
+    private static IMcpTemplateReader TemplateReader(string dataRoot) => (IMcpTemplateReader)Activator.CreateInstance(
+        typeof(McpHostService).Assembly.GetType("PrintSplitter.App.ViewModels.MainViewModel+ViewModelTemplateReader", throwOnError: true)!, dataRoot)!;
 
     private async Task<JsonObject> RpcAsync(string method, JsonObject parameters)
     {
@@ -78,9 +84,10 @@ public sealed class JobMcpToolsTests : IDisposable
     };
 
     [Fact]
-    public async Task A_client_initializes_lists_the_tools_and_lists_the_simulated_printers()
+    public async Task A_client_initializes_lists_the_tools_the_simulated_printers_and_the_saved_templates()
     {
         await _data.Store.InitializeAsync();
+        await new TaskTemplateStore(_data.Root).SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "A4 twice", PrintSettings.DefaultA4, new PrintGrouping(), 2));
 
         var init = await RpcAsync("initialize", new JsonObject
         {
@@ -99,6 +106,8 @@ public sealed class JobMcpToolsTests : IDisposable
         Assert.False((bool)call["result"]!["isError"]!);
         var printers = JsonNode.Parse((string)call["result"]!["content"]![0]!["text"]!)!.AsArray();
         Assert.Equal(new[] { "SIM-A", "SIM-B" }, printers.Select(printer => (string)printer!["printerId"]!).Order().ToArray());
+        var template = Assert.Single((await OkAsync("list_templates", new JsonObject())).AsArray());
+        Assert.Equal(("A4 twice", 2, "A4"), ((string?)template!["name"], (int)template["copies"]!, (string?)template["paperSize"]));
     }
 
     [Fact]
@@ -118,6 +127,15 @@ public sealed class JobMcpToolsTests : IDisposable
         var batchId = (string)frozen["batchId"]!;
         Assert.Equal(("Frozen", (int)preview["childJobCount"]!), ((string?)frozen["status"], (int)frozen["childJobCount"]!));
 
+        // Paused while the simulator holds the accepted parts, the run ends Paused; the next one finishes it.
+        _run.Clock.Released = false;
+        var held = ToolAsync("simulate_batch", new JsonObject { ["batchId"] = batchId });
+        await _run.WaitForAsync(Guid.Parse(batchId), SimulatedPrinting.AnySubmitted);
+        var pause = await OkAsync("pause_batch", new JsonObject { ["batchId"] = batchId, ["reason"] = "tray empty" });
+        Assert.Equal(("Running", "Paused", true), ((string?)pause["previousStatus"], (string?)pause["currentStatus"], (bool)pause["activeExecutionFound"]!));
+        _run.Clock.Released = true;
+        Assert.Equal("Paused", (string?)(await held).Payload!["finalStatus"]);
+
         var run = await OkAsync("simulate_batch", new JsonObject { ["batchId"] = batchId }, new JsonObject { ["progressToken"] = "p1" });
         Assert.Equal(("CompletedReported", true), ((string?)run["finalStatus"], (bool)run["isSimulation"]!));
         Assert.Contains(_notifications, n => n.Contains("notifications/progress") && n.Contains("\"p1\""));
@@ -128,6 +146,7 @@ public sealed class JobMcpToolsTests : IDisposable
         var events = status["recentEvents"]!.AsArray().Select(e => (string?)e!["eventType"]).ToArray();
         Assert.Contains("McpFreeze", events);
         Assert.Contains("McpSimulate", events);
+        Assert.Contains("McpPause", events);
         Assert.Contains(batchId, (await OkAsync("list_batches", new JsonObject())).AsArray().Select(b => (string?)b!["batchId"]));
         Assert.Empty((await OkAsync("list_attention_items", new JsonObject { ["batchId"] = batchId })).AsArray());
 
@@ -214,7 +233,7 @@ public sealed class JobMcpToolsTests : IDisposable
         Assert.Contains(after.Events, e => e.EventType == "McpCancel" && e.OperatorReason == "operator stop");
     }
 
-    public void Dispose() => _data.Dispose();
+    public void Dispose() => _run.Dispose();
 }
 
 /// <summary>

@@ -202,6 +202,23 @@ public class SimulatedBatchTests
     }
 
     [Fact]
+    public async Task A_skipped_unknown_outcome_is_closed_as_skipped_never_resent_and_keeps_the_batch_in_attention()
+    {
+        using var run = new SimulatedPrinting(released: false);
+        var (batchId, attempt, _) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
+
+        await new UnknownResolutionService(run.Data.Store).ResolveAsync(
+            new ResolveUnknownCommand(batchId, attempt.ChildJobId, attempt.Id, UnknownResolution.Skip, "  not needed "));
+        run.Clock.Released = true;
+        var rerun = await run.Execution.StartAsync(new StartBatchCommand(batchId));
+
+        Assert.Equal((BatchStatus.NeedsAttention, 0, 0), (rerun.Status, rerun.CompletedJobs, rerun.AttentionJobs));
+        var after = await run.Data.Store.GetBatchAsync(batchId);
+        Assert.Equal((ChildJobStatus.SkippedByUser, AttemptStatus.Unknown), (Assert.Single(after.ChildJobs).Status, Assert.Single(after.Attempts).Status));
+        Assert.Contains(after.Events, e => e.ChildJobId == attempt.ChildJobId && e.EventType == "Skip" && e.OperatorReason == "not needed");
+    }
+
+    [Fact]
     public async Task Recovery_at_start_reconciles_an_attempt_left_in_flight_through_the_routing_gateway()
     {
         using var run = new SimulatedPrinting(released: false);
