@@ -10,6 +10,7 @@ public class StringTableTests
 {
     private static readonly Regex Call = new(@"\bSR\.(Get|Format|GetForCulture)\(");
     private static readonly Regex Literal = new(@"""([^""\\]+)""");
+    private static readonly Regex XamlKey = new(@"\{loc:Tr\s+([A-Za-z0-9_.]+)\}");
 
     [Fact]
     public void Every_key_the_source_uses_has_a_text_in_both_languages_that_formats_with_its_arguments()
@@ -48,8 +49,8 @@ public class StringTableTests
     }
 
     /// <summary>
-    /// Every SR call in the seven numbered source folders: its literal key, the method, and the
-    /// number of arguments after the key.
+    /// Every SR call and XAML Tr label in the seven numbered source folders: its literal key, the
+    /// method, and the number of arguments after the key.
     /// </summary>
     private static List<(string Key, string Method, int Arguments)> ScanSourceCalls()
     {
@@ -71,6 +72,8 @@ public class StringTableTests
                         calls.Add((key.Groups[1].Value, match.Groups[1].Value, arguments.Count - 1));
                     }
                 }
+                // A XAML label names its key in the Tr markup extension, which reads it through SR.
+                if (file.Extension == ".xaml") foreach (Match match in XamlKey.Matches(text)) calls.Add((match.Groups[1].Value, "Get", 0));
             }
         }
 
