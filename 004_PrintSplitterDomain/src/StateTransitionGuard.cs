@@ -55,7 +55,8 @@ public static class StateTransitionGuard
     /// <summary>
     /// A child job may step back before submission is confirmed (Preparing to Pending, Ready to
     /// Preparing, Submitting to Ready). An Unknown job can only be settled as CompletedReported or
-    /// SkippedByUser. Skipping is allowed only from Pending or Unknown.
+    /// SkippedByUser, or retire once the reprint replacing it is CompletedReported, as a
+    /// FailedConfirmed or CancelledConfirmed job does. Skipping is allowed only from Pending or Unknown.
     /// </summary>
     private static readonly IReadOnlyDictionary<ChildJobStatus, IReadOnlySet<ChildJobStatus>> ChildTransitions = new Dictionary<ChildJobStatus, IReadOnlySet<ChildJobStatus>>
     {
@@ -65,11 +66,12 @@ public static class StateTransitionGuard
         [ChildJobStatus.Submitting] = Set(ChildJobStatus.Ready, ChildJobStatus.Submitted, ChildJobStatus.Processing, ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
         [ChildJobStatus.Submitted] = Set(ChildJobStatus.Processing, ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
         [ChildJobStatus.Processing] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.FailedConfirmed, ChildJobStatus.CancelledConfirmed, ChildJobStatus.Unknown),
-        [ChildJobStatus.Unknown] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.SkippedByUser),
+        [ChildJobStatus.Unknown] = Set(ChildJobStatus.CompletedReported, ChildJobStatus.SkippedByUser, ChildJobStatus.Retired),
         [ChildJobStatus.CompletedReported] = Set<ChildJobStatus>(),
-        [ChildJobStatus.FailedConfirmed] = Set<ChildJobStatus>(),
-        [ChildJobStatus.CancelledConfirmed] = Set<ChildJobStatus>(),
-        [ChildJobStatus.SkippedByUser] = Set<ChildJobStatus>()
+        [ChildJobStatus.FailedConfirmed] = Set(ChildJobStatus.Retired),
+        [ChildJobStatus.CancelledConfirmed] = Set(ChildJobStatus.Retired),
+        [ChildJobStatus.SkippedByUser] = Set<ChildJobStatus>(),
+        [ChildJobStatus.Retired] = Set<ChildJobStatus>()
     };
     /// <summary>
     /// Attempts never move backwards, and Unknown is final here, unlike for child jobs.

@@ -57,6 +57,7 @@ public static class AssemblyManifestBuilder
                     ChildJobStatus.SkippedByUser => SR.Get("AppSvc.Assembly.StatusSkipped"),
                     ChildJobStatus.CancelledConfirmed => SR.Get("AppSvc.Assembly.StatusCancelled"),
                     ChildJobStatus.FailedConfirmed => SR.Get("AppSvc.Assembly.StatusFailed"),
+                    ChildJobStatus.Retired => SR.Get("AppSvc.Assembly.StatusRetired"),
                     _ => SR.Get("AppSvc.Assembly.StatusIncomplete")
                 };
                 // Overlap needs the same source, intersecting inclusive page ranges, and copy

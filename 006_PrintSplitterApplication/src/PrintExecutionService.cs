@@ -646,13 +646,16 @@ public sealed partial class PrintExecutionService
     {
         var snapshot = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false)
             ?? throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Get("Infra.Common.BatchNotFound"));
+        if (await RetireReplacedAsync(snapshot, cancellationToken).ConfigureAwait(false))
+            snapshot = await store.GetBatchAsync(batchId, cancellationToken).ConfigureAwait(false);
         var attention = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.FailedConfirmed or ChildJobStatus.Unknown);
         var cancelled = snapshot.ChildJobs.Count(item => item.Status == ChildJobStatus.CancelledConfirmed);
         var completed = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.CompletedReported or ChildJobStatus.Retired);
         // Checked in order: any FailedConfirmed or Unknown child gives NeedsAttention. A stored
         // Cancelled, or a cancel request with every child Cancelled, gives Cancelled. A pause
-        // request gives Paused. Any child outside CompletedReported, Cancelled and Retired gives
-        // NeedsAttention. All children Cancelled gives Cancelled, and anything else is CompletedReported.
+        // request gives Paused. Any child outside CompletedReported, Cancelled, Retired and
+        // SkippedByUser gives NeedsAttention. All children Cancelled gives Cancelled, and anything
+        // else is CompletedReported.
         // Example: 3 CompletedReported and 2 Cancelled with no flags give CompletedReported.
         var target = attention > 0
             ? BatchStatus.NeedsAttention
@@ -660,7 +663,7 @@ public sealed partial class PrintExecutionService
                 ? BatchStatus.Cancelled
                 : _pauseRequested.GetValueOrDefault(batchId)
                     ? BatchStatus.Paused
-                    : snapshot.ChildJobs.Any(item => item.Status is not ChildJobStatus.CompletedReported and not ChildJobStatus.CancelledConfirmed and not ChildJobStatus.Retired)
+                    : snapshot.ChildJobs.Any(item => item.Status is not ChildJobStatus.CompletedReported and not ChildJobStatus.CancelledConfirmed and not ChildJobStatus.Retired and not ChildJobStatus.SkippedByUser)
                         ? BatchStatus.NeedsAttention
                         : cancelled == snapshot.ChildJobs.Count ? BatchStatus.Cancelled : BatchStatus.CompletedReported;
         // The status is written only when it differs from the stored one.
@@ -672,6 +675,32 @@ public sealed partial class PrintExecutionService
         // result also includes Retired.
         Raise(batchId, null, null, snapshot.ChildJobs.Where(item => item.Status == ChildJobStatus.CompletedReported).Sum(item => item.EstimatedImpressions), snapshot.CountScheduledImpressions(), PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.BatchFinalStatus", target));
         return new ExecutionResult(batchId, target, completed, attention, cancelled);
+    }
+
+    /// <summary>
+    /// Retires each FailedConfirmed, CancelledConfirmed or Unknown member of a replacement chain
+    /// whose replacement is CompletedReported or Retired. Links are taken newest replacement first,
+    /// so a whole chain behind a completed tip retires in one pass. Returns whether any job retired.
+    /// </summary>
+    private async Task<bool> RetireReplacedAsync(BatchSnapshot snapshot, CancellationToken cancellationToken)
+    {
+        var jobs = snapshot.ChildJobs.ToDictionary(j => j.Id);
+        var retired = false;
+        foreach (var link in snapshot.Events.Where(e => e.EventType == "ReplacementLinked")
+            .Select(e => System.Text.Json.JsonSerializer.Deserialize<ReplacementLink>(e.Message)!)
+            .OrderByDescending(l => jobs[l.ReplacementChildJobId].Sequence))
+        {
+            var original = jobs[link.OriginalChildJobId];
+            if (jobs[link.ReplacementChildJobId].Status is not (ChildJobStatus.CompletedReported or ChildJobStatus.Retired) ||
+                original.Status is not (ChildJobStatus.FailedConfirmed or ChildJobStatus.CancelledConfirmed or ChildJobStatus.Unknown))
+                continue;
+            StateTransitionGuard.Ensure(original.Status, ChildJobStatus.Retired);
+            jobs[original.Id] = original with { Status = ChildJobStatus.Retired };
+            await store.UpdateChildJobAsync(jobs[original.Id], NewEvent(snapshot.Batch.Id, original.Id, null, "ChildRetired",
+                PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.ChildRetired", link.ReplacementChildJobId)), cancellationToken).ConfigureAwait(false);
+            retired = true;
+        }
+        return retired;
     }
 
     /// <summary>

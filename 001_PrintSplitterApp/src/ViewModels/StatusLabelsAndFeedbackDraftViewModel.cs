@@ -49,6 +49,7 @@ public static class StatusLabels
         ChildJobStatus.CancelledConfirmed => SR.Get("Vm.Status.Job.CancelledConfirmed"),
         ChildJobStatus.Unknown => SR.Get("Vm.Status.Job.Unknown"),
         ChildJobStatus.SkippedByUser => SR.Get("Vm.Status.Job.SkippedByUser"),
+        ChildJobStatus.Retired => SR.Get("Vm.Status.Job.Retired"),
         _ => status.ToString()
     };
 }

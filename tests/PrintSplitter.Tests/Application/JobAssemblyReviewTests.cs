@@ -35,18 +35,24 @@ public class JobAssemblyReviewTests
     }
 
     [Fact]
-    public async Task A_part_reprinted_after_an_unknown_outcome_is_linked_so_the_good_print_can_be_chosen_and_confirmed()
+    public async Task An_unknown_outcome_is_never_resent_and_its_reprint_finishes_the_batch_and_is_chosen_for_assembly()
     {
         using var run = new SimulatedPrinting(released: false);
-        var (batchId, attempt, _) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
+        var (batchId, attempt, stopped) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
+        Assert.Equal((BatchStatus.NeedsAttention, 1), (stopped.Status, stopped.AttentionJobs));
+        await Assert.ThrowsAsync<DomainValidationException>(() => new ReprintService(run.Data.Store).CreateAsync(batchId, attempt.ChildJobId, "retry"));
         await new UnknownResolutionService(run.Data.Store).ResolveAsync(
             new ResolveUnknownCommand(batchId, attempt.ChildJobId, attempt.Id, UnknownResolution.Reprint, "tray jammed"));
         run.Clock.Released = true;
-        await run.Execution.StartAsync(new StartBatchCommand(batchId));
+        var rerun = await run.Execution.StartAsync(new StartBatchCommand(batchId));
         var review = new AssemblyReviewService(run.Data.Store);
 
+        Assert.Equal((BatchStatus.CompletedReported, 0), (rerun.Status, rerun.AttentionJobs));
         var snapshot = await run.Data.Store.GetBatchAsync(batchId);
         var replacement = snapshot.ChildJobs.Single(j => j.Id != attempt.ChildJobId);
+        Assert.Equal((ChildJobStatus.Retired, ChildJobStatus.CompletedReported), (snapshot.ChildJobs[0].Status, replacement.Status));
+        Assert.Single(snapshot.Attempts, a => a.ChildJobId == attempt.ChildJobId);
+        Assert.Equal(0, (await run.Recovery().RecoverAsync()).Examined);
         Assert.Equal("tray jammed", Assert.Single(snapshot.Events, e => e.EventType == "ReplacementLinked").OperatorReason);
         var manifest = AssemblyManifestBuilder.Build(snapshot);
         Assert.True(manifest.HasUnresolvedSegments);

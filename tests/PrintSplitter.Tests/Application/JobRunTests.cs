@@ -41,7 +41,7 @@ public class JobRunTests
     }
 
     [Fact]
-    public async Task A_manual_reprint_is_linked_to_the_part_it_replaces_so_the_assembly_review_accepts_it()
+    public async Task A_manual_reprint_of_a_failed_part_retires_it_finishes_the_batch_and_is_accepted_by_the_assembly_review()
     {
         using var run = new SimulatedPrinting(released: false);
         var (batchId, attempt, stopped) = await run.RunUntilOutcomeAsync(GatewayJobStatus.FailedAfterAcceptance);
@@ -49,10 +49,10 @@ public class JobRunTests
 
         var replacement = await new ReprintService(run.Data.Store).CreateAsync(batchId, attempt.ChildJobId, "paper jam");
         run.Clock.Released = true;
-        await run.Execution.StartAsync(new StartBatchCommand(batchId));
+        Assert.Equal(BatchStatus.CompletedReported, (await run.Execution.StartAsync(new StartBatchCommand(batchId))).Status);
 
         var saved = await run.Data.Store.GetBatchAsync(batchId);
-        Assert.Equal(ChildJobStatus.CompletedReported, saved.ChildJobs.Single(j => j.Id == replacement.Id).Status);
+        Assert.Equal([ChildJobStatus.Retired, ChildJobStatus.CompletedReported], saved.ChildJobs.Select(j => j.Status));
         var coverage = AssemblyCoverageValidator.Check(saved, [replacement.Id]);
         Assert.True(coverage.IsExact, coverage.Error);
     }

@@ -171,38 +171,13 @@ public class SimulatedBatchTests
         var replacement = await new ReprintService(run.Data.Store).CreateAsync(batchId, pending.Id, "needed after all");
         var rerun = await run.Execution.StartAsync(new StartBatchCommand(batchId));
 
-        Assert.Equal((BatchStatus.CompletedReported, 2, 1), (rerun.Status, rerun.CompletedJobs, rerun.CancelledJobs));
+        Assert.Equal((BatchStatus.CompletedReported, 3, 0), (rerun.Status, rerun.CompletedJobs, rerun.CancelledJobs));
         var reprinted = (await run.Data.Store.GetBatchAsync(batchId)).ChildJobs.Single(j => j.Id == replacement.Id);
         Assert.Equal((ChildJobStatus.CompletedReported, "SIM-A"), (reprinted.Status, reprinted.AssignedPrinterId));
     }
 
     [Fact]
-    public async Task An_unknown_outcome_waits_for_the_operator_and_is_never_resent_until_a_reprint_is_chosen()
-    {
-        using var run = new SimulatedPrinting(released: false);
-        var (batchId, attempt, stopped) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
-
-        Assert.Equal((BatchStatus.NeedsAttention, 1), (stopped.Status, stopped.AttentionJobs));
-        var saved = await run.Data.Store.GetBatchAsync(batchId);
-        var unknown = Assert.Single(saved.ChildJobs);
-        Assert.Equal((ChildJobStatus.Unknown, AttemptStatus.Unknown), (unknown.Status, Assert.Single(saved.Attempts).Status));
-        await Assert.ThrowsAsync<DomainValidationException>(() => new ReprintService(run.Data.Store).CreateAsync(batchId, unknown.Id, "retry"));
-
-        await new UnknownResolutionService(run.Data.Store).ResolveAsync(
-            new ResolveUnknownCommand(batchId, unknown.Id, attempt.Id, UnknownResolution.Reprint, "tray jammed"));
-        run.Clock.Released = true;
-        var rerun = await run.Execution.StartAsync(new StartBatchCommand(batchId));
-
-        Assert.Equal((BatchStatus.NeedsAttention, 1, 1), (rerun.Status, rerun.CompletedJobs, rerun.AttentionJobs));
-        var after = await run.Data.Store.GetBatchAsync(batchId);
-        Assert.Equal(ChildJobStatus.Unknown, after.ChildJobs.Single(j => j.Id == unknown.Id).Status);
-        Assert.Single(after.Attempts, a => a.ChildJobId == unknown.Id);
-        Assert.Equal(ChildJobStatus.CompletedReported, after.ChildJobs.Single(j => j.Id != unknown.Id).Status);
-        Assert.Contains(after.Events, e => e.ChildJobId == unknown.Id && e.EventType == "Reprint" && e.OperatorReason == "tray jammed");
-    }
-
-    [Fact]
-    public async Task A_skipped_unknown_outcome_is_closed_as_skipped_never_resent_and_keeps_the_batch_in_attention()
+    public async Task A_skipped_unknown_outcome_is_closed_as_skipped_never_resent_and_the_batch_finishes()
     {
         using var run = new SimulatedPrinting(released: false);
         var (batchId, attempt, _) = await run.RunUntilOutcomeAsync(GatewayJobStatus.Unknown);
@@ -212,7 +187,7 @@ public class SimulatedBatchTests
         run.Clock.Released = true;
         var rerun = await run.Execution.StartAsync(new StartBatchCommand(batchId));
 
-        Assert.Equal((BatchStatus.NeedsAttention, 0, 0), (rerun.Status, rerun.CompletedJobs, rerun.AttentionJobs));
+        Assert.Equal((BatchStatus.CompletedReported, 0, 0), (rerun.Status, rerun.CompletedJobs, rerun.AttentionJobs));
         var after = await run.Data.Store.GetBatchAsync(batchId);
         Assert.Equal((ChildJobStatus.SkippedByUser, AttemptStatus.Unknown), (Assert.Single(after.ChildJobs).Status, Assert.Single(after.Attempts).Status));
         Assert.Contains(after.Events, e => e.ChildJobId == attempt.ChildJobId && e.EventType == "Skip" && e.OperatorReason == "not needed");
