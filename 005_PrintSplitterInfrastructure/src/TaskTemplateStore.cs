@@ -1,8 +1,8 @@
 /*
  * Keeps each saved print task template as one JSON file, named by its Id, under TaskTemplates in
  * the data root, the way PrinterOutputProfileStore keeps output profiles: a save writes a .pending
- * file, flushes it and renames it without overwrite; a load reads every .json file back and checks
- * its size, content and name.
+ * file, flushes it and renames it without overwrite; a load reads every .json file back, checks
+ * its size, content and name, and leaves out a file that can't be read or fails a check.
  */
 using System.Text.Json;
 using PrintSplitter.Domain;
@@ -32,7 +32,7 @@ public sealed class TaskTemplateStore(string dataRoot)
         File.Move(temporary, target, false);
     }
 
-    /// <summary>Returns the templates ordered by name, then by Id.</summary>
+    /// <summary>Returns the readable, valid templates ordered by name, then by Id.</summary>
     public async Task<IReadOnlyList<PrintTaskTemplate>> LoadAsync(CancellationToken ct = default)
     {
         if (!Directory.Exists(_directory)) return [];
@@ -42,13 +42,18 @@ public sealed class TaskTemplateStore(string dataRoot)
         foreach (var file in files)
         {
             ct.ThrowIfCancellationRequested();
-            if (new FileInfo(file).Length > 65_536) throw new InvalidDataException("TASK_TEMPLATE_TOO_LARGE");
-            var template = JsonSerializer.Deserialize<PrintTaskTemplate>(await File.ReadAllBytesAsync(file, ct).ConfigureAwait(false))
-                ?? throw new InvalidDataException("TASK_TEMPLATE_EMPTY");
-            Validate(template);
-            if (Path.GetFileNameWithoutExtension(file) != template.Id.ToString("N"))
-                throw new InvalidDataException("TASK_TEMPLATE_ID_MISMATCH");
-            result.Add(template);
+            try
+            {
+                if (new FileInfo(file).Length > 65_536) throw new InvalidDataException("TASK_TEMPLATE_TOO_LARGE");
+                var template = JsonSerializer.Deserialize<PrintTaskTemplate>(await File.ReadAllBytesAsync(file, ct).ConfigureAwait(false))
+                    ?? throw new InvalidDataException("TASK_TEMPLATE_EMPTY");
+                Validate(template);
+                if (Path.GetFileNameWithoutExtension(file) != template.Id.ToString("N"))
+                    throw new InvalidDataException("TASK_TEMPLATE_ID_MISMATCH");
+                result.Add(template);
+            }
+            // A file that can't be read or fails these checks is left out; the others still load.
+            catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or JsonException) { }
         }
         return result.OrderBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase).ThenBy(t => t.Id).ToArray();
     }

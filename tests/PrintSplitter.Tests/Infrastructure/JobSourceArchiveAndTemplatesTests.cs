@@ -33,7 +33,7 @@ public sealed class JobSourceArchiveAndTemplatesTests
     }
 
     [Fact]
-    public async Task A_template_that_breaks_a_rule_is_not_saved_and_an_edited_one_fails_the_load_as_invalid_data()
+    public async Task A_template_that_breaks_a_rule_is_not_saved_and_an_edited_one_is_left_out_of_the_load()
     {
         using var data = new DataRoot();
         var store = new TaskTemplateStore(data.Root);
@@ -45,11 +45,11 @@ public sealed class JobSourceArchiveAndTemplatesTests
         await store.SaveAsync(template);
         var file = Path.Combine(data.Root, "TaskTemplates", template.Id.ToString("N") + ".json");
         File.WriteAllText(file, File.ReadAllText(file).Replace("\"A4\"", "\"\""));
-        await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync());
+        Assert.Empty(await store.LoadAsync());
     }
 
     [Fact]
-    public async Task Task_templates_are_saved_and_loaded_by_name()
+    public async Task Task_templates_are_saved_and_loaded_by_name_and_an_unreadable_file_is_skipped()
     {
         using var data = new DataRoot();
         var store = new TaskTemplateStore(data.Root);
@@ -60,7 +60,7 @@ public sealed class JobSourceArchiveAndTemplatesTests
         var loaded = await store.LoadAsync();
         Assert.Equal(["a", "b"], loaded.Select(t => t.Name));
         Assert.Equal((grouping, 3, PrintSettings.DefaultA4), (loaded[1].Grouping, loaded[1].Copies, loaded[1].Settings));
-        File.Move(Directory.GetFiles(Path.Combine(data.Root, "TaskTemplates"))[0], Path.Combine(data.Root, "TaskTemplates", Guid.NewGuid().ToString("N") + ".json"));
-        await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync());
+        File.WriteAllText(Path.Combine(data.Root, "TaskTemplates", Guid.NewGuid().ToString("N") + ".json"), "{ not json");
+        Assert.Equal(["a", "b"], (await store.LoadAsync()).Select(t => t.Name));
     }
 }
