@@ -346,8 +346,8 @@ public partial class App : System.Windows.Application
     private static Task<bool> ConfirmCommitAsync(OfflineRecoveryChanges changes, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        // Counts Added, Modified and Removed separately; Unchanged entries and any other kind
-        // appear in none of the three numbers.
+        // Counts Add, ArchiveThenReplace and ArchiveOnly separately; Unchanged entries and any
+        // other kind appear in none of the three numbers.
         var added = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.Add);
         var modified = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.ArchiveThenReplace);
         var removed = changes.Entries.Count(entry => entry.Kind == RecoveryChangeKind.ArchiveOnly);

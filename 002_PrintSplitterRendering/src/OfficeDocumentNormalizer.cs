@@ -1,6 +1,6 @@
 /*
  * Turns an office source file into validated PDF parts. It first checks the requested engine
- * against the installation binding and the installed-engine catalog, and rejects cloud
+ * against the installation binding, when one is given, and the installed-engine catalog, and rejects cloud
  * placeholders and out-of-scope options. It then either returns a cached result that re-validates
  * or runs the out-of-process worker. NormalizeAsync holds a generation admission lease for the
  * whole call and a per-partition ownership token during conversion, so only one conversion can
@@ -30,8 +30,9 @@ public sealed class OfficeDocumentNormalizer(IOfficeEngineCatalog catalog, IOffi
     internal IOfficeInstallationVerifier InstallationVerifier { get; init; } = OfficeInstallationIdentity.Default;
     public async Task<NormalizedDocument> NormalizeAsync(NormalizeRequest request, CancellationToken ct = default)
     {
-        // With a binding, verification is offloaded to the thread pool and runs first, so an engine
-        // that fails the installation binding is rejected before any catalog lookup or file access.
+        // The check runs only when a binding is given; App.xaml.cs gives none, so there the catalog
+        // lookup below is the first check. With a binding, verification is offloaded to the thread
+        // pool and runs first, so an engine that fails it is rejected before any file access.
         if (expectedInstallation is not null)
             await Task.Run(() => InstallationVerifier.Verify(expectedInstallation, request.Engine, ct), ct).ConfigureAwait(false);
         var engines = await catalog.GetInstalledAsync(ct).ConfigureAwait(false);

@@ -21,8 +21,8 @@ namespace PrintSplitter.Rendering;
 public static partial class OfficeWorkerHost
 {
     /// <summary>
-    /// Maps Excel's window handle to the process that owns it; a zero return or a zero id is
-    /// treated below as an unconfirmed customer process.
+    /// Maps the Word, Excel or PowerPoint window handle to the process that owns it; a zero id is
+    /// treated below as a process not exclusively owned.
     /// </summary>
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
     /// <summary>
@@ -617,8 +617,8 @@ public static partial class OfficeWorkerHost
     {
         if (document is null) throw new InvalidOperationException("OFFICE_CUSTOMER_OPEN_RETURNED_NULL");
         if ((System.Runtime.InteropServices.Marshal.IsComObject(document) != true)) throw new InvalidOperationException("OFFICE_CUSTOMER_OPEN_NOT_COM_OBJECT");
-        // The opened workbook's full path must equal the snapshot path case-insensitively, and
-        // Excel must report it as read-only.
+        // The opened document's full path must equal the snapshot path case-insensitively, and
+        // Word, Excel or PowerPoint must report it as read-only.
         if (!string.Equals(Path.GetFullPath((string)((dynamic)document).FullName), Path.GetFullPath(request.SnapshotPath), StringComparison.OrdinalIgnoreCase)
             || !Convert.ToBoolean(((dynamic)document).ReadOnly))
             throw new InvalidOperationException("OFFICE_CUSTOMER_DOCUMENT_MISMATCH");

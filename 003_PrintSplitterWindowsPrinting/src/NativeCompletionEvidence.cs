@@ -8,8 +8,6 @@
  */
 using PrintSplitter.Application;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PrintSplitter.Tests")]
-
 namespace PrintSplitter.WindowsPrinting;
 
 public sealed record NativeCompletionEvidence(

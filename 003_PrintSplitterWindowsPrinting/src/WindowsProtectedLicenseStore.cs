@@ -47,7 +47,7 @@ public sealed class WindowsProtectedLicenseStore : IProtectedLicenseStore
     /// the old file or the new one. A missing state is a FileNotFoundException, which the callers
     /// read as not activated.
     /// </summary>
-    public async Task<ProtectedLicenseState?> ReadAsync(CancellationToken cancellationToken = default)
+    public async Task<ProtectedLicenseState> ReadAsync(CancellationToken cancellationToken = default)
     {
         await _snapshotGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try { return await ReadSnapshotAsync(cancellationToken).ConfigureAwait(false) ?? throw new FileNotFoundException("LICENSE_STATE_MISSING"); }

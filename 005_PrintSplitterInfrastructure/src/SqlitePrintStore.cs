@@ -151,7 +151,9 @@ public sealed class SqlitePrintStore(string databasePath, bool createSchema = tr
     }
 
     /// <summary>
-    /// Returns null for an unknown batch id; every caller tests the result with ??.
+    /// Returns null for an unknown batch id, though the interface declares no null (hence the !).
+    /// Callers test the result with ??, is null or ?., except RecoveryService, which reads only
+    /// batches that its recovery items name.
     /// </summary>
     public async Task<BatchSnapshot> GetBatchAsync(Guid batchId, CancellationToken cancellationToken = default)
     {

@@ -72,8 +72,7 @@ public sealed class ActivationCoordinator(
         using var identity = await identities.LoadAsync(ct).ConfigureAwait(false);
         var store = stores(identity.DeviceKeyHash);
         var token = await store.CaptureContentTokenAsync(ct).ConfigureAwait(false);
-        var current = await store.ReadAsync(ct).ConfigureAwait(false)
-            ?? throw new FileNotFoundException("LICENSE_STATE_MISSING");
+        var current = await store.ReadAsync(ct).ConfigureAwait(false);
         var grant = Verify(current.Lease, current.KeyId, identity.DeviceKeyHash).GrantId;
         var consent = diagnosticConsent ?? current.DiagnosticConsent;
         var version = consentVersion ?? current.ConsentVersion ?? "";

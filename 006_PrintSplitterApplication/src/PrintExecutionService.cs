@@ -47,7 +47,7 @@ public sealed partial class PrintExecutionService
     private readonly ConcurrentDictionary<Guid, bool> _pauseRequested;
     /// <summary>
     /// Read only by FinalizeBatchAsync, where it allows a Cancelled result once every child job is
-    /// Cancelled.
+    /// CancelledConfirmed.
     /// </summary>
     private readonly ConcurrentDictionary<Guid, bool> _cancelRequested;
     /// <summary>
@@ -318,7 +318,7 @@ public sealed partial class PrintExecutionService
     public async Task CancelPendingAsync(Guid batchId, CancellationToken cancellationToken = default)
     {
         // The cancel flag lets FinalizeBatchAsync report Cancelled when every child ended
-        // Cancelled.
+        // CancelledConfirmed.
         _pauseRequested[batchId] = true;
         _cancelRequested[batchId] = true;
         await PauseAsync(batchId, cancellationToken).ConfigureAwait(false);
@@ -349,7 +349,7 @@ public sealed partial class PrintExecutionService
             && afterUpdate.Batch.Status is BatchStatus.Frozen or BatchStatus.Running or BatchStatus.Paused or BatchStatus.NeedsAttention)
         {
             // Reached only when no child is still in flight. Example: children CompletedReported,
-            // Cancelled, Cancelled in a Paused batch end Cancelled, while one child still Processing
+            // CancelledConfirmed, CancelledConfirmed in a Paused batch end Cancelled, while one child still Processing
             // leaves the status for the monitor and FinalizeBatchAsync to settle.
             await store.UpdateBatchStatusAsync(batchId, BatchStatus.Cancelled, cancellationToken).ConfigureAwait(false);
         }
@@ -652,11 +652,11 @@ public sealed partial class PrintExecutionService
         var cancelled = snapshot.ChildJobs.Count(item => item.Status == ChildJobStatus.CancelledConfirmed);
         var completed = snapshot.ChildJobs.Count(item => item.Status is ChildJobStatus.CompletedReported or ChildJobStatus.Retired);
         // Checked in order: any FailedConfirmed or Unknown child gives NeedsAttention. A stored
-        // Cancelled, or a cancel request with every child Cancelled, gives Cancelled. A pause
-        // request gives Paused. Any child outside CompletedReported, Cancelled, Retired and
-        // SkippedByUser gives NeedsAttention. All children Cancelled gives Cancelled, and anything
-        // else is CompletedReported.
-        // Example: 3 CompletedReported and 2 Cancelled with no flags give CompletedReported.
+        // Cancelled, or a cancel request with every child CancelledConfirmed, gives Cancelled. A
+        // pause request gives Paused. Any child outside CompletedReported, CancelledConfirmed,
+        // Retired and SkippedByUser gives NeedsAttention. All children CancelledConfirmed gives
+        // Cancelled, and anything else is CompletedReported.
+        // Example: 3 CompletedReported and 2 CancelledConfirmed with no flags give CompletedReported.
         var target = attention > 0
             ? BatchStatus.NeedsAttention
             : snapshot.Batch.Status == BatchStatus.Cancelled || (_cancelRequested.GetValueOrDefault(batchId) && cancelled == snapshot.ChildJobs.Count)

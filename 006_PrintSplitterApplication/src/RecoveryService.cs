@@ -1,6 +1,6 @@
 /*
  * Reconciles unfinished print attempts with the spooler, then settles batches left
- * mid-cancellation. Each recovery item is either closed as NotSubmitted or looked up through the
+ * mid-cancellation. Each recovery item is either closed as FailedBeforeAcceptance or looked up through the
  * gateway. MapObservation turns the lookup into new attempt and sub-job states, which are saved
  * with an event. A failed, cancelled or unknown result pushes the batch to PartiallyFailed. A
  * second pass over all batches picks each cancelling batch's final status, and the report counts

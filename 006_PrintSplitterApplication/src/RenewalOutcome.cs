@@ -14,9 +14,12 @@ public sealed record RenewalOutcome(bool Completed, LicenseRenewalResult Result,
 public sealed partial class LicenseRenewalLoop
 {
     /// <summary>
-    /// A refusal the licence code raises as DomainValidationException is Denied; any other
-    /// failure, such as a network or storage fault, is Deferred to the next turn.
+    /// The server's refusal (HTTP 403) or a lease that fails verification (a BETA_ code, an
+    /// unapproved key, another grant) is Denied; any other failure, such as a network fault, another
+    /// HTTP status such as 503 or a storage fault, is Deferred to the next turn.
     /// </summary>
     private static LicenseRenewalResult Classify(Exception exception) =>
-        exception is DomainValidationException ? LicenseRenewalResult.Denied : LicenseRenewalResult.Deferred;
+        exception is DomainValidationException { Message: var code } &&
+        (code is "ACTIVATION_HTTP_403" or "ACTIVATION_UNAPPROVED_KEY" or "ACTIVATION_RESPONSE_MISMATCH" || code.StartsWith("BETA_", StringComparison.Ordinal))
+            ? LicenseRenewalResult.Denied : LicenseRenewalResult.Deferred;
 }

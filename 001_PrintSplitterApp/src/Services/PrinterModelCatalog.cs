@@ -14,8 +14,6 @@ using System.Text.Json.Serialization;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PrintSplitter.Tests")]
-
 namespace PrintSplitter.App.Services;
 
 /// <summary>Print technology of a catalog model; Unknown is the unset value and never a valid row.</summary>

@@ -554,7 +554,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// The quick path needs exactly one PDF (the extension is compared case-insensitively),
-    /// positive copies, Together grouping, no finishing, no separator, and no explicit paper source
+    /// positive copies, WholeDocument grouping, no finishing, no separator, and no explicit paper source
     /// or media type. The Count check comes first, so indexing Sources[0] cannot fail.
     /// </summary>
     private bool CanUseQuickPdfSettings =>

@@ -16,14 +16,12 @@ using System.Text.Json.Nodes;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using PrintSplitter.App.McpHost;
 using PrintSplitter.App.Services;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
 using PrintSplitter.Infrastructure;
 using PrintSplitter.Rendering;
-using PrintSplitter.RuntimeAdmission;
 using PrintSplitter.WindowsPrinting;
 
 namespace PrintSplitter.App.ViewModels;

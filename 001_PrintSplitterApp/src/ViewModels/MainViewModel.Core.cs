@@ -23,7 +23,7 @@ namespace PrintSplitter.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>Opened by the settings page; a reserved example domain stands in for the product site.</summary>
+    /// <summary>The official website address that the settings page opens.</summary>
     private const string OfficialWebsiteUrl = "https://printsplitter.example/";
 
     private readonly AppPaths _paths;

@@ -8,10 +8,6 @@
  */
 using PrintSplitter.App.Services;
 using PrintSplitter.Application;
-using PrintSplitter.Application.ContentAnalysisEngine;
-using PrintSplitter.Application.Diagnostics;
-using PrintSplitter.Application.IO;
-using PrintSplitter.Application.Localization;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
 using PrintSplitter.Rendering;

@@ -197,7 +197,7 @@ public class LicenceAndTrialTests
         Assert.Equal((true, LicenseRenewalResult.Renewed), Pair(await Turn(true, () => Task.CompletedTask)));
         Assert.Equal((true, LicenseRenewalResult.Skipped), Pair(await Turn(false, () => throw new InvalidOperationException())));
         Assert.Equal((false, LicenseRenewalResult.Denied), Pair(await Turn(true, () => throw new DomainValidationException("BETA_EXPIRED"))));
-        Assert.Equal((false, LicenseRenewalResult.Deferred), Pair(await Turn(true, () => throw new HttpRequestException())));
+        Assert.Equal((false, LicenseRenewalResult.Deferred), Pair(await Turn(true, () => throw new DomainValidationException("ACTIVATION_HTTP_503"))));
 
         var gate = new TaskCompletionSource();
         var loop = new LicenseRenewalLoop(_ => Task.FromResult(true), _ => gate.Task);
