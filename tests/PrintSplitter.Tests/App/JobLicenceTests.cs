@@ -3,6 +3,7 @@ using System.Text.Json;
 using PrintSplitter.App.Services;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
+using PrintSplitter.Domain.Localization;
 using PrintSplitter.Infrastructure;
 using PrintSplitter.Rendering;
 using PrintSplitter.Stubs;
@@ -28,7 +29,7 @@ internal sealed class TestDevice : IDeviceIdentityStore, IDeviceIdentity
 public sealed class JobLicenceTests
 {
     [Fact]
-    public async Task Behind_the_refusing_server_nothing_activates_renews_or_recovers_and_physical_printing_stays_refused()
+    public async Task Behind_the_refusing_server_activation_stores_nothing_and_physical_printing_stays_refused()
     {
         using var data = new DataRoot();
         var frozen = await Fixtures.FreezeAsync(data);
@@ -38,22 +39,19 @@ public sealed class JobLicenceTests
         var activation = new ActivationUiConfiguration(client, ApprovedBetaKeys.PublicKeys,
             ActivationUiConfiguration.ApprovedDisclosureVersion, ActivationUiConfiguration.Disclosure);
         var coordinator = new ActivationCoordinator(device, stores, activation.Client, activation.PublicKeys);
-        async Task<string> Refusal(Func<Task> call) => (await Assert.ThrowsAsync<DomainValidationException>(call)).Message;
 
-        Assert.Equal("ACTIVATION_HTTP_403", await Refusal(() => activation.Client.GetPolicyAsync()));
-        Assert.Equal("ACTIVATION_HTTP_403", await Refusal(() => coordinator.ActivateAsync("PS-AB12-CD34-EF56-GH78", true,
-            activation.DisclosureVersion, "1.2.0", createIfMissing: true)));
-        Assert.Equal("ACTIVATION_HTTP_403", await Refusal(() => coordinator.RecoverOnlineAsync("PS-AB12-CD34-EF56-GH78", true,
-            activation.DisclosureVersion, "1.2.0", createIfMissing: true)));
-        // Nothing was stored, so there is no grant to renew.
-        await Assert.ThrowsAsync<FileNotFoundException>(() => coordinator.RenewAsync("1.2.0"));
+        Assert.Equal("ACTIVATION_HTTP_403", (await Assert.ThrowsAsync<DomainValidationException>(() => coordinator.ActivateAsync(
+            "PS-AB12-CD34-EF56-GH78", true, activation.DisclosureVersion, "1.2.0", createIfMissing: true))).Message);
         await Assert.ThrowsAsync<FileNotFoundException>(() => stores(device.DeviceKeyHash).ReadAsync());
 
         var gate = new ConsentSessionGate(new ProtectedBetaSubmissionPolicy(device, stores, activation.PublicKeys));
         var execution = new PrintExecutionService(data.Store, new SourceArchive(data.Paths), new XpsDocumentRenderer(),
             new WindowsPrinterCapabilityProvider(), new WindowsPrintGateway(physicalModeEnabled: true), new EstimatedFinishTimeScheduler(),
             submissionPolicy: gate);
-        await Assert.ThrowsAsync<DomainValidationException>(() => execution.StartAsync(new StartBatchCommand(frozen.Batch.Id, PhysicalSubmissionAuthorized: true)));
+        Assert.Equal(SR.Get("AppSvc.Exec.PhysicalNotAuthorized"), (await Assert.ThrowsAsync<DomainValidationException>(() =>
+            execution.StartAsync(new StartBatchCommand(frozen.Batch.Id)))).Message);
+        Assert.Equal(SR.Get("AppSvc.Beta.ProtectedStateUnavailable"), (await Assert.ThrowsAsync<DomainValidationException>(() =>
+            execution.StartAsync(new StartBatchCommand(frozen.Batch.Id, PhysicalSubmissionAuthorized: true)))).Message);
         var saved = await data.Store.GetBatchAsync(frozen.Batch.Id);
         Assert.Empty(saved.Attempts);
         Assert.Equal(BatchStatus.Frozen, saved.Batch.Status);

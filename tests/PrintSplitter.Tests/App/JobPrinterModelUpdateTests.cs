@@ -3,7 +3,7 @@ using PrintSplitter.App.Services;
 
 namespace PrintSplitter.Tests.App;
 
-/// <summary>Job 3: the printer model catalogue update downloads the published index, then the versioned table.</summary>
+/// <summary>The printer model catalogue update downloads the published index, then the versioned table.</summary>
 public sealed class JobPrinterModelUpdateTests
 {
     private sealed class PublishedFiles(Func<string, HttpResponseMessage> answer) : HttpMessageHandler

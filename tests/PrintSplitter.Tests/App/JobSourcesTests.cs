@@ -1,12 +1,11 @@
 using PrintSplitter.App.Services;
 using PrintSplitter.App.ViewModels;
-using PrintSplitter.Application;
 using PrintSplitter.Rendering;
 using PrintSplitter.Tests.Rendering;
 
 namespace PrintSplitter.Tests.App;
 
-/// <summary>Job 2: a workbook's sheets are read into its source row, whose options the Office normalizer checks.</summary>
+/// <summary>A workbook's sheets are read into its source row, whose options the Office normalizer checks.</summary>
 public sealed class JobSourcesTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("sources-").FullName;

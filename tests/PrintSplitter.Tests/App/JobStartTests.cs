@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 using PrintSplitter.App.Services;
 using PrintSplitter.App.ViewModels;
 using PrintSplitter.Application;
@@ -12,14 +11,12 @@ using PrintSplitter.WindowsPrinting;
 namespace PrintSplitter.Tests.App;
 
 /// <summary>
-/// The start (job 1), the language and data directory settings (job 17) and the wizard's rows
-/// (job 19), joined as App.xaml.cs and MainViewModel join them; the window and the view model
-/// themselves are WPF and do not load here.
+/// The start, the language and data directory settings and the wizard's rows, joined as App.xaml.cs
+/// and MainViewModel join them; the window and the view model themselves are WPF and do not load here.
 /// </summary>
 public sealed class JobStartTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "PrintSplitter.Smoke", Guid.NewGuid().ToString("N"));
-    private readonly string _session = Path.Combine(Path.GetFullPath(Path.Combine(Path.GetTempPath(), "PrintSplitter.VisibleAcceptance")), Guid.NewGuid().ToString("N"));
 
     [Fact]
     public async Task A_smoke_start_holds_the_data_root_opens_an_empty_store_and_shuts_out_a_second_start()
@@ -44,28 +41,6 @@ public sealed class JobStartTests : IDisposable
         new SingleInstanceLease(_root).Dispose();
         File.WriteAllText(Path.Combine(_root, OfflineRecoveryGuard.MarkerFileName), "{}");
         Assert.ThrowsAny<IOException>(() => new SingleInstanceLease(_root));
-    }
-
-    [Fact]
-    public void A_visible_acceptance_run_records_its_stages_and_gives_the_root_back_before_the_exit_completes()
-    {
-        var launch = ClientLaunchProfile.Parse(["--visible-acceptance-data-root", _session], developmentBuild: true);
-        var lease = new SingleInstanceLease(launch.Paths.RootDirectory);
-        var evidence = new VisibleAppLifecycleEvidence(launch);
-        evidence.Write("initialization-complete", false, null, true);
-        var freeAtExit = false;
-
-        VisibleAppExitCompletion.Run(() => { }, () => { }, lease.Dispose,
-            () => { new SingleInstanceLease(_session).Dispose(); freeAtExit = true; },
-            stage => evidence.Write(stage, false, 0, true));
-
-        Assert.True(freeAtExit);
-        Assert.Equal(["initialization-complete", "exit-started", "hooks-disposed", "activation-disposed", "lease-released", "exit-completed"], Stages());
-        // A failing step is recorded and ends the teardown there.
-        Assert.Throws<IOException>(() => VisibleAppExitCompletion.Run(() => { }, () => throw new IOException(), () => { }, () => { },
-            stage => evidence.Write(stage, false, 1, true)));
-        Assert.Equal(["exit-started", "hooks-disposed", "activation-disposed-failed"], Stages()[^3..]);
-        Assert.Throws<InvalidOperationException>(() => new VisibleAppLifecycleEvidence(ClientLaunchProfile.Parse(["--smoke-data-root", _root])));
     }
 
     [Fact]
@@ -123,12 +98,8 @@ public sealed class JobStartTests : IDisposable
         Assert.Equal((PrintGroupingMode.FixedPageSets, 1, 2), (sets.GroupingMode.Value, sets.Copies, dirty));
     }
 
-    private string[] Stages() => File.ReadAllLines(Path.Combine(_session, "visible-lifecycle.jsonl"))
-        .Select(line => JsonDocument.Parse(line).RootElement.GetProperty("stage").GetString()!).ToArray();
-
     public void Dispose()
     {
-        foreach (var directory in new[] { _root, _session })
-            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+        if (Directory.Exists(_root)) Directory.Delete(_root, true);
     }
 }

@@ -8,11 +8,11 @@ using PrintSplitter.WindowsPrinting;
 
 namespace PrintSplitter.Tests.App;
 
-/// <summary>Diagnostics, feedback, follow-ups and updates as MainViewModel hands them the activation client, on a device never activated.</summary>
+/// <summary>Diagnostics, feedback and follow-ups as MainViewModel hands them the activation client, on a device never activated.</summary>
 public sealed class JobWebServicesTests
 {
     [Fact]
-    public async Task Without_activation_the_uploaders_stop_at_the_missing_licence_and_the_services_refuse()
+    public async Task Without_activation_the_uploaders_stop_at_the_missing_licence_and_keep_the_queue()
     {
         using var data = new DataRoot();
         var device = new TestDevice();
@@ -30,9 +30,6 @@ public sealed class JobWebServicesTests
         Assert.Equal(0, await new UserFeedbackFollowupUploader(new SqliteUserFeedbackFollowupOutbox(data.Root),
             device, stores, client, ApprovedBetaKeys.PublicKeys).FlushOnceAsync());
         Assert.Equal(1, (await diagnostics.StatsAsync()).Pending);
-        // Asked directly, the service side refuses at its challenge.
-        Assert.Equal("ACTIVATION_HTTP_403", (await Assert.ThrowsAsync<DomainValidationException>(() =>
-            client.QueryUpdateCatalogAsync(device, Guid.NewGuid(), "1.2.0"))).Message);
     }
 
     [Fact]

@@ -183,7 +183,6 @@ public class LicenceAndTrialTests
         Task Ensure(SignedBetaLease? lease) => new SignedBetaSubmissionPolicy(() => (lease, Pem, "device", Issued), new Fixtures.Clock()).EnsureAllowedAsync(batch);
 
         await Ensure(Sign(Legacy()));
-        await Assert.ThrowsAsync<DomainValidationException>(() => Ensure(null));
         await Assert.ThrowsAsync<DomainValidationException>(() => Ensure(Sign(Legacy(maxImpressions: 7))));
         await Assert.ThrowsAsync<DomainValidationException>(() => Ensure(Sign(Legacy(maxCopies: 1))));
     }

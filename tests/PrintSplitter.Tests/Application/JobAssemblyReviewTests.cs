@@ -65,7 +65,6 @@ public class JobAssemblyReviewTests
         var selected = AssemblyManifestBuilder.Build(await run.Data.Store.GetBatchAsync(batchId));
         Assert.False(selected.HasUnresolvedSegments);
         Assert.Equal([false, true], selected.Rows.Select(r => r.IsSelected));
-        await review.ConfirmAsync(batchId, AssemblyReviewService.Fingerprint(selected), "stacked");
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using PrintSplitter.Tests.Infrastructure;
 
 namespace PrintSplitter.Tests.Application;
 
-/// <summary>Job 5: the split plan preview, and the separator page the preview shows for its first part.</summary>
+/// <summary>The split plan preview, and the separator page the preview shows for its first part.</summary>
 public sealed class JobPreviewTests
 {
     private sealed class Analysis(DocumentAnalysis result) : IDocumentAnalyzer

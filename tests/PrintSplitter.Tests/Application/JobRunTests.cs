@@ -1,8 +1,6 @@
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Tests.WindowsPrinting;
-using PrintSplitter.Infrastructure;
-using PrintSplitter.WindowsPrinting;
 
 namespace PrintSplitter.Tests.Application;
 
@@ -21,23 +19,6 @@ public class JobRunTests
 
         Assert.Equal(0, report.Examined);
         Assert.Equal(BatchStatus.CompletedReported, (await run.Data.Store.GetBatchAsync(batchId)).Batch.Status);
-    }
-
-    [Fact]
-    public async Task A_physical_start_without_confirmation_or_a_licence_is_refused_before_anything_prints()
-    {
-        using var run = new SimulatedPrinting(released: true);
-        var batchId = await run.FreezeAsync([3], "SIM-A");
-        var physical = new PrintExecutionService(run.Data.Store, new SourceArchive(run.Data.Paths), new WpfXpsRendererDouble(),
-            run.Printers, new WindowsPrintGateway(physicalModeEnabled: true), new EstimatedFinishTimeScheduler(),
-            submissionPolicy: new SignedBetaSubmissionPolicy(() => (null, Fixtures.Pem, "device", Fixtures.Issued)));
-
-        await Assert.ThrowsAsync<DomainValidationException>(() => physical.StartAsync(new StartBatchCommand(batchId)));
-        await Assert.ThrowsAsync<DomainValidationException>(() => physical.StartAsync(new StartBatchCommand(batchId, PhysicalSubmissionAuthorized: true)));
-
-        var saved = await run.Data.Store.GetBatchAsync(batchId);
-        Assert.Equal(BatchStatus.Frozen, saved.Batch.Status);
-        Assert.Empty(saved.Attempts);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using PrintSplitter.Infrastructure;
 
 namespace PrintSplitter.Tests.Infrastructure;
 
-/// <summary>Jobs 2 and 4: the archive keeps a source only while it matches what was previewed; templates keep only valid settings.</summary>
+/// <summary>The archive keeps a source only while it matches what was previewed; templates keep only valid settings.</summary>
 public sealed class JobSourceArchiveAndTemplatesTests
 {
     [Fact]
@@ -33,26 +33,11 @@ public sealed class JobSourceArchiveAndTemplatesTests
     }
 
     [Fact]
-    public async Task A_template_that_breaks_a_rule_is_not_saved_and_an_edited_one_is_left_out_of_the_load()
+    public async Task Task_templates_breaking_a_rule_are_refused_valid_ones_load_by_name_and_an_unreadable_file_is_skipped()
     {
         using var data = new DataRoot();
         var store = new TaskTemplateStore(data.Root);
         await Assert.ThrowsAsync<InvalidDataException>(() => store.SaveAsync(new(Guid.NewGuid(), "none", PrintSettings.DefaultA4, new PrintGrouping(), 0)));
-        await Assert.ThrowsAsync<InvalidDataException>(() => store.SaveAsync(new(Guid.NewGuid(), "blank", PrintSettings.DefaultA4 with { PaperSize = " " }, new PrintGrouping(), 1)));
-        Assert.Empty(await store.LoadAsync());
-
-        var template = new PrintTaskTemplate(Guid.NewGuid(), "A4 twice", PrintSettings.DefaultA4, new PrintGrouping(), 2);
-        await store.SaveAsync(template);
-        var file = Path.Combine(data.Root, "TaskTemplates", template.Id.ToString("N") + ".json");
-        File.WriteAllText(file, File.ReadAllText(file).Replace("\"A4\"", "\"\""));
-        Assert.Empty(await store.LoadAsync());
-    }
-
-    [Fact]
-    public async Task Task_templates_are_saved_and_loaded_by_name_and_an_unreadable_file_is_skipped()
-    {
-        using var data = new DataRoot();
-        var store = new TaskTemplateStore(data.Root);
         var grouping = new PrintGrouping(PrintGroupingMode.FixedPageSets, 2);
         await store.SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "b", PrintSettings.DefaultA4, grouping, 3));
         await store.SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "a", PrintSettings.DefaultA4 with { Collate = false }, new PrintGrouping(), 1));

@@ -24,11 +24,13 @@ public class SqliteOutboxTests
 
         var receipt = new UserFeedbackReceipt(1, submission.SubmissionId, Guid.NewGuid(),
             UserFeedbackTransportContract.RequestHash(binding.GrantId, binding.ConsentVersion, submission), DateTimeOffset.UtcNow);
-        await Assert.ThrowsAnyAsync<Exception>(() => outbox.AcknowledgeAsync(binding, receipt with { RequestHash = new string('0', 64) }));
+        Assert.Equal("FEEDBACK_RECEIPT_MISMATCH", (await Assert.ThrowsAsync<InvalidDataException>(() =>
+            outbox.AcknowledgeAsync(binding, receipt with { RequestHash = new string('0', 64) }))).Message);
         await outbox.AcknowledgeAsync(binding, receipt);
         Assert.Empty(await outbox.ListPendingAsync(binding));
         Assert.Equal(receipt, Assert.Single(await outbox.ReadReceiptsAsync(binding)).Receipt);
-        await Assert.ThrowsAnyAsync<Exception>(() => outbox.PeekAsync(binding with { GrantId = Guid.NewGuid() }));
+        Assert.Equal("FEEDBACK_BINDING_MISMATCH", (await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            outbox.PeekAsync(binding with { GrantId = Guid.NewGuid() }))).Message);
     }
 
     [Fact]

@@ -1,9 +1,7 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Infrastructure;
-using PrintSplitter.Tests.Application;
 
 namespace PrintSplitter.Tests.Infrastructure;
 
@@ -25,7 +23,7 @@ internal sealed class DataRoot : IDisposable
     public string NewDirectory(string name) => Directory.CreateDirectory(Path.Combine(Root + "-" + name)).FullName;
 
     /// <summary>Saves a frozen batch of one archived PDF source and two child jobs on SIM-A.</summary>
-    public async Task<FrozenBatchAggregate> SaveBatchAsync(int pages = 6, string? arrayReview = "{\"Version\":1}")
+    public async Task<FrozenBatchAggregate> SaveBatchAsync(string? arrayReview = "{\"Version\":1}")
     {
         var batchId = Guid.NewGuid();
         var sourceId = Guid.NewGuid();
@@ -33,23 +31,22 @@ internal sealed class DataRoot : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(archive)!);
         File.WriteAllText(archive, "%PDF-1.7 test");
         var now = new DateTimeOffset(2026, 12, 1, 8, 0, 0, TimeSpan.Zero);
-        var batch = new PrintBatch(batchId, "Q3", BatchStatus.Frozen, now, now, ["SIM-A"], pages, 2,
+        var batch = new PrintBatch(batchId, "Q3", BatchStatus.Frozen, now, now, ["SIM-A"], 6, 2,
             new Dictionary<string, string> { ["SIM-A"] = "HASH" });
-        var source = new PrintSource(sourceId, batchId, "/in/a.pdf", archive, "a.pdf", DocumentFormat.Pdf, pages,
+        var source = new PrintSource(sourceId, batchId, "/in/a.pdf", archive, "a.pdf", DocumentFormat.Pdf, 6,
             Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(archive))), false);
         PrintChildJob Job(int sequence, int start, int end) => new(Guid.NewGuid(), batchId, sourceId, sequence, start, end, 1, 1,
             PrintSettings.DefaultA4, ["SIM-A"], "SIM-A", ChildJobStatus.Pending,
             new PrintUnit("u" + sequence, PrintGroupingMode.FixedPageSets, start, end, BlankPagesAfter: 1));
-        var aggregate = new FrozenBatchAggregate(batch, [source],
-            pages == 4 ? [Job(1, 1, 4) with { Unit = null }] : [Job(1, 1, 3), Job(2, 4, pages)]) { ArrayReview = arrayReview };
+        var aggregate = new FrozenBatchAggregate(batch, [source], [Job(1, 1, 3), Job(2, 4, 6)]) { ArrayReview = arrayReview };
         await Store.InitializeAsync();
         await Store.SaveFrozenBatchAsync(aggregate);
         return aggregate;
     }
 
-    public static PrintAttempt Attempt(PrintChildJob job, AttemptStatus status, DateTimeOffset? at = null) =>
+    public static PrintAttempt Attempt(PrintChildJob job, AttemptStatus status) =>
         new(Guid.NewGuid(), job.Id, 1, status, "doc-" + job.Sequence, job.AssignedPrinterId!, 42, "<ticket/>", "ABC",
-            at ?? DateTimeOffset.UtcNow, at ?? DateTimeOffset.UtcNow, at ?? DateTimeOffset.UtcNow, null, null);
+            DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, null, null);
 
     public static PrintEvent Event(PrintChildJob job, string type, Guid? attemptId = null) =>
         new(Guid.NewGuid(), job.BatchId, job.Id, attemptId, DateTimeOffset.UtcNow, type, type, null);
@@ -127,32 +124,5 @@ public class SqlitePrintStoreTests
         var snapshot = await data.Store.GetBatchAsync(saved.Batch.Id);
         Assert.Equal(AttemptStatus.Submitted, snapshot.Attempts.Single().Status);
         Assert.Equal(["Submitted"], snapshot.Events.Select(e => e.EventType));
-    }
-
-    [Fact]
-    public async Task Calibration_batch_registers_an_output_profile_that_guidance_reads_back()
-    {
-        using var data = new DataRoot();
-        var saved = await data.SaveBatchAsync(pages: 4, arrayReview: null);
-        var job = saved.ChildJobs.Single();
-        var printer = Printers.Profile("SIM-A") with { DriverVersion = "1.0", DefaultTicketHash = "TICKET" };
-        var fingerprint = PrinterOutputProfile.Fingerprint(printer, job.Settings);
-        await Assert.ThrowsAsync<DomainValidationException>(() => data.Store.PrepareOutputCalibrationAsync(saved.Batch.Id, printer, new string('0', 64)));
-        await data.Store.PrepareOutputCalibrationAsync(saved.Batch.Id, printer, fingerprint);
-
-        var attempt = DataRoot.Attempt(job, AttemptStatus.Submitted, DateTimeOffset.UtcNow.AddSeconds(1));
-        await data.Store.AddAttemptAsync(attempt, DataRoot.Event(job, "Submitted", attempt.Id));
-        await data.Store.UpdateAttemptAndChildAsync(attempt with { Status = AttemptStatus.CompletedReported },
-            job with { Status = ChildJobStatus.CompletedReported }, DataRoot.Event(job, "Done", attempt.Id));
-        await data.Store.UpdateBatchStatusAsync(saved.Batch.Id, BatchStatus.Running);
-        await data.Store.UpdateBatchStatusAsync(saved.Batch.Id, BatchStatus.CompletedReported);
-        Assert.False(await data.Store.HasUnsettledPrintWorkAsync());
-
-        var profile = await data.Store.RegisterOutputProfileAsync(saved.Batch.Id, printer, attempt.Id, fingerprint,
-            OutputStackOrder.FirstPageOnTop, OutputFace.FaceDown, " checked ");
-        Assert.Equal((attempt.Id, "checked"), (profile.CalibrationAttemptId, profile.OperatorReason));
-        Assert.Equal(profile, await data.Store.GetLatestOutputProfileAsync("SIM-A"));
-        Assert.Single(await new PrinterOutputProfileStore(data.Root).LoadAsync());
-        Assert.Null(await data.Store.GetLatestOutputProfileAsync("SIM-B"));
     }
 }

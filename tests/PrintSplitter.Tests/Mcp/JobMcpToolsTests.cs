@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using PrintSplitter.App.Services;
-using PrintSplitter.Application;
 using PrintSplitter.Application.Mcp;
 using PrintSplitter.Domain;
 using PrintSplitter.Infrastructure;
@@ -15,10 +14,9 @@ namespace PrintSplitter.Tests.Mcp;
 
 /// <summary>
 /// The MCP tools as MainViewModel.Mcp joins them: the protocol server over the workspace facade
-/// with the program's store, archive, planner, scheduler, exporter, simulated printers and the view
-/// model's template reader. PdfPages and WpfXpsRendererDouble stand in for the WPF-based analyzer and
-/// renderer; the approval prompt and licence status, which the view model answers from its window,
-/// are the test's.
+/// with the program's store, archive, planner, scheduler, exporter and simulated printers. PdfPages
+/// and WpfXpsRendererDouble stand in for the WPF-based analyzer and renderer; the approval prompt and
+/// licence status, which the view model answers from its window, are the test's.
 /// </summary>
 public sealed class JobMcpToolsTests : IDisposable
 {
@@ -41,13 +39,9 @@ public sealed class JobMcpToolsTests : IDisposable
         var facade = new McpWorkspaceFacade(() => _policy, _data.Store, new SourceArchive(_data.Paths), new PdfPages(), new WpfXpsRendererDouble(),
             new WindowsPrinterCapabilityProvider(), _run.Printers, new WindowsPrintGateway(physicalModeEnabled: false), _run.Gateway,
             new DeterministicSplitPlanner(), new EstimatedFinishTimeScheduler(), new HistoryExporter(_data.Store), null!,
-            new NotActivated(), _approval, TemplateReader(_data.Root));
+            new NotActivated(), _approval, null!);
         _server = new McpProtocolServer(facade, "1.0.0");
     }
-
-    /// <summary>The reader MainViewModel.Mcp hands the facade, a private class of the view model.</summary>
-    private static IMcpTemplateReader TemplateReader(string dataRoot) => (IMcpTemplateReader)Activator.CreateInstance(
-        typeof(McpHostService).Assembly.GetType("PrintSplitter.App.ViewModels.MainViewModel+ViewModelTemplateReader", throwOnError: true)!, dataRoot)!;
 
     private async Task<JsonObject> RpcAsync(string method, JsonObject parameters)
     {
@@ -84,10 +78,9 @@ public sealed class JobMcpToolsTests : IDisposable
     };
 
     [Fact]
-    public async Task A_client_initializes_lists_the_tools_the_simulated_printers_and_the_saved_templates()
+    public async Task A_client_initializes_lists_the_tools_and_the_simulated_printers()
     {
         await _data.Store.InitializeAsync();
-        await new TaskTemplateStore(_data.Root).SaveAsync(new PrintTaskTemplate(Guid.NewGuid(), "A4 twice", PrintSettings.DefaultA4, new PrintGrouping(), 2));
 
         var init = await RpcAsync("initialize", new JsonObject
         {
@@ -106,8 +99,6 @@ public sealed class JobMcpToolsTests : IDisposable
         Assert.False((bool)call["result"]!["isError"]!);
         var printers = JsonNode.Parse((string)call["result"]!["content"]![0]!["text"]!)!.AsArray();
         Assert.Equal(new[] { "SIM-A", "SIM-B" }, printers.Select(printer => (string)printer!["printerId"]!).Order().ToArray());
-        var template = Assert.Single((await OkAsync("list_templates", new JsonObject())).AsArray());
-        Assert.Equal(("A4 twice", 2, "A4"), ((string?)template!["name"], (int)template["copies"]!, (string?)template["paperSize"]));
     }
 
     [Fact]

@@ -32,15 +32,14 @@ public sealed class JobOfficeTests : IDisposable
 
         // The admission journal that records the run before the worker starts reads the Windows
         // process token, so here the conversion ends there, with the request already written.
-        await Assert.ThrowsAnyAsync<Exception>(() => new OfficeDocumentNormalizer(new Installed(), new OfficeWorkerProcessRunner("PrintSplitter.App.exe"))
+        await Assert.ThrowsAsync<DllNotFoundException>(() => new OfficeDocumentNormalizer(new Installed(), new OfficeWorkerProcessRunner("PrintSplitter.App.exe"))
             .NormalizeAsync(new NormalizeRequest(id, source, Path.Combine(_root, "Preparation"), Word, new NormalizeOptions())));
         var exit = await OfficeWorkerHost.RunAsync(Path.Combine(run, "request.json"));
 
         var result = JsonSerializer.Deserialize<OfficeWorkerResult>(await File.ReadAllBytesAsync(Path.Combine(run, "result.json")))!;
         // The worker read the request strictly and found its run folder and snapshot: without
-        // Windows it stops at the process token its evidence names, on Windows without Office at the engine.
-        Assert.Equal(2, exit);
-        Assert.Matches("^(OFFICE_REQUEST_DllNotFoundException_|ENGINE_CHANGED$)", result.ErrorCode);
+        // Windows it stops at the process token its evidence names.
+        Assert.Equal((2, "OFFICE_REQUEST_DllNotFoundException_80131524"), (exit, result.ErrorCode));
         Assert.Equal(["request.json", "result.json", "source.docx"], Directory.GetFiles(run).Select(Path.GetFileName).Order());
     }
 }

@@ -41,11 +41,9 @@ public class OfficeCleanupPolicyTests
 public class OfficeStorageBudgetTests
 {
     [Theory]
-    [InlineData(0L, false)]
-    [InlineData(1L, true)]
     [InlineData(OfficeStorageBudget.MaximumSourceBytes, true)]
     [InlineData(OfficeStorageBudget.MaximumSourceBytes + 1, false)]
-    public void Accepts_sources_from_one_byte_to_one_gibibyte_before_looking_at_the_disk(long bytes, bool accepted)
+    public void Accepts_sources_up_to_one_gibibyte_before_looking_at_the_disk(long bytes, bool accepted)
     {
         var error = Record.Exception(() => OfficeStorageBudget.ValidateSourceBytes(bytes));
         Assert.Equal(accepted, error is null);

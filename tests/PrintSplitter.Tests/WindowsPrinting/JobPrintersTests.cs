@@ -4,7 +4,7 @@ using Profiles = PrintSplitter.Tests.Application.Printers;
 
 namespace PrintSplitter.Tests.WindowsPrinting;
 
-/// <summary>Job 3: loading printers reuses a recent list; the refresh command drops it first.</summary>
+/// <summary>Loading printers reuses a recent list; the refresh command drops it first.</summary>
 public sealed class JobPrintersTests
 {
     private sealed class Clock : TimeProvider

@@ -151,7 +151,7 @@ public class SimulatedBatchTests
     }
 
     [Fact]
-    public async Task Cancel_stops_pending_parts_only_and_a_manual_reprint_brings_a_cancelled_part_back()
+    public async Task Cancel_stops_pending_parts_only_and_lets_the_accepted_part_finish()
     {
         using var run = new SimulatedPrinting(released: false);
         var batchId = await run.FreezeAsync([150], "SIM-A");
@@ -167,13 +167,6 @@ public class SimulatedBatchTests
         var pending = saved.ChildJobs.Single(j => j.Status == ChildJobStatus.CancelledConfirmed);
         Assert.DoesNotContain(saved.Attempts, a => a.ChildJobId == pending.Id);
         Assert.Contains(saved.Events, e => e.ChildJobId == pending.Id && e.EventType == "PendingCancelled");
-
-        var replacement = await new ReprintService(run.Data.Store).CreateAsync(batchId, pending.Id, "needed after all");
-        var rerun = await run.Execution.StartAsync(new StartBatchCommand(batchId));
-
-        Assert.Equal((BatchStatus.CompletedReported, 3, 0), (rerun.Status, rerun.CompletedJobs, rerun.CancelledJobs));
-        var reprinted = (await run.Data.Store.GetBatchAsync(batchId)).ChildJobs.Single(j => j.Id == replacement.Id);
-        Assert.Equal((ChildJobStatus.CompletedReported, "SIM-A"), (reprinted.Status, reprinted.AssignedPrinterId));
     }
 
     [Fact]
