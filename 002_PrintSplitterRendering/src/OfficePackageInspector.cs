@@ -8,6 +8,7 @@
  */
 using System.IO;
 using System.IO.Compression;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using PrintSplitter.Application;
@@ -57,6 +58,16 @@ public static class OfficePackageInspector
                 // Joins every instrText in the part, so a field code split across runs, such as
                 // "INCLUDE" + "TEXT", is still found as a substring.
                 var instructions = string.Concat(xml.Descendants().Where(e => e.Name.LocalName == "instrText").Select(e => e.Value)).ToUpperInvariant();
+                // Joins the instrText runs of each field between its begin and end fldChar, so a
+                // field name split across runs is tested at the start of its own field.
+                var openFields = new Stack<StringBuilder>(); var fieldCodes = new List<string>();
+                foreach (var e in xml.Descendants())
+                {
+                    if (e.Name.LocalName == "fldChar") { var type = (string?)e.Attributes().FirstOrDefault(a => a.Name.LocalName == "fldCharType"); if (type == "begin") openFields.Push(new StringBuilder()); else if (type == "end" && openFields.Count > 0) fieldCodes.Add(openFields.Pop().ToString()); }
+                    else if (e.Name.LocalName == "instrText" && openFields.Count > 0) openFields.Peek().Append(e.Value);
+                }
+                fieldCodes.AddRange(openFields.Select(f => f.ToString()));
+                if (fieldCodes.Any(f => new[] { "DDE", "INCLUDETEXT", "INCLUDEPICTURE", "LINK " }.Any(f.TrimStart().ToUpperInvariant().StartsWith))) throw new InvalidDataException(SR.Get("Render.Office.ExternalFieldInstr"));
                 if (new[] { "DDEAUTO", "INCLUDETEXT", "INCLUDEPICTURE" }.Any(instructions.Contains) ||
                     xml.Descendants().Where(e => e.Name.LocalName == "fldSimple").Any(e => new[] { "DDE", "INCLUDETEXT", "INCLUDEPICTURE", "LINK " }.Any(code => (((string?)e.Attributes().FirstOrDefault(a => a.Name.LocalName == "instr")) ?? "").TrimStart().StartsWith(code, StringComparison.OrdinalIgnoreCase)))) throw new InvalidDataException(SR.Get("Render.Office.ExternalFieldInstr"));
                 // Only parts under xl/worksheets/ are checked: any cell with an f child but no v

@@ -53,6 +53,8 @@ public sealed class OfficePackageInspectorTests : IDisposable
     [InlineData("a.docx", "Render.Office.ExternalLink", "word/document.xml|<document/>",
         "word/_rels/document.xml.rels|<Relationships><Relationship Id='r1' TargetMode='External' Type='http://x/relationships/oleObject' Target='file:///c:/x'/></Relationships>")]
     [InlineData("a.docx", "Render.Office.ActiveField", "word/document.xml|<document><r><instrText> includepicture \"http://x\"</instrText></r></document>")]
+    [InlineData("a.docx", "Render.Office.ExternalFieldInstr", "word/document.xml|<document><r><fldChar fldCharType='begin'/></r><r><instrText>LI</instrText></r>"
+        + "<r><instrText>NK Excel.Sheet.12 \"C:\\data\\q4.xlsx\" Sheet1!R1C1:R4C3</instrText></r><r><fldChar fldCharType='end'/></r></document>")]
     [InlineData("a.xlsx", "Render.Office.FormulaCacheMissing", "xl/workbook.xml|<workbook><sheets><sheet name='S'/></sheets></workbook>", "xl/worksheets/sheet1.xml|<worksheet><c><f>A1</f></c></worksheet>")]
     [InlineData("a.pptx", "Render.Office.PackageFormatMismatch", "word/document.xml|<document/>")]
     [InlineData("a.xlsx", "Render.Office.NoWorksheets", "xl/workbook.xml|<workbook><sheets/></workbook>")]
