@@ -375,7 +375,7 @@ public static partial class OfficeWorkerHost
                         }
                         // Without SeparateWorksheets, a single selected sheet reuses its sheet PDF
                         // as the workbook result; with several, every unselected sheet is looked
-                        // up and has Visible set before the whole workbook is exported again.
+                        // up and hidden before the whole workbook is exported again.
                         if (!request.Options.SeparateWorksheets)
                         {
                             if (selected.Length == 1) singleWorkbook = true;
@@ -385,7 +385,7 @@ public static partial class OfficeWorkerHost
                                 {
                                     stage = "EXCEL_WORKBOOK_SCOPE_LOOKUP";
                                     object sheetObject = OfficeRejectedCallRetry.Run<object>(() => sheets.Item(entry.SheetId), stopToken.ThrowIfRequested);
-                                    try { stage = "EXCEL_WORKBOOK_SCOPE_VISIBILITY"; OfficeRejectedCallRetry.Run(() => { ((dynamic)sheetObject).Visible = -1; }, stopToken.ThrowIfRequested); }
+                                    try { stage = "EXCEL_WORKBOOK_SCOPE_VISIBILITY"; OfficeRejectedCallRetry.Run(() => { ((dynamic)sheetObject).Visible = 0; }, stopToken.ThrowIfRequested); }
                                     finally { Release(sheetObject); }
                                 }
                                 // The workbook PDF takes the next index after the sheet parts, so
