@@ -104,7 +104,7 @@ public static class OfficeWorkerHost
             // Opening, rendering and the finally block's quit decision all depend on the native
             // process evidence.
             if (evidence.Native is null) throw new InvalidProgramException("OFFICE_NATIVE_EVIDENCE_ESSENTIAL");
-            using var native = evidence.Native;
+            var native = evidence.Native;
             activationAttempted = true;
             collectionObject = ComRetry.Invoke(() => (object)((dynamic)appObject).Workbooks);
             // In Workbooks.Open the arguments are UpdateLinks 0 and ReadOnly true, so linked
@@ -275,6 +275,7 @@ public static class OfficeWorkerHost
                 evidence.Record("OFFICE_SESSION_QUIT", exited ? $"VERIFIED_NO_DOCUMENTS_AFTER_{reason}" : "NOT_PROVEN");
                 Marshal.FinalReleaseComObject(appObject);
             }
+            (evidence.Native as IDisposable)?.Dispose();
         }
     }
 }
