@@ -316,7 +316,7 @@ public sealed class OfficeWorkerProcessRunner : IOfficeWorkerRunner
         // No deadline source for an infinite timeout or a worker that has already exited; the wait
         // then runs on the caller token alone.
         using var deadline = timeout == Timeout.InfiniteTimeSpan || process.WaitForExit(0)
-            ? null : new CancellationTokenSource(timeout);
+            ? null : LinkedDeadline(ct, timeout);
         var deadlineToken = deadline?.Token ?? ct;
         try
         {
@@ -386,6 +386,16 @@ public sealed class OfficeWorkerProcessRunner : IOfficeWorkerRunner
             throw new OfficeCleanupException(SR.Get("Render.Office.WorkerFaultUnowned"),
                 "OFFICE_WORKER_FAULT_OWNERSHIP_UNCONFIRMED", error);
         }
+    }
+
+    /// <summary>
+    /// Deadline source that also follows the caller token, so either one ends the wait.
+    /// </summary>
+    private static CancellationTokenSource LinkedDeadline(CancellationToken ct, TimeSpan timeout)
+    {
+        var source = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        source.CancelAfter(timeout);
+        return source;
     }
 
     internal static async Task WaitForWorkerAsync(Process process, string root,
