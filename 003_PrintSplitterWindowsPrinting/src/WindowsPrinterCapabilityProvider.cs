@@ -499,12 +499,23 @@ public sealed class WindowsPrinterCapabilityProvider : IPrinterCapabilityProvide
     /// </summary>
     internal static PrintQueue FindQueue(LocalPrintServer server, string printerId)
     {
-        return server.GetPrintQueues([
+        using var queues = server.GetPrintQueues([
             EnumeratedPrintQueueTypes.Local,
-            EnumeratedPrintQueueTypes.Connections])
-            .Cast<PrintQueue>()
-            .SingleOrDefault(item => string.Equals(item.FullName, printerId, StringComparison.OrdinalIgnoreCase)
+            EnumeratedPrintQueueTypes.Connections]);
+        var all = queues.Cast<PrintQueue>().ToList();
+        var matches = all
+            .Where(item => string.Equals(item.FullName, printerId, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(item.Name, printerId, StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        foreach (var item in all)
+        {
+            if (matches.Count != 1 || !ReferenceEquals(item, matches[0]))
+            {
+                item.Dispose();
+            }
+        }
+
+        return matches.SingleOrDefault()
             ?? throw new PrintQueueException(SR.Format("WinPrint.Capability.PrinterNotFound", printerId));
     }
 
