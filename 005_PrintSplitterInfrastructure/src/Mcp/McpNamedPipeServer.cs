@@ -203,8 +203,9 @@ public sealed class McpNamedPipeServer : IAsyncDisposable
         // never racing with Start()'s own writes through its local variable.
         var ownsSlot = pendingStream is not null;
 
-        // Exceptions other than shutdown-time cancellation end the loop and fault its task; the
-        // finally still returns any stream and slot not yet handed to a session.
+        // Exceptions other than shutdown-time cancellation and a client dropping while connecting
+        // end the loop and fault its task; the finally still returns any stream and slot not yet
+        // handed to a session.
         try
         {
             while (!ct.IsCancellationRequested)
@@ -221,7 +222,18 @@ public sealed class McpNamedPipeServer : IAsyncDisposable
                 // instance.
                 pendingStream ??= CreateServerStream();
 
-                await pendingStream.WaitForConnectionAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    await pendingStream.WaitForConnectionAsync(ct).ConfigureAwait(false);
+                }
+                catch (IOException)
+                {
+                    // Only this instance is broken; the slot is kept and a fresh instance listens
+                    // on the next pass.
+                    await pendingStream.DisposeAsync().ConfigureAwait(false);
+                    pendingStream = null;
+                    continue;
+                }
 
                 // From here the stream and slot belong to the session; clearing both keeps the
                 // finally block from disposing or releasing them.
