@@ -581,9 +581,17 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
             execution.ProgressChanged += forwarder;
         }
 
-        // Registered before starting so a concurrent pause or cancel can find the run. The indexer
-        // overwrites any entry already held for this batch.
-        _activeExecutions[batchId] = execution;
+        // Registered before starting so a concurrent pause or cancel can find the run. A batch that
+        // already has a registered run is refused, so that run stays reachable.
+        if (!_activeExecutions.TryAdd(batchId, execution))
+        {
+            if (forwarder is not null)
+            {
+                execution.ProgressChanged -= forwarder;
+            }
+
+            throw new McpOperationException("VALIDATION_ERROR", "An execution is already running for this batch.");
+        }
         try
         {
             var result = await execution.StartAsync(new StartBatchCommand(batchId, PhysicalSubmissionAuthorized: false), ct)

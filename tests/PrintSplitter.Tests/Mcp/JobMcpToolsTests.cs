@@ -122,6 +122,8 @@ public sealed class JobMcpToolsTests : IDisposable
         _run.Clock.Released = false;
         var held = ToolAsync("simulate_batch", new JsonObject { ["batchId"] = batchId });
         await _run.WaitForAsync(Guid.Parse(batchId), SimulatedPrinting.AnySubmitted);
+        // A second run of the same batch is refused and leaves the held run reachable.
+        Assert.Equal("VALIDATION_ERROR", (await ToolAsync("simulate_batch", new JsonObject { ["batchId"] = batchId }).WaitAsync(TimeSpan.FromSeconds(10))).Error);
         var pause = await OkAsync("pause_batch", new JsonObject { ["batchId"] = batchId, ["reason"] = "tray empty" });
         Assert.Equal(("Running", "Paused", true), ((string?)pause["previousStatus"], (string?)pause["currentStatus"], (bool)pause["activeExecutionFound"]!));
         _run.Clock.Released = true;
