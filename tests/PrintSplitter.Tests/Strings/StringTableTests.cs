@@ -49,14 +49,14 @@ public class StringTableTests
     }
 
     /// <summary>
-    /// Every SR call and XAML Tr label in the seven numbered source folders: its literal key, the
+    /// Every SR call and XAML Tr label in the seven projects under src: its literal key, the
     /// method, and the number of arguments after the key.
     /// </summary>
     private static List<(string Key, string Method, int Arguments)> ScanSourceCalls()
     {
         var root = FindRepositoryRoot();
         var calls = new List<(string, string, int)>();
-        foreach (var folder in root.GetDirectories("00?_*"))
+        foreach (var folder in root.GetDirectories("src").Single().GetDirectories())
         {
             foreach (var file in folder.EnumerateFiles("*", SearchOption.AllDirectories))
             {
