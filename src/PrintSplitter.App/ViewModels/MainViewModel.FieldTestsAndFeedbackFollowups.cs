@@ -31,8 +31,6 @@ namespace PrintSplitter.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    #region source/PrintSplitter.App/ViewModels/MainViewModel.cs FC_001_1639c4db12
-
     /// <summary>
     /// Accepts consent only when the service is configured, authorization exists and the checkbox
     /// is ticked. After a confirmed dialog it halts any running stage and uploader, stores the
@@ -445,10 +443,6 @@ public sealed partial class MainViewModel : ObservableObject
         }, () => _initialized);
     }
 
-    #endregion
-
-    #region source/PrintSplitter.App/ViewModels/MainViewModel.cs FC_002_b9332f97b5
-
     #region User feedback
 
     /// <summary>
@@ -791,10 +785,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     #endregion
 
-    #endregion
-
-    #region source/PrintSplitter.App/ViewModels/MainViewModel.cs FC_003_b5a67f148f
-
     #region AI assistant
 
     /// <summary>
@@ -824,8 +814,6 @@ public sealed partial class MainViewModel : ObservableObject
         get => _mcpAllowPhysicalPrintRequests;
         set => SetDraftProperty(ref _mcpAllowPhysicalPrintRequests, value);
     }
-
-    #endregion
 
     #endregion
 }
