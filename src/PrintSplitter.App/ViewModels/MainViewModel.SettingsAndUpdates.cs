@@ -338,7 +338,7 @@ public sealed partial class MainViewModel : ObservableObject
         var cleanup = new BatchStorageCleanupService(_paths, _store);
         // The current batch id is passed as retained only while an execution is active; otherwise
         // null is passed.
-        var retainedBatchId = _activeExecution is null ? (Guid?)null : _currentBatchId;
+        var retainedBatchId = _activeExecution is null ? null : _currentBatchId;
         var usage = await cleanup.InspectAsync(retainedBatchId);
         ApplyBatchStorageUsage(usage);
     }
