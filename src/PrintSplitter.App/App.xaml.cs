@@ -186,9 +186,9 @@ public partial class App : System.Windows.Application
             var paths = launch.Paths;
             // The culture stored beside the database replaces the system culture. The call is
             // skipped when GetDirectoryName returns null or empty, for example for a root path.
-            var storedCulture = Path.GetDirectoryName(paths.DatabasePath);
-            if (!string.IsNullOrEmpty(storedCulture))
-                AppLocalization.InitializeFromDirectory(storedCulture);
+            var databaseDirectory = Path.GetDirectoryName(paths.DatabasePath);
+            if (!string.IsNullOrEmpty(databaseDirectory))
+                AppLocalization.InitializeFromDirectory(databaseDirectory);
             if (officeCleanupRecovery)
             {
                 // Returns before the instance lease is taken, so this window can open while

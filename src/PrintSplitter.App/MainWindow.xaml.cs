@@ -161,8 +161,8 @@ public partial class MainWindow : System.Windows.Window
         var closeAdmission = viewModel.SealUiForShutdown();
         // The coordinator is created once and reused by later close attempts.
         _shutdown ??= new PrintShutdownCoordinator(viewModel.PrintShutdownParticipant, viewModel.PauseForShutdownAsync);
-        var overlay = Content as System.Windows.UIElement;
-        if (overlay is not null) { overlay.IsEnabled = false; }
+        var content = Content as System.Windows.UIElement;
+        if (content is not null) { content.IsEnabled = false; }
         try
         {
             // Yields at Background priority so the disabled UI is rendered before the wait begins.
@@ -220,7 +220,7 @@ public partial class MainWindow : System.Windows.Window
             // The admission is kept only when the window is really closing. In every other path it
             // is released.
             if (!_closeAllowed) { closeAdmission.Dispose(); }
-            if (overlay is not null) { overlay.IsEnabled = true; }
+            if (content is not null) { content.IsEnabled = true; }
         }
     }
 }

@@ -147,8 +147,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (selected is null || !row.ModelChoices.Contains(selected)
             || selected.Label.StartsWith(PrintSplitter.Domain.Localization.SR.Get("Vm.Models.ConfirmTechOnlyPrefix"), StringComparison.Ordinal))
             return null;
-        var tech = selected.Label.IndexOf(" · ", StringComparison.Ordinal);
-        return tech <= 0 ? selected.Label : selected.Label[..tech];
+        var separatorIndex = selected.Label.IndexOf(" · ", StringComparison.Ordinal);
+        return separatorIndex <= 0 ? selected.Label : selected.Label[..separatorIndex];
     }
 
     /// <summary>
