@@ -39,10 +39,9 @@ internal sealed record PrinterModel(
 internal sealed record PrinterModelCatalog(int Schema, int Version, PrinterModel[] Models)
 {
     /// <summary>
-    /// Verify enforces this limit, and DownloadAsync repeats the same 1 MiB as its own literal, so
-    /// changing one does not change the other.
+    /// Verify enforces this limit, and DownloadAsync caps a download at the same size.
     /// </summary>
-    private const int MaximumBytes = 1024 * 1024;
+    internal const int MaximumBytes = 1024 * 1024;
 
     /// <summary>
     /// Web defaults match property names case-insensitively in camelCase, and the converter lets
@@ -175,7 +174,7 @@ internal sealed record PrinterModelCatalog(int Schema, int Version, PrinterModel
         {
             // The size is checked before each write, so a file of exactly 1048576 bytes passes and
             // one more byte throws.
-            if (result.Length + read > 1024 * 1024) throw new InvalidDataException(SR.Get("App.Catalog.FileTooLarge"));
+            if (result.Length + read > MaximumBytes) throw new InvalidDataException(SR.Get("App.Catalog.FileTooLarge"));
             result.Write(buffer, 0, read);
         }
         return result.ToArray();

@@ -415,7 +415,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (File.Exists(PrinterModelPath))
             {
                 // Files larger than 1 MiB (1,048,576 bytes) are rejected before reading.
-                if (new FileInfo(PrinterModelPath).Length > 1_048_576)
+                if (new FileInfo(PrinterModelPath).Length > PrinterModelCatalog.MaximumBytes)
                     throw new InvalidDataException(SR.Get("App.Catalog.FileTooLarge"));
                 // A local file has no index to check against, so only the key is used. It replaces
                 // the catalog in memory only when newer, so an older file never downgrades it.
