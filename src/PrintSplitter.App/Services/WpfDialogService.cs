@@ -149,9 +149,9 @@ public static class FieldTestReleaseStartup
         // point rejects startup.
         for (DirectoryInfo? item = new(root); item is not null; item = item.Parent) if ((item.Attributes & FileAttributes.ReparsePoint) is not 0) throw Invalid();
         // The caps are 262144 bytes for the descriptor and 64 bytes for the signature.
-        using var payloadStream = Open(root,"PrintSplitter.release.json",262144);
+        using var payloadStream = Open(root,"PrintSplitter.release.json",InstalledReleaseDescriptorContract.MaximumBytes);
         using var signatureStream = Open(root,"PrintSplitter.release.sig",64);
-        var payload = await Read(payloadStream,262144,ct);
+        var payload = await Read(payloadStream,InstalledReleaseDescriptorContract.MaximumBytes,ct);
         var signature = await Read(signatureStream,64,ct);
         // Open already caps the signature at 64 bytes, so this accepts only a signature of exactly
         // 64 bytes.
