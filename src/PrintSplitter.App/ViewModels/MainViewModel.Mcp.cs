@@ -68,7 +68,7 @@ public sealed partial class MainViewModel
                 _windowsCapabilities, _simulatedCapabilities, _windowsGateway, _simulatedGateway,
                 _planner, _scheduler, new PrintSplitter.Infrastructure.HistoryExporter(_store), _submissionPolicy,
                 new ViewModelLicenseStatusProvider(this),
-                new WpfMcpApprovalPrompt(UiDispatcher, () => _mcpHost?.CurrentSettings.ApprovalTimeoutSeconds ?? 60, () => UiAdmissionSealed),
+                new WpfMcpApprovalPrompt(UiDispatcher, () => _mcpHost?.CurrentSettings.ApprovalTimeoutSeconds ?? McpSettings.DefaultApprovalTimeoutSeconds, () => UiAdmissionSealed),
                 new ViewModelTemplateReader(_paths.RootDirectory),
                 new ViewModelPrinterAdvisor(this),
                 activityRelay,
@@ -210,7 +210,7 @@ public sealed partial class MainViewModel
             // Newest entries go first. Once the list exceeds 50, the oldest are trimmed, so the
             // 51st call pushes out the earliest one.
             McpRecentCalls.Insert(0, entry.DisplayText);
-            while (McpRecentCalls.Count > 50) McpRecentCalls.RemoveAt(McpRecentCalls.Count - 1);
+            while (McpRecentCalls.Count > McpHostService.MaxActivityEntries) McpRecentCalls.RemoveAt(McpRecentCalls.Count - 1);
             OnPropertyChanged(nameof(HasMcpRecentCalls));
         });
 
