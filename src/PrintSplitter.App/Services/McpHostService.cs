@@ -225,7 +225,7 @@ public sealed class McpHostService : IMcpActivityRecorder, IAsyncDisposable
                 ["method"] = "initialize",
                 ["params"] = new JsonObject
                 {
-                    ["protocolVersion"] = "2025-03-26",
+                    ["protocolVersion"] = McpProtocolServer.PrimaryProtocolVersion,
                     ["capabilities"] = new JsonObject(),
                     ["clientInfo"] = new JsonObject
                     {

@@ -14,6 +14,6 @@ public sealed class McpSessionContext
         set => _clientName = string.IsNullOrWhiteSpace(value) ? "unknown-mcp-client" : value.Trim();
     }
 
-    public string ProtocolVersion { get; set; } = "2025-03-26";
+    public string ProtocolVersion { get; set; } = McpProtocolServer.PrimaryProtocolVersion;
     public bool Initialized { get; set; }
 }

@@ -146,7 +146,7 @@ public sealed partial class MainViewModel
         var result = await _mcpHost.TestLocalConnectionAsync().ConfigureAwait(true);
         // A result with no protocol version is reported with a fixed default version string.
         McpFeedbackText = result.Succeeded
-            ? SR.Format("Settings.Mcp.TestSuccess", result.ProtocolVersion ?? "2025-03-26")
+            ? SR.Format("Settings.Mcp.TestSuccess", result.ProtocolVersion ?? McpProtocolServer.PrimaryProtocolVersion)
             : SR.Format("Settings.Mcp.TestFailed", result.ErrorMessage ?? "Unknown error");
         RefreshMcpLocalizedText();
     }
