@@ -20,21 +20,20 @@ public static class PdfPageManifest
     {
         using var document = await PdfDocumentReadLease.OpenAsync(
             path, ct, includePageGeometry: true).ConfigureAwait(false);
-        var lease = document;
-        if (lease.PageCount is 0 or > 100000)
+        if (document.PageCount is 0 or > 100000)
             throw new InvalidDataException(
                 SR.Get("Render.Pdf.PageCountOutOfRange"));
-        var descriptors = new List<PageDescriptor>(lease.PageCount);
-        for (int i = 0; i < lease.PageCount; i++)
+        var descriptors = new List<PageDescriptor>(document.PageCount);
+        for (int i = 0; i < document.PageCount; i++)
         {
             ct.ThrowIfCancellationRequested();
             // GetPageSize is 1-based, hence i + 1. Its sizes arrive already multiplied by 96/72 in
             // OpenAsync, and they are stored unchanged below.
-            Size size = lease.GetPageSize(i + 1);
-            double wPt = size.Width;
-            double hPt = size.Height;
-            if (!double.IsFinite(wPt) || !double.IsFinite(hPt) ||
-                wPt <= 0 || hPt <= 0)
+            Size size = document.GetPageSize(i + 1);
+            double widthDip = size.Width;
+            double heightDip = size.Height;
+            if (!double.IsFinite(widthDip) || !double.IsFinite(heightDip) ||
+                widthDip <= 0 || heightDip <= 0)
                 throw new InvalidDataException(
                     SR.Get("Render.Pdf.GenericInvalidPageSize"));
             // WorksheetPage is null when there is no worksheet; otherwise it is the same
@@ -43,8 +42,8 @@ public static class PdfPageManifest
                 OutputPage: i + 1,
                 Worksheet : worksheet!,
                 WorksheetPage : worksheet == null ? (int?)null : i + 1,
-                WidthDip: wPt,
-                HeightDip: hPt));
+                WidthDip: widthDip,
+                HeightDip: heightDip));
         }
         return descriptors;
     }
