@@ -218,7 +218,7 @@ internal sealed class OfficeInstallationIdentity:IOfficeInstallationVerifier{
   root["ObservedUtc"]=DateTimeOffset.UtcNow.ToString("o",CultureInfo.InvariantCulture);return ValidateObservation(root);
  }
  private static object? ReadRegistration(RegistryHive hive,RegistryView view,string path){
-  using var baseKey=RegistryKey.OpenBaseKey(hive,view);using var subkey=(RegistryKey?)baseKey.OpenSubKey(path,false);bool exists=subkey!=null;
+  using var baseKey=RegistryKey.OpenBaseKey(hive,view);using var subkey=baseKey.OpenSubKey(path,false);bool exists=subkey!=null;
   // An existing key must carry a default value; its kind is recorded by name, so anything other
   // than "String" later fails Registration.
   Require(!exists||subkey.GetValueNames().Contains("",System.StringComparer.Ordinal),"OFFICE_INSTALLATION_REGISTRY_DEFAULT_INVALID");

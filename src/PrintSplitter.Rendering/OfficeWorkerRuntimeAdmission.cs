@@ -155,7 +155,7 @@ sealed class OfficeWorkerRuntimeAdmission:IDisposable
    for(int index=0;index<unqualified.Length;index++)
     try{
      // Both grant flags are fixed at false in every diagnostic payload.
-     var payload=JsonSerializer.SerializeToUtf8Bytes(new{Schema=1,Scope="UnqualifiedWorkerMetadataOnly",RequestId=Ticket.RequestId,RequestSha256=Ticket.RequestSha256,TicketSha256=_sha,PlanSha256=Ticket.PlanSha256,Worker=identity,Sequence=sequence,Phase=phase,EngineKind=request.Engine.Kind,Metadata=(object)OfficeRuntimeUnqualifiedDelegateDiagnostics.Capture(unqualified[index]),AdmissionGranted=false,ReleaseApproved=false});
+     var payload=JsonSerializer.SerializeToUtf8Bytes(new{Schema=1,Scope="UnqualifiedWorkerMetadataOnly",RequestId=Ticket.RequestId,RequestSha256=Ticket.RequestSha256,TicketSha256=_sha,PlanSha256=Ticket.PlanSha256,Worker=identity,Sequence=sequence,Phase=phase,EngineKind=request.Engine.Kind,Metadata=OfficeRuntimeUnqualifiedDelegateDiagnostics.Capture(unqualified[index]),AdmissionGranted=false,ReleaseApproved=false});
      Need(payload.Length<=65536,"OFFICE_RUNTIME_DIAGNOSTIC_SIZE");
      // Each diagnostic is named by sequence and index, for example
      // worker-unqualified-delegate-0003-01.json, and any failure is swallowed, so diagnostics

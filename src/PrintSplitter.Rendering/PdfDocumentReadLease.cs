@@ -120,9 +120,8 @@ internal sealed class PdfDocumentReadLease : IDisposable
                 return (count, result);
             }, cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
-            var lease = new PdfDocumentReadLease(
+            return new PdfDocumentReadLease(
                 file, pageCount, sizes);
-            return lease;
         }
         catch
         {
