@@ -7,8 +7,6 @@
  * the thread pool, and their frame count is used as the page count.
  */
 using System.Windows;
-using PdfiumSize = System.Windows.Size;
-using PdfiumRect = System.Windows.Rect;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;

@@ -6,8 +6,6 @@
  * source, not from the preview bitmap. Cancellation is checked between each costly step.
  */
 using System.Windows;
-using PdfiumSize = System.Windows.Size;
-using PdfiumRect = System.Windows.Rect;
 using PrintSplitter.Application;
 using PrintSplitter.Domain;
 using PrintSplitter.Domain.Localization;
