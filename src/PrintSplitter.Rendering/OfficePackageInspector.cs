@@ -24,7 +24,7 @@ public static class OfficePackageInspector
         // The extension is matched case-insensitively and decides the kind before the file is
         // opened, so an unsupported extension fails without any I/O.
         var kind = Path.GetExtension(path).ToLowerInvariant() switch { ".docx" => OfficeDocumentKind.Docx, ".xlsx" => OfficeDocumentKind.Xlsx, ".pptx" => OfficeDocumentKind.Pptx, _ => throw new InvalidDataException(SR.Get("Render.Office.SupportedFormats")) };
-        var fileInfo = new FileInfo(path); if (fileInfo.Length > 1_073_741_824) throw new InvalidDataException(SR.Get("Render.Office.SourceOver1GB"));
+        var fileInfo = new FileInfo(path); if (fileInfo.Length > OfficeStorageBudget.MaximumSourceBytes) throw new InvalidDataException(SR.Get("Render.Office.SourceOver1GB"));
         // The 1 GiB cap applies to the sum of uncompressed entry lengths, independent of the
         // file-size check above.
         using var zip = ZipFile.OpenRead(path); if (zip.Entries.Count > 10_000 || zip.Entries.Sum(e => e.Length) > 1_073_741_824) throw new InvalidDataException(SR.Get("Render.Office.PackageExpandLimit"));
