@@ -56,13 +56,13 @@ internal static class OfficeProcessGenerationEvidence
     {
         // Declared outside the try so the refusal record can show a decision that was reached
         // before a later check failed.
-        var original = false;
+        var originalGenerationEnded = false;
         try
         {
             // Budget gate used between steps and passed to ReadSnapshot, so it also runs inside
             // the kernel query. For LiveSource, Elapsed counts from construction, so with a 2 s
             // budget any step reached after 2.1 s throws.
-            void Air()
+            void CheckBudget()
             {
                 Need(source.Elapsed >= TimeSpan.Zero && source.Elapsed <= budget,
                     "OFFICE_GENERATION_BUDGET_REFUSED");
@@ -75,7 +75,7 @@ internal static class OfficeProcessGenerationEvidence
                 Path.IsPathFullyQualified(identity.ExecutablePath) &&
                 budget > TimeSpan.Zero && budget <= TimeSpan.FromSeconds(2),
                 "OFFICE_GENERATION_INPUT_REFUSED");
-            Air();
+            CheckBudget();
             source.CheckPlatform();
             var context = source.CaptureContext();
             ValidateContext(context);
@@ -102,7 +102,7 @@ internal static class OfficeProcessGenerationEvidence
             DateTimeOffset? previousEnd = null;
             for (var index = 1; index <= 2; index++)
             {
-                Air();
+                CheckBudget();
                 source.CheckPlatform();
                 // Re-captures the context before each snapshot. Any change to the desktop, the
                 // session, or either anchor's identity throws a drift refusal.
@@ -117,7 +117,7 @@ internal static class OfficeProcessGenerationEvidence
                         calls.Add(call);
                         journal.Record($"call-{index:00}-{calls.Count:00}.json", call);
                     },
-                    Air);
+                    CheckBudget);
                 // The size bounds, 256 bytes to 16 MiB, are checked before any copy is made.
                 Need(query.Bytes.Length >= 256 && query.Bytes.Length <= 16 * 1024 * 1024,
                     "OFFICE_GENERATION_RAW_SIZE_REFUSED");
@@ -136,7 +136,7 @@ internal static class OfficeProcessGenerationEvidence
                     RecordedUtc = DateTimeOffset.UtcNow,
                     ObservationOnly = true
                 });
-                Air();
+                CheckBudget();
                 ValidateQuery(query, calls, raw.Length);
                 Need(previousEnd is null || previousEnd <= query.Attempts[0].BeforeUtc,
                     "OFFICE_GENERATION_SNAPSHOT_TIME_DRIFT");
@@ -149,7 +149,7 @@ internal static class OfficeProcessGenerationEvidence
                 ValidateAnchors(processes, context, query.Attempts[^1].AfterUtc);
                 Same(context, source.CaptureContext());
                 source.CheckPlatform();
-                Air();
+                CheckBudget();
                 // Only the target and the two anchors are journaled from the parsed list, not
                 // every process.
                 journal.Record($"snapshot-{index:00}-parsed.json", processes
@@ -160,18 +160,18 @@ internal static class OfficeProcessGenerationEvidence
             }
             // The verdict is provisional. If a later drift, platform or budget check throws, the
             // method returns false, and this value appears only as ProposedNewerGeneration.
-            original = OfficeKernelSnapshot.OriginalGenerationEnded(
+            originalGenerationEnded = OfficeKernelSnapshot.OriginalGenerationEnded(
                 snapshots[0], snapshots[1], identity.ProcessId, identity.StartTimeUtcTicks,
                 context.Self.Pid, context.Self.StartTicks, context.Explorer.Pid, context.Explorer.StartTicks);
             Same(context, source.CaptureContext());
             source.CheckPlatform();
-            Air();
+            CheckBudget();
             journal.Record("observation.json", new
             {
                 Scope = "OfficeLiveGenerationObservation",
                 Identity = identity,
                 Context = context,
-                StableNewerGenerationObserved = original,
+                StableNewerGenerationObserved = originalGenerationEnded,
                 Elapsed = source.Elapsed,
                 RecordedUtc = DateTimeOffset.UtcNow,
                 PrintingAuthorized = false,
@@ -179,8 +179,8 @@ internal static class OfficeProcessGenerationEvidence
             });
             // The last budget check runs after the final write, so a slow disk write still turns
             // into a refusal.
-            Air();
-            return original;
+            CheckBudget();
+            return originalGenerationEnded;
         }
         catch (Exception ex)
         {
@@ -191,7 +191,7 @@ internal static class OfficeProcessGenerationEvidence
                 journal.Record("refusal.json", new
                 {
                     Scope = "OfficeLiveGenerationRefusal",
-                    ProposedNewerGeneration = original,
+                    ProposedNewerGeneration = originalGenerationEnded,
                     Reason = ex.Message,
                     Type = ex.GetType().FullName,
                     HResult = ex.HResult,
@@ -227,13 +227,13 @@ internal static class OfficeProcessGenerationEvidence
         Need(context.WindowStation == "WinSta0" && context.ThreadDesktop == "Default" &&
             context.InputDesktop == "Default" && context.SessionActive,
             "OFFICE_GENERATION_DESKTOP_REFUSED");
-        var s = context.Self;
-        var e = context.Explorer;
-        Need(s.Pid > 0 && e.Pid > 0 && s.Pid != e.Pid && s.StartTicks > 0 && e.StartTicks > 0 &&
-            s.Session > 0 && s.Session == e.Session && !s.Elevated && !e.Elevated &&
-            !string.IsNullOrEmpty(s.Sid) && s.Sid == e.Sid && !string.IsNullOrEmpty(s.AuthenticationId) &&
-            s.AuthenticationId != new string('0', 16) && s.AuthenticationId == e.AuthenticationId &&
-            Path.IsPathFullyQualified(s.Path) && Path.IsPathFullyQualified(e.Path),
+        var self = context.Self;
+        var explorer = context.Explorer;
+        Need(self.Pid > 0 && explorer.Pid > 0 && self.Pid != explorer.Pid && self.StartTicks > 0 && explorer.StartTicks > 0 &&
+            self.Session > 0 && self.Session == explorer.Session && !self.Elevated && !explorer.Elevated &&
+            !string.IsNullOrEmpty(self.Sid) && self.Sid == explorer.Sid && !string.IsNullOrEmpty(self.AuthenticationId) &&
+            self.AuthenticationId != new string('0', 16) && self.AuthenticationId == explorer.AuthenticationId &&
+            Path.IsPathFullyQualified(self.Path) && Path.IsPathFullyQualified(explorer.Path),
             "OFFICE_GENERATION_CONTEXT_REFUSED");
     }
 
