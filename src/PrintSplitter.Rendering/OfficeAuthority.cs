@@ -52,13 +52,13 @@ internal static class OfficeKernelSnapshot
         // The base must be non-zero because every name address is range-checked and rebased
         // against it.
         Need(bytes.Length >= HeaderBytes && bytes.Length <= 16*1024*1024 && originalBase != 0, "KERNEL_BUFFER_REFUSED");
-        var originalEnd = checked(originalBase + (ulong)bytes.Length); var x = new List<OfficeKernelProcess>(); var seen = new HashSet<int>();
+        var originalEnd = checked(originalBase + (ulong)bytes.Length); var processes = new List<OfficeKernelProcess>(); var seen = new HashSet<int>();
         var off = 0;
         while (true)
         {
             // Each entry must start 8-aligned with a full header left in the buffer. Offsets only
             // grow, since each step adds at least HeaderBytes.
-            Need(x.Count < 16384 && off >= 0 && off % 8 == 0 && bytes.Length - off >= HeaderBytes, "KERNEL_CHAIN_REFUSED");
+            Need(processes.Count < 16384 && off >= 0 && off % 8 == 0 && bytes.Length - off >= HeaderBytes, "KERNEL_CHAIN_REFUSED");
             var span = bytes.AsSpan(off); uint next = BinaryPrimitives.ReadUInt32LittleEndian(span), threads = BinaryPrimitives.ReadUInt32LittleEndian(span[4..]);
             Need(next <= int.MaxValue && threads <= 16384, "KERNEL_LENGTH_REFUSED");
             // The last entry (next offset 0) owns the rest of the buffer. Example: 3 threads give
@@ -87,11 +87,11 @@ internal static class OfficeKernelSnapshot
                 Need(address % 2 == 0 && address >= entryOriginal && address <= entryEnd && address <= originalEnd && unicodeLength <= entryEnd - address, "KERNEL_UNICODE_RANGE_REFUSED");
                 int rebased = checked((int)(address - originalBase)); name = Unicode.GetString(bytes.AsSpan(rebased, unicodeLength)); Need(!name.Contains('\0'), "KERNEL_UNICODE_CONTENT_REFUSED");
             }
-            x.Add(new((int)id, started, (int)session, name, off, nextLength, threads));
+            processes.Add(new((int)id, started, (int)session, name, off, nextLength, threads));
             if (next == 0) break;
             off = checked(off + nextLength);
         }
-        return x;
+        return processes;
     }
     internal static bool OriginalGenerationEnded(IReadOnlyList<OfficeKernelProcess> first, IReadOnlyList<OfficeKernelProcess> second, int pid, long historicalTicks, int selfPid, long selfTicks, int shellPid, long shellTicks)
     {
@@ -101,11 +101,11 @@ internal static class OfficeKernelSnapshot
         // The caller's own process and the shell process serve as anchors: each must appear once
         // with its recorded start ticks in both snapshots, or the pair is rejected.
         if (!Continuous(first, selfPid, selfTicks, shellPid, shellTicks) || !Continuous(second, selfPid, selfTicks, shellPid, shellTicks)) return false;
-        var a = One(first, pid); var b = One(second, pid);
+        var inFirst = One(first, pid); var inSecond = One(second, pid);
         // Returns true only when the watched pid has the same non-null start in both snapshots and
         // that start is later than historicalTicks. An absent, duplicated or changed pid gives
         // false.
-        return a is { StartTicks: { } ticks } && b is { StartTicks: { } after } && after == ticks && ticks > historicalTicks;
+        return inFirst is { StartTicks: { } ticks } && inSecond is { StartTicks: { } after } && after == ticks && ticks > historicalTicks;
     }
     internal static OfficeKernelQuery Query(Action<OfficeKernelAttempt>? recordAttempt = null, Action? checkBudget = null)
     {
@@ -159,11 +159,11 @@ internal static class OfficeKernelSnapshot
     /// <summary>
     /// Returns null both when the id is absent and when it occurs more than once.
     /// </summary>
-    internal static OfficeKernelProcess? One(IReadOnlyList<OfficeKernelProcess> list, int id) { var x = list.Where(x => x.Pid == id).ToArray(); return x.Length == 1 ? x[0] : null; }
+    internal static OfficeKernelProcess? One(IReadOnlyList<OfficeKernelProcess> list, int id) { var matches = list.Where(x => x.Pid == id).ToArray(); return matches.Length == 1 ? matches[0] : null; }
     static bool Continuous(IReadOnlyList<OfficeKernelProcess> list, int selfId, long selfStart, int shellId, long shellStart)
     {
         var self = One(list, selfId); if (self is not { StartTicks: { } ticks } || ticks != selfStart) return false;
-        var shell = One(list, shellId); return shell is { StartTicks: { } ticks2 } && ticks2 == shellStart;
+        var shell = One(list, shellId); return shell is { StartTicks: { } shellTicks } && shellTicks == shellStart;
     }
 }
 internal sealed record OfficeActivityPin(string Name, string Sha256);
