@@ -36,13 +36,13 @@ public sealed class CalibrationDocumentGenerator : ICalibrationDocumentGenerator
                 // Positions below use a 560 by 640 layout scaled to fit. For an 816 by 1056 page,
                 // 816/560 is about 1.457 and 1056/640 is 1.65, so 1.457 is used.
                 double scale=Math.Min(pageSize.Width/560,pageSize.Height/640); dc.PushTransform(new ScaleTransform(scale,scale));
-                T(SR.Get("Render.Calibration.TopEdge"),30,28);T(SR.Get("Render.Calibration.Header"),95,28);T(SR.Format("Render.Calibration.PageCounter",p),160,64);
-                T(SR.Format("Render.Calibration.SampleId",id.ToString("N")[..8]),260,22); T(settings.Duplex==DuplexMode.OneSided?SR.Get("Render.Calibration.OneSidedNote"):SR.Get("Render.Calibration.TwoSidedNote"),315,19);T(SR.Get("Render.Calibration.Instruction1"),365,19);T(SR.Get("Render.Calibration.Instruction2"),405,19);T(SR.Get("Render.Calibration.Instruction3"),445,19);T(SR.Get("Render.Calibration.Instruction4"),485,19);
-                T(SR.Get("Render.Calibration.Footer"),550,18);
+                DrawLine(SR.Get("Render.Calibration.TopEdge"),30,28);DrawLine(SR.Get("Render.Calibration.Header"),95,28);DrawLine(SR.Format("Render.Calibration.PageCounter",p),160,64);
+                DrawLine(SR.Format("Render.Calibration.SampleId",id.ToString("N")[..8]),260,22); DrawLine(settings.Duplex==DuplexMode.OneSided?SR.Get("Render.Calibration.OneSidedNote"):SR.Get("Render.Calibration.TwoSidedNote"),315,19);DrawLine(SR.Get("Render.Calibration.Instruction1"),365,19);DrawLine(SR.Get("Render.Calibration.Instruction2"),405,19);DrawLine(SR.Get("Render.Calibration.Instruction3"),445,19);DrawLine(SR.Get("Render.Calibration.Instruction4"),485,19);
+                DrawLine(SR.Get("Render.Calibration.Footer"),550,18);
                 dc.Pop();
                 // Draws one line at x 35 and the given y, in layout units, with a default size of
                 // 22.
-                void T(string text,double y,double font=22)=>dc.DrawText(new FormattedText(text,System.Globalization.CultureInfo.GetCultureInfo("zh-CN"),FlowDirection.LeftToRight,new Typeface("Microsoft YaHei"),font,Brushes.Black,1),new Point(35,y));
+                void DrawLine(string text,double y,double font=22)=>dc.DrawText(new FormattedText(text,System.Globalization.CultureInfo.GetCultureInfo("zh-CN"),FlowDirection.LeftToRight,new Typeface("Microsoft YaHei"),font,Brushes.Black,1),new Point(35,y));
             }
             // At 96 DPI one pixel equals one device-independent unit, and Ceiling keeps a
             // fractional edge from being cut off.
