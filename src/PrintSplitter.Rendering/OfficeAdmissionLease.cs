@@ -168,13 +168,13 @@ internal sealed class OfficeAdmissionLease : IDisposable
         var request = Read<OfficeWorkerRequest>(start.RequestPath);
         if (request.ExpectedInstallation != expectedInstallation) throw new OfficeCleanupException(SR.Get("Render.Office.CacheInstallRebound"), "OFFICE_CACHE_INSTALLATION_REBOUND");
         var result = ReadResult(Path.Combine(run, "result.json"));
-        var proof = cached.Provenance;
-        if (!string.Equals(proof.OriginalPath, start.OriginalPath, StringComparison.OrdinalIgnoreCase) ||
-            !string.Equals(proof.OriginalSnapshotPath, request.SnapshotPath, StringComparison.OrdinalIgnoreCase) ||
-            proof.OriginalSha256 != request.SnapshotSha256 ||
-            proof.EngineFamily != request.Engine.Family || proof.EngineVersion != request.Engine.Version ||
-            !string.Equals(proof.EngineExecutable, request.Engine.ExecutablePath, StringComparison.OrdinalIgnoreCase) ||
-            JsonSerializer.Serialize(proof.Options) != JsonSerializer.Serialize(request.Options) ||
+        var provenance = cached.Provenance;
+        if (!string.Equals(provenance.OriginalPath, start.OriginalPath, StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(provenance.OriginalSnapshotPath, request.SnapshotPath, StringComparison.OrdinalIgnoreCase) ||
+            provenance.OriginalSha256 != request.SnapshotSha256 ||
+            provenance.EngineFamily != request.Engine.Family || provenance.EngineVersion != request.Engine.Version ||
+            !string.Equals(provenance.EngineExecutable, request.Engine.ExecutablePath, StringComparison.OrdinalIgnoreCase) ||
+            JsonSerializer.Serialize(provenance.Options) != JsonSerializer.Serialize(request.Options) ||
             JsonSerializer.Serialize(cached.Parts) != JsonSerializer.Serialize(result.Parts))
             throw new OfficeCleanupException(SR.Get("Render.Office.CacheEvidenceRebound"), "OFFICE_CACHE_EVIDENCE_REBOUND");
     }
@@ -190,11 +190,11 @@ internal sealed class OfficeAdmissionLease : IDisposable
         if (Path.GetFileName(requestPath) != "request.json" || Path.GetFileName(run) != request.RequestId.ToString("N") || !string.Equals(Path.GetDirectoryName(run), _root, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("OFFICE_ADMISSION_REQUEST_PATH");
         // A fresh generation guid names the record. The request file's hash is taken now so that
         // Proof detects later edits. OriginalPath defaults to the request's snapshot path.
-        var at = new Started(1, Guid.NewGuid(), request.RequestId, requestPath, OfficeWorkerEvidence.Hash(requestPath), Path.GetFullPath(originalPath ?? request.SnapshotPath), OfficeWorkerEvidence.CurrentWorker(), DateTimeOffset.UtcNow);
-        var file = $"{at.Generation:N}.started.json"; OfficeWorkerEvidence.WriteNew(_journal, file, JsonSerializer.SerializeToUtf8Bytes(at));
+        var started = new Started(1, Guid.NewGuid(), request.RequestId, requestPath, OfficeWorkerEvidence.Hash(requestPath), Path.GetFullPath(originalPath ?? request.SnapshotPath), OfficeWorkerEvidence.CurrentWorker(), DateTimeOffset.UtcNow);
+        var file = $"{started.Generation:N}.started.json"; OfficeWorkerEvidence.WriteNew(_journal, file, JsonSerializer.SerializeToUtf8Bytes(started));
         // The hash comes from the file as written, the same way TryComplete recomputes it, so the
         // two compare like with like.
-        _started = at; _startedPath = Path.Combine(_journal, file); _startedSha = OfficeWorkerEvidence.Hash(_startedPath);
+        _started = started; _startedPath = Path.Combine(_journal, file); _startedSha = OfficeWorkerEvidence.Hash(_startedPath);
     }
     /// <summary>
     /// Returns false instead of throwing, including when the started record changed since Begin or
