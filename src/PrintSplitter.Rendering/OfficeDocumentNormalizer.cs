@@ -210,7 +210,7 @@ public sealed class OfficeDocumentNormalizer(IOfficeEngineCatalog catalog, IOffi
             }
             // With cleanup confirmed, a cancellation raised on another token, such as the linked
             // one, is reissued with ct when the caller has cancelled.
-            if (primary is OperationCanceledException normalization2 && ct.IsCancellationRequested && normalization2.CancellationToken != ct) throw new OperationCanceledException(primary.Message, primary, ct);
+            if (primary is OperationCanceledException canceled && ct.IsCancellationRequested && canceled.CancellationToken != ct) throw new OperationCanceledException(primary.Message, primary, ct);
             throw;
         }
     }

@@ -188,7 +188,7 @@ public sealed class OfficeWorkerProcessRunner : IOfficeWorkerRunner
             // still prevents the launch.
             nativeOpenCancellation?.Token.ThrowIfCancellationRequested();
             ct.ThrowIfCancellationRequested();
-            var sid = OfficeWorkerEvidence.CurrentWorker();
+            var self = OfficeWorkerEvidence.CurrentWorker();
             nativeOpenCancellation?.Token.ThrowIfCancellationRequested();
             ct.ThrowIfCancellationRequested();
             // The using block releases only the Process handle when the method exits; it does not
@@ -202,7 +202,7 @@ public sealed class OfficeWorkerProcessRunner : IOfficeWorkerRunner
                 // as an unconfirmed identity because a launched worker can then no longer be tied
                 // to this run.
                 worker = new OfficeWorkerIdentity(process.Id, process.StartTime.ToUniversalTime().Ticks,
-                    start.FileName, sid.UserSid, sid.SessionId);
+                    start.FileName, self.UserSid, self.SessionId);
             }
             catch (Exception identityError)
             {

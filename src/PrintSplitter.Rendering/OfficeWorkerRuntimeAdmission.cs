@@ -67,11 +67,11 @@ sealed class OfficeWorkerRuntimeAdmission:IDisposable
   Need(path==Path.Combine(root,"runtime-admission.json"),"OFFICE_RUNTIME_TICKET_PATH");Plain(path);_root=root;_path=path;_sha=sha;
   _ticketFile=new(path,FileMode.Open,FileAccess.Read,FileShare.Read);
   try{
-   _fileIdentity=FileIdentity(_ticketFile);var b=ReadHeld(_ticketFile);
+   _fileIdentity=FileIdentity(_ticketFile);var bytes=ReadHeld(_ticketFile);
    // The expected hash must be 64 uppercase hex characters, because Hash produces uppercase output
    // and the comparison is ordinal.
-   Need(Digest(sha)&&Hash(b)==sha,"OFFICE_RUNTIME_TICKET_CHANGED");
-   Ticket=OfficeNativeActivityLease.ReadStrict<OfficeRuntimeTicket>(b);
+   Need(Digest(sha)&&Hash(bytes)==sha,"OFFICE_RUNTIME_TICKET_CHANGED");
+   Ticket=OfficeNativeActivityLease.ReadStrict<OfficeRuntimeTicket>(bytes);
    // Reverify reopens the path at once, so a file swapped after the first open fails here rather
    // than at the first checkpoint.
    ValidateTicket(Ticket,root);Reverify();
