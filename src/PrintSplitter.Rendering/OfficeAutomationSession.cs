@@ -16,7 +16,7 @@ public static partial class OfficeWorkerHost
         internal bool activationAttempted;
 
         /// <summary>Excel's UserControl, read through the rejected-call retry.</summary>
-        internal bool ValidateRequiredRoleLocked() => Convert.ToBoolean(appObject.UserControl);
+        internal bool ReadUserControl() => Convert.ToBoolean(appObject.UserControl);
 
         internal string RoleForObject(object handle) =>
             ReferenceEquals(handle, ownershipProbe) ? "ownership-probe" : ReferenceEquals(handle, documentObject) ? "document" : "instance";

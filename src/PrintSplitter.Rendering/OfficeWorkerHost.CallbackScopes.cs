@@ -67,7 +67,7 @@ public static partial class OfficeWorkerHost
             userControlled=release.session.request?.Engine.Kind==OfficeDocumentKind.Pptx
                 ?Convert.ToInt32(release.session.appObject.Visible)!=0
                 :release.session.request?.Engine.Kind==OfficeDocumentKind.Xlsx
-                ?OfficeCleanupPolicy.ReadExcelUserControl(release.session.ValidateRequiredRoleLocked,null)
+                ?OfficeCleanupPolicy.ReadExcelUserControl(release.session.ReadUserControl,null)
                 :Convert.ToBoolean(release.session.appObject.UserControl);
             // A null userControlled also fails this test. The ??= caches one observer delegate so
             // repeated checks reuse it.
