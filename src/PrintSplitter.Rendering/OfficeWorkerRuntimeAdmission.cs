@@ -67,11 +67,11 @@ sealed class OfficeWorkerRuntimeAdmission:IDisposable
   Need(path==Path.Combine(root,"runtime-admission.json"),"OFFICE_RUNTIME_TICKET_PATH");Plain(path);_root=root;_path=path;_sha=sha;
   _ticketFile=new(path,FileMode.Open,FileAccess.Read,FileShare.Read);
   try{
-   _fileIdentity=FileIdentity(_ticketFile);var b=ReadHeld(_ticketFile);
+   _fileIdentity=FileIdentity(_ticketFile);var bytes=ReadHeld(_ticketFile);
    // The expected hash must be 64 uppercase hex characters, because Hash produces uppercase output
    // and the comparison is ordinal.
-   Need(Digest(sha)&&Hash(b)==sha,"OFFICE_RUNTIME_TICKET_CHANGED");
-   Ticket=OfficeNativeActivityLease.ReadStrict<OfficeRuntimeTicket>(b);
+   Need(Digest(sha)&&Hash(bytes)==sha,"OFFICE_RUNTIME_TICKET_CHANGED");
+   Ticket=OfficeNativeActivityLease.ReadStrict<OfficeRuntimeTicket>(bytes);
    // Reverify reopens the path at once, so a file swapped after the first open fails here rather
    // than at the first checkpoint.
    ValidateTicket(Ticket,root);Reverify();
@@ -155,7 +155,7 @@ sealed class OfficeWorkerRuntimeAdmission:IDisposable
    for(int index=0;index<unqualified.Length;index++)
     try{
      // Both grant flags are fixed at false in every diagnostic payload.
-     var payload=JsonSerializer.SerializeToUtf8Bytes(new{Schema=1,Scope="UnqualifiedWorkerMetadataOnly",RequestId=Ticket.RequestId,RequestSha256=Ticket.RequestSha256,TicketSha256=_sha,PlanSha256=Ticket.PlanSha256,Worker=identity,Sequence=sequence,Phase=phase,EngineKind=request.Engine.Kind,Metadata=(object)OfficeRuntimeUnqualifiedDelegateDiagnostics.Capture(unqualified[index]),AdmissionGranted=false,ReleaseApproved=false});
+     var payload=JsonSerializer.SerializeToUtf8Bytes(new{Schema=1,Scope="UnqualifiedWorkerMetadataOnly",RequestId=Ticket.RequestId,RequestSha256=Ticket.RequestSha256,TicketSha256=_sha,PlanSha256=Ticket.PlanSha256,Worker=identity,Sequence=sequence,Phase=phase,EngineKind=request.Engine.Kind,Metadata=OfficeRuntimeUnqualifiedDelegateDiagnostics.Capture(unqualified[index]),AdmissionGranted=false,ReleaseApproved=false});
      Need(payload.Length<=65536,"OFFICE_RUNTIME_DIAGNOSTIC_SIZE");
      // Each diagnostic is named by sequence and index, for example
      // worker-unqualified-delegate-0003-01.json, and any failure is swallowed, so diagnostics
