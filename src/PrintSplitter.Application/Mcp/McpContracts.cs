@@ -1,5 +1,5 @@
 /*
- * Defines the coded failure used for local AI tool access (the status summary is in McpModels.2.cs).
+ * Defines the coded failure used for local AI tool access (the status summary is in McpFacadeResults.cs).
  */
 using PrintSplitter.Domain;
 

@@ -1,6 +1,6 @@
 /*
  * Immutable result records report template settings (exported files and run outcomes are in
- * McpModels.2.cs).
+ * McpFacadeResults.cs).
  */
 using PrintSplitter.Domain;
 
