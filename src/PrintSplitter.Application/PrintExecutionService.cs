@@ -115,7 +115,7 @@ public sealed partial class PrintExecutionService
                 throw new DomainValidationException(PrintSplitter.Domain.Localization.SR.Format("AppSvc.Exec.InvalidBatchStatusToStart", initial.Batch.Status));
             if (initial.Batch.Status == BatchStatus.Frozen)
             {
-                // Quote is point-in-time (QA P0 AUDIT-2). Re-check the physical policy before the first
+                // Quote is point-in-time. Re-check the physical policy before the first
                 // start, not when resuming a paused or interrupted batch.
                 if (initial.ChildJobs.Any(j => j.Status is ChildJobStatus.Pending or ChildJobStatus.Ready))
                     await EnsurePhysicalPolicyAsync(command, initial, cancellationToken).ConfigureAwait(false);
@@ -151,7 +151,7 @@ public sealed partial class PrintExecutionService
     /// <summary>
     /// Continuous dispatcher: per-printer workers run in parallel; freed lanes immediately claim ready
     /// jobs from the global queue (respecting part-dependency order and group affinity). Unlike the
-    /// earlier round-based loop, no lane ever waits for the slowest lane in the batch. (QA GAP-P6)
+    /// earlier round-based loop, no lane ever waits for the slowest lane in the batch.
     /// </summary>
     private async Task RunContinuousLanesAsync(StartBatchCommand command, BatchSnapshot initial, CancellationToken ct)
     {
@@ -212,7 +212,7 @@ public sealed partial class PrintExecutionService
                     // The policy is checked on every pass that has work, so a refusal thrown in
                     // the middle of a run also ends in NeedsAttention through StartAsync's catch.
                     await EnsurePhysicalPolicyAsync(command, snapshot, ct).ConfigureAwait(false);
-                    // Assign what we can right now; busy lanes are taken into account (QA P4.2).
+                    // Assign what we can right now; busy lanes are taken into account.
                     var busyPrinters = active.Values.Select(v => v.PrinterId).ToHashSet(StringComparer.OrdinalIgnoreCase);
                     // Groups already in a lane are excluded from assignment, so one copy group
                     // never runs on two lanes at once.
@@ -273,7 +273,7 @@ public sealed partial class PrintExecutionService
         }
     }
 
-    /// <summary>Physical-submission policy and beta quote/feasibility gate (QA P0 AUDIT-1/2/3).</summary>
+    /// <summary>Physical-submission policy and beta quote/feasibility gate.</summary>
     private async Task EnsurePhysicalPolicyAsync(StartBatchCommand command, BatchSnapshot snapshot, CancellationToken ct)
     {
         // A simulation gateway skips every check, including the authorization flag.
