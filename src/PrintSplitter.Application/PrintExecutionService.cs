@@ -722,7 +722,7 @@ public sealed partial class PrintExecutionService
         ($"PS-B{batchId:N}")[..12] + $"-C{childId:N}"[..10] + $"-A{attemptId:N}"[..10];
 
     /// <summary>
-    /// Re-print lineage (§PAGE-ISOLATION.2): maximal transitive chains per source+unit, in
+    /// Re-print lineage: maximal transitive chains per source+unit, in
     /// insertion order. Only the tip of a chain may submit; every member outside it retires.
     /// </summary>
     private static Func<PrintChildJob, CopyGroupKey> CopyGroups(BatchSnapshot snapshot)
