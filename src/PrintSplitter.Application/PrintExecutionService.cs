@@ -399,13 +399,13 @@ public sealed partial class PrintExecutionService
                 (!PrinterLocks.TryGetValue(printerId, out var gate) || gate.CurrentCount != 0))
             {
                 var queued = await gateway.GetQueuedImpressionsAsync(printerId, cancellationToken).ConfigureAwait(false);
-                // A printer with no stored metric is offered with PrinterMetric(id, 0, 1.0, null).
+                // A printer with no stored metric is offered with PrinterMetric(id, 0, DefaultRate, null).
                 scheduling.Add(new PrinterSchedulingSnapshot(
                     printerId,
                     true,
                     Reserved.GetValueOrDefault(printerId),
                     queued,
-                    metrics.GetValueOrDefault(printerId) ?? new PrinterMetric(printerId, 0, 1.0, null),
+                    metrics.GetValueOrDefault(printerId) ?? new PrinterMetric(printerId, 0, PrinterMetric.DefaultRate, null),
                     0,
                     null));
             }
