@@ -78,8 +78,7 @@ public static class AssemblyManifestBuilder
                 // The N format has no hyphens, so this takes the first 8 hex digits; sequence 7
                 // becomes 00007.
                 string batchShortId = snapshot.Batch.Id.ToString("N")[..8];
-                string sequence = $"{batchShortId}-{j.Sequence:D5}";
-                var id = j.Id;
+                string segmentCode = $"{batchShortId}-{j.Sequence:D5}";
                 string file = sources[j.SourceId].FileName;
                 string set = j.Unit is null || j.Unit.Mode == PrintGroupingMode.WholeDocument
                     ? SR.Get("AppSvc.Assembly.UnitWholeDocument")
@@ -97,7 +96,7 @@ public static class AssemblyManifestBuilder
                 // A row needs checking only when coverage is not exact and the job either overlaps
                 // or is not Completed.
                 return new AssemblyManifestRow(
-                    logicalSequence, sequence, id, file, set, pages, copies, blank,
+                    logicalSequence, segmentCode, j.Id, file, set, pages, copies, blank,
                     printer, state, note, !coverage.IsExact && (j.Status != ChildJobStatus.CompletedReported || overlaps), selected,
                     j.SeparatorPageCount);
             }).ToArray();
