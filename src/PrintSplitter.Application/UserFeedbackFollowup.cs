@@ -131,7 +131,7 @@ public sealed record UserFeedbackFollowupBusiness(
 {
     // Deliberately exclude device/install identifiers: recovery may run in a new install.
     public UserFeedbackFollowupRequest ForHash(UserFeedbackOutboxBinding binding) => new(
-        (ActivationProofRequest?)null,
+        null,
         binding.GrantId,
         binding.ConsentVersion,
         OriginalReceipt.SubmissionId,
