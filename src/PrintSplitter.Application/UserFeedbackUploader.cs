@@ -250,7 +250,7 @@ public sealed class UserFeedbackUploader
                     await _outbox.FailedAsync(
                         currentItem.Binding, currentItem.Submission.SubmissionId, cancel.Token);
                 }
-                catch (Exception error2) when (IsExpectedFailure(error2))
+                catch (Exception cleanupError) when (IsExpectedFailure(cleanupError))
                 {
                 }
             return acknowledged;
