@@ -545,10 +545,10 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
             throw new McpOperationException("INTERNAL_ERROR", "Simulated gateway must have IsSimulation == true.");
         }
 
-        var batch = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false);
         // The snapshot is kept as the fallback for the impression count if the batch cannot be
         // reloaded after the run.
-        var snapshot = batch ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
+        var snapshot = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
+            ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
 
         // The audit event is written before the run starts, so it exists even if execution later
         // fails.
@@ -660,8 +660,8 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
                 SR.Get("Mcp.Error.SimulationOnly"));
         }
 
-        var batch = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false);
-        var snapshot = batch ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
+        var snapshot = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
+            ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
         // Only Frozen, Paused and NeedsAttention batches may start, so a batch whose stored status
         // is Running or Archived is refused here. These refusals, and the pool check below, are
         // not recorded as activity.
@@ -809,9 +809,9 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         // empty.
         var trimmedReason = string.IsNullOrWhiteSpace(reason) ? "MCP pause requested" : reason.Trim();
 
-        var batch = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
+        var snapshot = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
             ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
-        var previousStatus = batch.Batch.Status;
+        var previousStatus = snapshot.Batch.Status;
 
         // Looked up before the event is written, so the result reports whether a live run existed
         // at the time of the request.
@@ -866,9 +866,9 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         // A blank reason gets a default text, as in pause.
         var trimmedReason = string.IsNullOrWhiteSpace(reason) ? "MCP cancel requested" : reason.Trim();
 
-        var batch = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
+        var snapshot = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
             ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
-        var previousStatus = batch.Batch.Status;
+        var previousStatus = snapshot.Batch.Status;
 
         // The lookup checks this instance's map first, then the optional external lookup.
         var active = FindActiveExecution(batchId);
@@ -996,11 +996,11 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         }
 
         var trimmedReason = reason.Trim();
-        var batch = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
+        var snapshot = await _store.GetBatchAsync(batchId, ct).ConfigureAwait(false)
             ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.BatchNotFound"));
 
         // SingleOrDefault throws if two jobs share the id; a missing id raises NOT_FOUND.
-        var child = batch.ChildJobs.SingleOrDefault(j => j.Id == childJobId)
+        var child = snapshot.ChildJobs.SingleOrDefault(j => j.Id == childJobId)
             ?? throw new McpOperationException("NOT_FOUND", SR.Get("Infra.Common.ChildJobNotFound"));
 
         // Checked first and recorded as activity. A job with an unknown outcome can never be
@@ -1012,7 +1012,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         }
 
         // Running and Archived batches refuse reprints before the job's own state is checked.
-        if (batch.Batch.Status is BatchStatus.Running or BatchStatus.Archived)
+        if (snapshot.Batch.Status is BatchStatus.Running or BatchStatus.Archived)
         {
             throw new McpOperationException("VALIDATION_ERROR", SR.Get("AppSvc.Reprint.BatchStateNotAllowed"));
         }
@@ -1030,7 +1030,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         {
             try
             {
-                await _submissionPolicy.EnsureAllowedAsync(batch, ct).ConfigureAwait(false);
+                await _submissionPolicy.EnsureAllowedAsync(snapshot, ct).ConfigureAwait(false);
             }
             catch (DomainValidationException ex)
             {
@@ -1039,7 +1039,7 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
             }
         }
 
-        var source = batch.Sources.FirstOrDefault(s => s.Id == child.SourceId);
+        var source = snapshot.Sources.FirstOrDefault(s => s.Id == child.SourceId);
         // The approval lists the assigned printer when there is one; otherwise it lists all
         // candidate printers for the job.
         var approvalPrinters = child.AssignedPrinterId is not null
@@ -1053,8 +1053,8 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
         // int.MaxValue as in the batch print. It is flagged as a reprint with the reason attached.
         var approvalRequest = new McpPhysicalApprovalRequest(
             client,
-            batch.Batch.Id,
-            batch.Batch.Name,
+            snapshot.Batch.Id,
+            snapshot.Batch.Name,
             1,
             child.CopyCount,
             checked((int)Math.Min(int.MaxValue, child.EstimatedImpressions)),
