@@ -87,7 +87,7 @@ public static class PrintTicketFactory
     /// </summary>
     public static PrintTicket ParseAudited(string xml)
     {
-        // RCVR-151: bounded, DTD/XXE-prohibited parse of attacker-reachable XML
+        // Bounded, DTD/XXE-prohibited parse of attacker-reachable XML
         // before the platform parser sees the bytes.
         if (xml.Length > MaxTicketXmlLength)
             throw new InvalidDataException(PrintSplitter.Domain.Localization.SR.Get("WinPrint.Ticket.XmlTooLarge"));
