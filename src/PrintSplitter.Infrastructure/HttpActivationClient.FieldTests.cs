@@ -35,7 +35,7 @@ public partial class HttpActivationClient
         ct.ThrowIfCancellationRequested();
         request = request with { Proof = Proof(identity, challenge) };
         var bytes = await SendFeedback("v1/field-tests/plan", FieldTestPlanContract.SerializeRequest(request),
-            14336, ct, "FIELD_TEST_PLAN");
+            FieldTestPlanContract.MaximumResponseBytes, ct, "FIELD_TEST_PLAN");
         FieldTestPlanResponse response;
         // A response that appears issued in the future is parsed once more, against a new current
         // time. Any other failure, or a second future result, propagates to the caller.

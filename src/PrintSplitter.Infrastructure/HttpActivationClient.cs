@@ -96,7 +96,7 @@ public sealed partial class HttpActivationClient :
         // Diagnostic responses are capped at 1024 bytes, and errors carry the DIAGNOSTIC prefix,
         // for example DIAGNOSTIC_HTTP_403.
         return DiagnosticAcknowledgmentContract.Parse(await SendFeedback(
-            "v1/diagnostics/batches", bytes, 1024, ct, "DIAGNOSTIC"));
+            "v1/diagnostics/batches", bytes, DiagnosticAcknowledgmentContract.MaximumBytes, ct, "DIAGNOSTIC"));
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ public sealed partial class HttpActivationClient :
         // The response is capped at 1024 bytes and errors use the default FEEDBACK prefix.
         // ParseReceipt receives the sent request as well as the bytes.
         var response = await SendFeedback("v1/feedback/submissions",
-            UserFeedbackTransportContract.SerializeRequest(request), 1024, ct);
+            UserFeedbackTransportContract.SerializeRequest(request), UserFeedbackTransportContract.MaximumReceiptBytes, ct);
         return UserFeedbackTransportContract.ParseReceipt(response, request);
     }
 
@@ -157,7 +157,7 @@ public sealed partial class HttpActivationClient :
         var request = new UserFeedbackLookupRequest(Proof(identity, challenge), grantId, consentVersion, submissionId);
         // Lookup and status answers may be up to 2048 bytes.
         var response = await SendFeedback("v1/feedback/lookup",
-            UserFeedbackLookupContract.SerializeRequest(request), 2048, ct);
+            UserFeedbackLookupContract.SerializeRequest(request), UserFeedbackLookupContract.MaximumResponseBytes, ct);
         return UserFeedbackLookupContract.ParseResponse(response, request);
     }
 
@@ -172,7 +172,7 @@ public sealed partial class HttpActivationClient :
         ct.ThrowIfCancellationRequested();
         var request = new UserFeedbackLookupRequest(Proof(identity, challenge), grantId, consentVersion, submissionId);
         var response = await SendFeedback("v1/feedback/status",
-            UserFeedbackLookupContract.SerializeRequest(request), 2048, ct);
+            UserFeedbackLookupContract.SerializeRequest(request), UserFeedbackStatusContract.MaximumResponseBytes, ct);
         return UserFeedbackStatusContract.Parse(response, request);
     }
 
@@ -189,7 +189,7 @@ public sealed partial class HttpActivationClient :
         request = request with { Proof = Proof(identity, challenge) };
         var response = await SendFeedback("v1/feedback/followup",
             UserFeedbackFollowupContract.SerializeRequest(request),
-            1024, ct);
+            UserFeedbackFollowupContract.MaximumReceiptBytes, ct);
         return UserFeedbackFollowupContract.ParseReceipt(response, request);
     }
 
@@ -204,7 +204,7 @@ public sealed partial class HttpActivationClient :
         var request = new UserFeedbackLookupRequest(Proof(identity, challenge), grantId, consentVersion, submissionId);
         var response = await SendFeedback("v1/feedback/followup-history",
             UserFeedbackLookupContract.SerializeRequest(request),
-            16384, ct);
+            UserFeedbackFollowupHistoryContract.MaximumResponseBytes, ct);
         return UserFeedbackFollowupHistoryContract.Parse(response, request);
     }
 
@@ -221,7 +221,7 @@ public sealed partial class HttpActivationClient :
         var request = new UpdateCatalogRequest(query, Proof(identity, challenge));
         var bytes = ControlledUpdateCatalogContract.SerializeRequest(request);
         return ControlledUpdateCatalogContract.Parse(
-            await SendFeedback("v1/updates/catalog", bytes, 2048, ct,
+            await SendFeedback("v1/updates/catalog", bytes, ControlledUpdateCatalogContract.MaximumResponseBytes, ct,
                 "UPDATE_CATALOG"),
             query, DateTimeOffset.UtcNow);
     }
