@@ -39,7 +39,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
     /// This delegate is called on every SubmitAsync, not once at construction, so a session change
     /// after construction is still checked when a job is submitted.
     /// </summary>
-    private readonly Func<(bool Enabled, int Version)> _sessionContext;
+    private readonly Func<(bool Interactive, int SessionId)> _sessionContext;
 
     public WindowsPrintGateway(bool physicalModeEnabled, TimeProvider? timeProvider = null, INativePrintEvidenceStore? evidenceStore = null)
     {
@@ -59,7 +59,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
     /// This constructor first chains to the public constructor, then replaces only the session
     /// reader, so all other wiring keeps its defaults.
     /// </summary>
-    internal WindowsPrintGateway(bool physicalModeEnabled, Func<(bool Enabled, int Version)> sessionContext) : this(physicalModeEnabled) => _sessionContext = sessionContext;
+    internal WindowsPrintGateway(bool physicalModeEnabled, Func<(bool Interactive, int SessionId)> sessionContext) : this(physicalModeEnabled) => _sessionContext = sessionContext;
     /// <summary>
     /// Physical mode is off here, so SubmitAsync on this instance always returns
     /// PHYSICAL_SUBMISSION_NOT_AUTHORIZED; only the completion registry used by queries is
@@ -126,7 +126,7 @@ public sealed class WindowsPrintGateway : IPrintGateway, IPrintShutdownParticipa
         // A non-null result from PhysicalPrintSession.Check is returned as the submission result
         // as it stands.
         var session = _sessionContext();
-        var sessionFailure = PhysicalPrintSession.Check(session.Enabled, session.Version);
+        var sessionFailure = PhysicalPrintSession.Check(session.Interactive, session.SessionId);
         if (sessionFailure is not null) return Task.FromResult(sessionFailure);
         // The factory is passed in, not called, so the shared boundary decides when
         // StartOwnedSubmission runs and applies the sixty-second observation timeout.
