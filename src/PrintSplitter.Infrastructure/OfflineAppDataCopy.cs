@@ -603,10 +603,10 @@ public static partial class OfflineAppDataCopy
             "print_attempts", "print_events"
         })
         {
-            var currentColumns = await Columns("baseline", table);
-            var rollbackColumns = await Columns("main", table);
+            var baselineColumns = await Columns("baseline", table);
+            var targetColumns = await Columns("main", table);
             // Both schemas must have the table, with the same column names, types and order.
-            if (currentColumns.Length == 0 || !currentColumns.SequenceEqual(rollbackColumns))
+            if (baselineColumns.Length == 0 || !baselineColumns.SequenceEqual(targetColumns))
                 throw Invalid();
             // EXCEPT in each direction gives 0 only when every distinct row on one side also
             // appears on the other, so the two tables must hold the same set of rows.
@@ -794,10 +794,10 @@ public static partial class OfflineAppDataCopy
             }
             foreach (var table in definition.Tables)
             {
-                var expectedColumns = await Columns("baseline", table);
-                var currentColumns = await Columns("main", table);
+                var baselineColumns = await Columns("baseline", table);
+                var targetColumns = await Columns("main", table);
                 // Both schemas must have the table, with identical column names, types and order.
-                if (expectedColumns.Length == 0 || !expectedColumns.SequenceEqual(currentColumns))
+                if (baselineColumns.Length == 0 || !baselineColumns.SequenceEqual(targetColumns))
                     throw Invalid();
                 // Running EXCEPT both ways requires the two tables to hold the same set of
                 // distinct rows.
