@@ -40,7 +40,7 @@ public static async Task<InstalledReleaseContentLease> AcquireAsync(string root,
 {
 // Authentication runs before any filesystem access, so a bad payload or signature fails without
 // opening a file.
-var d=InstalledReleaseDescriptorContract.Authenticate(payload,signature,trustedKeys,runningVersion,publisherThumbprint);
+var descriptor=InstalledReleaseDescriptorContract.Authenticate(payload,signature,trustedKeys,runningVersion,publisherThumbprint);
 if(!OperatingSystem.IsWindows())throw new PlatformNotSupportedException("INSTALLED_RELEASE_WINDOWS_HANDLES_REQUIRED");
 var handles=new List<FileStream>();
 try{
@@ -49,11 +49,11 @@ try{
  root=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
  // Walks from the root up through each parent to the volume root.
  for(DirectoryInfo? p=new(root);p is not null;p=p.Parent)if((p.Attributes&FileAttributes.ReparsePoint)!=0)throw Invalid();
- var lease=new InstalledReleaseContentLease(root,d,handles);
+ var lease=new InstalledReleaseContentLease(root,descriptor,handles);
  lease.CheckFileSet();
  // Each stream joins handles before it is checked, so the catch closes it too. ToHexString yields
  // uppercase hex, so a listed hash compares equal only in uppercase.
- foreach(var file in d.Files){ct.ThrowIfCancellationRequested();var stream=new FileStream(Path.Combine(root,file.RelativePath.Replace('/',Path.DirectorySeparatorChar)),FileMode.Open,FileAccess.Read,FileShare.Read,65536,FileOptions.SequentialScan|FileOptions.Asynchronous);handles.Add(stream);if(stream.Length!=file.Bytes||Convert.ToHexString(await SHA256.HashDataAsync(stream,ct))!=file.Sha256)throw Invalid();}
+ foreach(var file in descriptor.Files){ct.ThrowIfCancellationRequested();var stream=new FileStream(Path.Combine(root,file.RelativePath.Replace('/',Path.DirectorySeparatorChar)),FileMode.Open,FileAccess.Read,FileShare.Read,65536,FileOptions.SequentialScan|FileOptions.Asynchronous);handles.Add(stream);if(stream.Length!=file.Bytes||Convert.ToHexString(await SHA256.HashDataAsync(stream,ct))!=file.Sha256)throw Invalid();}
  lease.CheckFileSet();return lease;
 }
 catch{foreach(var s in handles)s.Dispose();throw;}
@@ -108,7 +108,7 @@ public async Task<FieldTestInstalledRelease> ReadCurrentMappingAsync(Cancellatio
  // Position is reset because the previous hash left each stream at its end.
  for(int i=0;i<_handles.Count;i++){var stream=_handles[i];var expected=_descriptor.Files[i];stream.Position=0;if(stream.Length!=expected.Bytes||Convert.ToHexString(await SHA256.HashDataAsync(stream,ct))!=expected.Sha256)throw Invalid();}
  CheckFileSet();
- var a=_descriptor.Artifact;return new(a.ReleaseId,a.CandidateId,a.Version,a.ArtifactSha256);
+ var artifact=_descriptor.Artifact;return new(artifact.ReleaseId,artifact.CandidateId,artifact.Version,artifact.ArtifactSha256);
  }finally{_gate.Release();}
 }
 public void Dispose()

@@ -117,8 +117,8 @@ public sealed class SqliteUserFeedbackFollowupOutbox(
         // 80 days old leaves 10 days of retention, so the deadline becomes that retention time.
         var deadline = Math.Min(checked(Now + (long)TimeSpan.FromDays(14).TotalMilliseconds), retain);
         var stored = false;
-        await using (var q = Command(db, tx, "SELECT hash,deadline FROM identities WHERE id=$id", business.FollowupId))
-        await using (var reader = await q.ExecuteReaderAsync(ct))
+        await using (var query = Command(db, tx, "SELECT hash,deadline FROM identities WHERE id=$id", business.FollowupId))
+        await using (var reader = await query.ExecuteReaderAsync(ct))
         {
             if (await reader.ReadAsync(ct))
             {
@@ -311,10 +311,10 @@ public sealed class SqliteUserFeedbackFollowupOutbox(
     private static void ValidateBusiness(UserFeedbackOutboxBinding binding, UserFeedbackFollowupBusiness business)
     {
         ArgumentNullException.ThrowIfNull(business);
-        var r = business.OriginalReceipt;
+        var receipt = business.OriginalReceipt;
         // The receipt must be schema version 1 with a zero UTC offset, fall after the Unix epoch,
         // leave 90 days of room before MaxValue, and have a valid hash.
-        if (r is null || r.SchemaVersion != 1 || r.ReceivedAtUtc.Offset != TimeSpan.Zero || r.ReceivedAtUtc <= DateTimeOffset.UnixEpoch || r.ReceivedAtUtc > DateTimeOffset.MaxValue.AddDays(-90) || !ValidHash(r.RequestHash)) throw new ArgumentException("FOLLOWUP_ORIGINAL_RECEIPT_INVALID");
+        if (receipt is null || receipt.SchemaVersion != 1 || receipt.ReceivedAtUtc.Offset != TimeSpan.Zero || receipt.ReceivedAtUtc <= DateTimeOffset.UnixEpoch || receipt.ReceivedAtUtc > DateTimeOffset.MaxValue.AddDays(-90) || !ValidHash(receipt.RequestHash)) throw new ArgumentException("FOLLOWUP_ORIGINAL_RECEIPT_INVALID");
         // The returned value is not used, so this call matters only for whatever it throws.
         UserFeedbackFollowupContract.RequestHash(business.ForHash(binding));
     }
