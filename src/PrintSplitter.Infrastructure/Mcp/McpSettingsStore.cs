@@ -86,27 +86,27 @@ public sealed class McpSettingsStore
             FileOptions.Asynchronous | FileOptions.SequentialScan);
 
         var bytes = await ReadBoundedAsync(stream, MaxFileBytes, ct).ConfigureAwait(false);
-        McpSettings? json;
+        McpSettings? settings;
 
         try
         {
             // A document holding only JSON null deserializes to null and is rejected below.
-            json = JsonSerializer.Deserialize<McpSettings>(bytes, JsonOptions);
+            settings = JsonSerializer.Deserialize<McpSettings>(bytes, JsonOptions);
         }
         catch (JsonException ex)
         {
             throw new InvalidDataException("MCP settings file contains invalid JSON.", ex);
         }
 
-        if (json is null)
+        if (settings is null)
         {
             throw new InvalidDataException("MCP settings file is empty.");
         }
 
         // Loaded data is validated too, so an out-of-range timeout on disk surfaces as
         // InvalidDataException instead of reaching callers.
-        Validate(json);
-        return json;
+        Validate(settings);
+        return settings;
     }
 
     /// <summary>
