@@ -99,18 +99,18 @@ public static class McpIpcFraming
     }
 
     /// <summary>
-    /// Encodes <paramref name="utf8Json"/> with a strict UTF-8 encoding
+    /// Encodes <paramref name="json"/> with a strict UTF-8 encoding
     /// instance and writes the length-prefixed payload via <see cref="WriteFrameAsync"/>.
     /// A lone UTF-16 surrogate raises <see cref="EncoderFallbackException"/> rather
     /// than being silently substituted.
     /// </summary>
-    public static Task WriteJsonLineAsync(Stream stream, string utf8Json, SemaphoreSlim? writeLock = null, CancellationToken ct = default)
+    public static Task WriteJsonFrameAsync(Stream stream, string json, SemaphoreSlim? writeLock = null, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(stream);
-        ArgumentNullException.ThrowIfNull(utf8Json);
+        ArgumentNullException.ThrowIfNull(json);
         // An empty string encodes to zero bytes and is then rejected by WriteFrameAsync; an
         // EncoderFallbackException propagates as is rather than as InvalidDataException.
-        var bytes = StrictUtf8.GetBytes(utf8Json);
+        var bytes = StrictUtf8.GetBytes(json);
         return WriteFrameAsync(stream, bytes, writeLock, ct);
     }
 
@@ -304,7 +304,7 @@ public sealed class McpNamedPipeClient : IAsyncDisposable
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
         // Until ConnectAsync succeeds, and after disposal swaps the stream out, this throws
         // instead of writing.
-        return McpIpcFraming.WriteJsonLineAsync(_stream ?? throw new InvalidOperationException(
+        return McpIpcFraming.WriteJsonFrameAsync(_stream ?? throw new InvalidOperationException(
             "Named pipe client is not connected."), json, _writeLock, ct);
     }
 
@@ -381,7 +381,7 @@ public sealed class McpPipeSession : IAsyncDisposable
     public Task SendMessageAsync(string json, CancellationToken ct = default)
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
-        return McpIpcFraming.WriteJsonLineAsync(_stream, json, _writeLock, ct);
+        return McpIpcFraming.WriteJsonFrameAsync(_stream, json, _writeLock, ct);
     }
 
     /// <summary>Disposes the per-connection stream so the listening endpoint can accept the next client.</summary>
