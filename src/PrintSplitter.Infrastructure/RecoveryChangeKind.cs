@@ -1,16 +1,16 @@
 /*
- * Lists the ways a current template item can match or differ from the saved source catalog.
+ * Lists what a recovery does with one top-level entry of the current data and the staged copy.
  */
 namespace PrintSplitter.Infrastructure;
 
 /// <summary>
-/// Classification of how a current template item differs from the saved source catalog.
+/// Classification of how a top-level entry of the current data differs from the staged copy.
 /// </summary>
 public enum RecoveryChangeKind
 {
     Unchanged,
     /// <summary>
-    /// Present in current templates only; may reuse no source data.
+    /// Present in the staged copy only; installed without archiving anything.
     /// </summary>
     Add,
     ArchiveThenReplace,
