@@ -7,7 +7,7 @@ namespace PrintSplitter.Infrastructure.Mcp;
 /// <param name="Enabled">Whether the MCP stdio server is active. Defaults to off to minimize surface area.</param>
 /// <param name="AllowPhysicalPrintRequests">Whether session tools may submit work to the system printer.</param>
 /// <param name="ApprovalTimeoutSeconds">How long a pending approval must be acknowledged before it auto-declines.</param>
-/// <param name="AllowedDirectories">Fully-qualified local directories that all session map roots must be under.</param>
+/// <param name="AllowedDirectories">Fully-qualified local directories that all file paths passed over MCP must be under.</param>
 public sealed record McpSettings(
     int SchemaVersion = McpSettings.CurrentSchemaVersion,
     bool Enabled = false,
@@ -41,7 +41,7 @@ public sealed record McpSettings(
     public static McpSettings Default => new(CurrentSchemaVersion, false, true, DefaultApprovalTimeoutSeconds, Array.Empty<string>());
 
     /// <summary>
-    /// Directories that contain at least one session map allowed over MCP.
+    /// Directories whose files may be used over MCP.
     /// </summary>
     public IReadOnlyList<string> AllowedDirectories { get; init; } = AllowedDirectories ?? Array.Empty<string>();
 }
