@@ -244,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject
     private IReadOnlyDictionary<Guid, string> PlanPreviewDevices(BatchPreview preview)
     {
         var printers = preview.SelectedPrinters.ToDictionary(printer => printer.PrinterId, printer => new
-        PrinterSchedulingSnapshot(printer.PrinterId, printer.IsOnline, 0, 0, new PrinterMetric(printer.PrinterId, 0, 1, null), 0),
+        PrinterSchedulingSnapshot(printer.PrinterId, printer.IsOnline, 0, 0, new PrinterMetric(printer.PrinterId, 0, PrinterMetric.DefaultRate, null), 0),
             StringComparer.OrdinalIgnoreCase);
         var assignments = new Dictionary<Guid, string>();
         // Jobs sharing source, copy range and unit key form one group and are all placed on one
