@@ -583,13 +583,9 @@ public sealed class McpWorkspaceFacade : IMcpWorkspaceFacade
 
         // Registered before starting so a concurrent pause or cancel can find the run. A batch that
         // already has a registered run is refused, so that run stays reachable.
+        // The refused service is discarded unstarted, so its forwarder needs no removal.
         if (!_activeExecutions.TryAdd(batchId, execution))
         {
-            if (forwarder is not null)
-            {
-                execution.ProgressChanged -= forwarder;
-            }
-
             throw new McpOperationException("VALIDATION_ERROR", "An execution is already running for this batch.");
         }
         try
