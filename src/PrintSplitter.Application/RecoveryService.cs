@@ -147,10 +147,10 @@ public sealed class RecoveryService : IRecoveryService
                     target = BatchStatus.Cancelled;
                 }
                 // This check runs last, so it wins. Example: Cancelled and Completed sub-jobs give
-                // Cancelled, but two Cancelled sub-jobs give CancellationUnknown.
+                // Cancelled, and so do two Cancelled sub-jobs.
                 if (snapshot.ChildJobs.Count > 0 && snapshot.ChildJobs.All(j => j.Status == ChildJobStatus.CancelledConfirmed))
                 {
-                    target = BatchStatus.CancellationUnknown;
+                    target = BatchStatus.Cancelled;
                 }
                 if (batch.Status != target)
                 {

@@ -31,8 +31,8 @@ public static class StateTransitionGuard
     private static IReadOnlySet<T> Set<T>(params T[] values) => new HashSet<T>(values);
     /// <summary>
     /// A batch must be frozen before it runs. Running, Paused and NeedsAttention may move among
-    /// each other, with these exceptions: Paused cannot go straight to CompletedReported, and
-    /// NeedsAttention cannot go straight to Paused. CompletedReported and Cancelled lead only to
+    /// each other, except that Paused cannot go straight to CompletedReported. NeedsAttention goes
+    /// to Paused when a run that was asked to pause ends. CompletedReported and Cancelled lead only to
     /// Archived, which is final. RecoveryService marks a running, paused or attention batch with a
     /// failed, cancelled or unknown attempt PartiallyFailed, and settles PartiallyFailed and the
     /// cancellation states among themselves (CancellationRequested reaches Cancelled through

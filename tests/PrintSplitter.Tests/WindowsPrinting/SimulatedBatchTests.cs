@@ -209,4 +209,21 @@ public class SimulatedBatchTests
             (Assert.Single(recovered.ChildJobs).Status, Assert.Single(recovered.Attempts).Status));
         Assert.Contains(recovered.Events, e => e.EventType == "RecoveryReconciled");
     }
+
+    [Fact]
+    public async Task Recovery_at_start_closes_a_batch_whose_every_part_the_spooler_confirmed_cancelled()
+    {
+        using var run = new SimulatedPrinting(released: false);
+        var batchId = await run.FreezeAsync([3], "SIM-A");
+        using var exit = new CancellationTokenSource();
+        var running = run.Execution.StartAsync(new StartBatchCommand(batchId), exit.Token);
+        var attempt = Assert.Single((await run.WaitForAsync(batchId, SimulatedPrinting.AnySubmitted)).Attempts);
+        exit.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+        Assert.True(run.Gateway.Advance("SIM-A", attempt.WindowsJobId!.Value, GatewayJobStatus.CancelledConfirmed));
+
+        await run.Recovery().RecoverAsync();
+
+        Assert.Equal(BatchStatus.Cancelled, (await run.Data.Store.GetBatchAsync(batchId)).Batch.Status);
+    }
 }
